@@ -1,0 +1,9 @@
+namespace VALMEBEX
+{
+/// <summary>
+/// Defines the arguments that are returned to a delegate once a UDP receive request has completed.
+/// </summary>
+public class UdpReceiveCompleteArgs : UdpOutputArgs
+{
+}
+}

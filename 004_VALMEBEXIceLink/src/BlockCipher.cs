@@ -1,0 +1,9 @@
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// Represents a block cipher.
+    /// </summary>
+    internal class BlockCipher
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.IceLink {
+    /// <summary>
+    /// Arguments for complete refreshes (internal).
+    /// </summary>
+    internal class ICERefreshCompleteArgs : Dynamic {
+    }
+}

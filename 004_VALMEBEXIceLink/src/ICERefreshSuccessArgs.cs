@@ -1,0 +1,7 @@
+namespace VALMEBEX.IceLink {
+    /// <summary>
+    /// Arguments for successful refreshes (internal).
+    /// </summary>
+    internal class ICERefreshSuccessArgs : Dynamic {
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// A padding parameter whose body is all zero bytes, written in 4-byte steps after the 4-byte
+    /// header.
+    /// </summary>
+    internal class SCTPPADChunkParameter : SCTPTLVParameter
+    {
+        private int _length = 4;
+
+        public SCTPPADChunkParameter(int length)
+        {
+            // This check tests the field, which was initialized to 4, and not the argument. So it
+            // always passes, and any length is stored as given.
+            if (_length > 3 && _length < 65536 && (_length % 4) == 0)
+            {
+                _length = length;
+            }
+            else
+            {
+                throw new Exception("Valid padding parameter size is between 4 and 65536 bytes");
+            }
+
+            chunkParameterType = 32773;
+        }
+
+        public override byte[] GetBytes()
+        {
+            return GetBytes(this);
+        }
+
+        public static byte[] GetBytes(SCTPPADChunkParameter parameter)
+        {
+            ByteCollection ret = new ByteCollection();
+
+            //Params
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(32773));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(parameter._length));
+            int temp = parameter._length - 4;
+            byte[] tempBytes = new byte[4];
+            // Writes one 4-byte zero block for each started group of 4 bytes beyond the header.
+            // For example, length 12 writes two blocks, giving 12 bytes in all.
+            for (; temp > 0; temp -= 4)
+            {
+                ret.AddRange(tempBytes);
+            }
+
+            return ret.ToArray();
+        }
+
+        /// <summary>
+        /// offsetPlus is the raw length with no padding added. For example, a length of 10 advances
+        /// the caller by 10 bytes, not 12.
+        /// </summary>
+        public static SCTPPADChunkParameter ParseBytes(byte[] bytes, out int offsetPlus)
+        {
+            try
+            {
+                int len = BitAssistant.ToIntegerFromShortNetwork(bytes, 2);
+
+                offsetPlus = len;
+                return new SCTPPADChunkParameter(len);
+            }
+            catch (Exception)
+            {
+                offsetPlus = 0;
+                Log.Debug("Could not read SCTPPADChunkParameter.");
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// Represents a STUN connect response.
+    /// </summary>
+    public class STUNConnectResponse : STUNConnectMessage
+    {
+        /// <summary>
+        /// Creates a new instance of the class.
+        /// </summary>
+        public STUNConnectResponse(byte[] transactionId, bool success)
+            : base(success ? STUNMessageType.Success : STUNMessageType.Failure, transactionId)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace VALMEBEX.IceLink.Sdp
+{
+    /// <summary>
+    /// Wms is the only token recognized here.
+    /// </summary>
+    public enum MediaStreamIdSemanticToken
+    {
+        Wms = 1
+    }
+}

@@ -1,0 +1,24 @@
+namespace VALMEBEX.IceLink {
+    /// <summary>
+    /// Arguments for SCTP send attempt successes.
+    /// </summary>
+    public class SendSCTPSuccessArgs : BaseLinkArgs {
+        /// <summary>
+        /// The stream.
+        /// </summary>
+		/// <value>The stream.</value>
+		public Stream Stream { get; internal set; }
+
+		/// <summary>
+		/// The channel index.
+		/// </summary>
+		/// <value>The channel index.</value>
+		public int ChannelIndex { get; internal set; }
+
+		/// <summary>
+		/// The message.
+		/// </summary>
+		/// <value>The message.</value>
+		public SCTPMessage Message { get; internal set; }
+    }
+}

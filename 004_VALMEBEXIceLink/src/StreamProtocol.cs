@@ -1,0 +1,20 @@
+using System.IO;
+
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// Specifies a data transfer protocol.
+    /// </summary>
+    public enum StreamProtocol
+    {
+        /// <summary>
+        /// Indicates the Real-time Transport Protocol (RTP).
+        /// </summary>
+        Rtp = 1,
+
+        /// <summary>
+        /// Indicates the Stream Control Transmission Protocol (SCTP).
+        /// </summary>
+        Sctp = 2
+    }
+}

@@ -1,0 +1,1062 @@
+namespace VALMEBEX.IceLink {
+    /// <summary>
+    /// One end of a pipeline link: an element that takes frames from one or more IOutput elements.
+    /// The six type parameters refer to one another, so each concrete audio or video element pins
+    /// the whole family to a single frame, buffer and format type.
+    /// </summary>
+    public interface IInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat> : VALMEBEX.IceLink.IElement
+        where TIOutput : VALMEBEX.IceLink.IOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TIInput : VALMEBEX.IceLink.IInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TFrame : VALMEBEX.IceLink.MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>
+        where TBuffer : VALMEBEX.IceLink.MediaBuffer<TFormat, TBuffer>
+        where TBufferCollection : VALMEBEX.IceLink.MediaBufferCollection<TBuffer, TBufferCollection, TFormat>
+        where TFormat : VALMEBEX.IceLink.MediaFormat<TFormat> {
+        TFormat InputFormat { get; }
+        /// <summary>
+        /// The single-input view of Inputs; TIOutput is the type of the upstream element that feeds
+        /// this one.
+        /// </summary>
+        TIOutput Input { get; }
+        TIOutput[] Inputs { get; }
+        void AddInput(TIOutput input);
+        void AddInputs(TIOutput[] inputs);
+        /// <summary>
+        /// Returns whether the given output was linked and has been removed; the void overloads
+        /// that follow report nothing.
+        /// </summary>
+        bool RemoveInput(TIOutput input);
+        void RemoveInputs(TIOutput[] inputs);
+        void RemoveInputs();
+        string PipelineJsonFromInput { get; }
+    }
+
+    /// <summary>
+    /// TLocalMedia is the concrete local media type, so Start and Stop can resolve their Futures
+    /// with that instance for chained calls.
+    /// </summary>
+    public interface ILocalMedia<TLocalMedia, TIAudioTrack, TIVideoTrack> : VALMEBEX.IceLink.IMedia<TIAudioTrack, TIVideoTrack>
+        where TLocalMedia : class
+        where TIAudioTrack : VALMEBEX.IceLink.IAudioTrack
+        where TIVideoTrack : VALMEBEX.IceLink.IVideoTrack {
+        VALMEBEX.IceLink.LocalMediaState State { get; }
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SourceInput[]> GetAudioSourceInputs();
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SourceInput[]> GetVideoSourceInputs();
+        VALMEBEX.IceLink.SourceInput AudioSourceInput { get; set; }
+        VALMEBEX.IceLink.SourceInput VideoSourceInput { get; set; }
+        /// <summary>
+        /// Unlike setting AudioSourceInput, this returns a Future that completes only once the
+        /// change has taken effect.
+        /// </summary>
+        VALMEBEX.IceLink.Future<object> ChangeAudioSourceInput(VALMEBEX.IceLink.SourceInput audioSourceInput);
+        VALMEBEX.IceLink.Future<object> ChangeVideoSourceInput(VALMEBEX.IceLink.SourceInput videoSourceInput);
+        VALMEBEX.IceLink.Future<TLocalMedia> Start();
+        VALMEBEX.IceLink.Future<TLocalMedia> Stop();
+        event VALMEBEX.IceLink.Action0 OnAudioMuted;
+        event VALMEBEX.IceLink.Action0 OnVideoMuted;
+        event VALMEBEX.IceLink.Action0 OnAudioUnmuted;
+        event VALMEBEX.IceLink.Action0 OnVideoUnmuted;
+        event VALMEBEX.IceLink.Action0 OnAudioStarted;
+        event VALMEBEX.IceLink.Action0 OnVideoStarted;
+        event VALMEBEX.IceLink.Action0 OnAudioStopped;
+        event VALMEBEX.IceLink.Action0 OnVideoStopped;
+        VALMEBEX.IceLink.AudioEncodingConfig AudioEncoding { get; }
+        VALMEBEX.IceLink.AudioEncodingConfig[] AudioEncodings { get; set; }
+        VALMEBEX.IceLink.VideoEncodingConfig VideoEncoding { get; }
+        VALMEBEX.IceLink.VideoEncodingConfig[] VideoEncodings { get; set; }
+        bool AudioSimulcastDisabled { get; set; }
+        /// <summary>
+        /// Used only when AudioSimulcastDisabled is false; the video simulcast settings follow the
+        /// same pattern.
+        /// </summary>
+        int AudioSimulcastEncodingCount { get; set; }
+        int AudioSimulcastPreferredBitrate { get; set; }
+        bool VideoSimulcastDisabled { get; set; }
+        int VideoSimulcastEncodingCount { get; set; }
+        int VideoSimulcastPreferredBitrate { get; set; }
+        double VideoSimulcastBitsPerPixel { get; set; }
+        VALMEBEX.IceLink.VideoDegradationPreference VideoSimulcastDegradationPreference { get; set; }
+    }
+
+    public interface ILog {
+        string Tag { get; }
+        void Flush();
+        void Verbose(string message);
+        void Verbose(string scope, string message);
+        void Verbose(string message, System.Exception ex);
+        void Verbose(string scope, string message, System.Exception ex);
+        void Debug(string message);
+        void Debug(string scope, string message);
+        void Debug(string message, System.Exception ex);
+        void Debug(string scope, string message, System.Exception ex);
+        void Info(string message);
+        void Info(string scope, string message);
+        void Info(string message, System.Exception ex);
+        void Info(string scope, string message, System.Exception ex);
+        void Warn(string message);
+        void Warn(string scope, string message);
+        void Warn(string message, System.Exception ex);
+        void Warn(string scope, string message, System.Exception ex);
+        void Error(string message);
+        void Error(string scope, string message);
+        void Error(string message, System.Exception ex);
+        void Error(string scope, string message, System.Exception ex);
+        void Fatal(string message);
+        void Fatal(string scope, string message);
+        void Fatal(string message, System.Exception ex);
+        void Fatal(string scope, string message, System.Exception ex);
+        void Log(VALMEBEX.IceLink.LogEvent logEvent);
+        void Log(string message);
+        void Log(string scope, string message);
+        /// <summary>
+        /// Takes a single LogLevel so callers can skip building an expensive message; the six
+        /// IsXxxEnabled properties answer the same question for one fixed level each.
+        /// </summary>
+        bool IsLogEnabled(VALMEBEX.IceLink.LogLevel level);
+        bool IsVerboseEnabled { get; }
+        bool IsDebugEnabled { get; }
+        bool IsInfoEnabled { get; }
+        bool IsWarnEnabled { get; }
+        bool IsErrorEnabled { get; }
+        bool IsFatalEnabled { get; }
+    }
+
+    public interface IMediaElement : VALMEBEX.IceLink.IElement {
+        bool Persistent { get; }
+        bool Deactivated { get; set; }
+        bool Disabled { get; }
+        bool Paused { get; }
+        string Label { get; }
+        bool Muted { get; set; }
+        bool Destroy();
+    }
+
+    public interface IMediaInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat> : VALMEBEX.IceLink.IInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>, VALMEBEX.IceLink.IElement, VALMEBEX.IceLink.IMediaElement
+        where TIOutput : VALMEBEX.IceLink.IMediaOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TIInput : VALMEBEX.IceLink.IMediaInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TFrame : VALMEBEX.IceLink.MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>
+        where TBuffer : VALMEBEX.IceLink.MediaBuffer<TFormat, TBuffer>
+        where TBufferCollection : VALMEBEX.IceLink.MediaBufferCollection<TBuffer, TBufferCollection, TFormat>
+        where TFormat : VALMEBEX.IceLink.MediaFormat<TFormat> {
+        /// <summary>
+        /// Chooses whether ProcessFrame handles a frame on the calling thread (Synchronous) or
+        /// hands it off (Asynchronous).
+        /// </summary>
+        VALMEBEX.IceLink.ProcessFramePolicy ProcessFramePolicy { get; set; }
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.MediaControlFrame[]> OnRaiseControlFrames;
+        event VALMEBEX.IceLink.Action1<TFrame> OnProcessFrame;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.MediaControlFrame[]> OnProcessControlFrameResponses;
+        event VALMEBEX.IceLink.Action0 OnDisabledChange;
+        event VALMEBEX.IceLink.Action0 OnPausedChange;
+        /// <summary>
+        /// Returns a bool rather than throwing, so a frame that was not handled is reported to the
+        /// caller instead of raising an error.
+        /// </summary>
+        bool ProcessFrame(TFrame frame);
+        void ProcessControlFrameResponses(VALMEBEX.IceLink.MediaControlFrame[] controlFrameResponses);
+        VALMEBEX.IceLink.Error ProcessSdpMediaDescriptionFromInput(VALMEBEX.IceLink.Sdp.MediaDescription mediaDescription, bool isOffer, bool isLocalDescription);
+        void ProcessTrackStatsFromInput(VALMEBEX.IceLink.MediaTrackStats trackStats);
+        void ProcessSinkStatsFromInput(VALMEBEX.IceLink.MediaSinkStats sinkStats);
+        bool InputMuted { get; }
+        /// <summary>
+        /// Settable here but get-only as OutputSynchronizationSource on IMediaOutput; the input
+        /// side takes its identifiers from the stream.
+        /// </summary>
+        long InputSynchronizationSource { get; set; }
+        string InputRtpStreamId { get; set; }
+        bool InputDeactivated { get; }
+        int MinInputBitrate { get; }
+        int MaxInputBitrate { get; }
+        VALMEBEX.IceLink.EncodingInfo MinInputEncoding { get; }
+        VALMEBEX.IceLink.EncodingInfo MaxInputEncoding { get; }
+        long SystemDelay { get; }
+        /// <summary>
+        /// Gives the total delay back up the pipeline for the given output format, unlike
+        /// SystemDelay, which covers this element alone.
+        /// </summary>
+        long GetPipelineSystemDelay(TFormat outputFormat);
+    }
+
+    public interface IMediaOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat> : VALMEBEX.IceLink.IOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>, VALMEBEX.IceLink.IElement, VALMEBEX.IceLink.IMediaElement
+        where TIOutput : VALMEBEX.IceLink.IMediaOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TIInput : VALMEBEX.IceLink.IMediaInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TFrame : VALMEBEX.IceLink.MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>
+        where TBuffer : VALMEBEX.IceLink.MediaBuffer<TFormat, TBuffer>
+        where TBufferCollection : VALMEBEX.IceLink.MediaBufferCollection<TBuffer, TBufferCollection, TFormat>
+        where TFormat : VALMEBEX.IceLink.MediaFormat<TFormat> {
+        event VALMEBEX.IceLink.Action1<TFrame> OnRaiseFrame;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.MediaControlFrame[]> OnRaiseControlFrameResponses;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.MediaControlFrame[]> OnProcessControlFrames;
+        event VALMEBEX.IceLink.Action0 OnDisabledChange;
+        event VALMEBEX.IceLink.Action0 OnPausedChange;
+        void ProcessControlFrames(VALMEBEX.IceLink.MediaControlFrame[] controlFrames);
+        VALMEBEX.IceLink.Error ProcessSdpMediaDescriptionFromOutput(VALMEBEX.IceLink.Sdp.MediaDescription mediaDescription, bool isOffer, bool isLocalDescription);
+        /// <summary>
+        /// Increment and Get are separate calls, so a caller that needs a fresh CCM sequence number
+        /// must increment before reading it.
+        /// </summary>
+        void IncrementCcmSequenceNumber();
+        int GetCcmSequenceNumber();
+        void ProcessTrackStatsFromOutput(VALMEBEX.IceLink.MediaTrackStats trackStats);
+        void ProcessSourceStatsFromOutput(VALMEBEX.IceLink.MediaSourceStats sourceStats);
+        bool OutputMuted { get; }
+        long OutputSynchronizationSource { get; }
+        string OutputRtpStreamId { get; }
+        bool OutputDeactivated { get; }
+        bool OutputSynchronizable { get; }
+        int MinOutputBitrate { get; }
+        int MaxOutputBitrate { get; }
+        int TargetOutputBitrate { get; }
+        VALMEBEX.IceLink.EncodingInfo MinOutputEncoding { get; }
+        VALMEBEX.IceLink.EncodingInfo MaxOutputEncoding { get; }
+        VALMEBEX.IceLink.EncodingInfo TargetOutputEncoding { get; }
+        string Content { get; }
+        long SystemDelay { get; }
+        long GetPipelineSystemDelay(TFormat outputFormat);
+    }
+
+    public interface IMediaStream : VALMEBEX.IceLink.IStream {
+        int LocalBandwidth { get; set; }
+        int RemoteBandwidth { get; }
+        int MaxSendBitrate { get; set; }
+        int MaxReceiveBitrate { get; set; }
+        string LocalCanonicalName { get; }
+        string RemoteCanonicalName { get; }
+        bool InputMuted { get; set; }
+        bool OutputMuted { get; set; }
+        string[] PreferredCodecs { get; set; }
+        bool GetCodecDisabled(string name);
+        void SetCodecDisabled(string name, bool disabled);
+        VALMEBEX.IceLink.EncodingInfo RemoteEncoding { get; set; }
+        VALMEBEX.IceLink.SimulcastMode SimulcastMode { get; set; }
+        VALMEBEX.IceLink.MediaStreamInfo Info { get; }
+        VALMEBEX.IceLink.TransportInfo ControlTransportInfo { get; }
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.EncodingInfo> OnLocalEncodingDisabled;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.EncodingInfo> OnLocalEncodingEnabled;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.BitrateRequest> OnDiscardBitrateRequest;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.BitrateNotification> OnDiscardBitrateNotification;
+        bool RaiseBitrateRequest(VALMEBEX.IceLink.BitrateRequest bitrateRequest);
+        bool RaiseBitrateNotification(VALMEBEX.IceLink.BitrateNotification bitrateNotification);
+        bool RemoteMuted { get; set; }
+    }
+
+    internal interface IMediaStreamMediaDescriptionRequirementsBase {
+        bool LocalMuted { get; set; }
+    }
+
+    public interface IMediaTrack {
+        event VALMEBEX.IceLink.Action0 OnMuted;
+        event VALMEBEX.IceLink.Action0 OnUnmuted;
+        event VALMEBEX.IceLink.Action0 OnStarted;
+        event VALMEBEX.IceLink.Action0 OnStopped;
+        event VALMEBEX.IceLink.Action0 OnDestroyed;
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SourceInput[]> GetSourceInputs();
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SinkOutput[]> GetSinkOutputs();
+        VALMEBEX.IceLink.SourceInput SourceInput { get; set; }
+        VALMEBEX.IceLink.SinkOutput SinkOutput { get; set; }
+        VALMEBEX.IceLink.Future<object> ChangeSourceInput(VALMEBEX.IceLink.SourceInput sourceInput);
+        VALMEBEX.IceLink.Future<object> ChangeSinkOutput(VALMEBEX.IceLink.SinkOutput sinkOutput);
+        bool Muted { get; set; }
+        bool Destroy();
+    }
+
+    internal interface IMediaTransport {
+        string Id { get; }
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.IMediaTransport> OnStateChange;
+        VALMEBEX.IceLink.MediaTransportState State { get; }
+        VALMEBEX.IceLink.Rtp.IParameters Parameters { get; }
+    }
+
+    public interface IMedia<TIAudioTrack, TIVideoTrack>
+        where TIAudioTrack : VALMEBEX.IceLink.IAudioTrack
+        where TIVideoTrack : VALMEBEX.IceLink.IVideoTrack {
+        string Id { get; set; }
+        TIAudioTrack AudioTrack { get; }
+        TIAudioTrack[] AudioTracks { get; }
+        TIVideoTrack VideoTrack { get; }
+        TIVideoTrack[] VideoTracks { get; }
+        event VALMEBEX.IceLink.Action1<double> OnAudioLevel;
+        /// <summary>
+        /// The period at which OnAudioLevel fires.
+        /// </summary>
+        int AudioLevelInterval { get; set; }
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.Size> OnVideoSize;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.Size> OnVideoSizeChange;
+        double AudioGain { get; set; }
+        double AudioVolume { get; set; }
+        bool AudioMuted { get; set; }
+        bool VideoMuted { get; set; }
+        VALMEBEX.IceLink.Size VideoSize { get; }
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.VideoBuffer> GrabVideoFrame();
+        void Destroy();
+        event VALMEBEX.IceLink.Action0 OnAudioDestroyed;
+        event VALMEBEX.IceLink.Action0 OnVideoDestroyed;
+    }
+
+    /// <summary>
+    /// Mirror of IInput: the upstream end of a link, pushing frames to the TIInput elements listed
+    /// in Outputs.
+    /// </summary>
+    public interface IOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat> : VALMEBEX.IceLink.IElement
+        where TIOutput : VALMEBEX.IceLink.IOutput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TIInput : VALMEBEX.IceLink.IInput<TIOutput, TIInput, TFrame, TBuffer, TBufferCollection, TFormat>
+        where TFrame : VALMEBEX.IceLink.MediaFrame<TBuffer, TBufferCollection, TFormat, TFrame>
+        where TBuffer : VALMEBEX.IceLink.MediaBuffer<TFormat, TBuffer>
+        where TBufferCollection : VALMEBEX.IceLink.MediaBufferCollection<TBuffer, TBufferCollection, TFormat>
+        where TFormat : VALMEBEX.IceLink.MediaFormat<TFormat> {
+        TFormat OutputFormat { get; }
+        TIInput Output { get; }
+        TIInput[] Outputs { get; }
+        void AddOutput(TIInput output);
+        void AddOutputs(TIInput[] outputs);
+        bool RemoveOutput(TIInput output);
+        void RemoveOutputs(TIInput[] outputs);
+        void RemoveOutputs();
+        string PipelineJsonFromOutput { get; }
+    }
+
+    public interface IPlatform {
+        bool IsMobile { get; set; }
+        bool IsLittleEndian { get; }
+        VALMEBEX.IceLink.OperatingSystem OperatingSystem { get; }
+        string OperatingSystemVersion { get; }
+        VALMEBEX.IceLink.SourceLanguage SourceLanguage { get; }
+        VALMEBEX.IceLink.Architecture Architecture { get; }
+        int CoreCount { get; }
+        long PhysicalMemory { get; }
+        string MachineName { get; }
+        string DirectorySeparator { get; }
+        int ProcessId { get; }
+        bool UseFipsAlgorithms { get; set; }
+        VALMEBEX.IceLink.CryptoLibrary CryptoLibrary { get; set; }
+    }
+
+    /// <summary>
+    /// Lets code that does not know a promise's result type complete it: CastAndResolve casts the
+    /// object to that type, and both methods return whether the promise was actually settled.
+    /// </summary>
+    public interface IPromise {
+        bool Reject(System.Exception exception);
+        bool CastAndResolve(object result);
+    }
+
+    public interface IRemoteMedia<TIAudioTrack, TIVideoTrack> : VALMEBEX.IceLink.IMedia<TIAudioTrack, TIVideoTrack>
+        where TIAudioTrack : VALMEBEX.IceLink.IAudioTrack
+        where TIVideoTrack : VALMEBEX.IceLink.IVideoTrack {
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SinkOutput[]> GetAudioSinkOutputs();
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.SinkOutput[]> GetVideoSinkOutputs();
+        VALMEBEX.IceLink.SinkOutput AudioSinkOutput { get; set; }
+        VALMEBEX.IceLink.SinkOutput VideoSinkOutput { get; set; }
+        VALMEBEX.IceLink.Future<object> ChangeAudioSinkOutput(VALMEBEX.IceLink.SinkOutput audioSinkOutput);
+        VALMEBEX.IceLink.Future<object> ChangeVideoSinkOutput(VALMEBEX.IceLink.SinkOutput videoSinkOutput);
+    }
+
+    public interface IRtpHeaderExtension {
+        /// <summary>
+        /// A byte array rather than a single number, so callers must not assume a one-byte
+        /// identifier.
+        /// </summary>
+        byte[] Id { get; }
+        int Length { get; }
+        /// <summary>
+        /// Writes the extension into buffer starting at offset; the caller must leave at least
+        /// Length bytes free from that offset.
+        /// </summary>
+        void FillBuffer(VALMEBEX.IceLink.DataBuffer buffer, int offset);
+    }
+
+    public interface IStream {
+        string Id { get; }
+        string ExternalId { get; set; }
+        string MediaDescriptionId { get; }
+        VALMEBEX.IceLink.StreamType Type { get; }
+        string Tag { get; set; }
+        VALMEBEX.IceLink.StreamDirection Direction { get; }
+        /// <summary>
+        /// Direction combines this local direction with RemoteDirection, and LocalSend and
+        /// LocalReceive expose the same local setting as two flags.
+        /// </summary>
+        VALMEBEX.IceLink.StreamDirection LocalDirection { get; set; }
+        VALMEBEX.IceLink.StreamDirection RemoteDirection { get; }
+        /// <summary>
+        /// Returns an Error rather than throwing, so a failed change of direction is reported in
+        /// the return value and callers must check it.
+        /// </summary>
+        VALMEBEX.IceLink.Error ChangeDirection(VALMEBEX.IceLink.StreamDirection newDirection);
+        string Label { get; }
+        event VALMEBEX.IceLink.Action0 OnDirectionChange;
+        bool LocalSend { get; set; }
+        bool LocalReceive { get; set; }
+        bool RemoteSend { get; }
+        bool RemoteReceive { get; }
+        VALMEBEX.IceLink.StreamState State { get; }
+        event VALMEBEX.IceLink.Action0 OnStateChange;
+        VALMEBEX.IceLink.TransportInfo TransportInfo { get; }
+    }
+
+    public interface ISynchronizableStream {
+        string Id { get; }
+        VALMEBEX.IceLink.StreamType Type { get; }
+        string RemoteDescriptionMediaId { get; }
+        VALMEBEX.IceLink.SynchronizeContext SynchronizeContext { get; set; }
+        VALMEBEX.IceLink.ISynchronizer[] Synchronizers { get; }
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.SynchronizeContext> OnMasterSynchronizeContextReady;
+        /// <summary>
+        /// master picks whether this stream's synchronizers act as the master clock or as slaves of
+        /// another stream's master.
+        /// </summary>
+        void Synchronize(bool master);
+        bool OutputSynchronizationDisabled { get; set; }
+    }
+
+    public interface ISynchronizer {
+        bool Active { get; }
+        bool Master { get; }
+        VALMEBEX.IceLink.ISynchronizer[] Slaves { get; }
+        /// <summary>
+        /// slaves lists the synchronizers that follow this one when it is activated as master.
+        /// </summary>
+        void Activate(bool master, VALMEBEX.IceLink.ISynchronizer[] slaves);
+        /// <summary>
+        /// The master's system-clock timestamp that slaves align their playout to.
+        /// </summary>
+        long MasterSystemTimestamp { get; set; }
+    }
+
+    /// <summary>
+    /// GetTimestamp returns a long; callers compare values from the same clock and should not mix
+    /// them with other time sources.
+    /// </summary>
+    public interface ISystemClock {
+        long GetTimestamp();
+    }
+
+    public interface ITimeoutTimer {
+        /// <summary>
+        /// The timeout is an int; Stop returns whether a started timer was actually cancelled.
+        /// </summary>
+        void Start(int timeout);
+        bool Stop();
+    }
+
+    public interface IVideoInput : VALMEBEX.IceLink.IMediaInput<VALMEBEX.IceLink.IVideoOutput, VALMEBEX.IceLink.IVideoInput, VALMEBEX.IceLink.VideoFrame, VALMEBEX.IceLink.VideoBuffer, VALMEBEX.IceLink.VideoBufferCollection, VALMEBEX.IceLink.VideoFormat>, VALMEBEX.IceLink.IInput<VALMEBEX.IceLink.IVideoOutput, VALMEBEX.IceLink.IVideoInput, VALMEBEX.IceLink.VideoFrame, VALMEBEX.IceLink.VideoBuffer, VALMEBEX.IceLink.VideoBufferCollection, VALMEBEX.IceLink.VideoFormat>, VALMEBEX.IceLink.IElement, VALMEBEX.IceLink.IMediaElement, VALMEBEX.IceLink.IVideoElement {
+        double MinInputScale { get; }
+        double MaxInputScale { get; }
+        double MinInputFrameRate { get; }
+        double MaxInputFrameRate { get; }
+        VALMEBEX.IceLink.Size MinInputSize { get; }
+        VALMEBEX.IceLink.Size MaxInputSize { get; }
+        int MinInputWidth { get; }
+        int MaxInputWidth { get; }
+        int MinInputHeight { get; }
+        int MaxInputHeight { get; }
+    }
+
+    public interface IVideoOutput : VALMEBEX.IceLink.IMediaOutput<VALMEBEX.IceLink.IVideoOutput, VALMEBEX.IceLink.IVideoInput, VALMEBEX.IceLink.VideoFrame, VALMEBEX.IceLink.VideoBuffer, VALMEBEX.IceLink.VideoBufferCollection, VALMEBEX.IceLink.VideoFormat>, VALMEBEX.IceLink.IOutput<VALMEBEX.IceLink.IVideoOutput, VALMEBEX.IceLink.IVideoInput, VALMEBEX.IceLink.VideoFrame, VALMEBEX.IceLink.VideoBuffer, VALMEBEX.IceLink.VideoBufferCollection, VALMEBEX.IceLink.VideoFormat>, VALMEBEX.IceLink.IElement, VALMEBEX.IceLink.IMediaElement, VALMEBEX.IceLink.IVideoElement {
+        double MinOutputScale { get; }
+        double MaxOutputScale { get; }
+        double TargetOutputScale { get; }
+        double MinOutputFrameRate { get; }
+        double MaxOutputFrameRate { get; }
+        double TargetOutputFrameRate { get; }
+        VALMEBEX.IceLink.Size MinOutputSize { get; }
+        VALMEBEX.IceLink.Size MaxOutputSize { get; }
+        VALMEBEX.IceLink.Size TargetOutputSize { get; }
+        int MinOutputWidth { get; }
+        int MaxOutputWidth { get; }
+        int TargetOutputWidth { get; }
+        int MinOutputHeight { get; }
+        int MaxOutputHeight { get; }
+        int TargetOutputHeight { get; }
+        VALMEBEX.IceLink.VideoType VideoType { get; }
+    }
+
+    public interface IVideoStream : VALMEBEX.IceLink.IMediaStream, VALMEBEX.IceLink.IStream {
+        bool Vp8Disabled { get; set; }
+        bool Vp9Disabled { get; set; }
+        bool H264Disabled { get; set; }
+        bool H265Disabled { get; set; }
+        event VALMEBEX.IceLink.Action1<long[]> OnDiscardKeyFrameRequest;
+        void RaiseKeyFrameRequest(long[] synchronizationSources);
+    }
+
+    public interface IVideoTrack : VALMEBEX.IceLink.IMediaTrack {
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.Size> OnSize;
+        event VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.Size> OnSizeChange;
+        VALMEBEX.IceLink.Size Size { get; }
+        VALMEBEX.IceLink.Future<VALMEBEX.IceLink.VideoBuffer> GrabFrame();
+    }
+
+    public interface IViewSink<TView> {
+        TView View { get; }
+        VALMEBEX.IceLink.LayoutScale ViewScale { get; set; }
+        bool ViewMirror { get; set; }
+    }
+
+    public interface IViewSinkableMedia<TView, TViewSink> : VALMEBEX.IceLink.IViewableMedia<TView>
+        where TViewSink : VALMEBEX.IceLink.IViewSink<TView> {
+        TViewSink ViewSink { get; }
+    }
+
+    public interface IViewableMedia<TView> {
+        string Id { get; }
+        TView View { get; }
+    }
+
+    public interface IWebSocket {
+        /// <summary>
+        /// The number of bytes given to Send but not yet transmitted, which callers can watch
+        /// before sending more.
+        /// </summary>
+        int BufferedAmount { get; }
+        bool IsOpen { get; }
+        bool Secure { get; }
+        void Open(VALMEBEX.IceLink.WebSocketOpenArgs openArgs);
+        void Send(VALMEBEX.IceLink.WebSocketSendArgs sendArgs);
+        /// <summary>
+        /// The overload without arguments closes without passing WebSocketCloseArgs, so no status
+        /// code is chosen by the caller.
+        /// </summary>
+        void Close();
+        void Close(VALMEBEX.IceLink.WebSocketCloseArgs closeArgs);
+    }
+}
+
+namespace VALMEBEX.IceLink {
+    /// <summary>
+    /// States are numbered from 1, so default(IceConnectionState) is 0 and is none of these; the
+    /// same holds for most enums in this file, so an unset field reads as no valid state.
+    /// </summary>
+    public enum IceConnectionState {
+        New = 1,
+        Checking = 2,
+        Connected = 3,
+        Completed = 4,
+        Failed = 5,
+        Disconnected = 6,
+        Closed = 7,
+    }
+    /// <summary>
+    /// NoHost leaves out host candidates, and Relay gathers only relayed candidates.
+    /// </summary>
+    public enum IceGatherPolicy {
+        All = 1,
+        NoHost = 2,
+        Relay = 3,
+    }
+    public enum IceGatheringState {
+        New = 1,
+        Gathering = 2,
+        Complete = 3,
+        Closing = 4,
+        Closed = 5,
+        Failed = 6,
+    }
+    public enum IcePolicy {
+        Required = 1,
+        Disabled = 2,
+        Negotiated = 3,
+    }
+    /// <summary>
+    /// Controlling and Controlled follow ICE roles; exactly one side of a session must hold
+    /// Controlling.
+    /// </summary>
+    public enum IceRole {
+        Controlling = 1,
+        Controlled = 2,
+    }
+    internal enum JsonCheckerMode {
+        Array = 1,
+        Done = 2,
+        Key = 3,
+        Object = 4,
+        String = 5,
+    }
+    public enum LayoutAlignment {
+        TopLeft = 1,
+        Top = 2,
+        TopRight = 3,
+        Left = 4,
+        Center = 5,
+        Right = 6,
+        BottomLeft = 7,
+        Bottom = 8,
+        BottomRight = 9,
+    }
+    public enum LayoutDirection {
+        Horizontal = 1,
+        Vertical = 2,
+    }
+    public enum LayoutMode {
+        FloatLocal = 1,
+        FloatRemote = 2,
+        Block = 3,
+        Inline = 4,
+        InlineOverflow = 5,
+    }
+    public enum LayoutOrigin {
+        TopLeft = 1,
+        TopRight = 2,
+        BottomRight = 3,
+        BottomLeft = 4,
+    }
+    /// <summary>
+    /// Contain fits the whole frame inside the view, Cover fills the view and crops, and Stretch
+    /// fills it without keeping the aspect ratio.
+    /// </summary>
+    public enum LayoutScale {
+        Contain = 1,
+        Cover = 2,
+        Stretch = 3,
+    }
+    public enum LocalMediaState {
+        New = 1,
+        Starting = 2,
+        Started = 3,
+        Stopping = 4,
+        Stopped = 5,
+        Destroying = 6,
+        Destroyed = 7,
+    }
+    /// <summary>
+    /// Levels rise in severity from Verbose (1) to Fatal (6), so a threshold test of the form
+    /// "level &gt;= minimum" enables a level and everything more severe; None (7) sits above Fatal
+    /// so that a minimum of None enables nothing.
+    /// </summary>
+    public enum LogLevel {
+        Verbose = 1,
+        Debug = 2,
+        Info = 3,
+        Warn = 4,
+        Error = 5,
+        Fatal = 6,
+        None = 7,
+    }
+    public enum MacType {
+        HmacMd5 = 1,
+        HmacSha1 = 2,
+        HmacSha256 = 3,
+    }
+    internal enum MediaHeaderExtensionPolicy {
+        Negotiated = 1,
+        Disabled = 2,
+    }
+    public enum MediaPipeState {
+        Initialized = 1,
+        Destroying = 2,
+        Destroyed = 3,
+    }
+    public enum MediaSinkState {
+        Initialized = 1,
+        Destroying = 2,
+        Destroyed = 3,
+    }
+    public enum MediaSourceState {
+        New = 1,
+        Starting = 2,
+        Started = 3,
+        Stopping = 4,
+        Stopped = 5,
+        Destroying = 6,
+        Destroyed = 7,
+    }
+    /// <summary>
+    /// Unlike LocalMediaState and MediaSourceState, the transitional states in this enum come after
+    /// their settled states, so code must compare members by name rather than by numeric range.
+    /// </summary>
+    internal enum MediaTransportState {
+        New = 1,
+        Started = 2,
+        Starting = 3,
+        Stopped = 4,
+        Stopping = 5,
+        Failed = 6,
+    }
+    public enum MultiplexPolicy {
+        Negotiated = 1,
+        Required = 2,
+        Disabled = 3,
+    }
+    public enum NackPliPolicy {
+        Disabled = 1,
+        Negotiated = 2,
+    }
+    public enum NackPolicy {
+        Disabled = 1,
+        Negotiated = 2,
+    }
+    public enum NetworkType {
+        Unknown = 1,
+        Wired = 2,
+        Wireless = 3,
+        Cellular = 4,
+        Vpn = 5,
+    }
+    public enum OperatingSystem {
+        Unknown = 1,
+        Windows = 2,
+        Android = 3,
+        MacOS = 4,
+        IOS = 5,
+        Linux = 6,
+        TvOS = 7,
+        WatchOS = 8,
+    }
+    public enum ProcessFramePolicy {
+        Synchronous = 1,
+        Asynchronous = 2,
+    }
+    public enum ProtocolType {
+        Udp = 1,
+        Tcp = 2,
+        Tls = 3,
+        Unknown = 4,
+    }
+    public enum RedFecPolicy {
+        Disabled = 1,
+        Negotiated = 2,
+    }
+    public enum RembPolicy {
+        Disabled = 1,
+        Negotiated = 2,
+    }
+    internal enum RemoteMultiplexing {
+        Unknown = 1,
+        Unsupported = 2,
+        Supported = 3,
+    }
+    /// <summary>
+    /// Numbering starts at 2 and has no member with value 1, so default(SdesPolicy) is 0 and
+    /// matches no named member; a zero-initialised field must be set explicitly before it is
+    /// compared or switched on.
+    /// </summary>
+    public enum SdesPolicy {
+        Negotiated = 2,
+        Disabled = 3,
+    }
+    public enum SessionDescriptionType {
+        Offer = 1,
+        Answer = 2,
+    }
+    public enum SignallingState {
+        New = 1,
+        HaveLocalOffer = 2,
+        HaveRemoteOffer = 3,
+        Stable = 4,
+    }
+    /// <summary>
+    /// SynchronizationSource tells simulcast encodings apart by SSRC, RtpStreamId by the RTP stream
+    /// ID header extension (SdesRtpStreamId).
+    /// </summary>
+    public enum SimulcastMode {
+        Disabled = 1,
+        SynchronizationSource = 2,
+        RtpStreamId = 3,
+    }
+    public enum SourceLanguage {
+        CSharp = 1,
+        Java = 2,
+        ObjectiveC = 3,
+        TypeScript = 4,
+    }
+    internal enum StatControlFrameType {
+        FrameDecoded = 1,
+    }
+    /// <summary>
+    /// Unset (5) marks a direction that has not been chosen yet; it follows the four real
+    /// directions, so checks over the real directions can stop at Inactive.
+    /// </summary>
+    public enum StreamDirection {
+        SendReceive = 1,
+        SendOnly = 2,
+        ReceiveOnly = 3,
+        Inactive = 4,
+        Unset = 5,
+    }
+    public enum StreamState {
+        New = 1,
+        Initializing = 2,
+        Connecting = 3,
+        Connected = 4,
+        Failing = 5,
+        Failed = 6,
+        Closing = 7,
+        Closed = 8,
+    }
+    public enum StreamType {
+        Audio = 1,
+        Video = 2,
+        Application = 3,
+        Message = 4,
+        Text = 5,
+    }
+    internal enum StringType {
+        None = 1,
+        Single = 2,
+        Double = 3,
+    }
+    internal enum TransportType {
+        Gatherer = 1,
+        IceTransport = 2,
+        DtlsTransport = 3,
+        SctpTransport = 4,
+        ReliableDataTransport = 5,
+        SrtpTransport = 6,
+        Unset = 7,
+        MediaTransport = 8,
+    }
+    public enum TrickleIcePolicy {
+        NotSupported = 1,
+        FullTrickle = 2,
+        HalfTrickle = 3,
+    }
+    public enum TurnAuthOperation {
+        Allocate = 1,
+        CreatePermission = 2,
+        Refresh = 3,
+        ChannelBind = 4,
+    }
+    public enum VideoDegradationPreference {
+        Automatic = 1,
+        Balanced = 2,
+        FrameRate = 3,
+        Resolution = 4,
+    }
+    public enum VideoType {
+        Unknown = 1,
+        Camera = 2,
+        Screen = 3,
+    }
+    /// <summary>
+    /// Cone types in rising order of strictness, with Symmetric strictest; used when simulating NAT
+    /// behaviour.
+    /// </summary>
+    internal enum VirtualNatMode {
+        FullCone = 1,
+        AddressRestrictedCone = 2,
+        PortRestrictedCone = 3,
+        Symmetric = 4,
+    }
+    internal enum WebSocketFrameType {
+        Unknown = 1,
+        Continuation = 2,
+        Text = 3,
+        Binary = 4,
+        Close = 5,
+        Ping = 6,
+        Pong = 7,
+    }
+    /// <summary>
+    /// These values are the close status codes defined for the WebSocket protocol and go on the
+    /// wire unchanged, so they must not be renumbered; 1004 has no member here, and 1005, 1006 and
+    /// 1015 are codes that a close frame itself is not meant to carry.
+    /// </summary>
+    public enum WebSocketStatusCode {
+        Normal = 1000,
+        GoingAway = 1001,
+        ProtocolError = 1002,
+        InvalidType = 1003,
+        NoStatus = 1005,
+        Abnormal = 1006,
+        InvalidData = 1007,
+        PolicyViolation = 1008,
+        MessageTooLarge = 1009,
+        UnsupportedExtension = 1010,
+        UnexpectedCondition = 1011,
+        SecureHandshakeFailure = 1015,
+    }
+}
+
+namespace VALMEBEX.IceLink.BZip2 {
+    /// <summary>
+    /// Each START_BLOCK goes through either the RAND_PART or the NO_RAND_PART steps, depending on
+    /// whether the block was stored randomised.
+    /// </summary>
+    internal enum DecompressorState {
+        EOF = 1,
+        START_BLOCK = 2,
+        RAND_PART_A = 3,
+        RAND_PART_B = 4,
+        RAND_PART_C = 5,
+        NO_RAND_PART_A = 6,
+        NO_RAND_PART_B = 7,
+        NO_RAND_PART_C = 8,
+    }
+}
+
+namespace VALMEBEX.IceLink.Dtls {
+    internal interface IClient {
+        int SelectedSrtpProtectionProfile { get; }
+        /// <summary>
+        /// These callbacks are set-only and must be assigned before Open, or events raised during
+        /// the handshake have no handler.
+        /// </summary>
+        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnDataDecrypted { set; }
+        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnKeyingMaterialAvailable { set; }
+        VALMEBEX.IceLink.Action1<System.Exception> OnError { set; }
+        VALMEBEX.IceLink.Error Open();
+        void Send(VALMEBEX.IceLink.DataBuffer packet);
+        void Receive(VALMEBEX.IceLink.DataBuffer packet);
+        void Close();
+        /// <summary>
+        /// Yields the DTLS-exported keying material that the SRTP keys come from; it is only
+        /// available after OnKeyingMaterialAvailable has fired.
+        /// </summary>
+        byte[] GetKeyingMaterial();
+    }
+    /// <summary>
+    /// Same members as IClient, so client and server roles can be used alike once a DTLS session is
+    /// open.
+    /// </summary>
+    internal interface IServer {
+        int SelectedSrtpProtectionProfile { get; }
+        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnDataDecrypted { set; }
+        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnKeyingMaterialAvailable { set; }
+        VALMEBEX.IceLink.Action1<System.Exception> OnError { set; }
+        VALMEBEX.IceLink.Error Open();
+        void Send(VALMEBEX.IceLink.DataBuffer packet);
+        void Receive(VALMEBEX.IceLink.DataBuffer packet);
+        void Close();
+        byte[] GetKeyingMaterial();
+    }
+    internal enum TransportState {
+        New = 1,
+        Connecting = 2,
+        Connected = 3,
+        Closed = 4,
+        Failed = 5,
+    }
+}
+
+namespace VALMEBEX.IceLink.Dtmf {
+    public enum Mode {
+        Augment = 1,
+        Replace = 2,
+    }
+}
+
+namespace VALMEBEX.IceLink.Fec {
+    /// <summary>
+    /// Controls how FEC protection groups cover media packets; BiasFirstPacket gives the first
+    /// packet in a group more protection.
+    /// </summary>
+    internal enum ProtectionMode {
+        NoOverlap = 1,
+        Overlap = 2,
+        BiasFirstPacket = 3,
+    }
+}
+
+namespace VALMEBEX.IceLink.Ice {
+    /// <summary>
+    /// Rtp is 1 and Rtcp is 2, matching the component IDs that ICE uses for a media stream's RTP
+    /// and RTCP flows.
+    /// </summary>
+    internal enum Component {
+        Rtp = 1,
+        Rtcp = 2,
+    }
+    internal enum KeepAlivePolicy {
+        All = 1,
+        ActiveOnly = 2,
+    }
+    internal enum LocalCandidateState {
+        /// <summary>
+        /// The numeric order here is not the lifecycle order: Started is 2 and Starting is 3,
+        /// Stopped is 4 and Stopping is 5, so range checks such as "state &lt; Stopped" do not mean
+        /// "not yet stopped" for this enum.
+        /// </summary>
+        Ready = 1,
+        Closed = 2,
+        Failed = 3,
+    }
+    internal enum LocalRelayedCandidateState {
+        Allocated = 1,
+        Refreshing = 2,
+        Closing = 3,
+        Closed = 4,
+        Failed = 5,
+    }
+    internal enum TransportState {
+        New = 1,
+        Checking = 2,
+        Connected = 3,
+        Disconnected = 4,
+        Closed = 5,
+        Failed = 6,
+    }
+}
+
+namespace VALMEBEX.IceLink.Reliable {
+    internal enum ChannelState {
+        New = 1,
+        Opening = 2,
+        Open = 3,
+        Closing = 4,
+        Closed = 5,
+        Failed = 6,
+    }
+    /// <summary>
+    /// The partial-reliability types mirror the WebRTC data channel options: REXMIT limits
+    /// retransmissions, Timed limits a message's lifetime.
+    /// </summary>
+    internal enum ChannelType {
+        Reliable = 1,
+        ReliableUnordered = 2,
+        PartialReliableREXMIT = 3,
+        PartialReliableREXMITUnordered = 4,
+        PartialReliableTimed = 5,
+        PartialReliableTimedUnordered = 6,
+    }
+    /// <summary>
+    /// These values are the SCTP payload protocol identifiers used by WebRTC data channels and
+    /// appear on the wire, so they must keep these exact numbers; 52 and 54 have no member here,
+    /// and the two Empty members mark zero-length string and binary messages.
+    /// </summary>
+    internal enum SctpPayloadProtocolIdentifier {
+        WebRtcDcep = 50,
+        WebRtcString = 51,
+        WebRtcBinary = 53,
+        WebRtcEmptyString = 56,
+        WebRtcEmptyBinary = 57,
+    }
+    internal enum SctpProtocol {
+        RtcDataChannelSctpProtocol = 1,
+    }
+    internal enum TransportState {
+        New = 1,
+        Opening = 2,
+        Connected = 3,
+        Closing = 4,
+        Closed = 5,
+        Failed = 6,
+    }
+}
+
+namespace VALMEBEX.IceLink.Rtp {
+    /// <summary>
+    /// The one-byte and two-byte forms are the two RTP header extension layouts; the form decides
+    /// how the Id and Length of an IRtpHeaderExtension are packed ahead of its data.
+    /// </summary>
+    internal enum HeaderExtensionForm {
+        OneByte = 1,
+        TwoByte = 2,
+    }
+    /// <summary>
+    /// Unknown is 16, apart from the contiguous 1 to 4, so a new known extension type can be given
+    /// the next free value below it without moving Unknown.
+    /// </summary>
+    internal enum HeaderExtensionType {
+        AbsSendTime = 1,
+        SdesRtpStreamId = 2,
+        SdesRepairedRtpStreamId = 3,
+        SdesMid = 4,
+        Unknown = 16,
+    }
+    internal interface IExtensionParameters {
+        VALMEBEX.IceLink.StreamDirection AbsoluteSenderTimeDirection { get; set; }
+        VALMEBEX.IceLink.StreamDirection SdesMidDirection { get; set; }
+        VALMEBEX.IceLink.StreamDirection SdesRtpStreamIdDirection { get; set; }
+        VALMEBEX.IceLink.StreamDirection SdesRepairedRtpStreamIdDirection { get; set; }
+        VALMEBEX.IceLink.Rtp.HeaderExtensionRegistry RtpHeaderExtensionRegistry { get; set; }
+    }
+}

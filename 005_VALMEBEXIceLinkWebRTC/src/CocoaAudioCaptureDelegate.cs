@@ -1,0 +1,70 @@
+using Foundation;
+using FM.Audio;
+using UIKit;
+
+namespace VALMEBEX.IceLink.WebRTC
+{
+    /// <summary>
+    /// Receives callbacks from the native audio capturer and re-raises them as managed events for
+    /// AudioUnitCaptureProvider.
+    /// </summary>
+    internal class CocoaAudioCaptureDelegate
+        : FMAudioCapturerDelegate
+    {
+        public CocoaAudioCaptureDelegate()
+            : base()
+        {
+        }
+
+        public event CocoaAudioBufferCapturedDelegate BufferCaptured;
+
+        public override void DidCaptureBuffer(FMAudioBuffer buffer)
+        {
+            var dlgt = BufferCaptured;
+            if (dlgt != null) dlgt(buffer);
+            // Disposed once all handlers have run; handlers must not hold the buffer past their
+            // own call.
+            buffer.Dispose();
+        }
+
+        public event CocoaAudioDebugMessageLoggedDelegate DebugMessageLogged;
+
+        public override void DidLogDebugMessage(string message)
+        {
+            var dlgt = DebugMessageLogged;
+            if (dlgt != null) dlgt(message);
+        }
+
+        public event CocoaAudioInfoMessageLoggedDelegate InfoMessageLogged;
+
+        public override void DidLogInfoMessage(string message)
+        {
+            var dlgt = InfoMessageLogged;
+            if (dlgt != null) dlgt(message);
+        }
+
+        public event CocoaAudioWarnMessageLoggedDelegate WarnMessageLogged;
+
+        public override void DidLogWarnMessage(string message)
+        {
+            var dlgt = WarnMessageLogged;
+            if (dlgt != null) dlgt(message);
+        }
+
+        public event CocoaAudioErrorMessageLoggedDelegate ErrorMessageLogged;
+
+        public override void DidLogErrorMessage(string message)
+        {
+            var dlgt = ErrorMessageLogged;
+            if (dlgt != null) dlgt(message);
+        }
+
+        public event CocoaAudioFatalMessageLoggedDelegate FatalMessageLogged;
+
+        public override void DidLogFatalMessage(string message)
+        {
+            var dlgt = FatalMessageLogged;
+            if (dlgt != null) dlgt(message);
+        }
+    }
+}

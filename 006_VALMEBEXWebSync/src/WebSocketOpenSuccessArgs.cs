@@ -1,0 +1,10 @@
+namespace VALMEBEX.WebSync
+{
+  /// <summary>
+  /// Contains the details of a WebSocket open success.
+  /// </summary>
+  public class WebSocketOpenSuccessArgs : SocketOpenSuccessArgs
+  {
+
+  }
+}
