@@ -16,10 +16,11 @@ namespace VALMEBEX
     }
 
     /// <summary>
-    /// Empty body, so this provider writes nothing unless a subclass overrides WriteLine.
+    /// Writes to the debug output (the trace listeners); Trace rather than Debug, so a release build writes too.
     /// </summary>
     public override void WriteLine(string text)
     {
+      System.Diagnostics.Trace.WriteLine(text);
     }
 
     protected override void Log(LogLevel level, string message, Exception ex)

@@ -37,6 +37,9 @@ namespace VALMEBEX
 				// Append keeps existing contents, creates the file if it is missing and starts
 				// writing at its end.
 				fileStream = System.IO.File.Open (Path, System.IO.FileMode.Append);
+			} else if (access == FileAccess.CreateReadWrite) {
+				// Create empties a file that exists.
+				fileStream = System.IO.File.Open (Path, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
 			}
 		}
 		

@@ -823,27 +823,25 @@ public class LittleEndianBuffer {
 
     // OpaqueBuffer
     public static byte[] ReadBufferOpaque8(ByteCollection buffer, int offset, out int offsetPlus) {
-        // This passes offset, not offsetPlus, as the start of the range, so the range starts at
-        // the prefix byte itself. The returned offsetPlus is offset + length, which does not
-        // account for the prefix width.
+        // The block starts right after the prefix, as in the array readers.
         int length = ReadBuffer8(buffer, offset, out offsetPlus);
-        return ReadBuffer(length, buffer, offset, out offsetPlus);
+        return ReadBuffer(length, buffer, offsetPlus, out offsetPlus);
     }
 
     public static byte[] ReadBufferOpaque16(ByteCollection buffer, int offset, out int offsetPlus) {
         int length = ReadBuffer16(buffer, offset, out offsetPlus);
-        return ReadBuffer(length, buffer, offset, out offsetPlus);
+        return ReadBuffer(length, buffer, offsetPlus, out offsetPlus);
     }
 
     public static byte[] ReadBufferOpaque24(ByteCollection buffer, int offset, out int offsetPlus) {
         int length = ReadBuffer24(buffer, offset, out offsetPlus);
-        return ReadBuffer(length, buffer, offset, out offsetPlus);
+        return ReadBuffer(length, buffer, offsetPlus, out offsetPlus);
     }
 
 
     public static byte[] ReadBufferOpaque32(ByteCollection buffer, int offset, out int offsetPlus) {
         int length = (int)ReadBuffer32(buffer, offset, out offsetPlus);
-        return ReadBuffer(length, buffer, offset, out offsetPlus);
+        return ReadBuffer(length, buffer, offsetPlus, out offsetPlus);
     }
 
 

@@ -16,9 +16,8 @@ namespace VALMEBEX
 
 		public LogProvider()
 		{
-			// None is taken as the lowest level here, so a new provider logs everything until
-			// Level is raised.
-			Level = LogLevel.None;
+			// Debug is the lowest level, so a new provider logs everything until Level is raised.
+			Level = LogLevel.Debug;
 		}
 
 		protected bool IsEnabled(LogLevel level)

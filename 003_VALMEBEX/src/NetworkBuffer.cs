@@ -69,19 +69,20 @@ public class NetworkBuffer
 	{
 		byte[] value = new byte[length];
 		for (int i = 0;i < length;i++) value[i] = 0;
-		// Reads byte by byte from the collection, so offset + count must lie within it.
-		for (int j = 0;j < count;j++) value[length - count + j] = buffer.Get(offset + j);
+		// Reads byte by byte from the collection, so offset + count must lie within it. The bytes
+		// go to the head of the array, where the readers decode them.
+		for (int j = 0;j < count;j++) value[j] = buffer.Get(offset + j);
 		return value;
 	}
 	
 	/// <summary>
-	/// The stream's bytes land at the tail of the array, leaving the leading pad bytes zero.
+	/// The stream's bytes land at the head of the array, where the readers decode them.
 	/// </summary>
 	static byte[] GetValueFromStream(ByteInputStream stream, int length, int count)
 	{
 		byte[] value = new byte[length];
 		for (int j = 0;j < length;j++) value[j] = 0;
-		int read = stream.Read(value, length - count, count);
+		int read = stream.Read(value, 0, count);
 		// A short read is an error here, so a truncated integer is never decoded from partly
 		// filled bytes.
 		if (read != count) throw new Exception("Cannot read value beyond end of stream.");

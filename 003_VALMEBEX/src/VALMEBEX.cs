@@ -44,7 +44,8 @@ namespace VALMEBEX
   public enum FileAccess
   {
     Read = 1,
-    Write = 2
+    Write = 2,
+    CreateReadWrite = 3
   }
 
   public delegate R Function3<T1, T2, T3, R>(T1 p1, T2 p2, T3 p3);

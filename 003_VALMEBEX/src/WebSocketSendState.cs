@@ -1,6 +1,6 @@
 using System;
 
-namespace VALMEBEX.WebSync
+namespace VALMEBEX
 {
   /// <summary>
   /// An abstraction that represents a Web Socket send state.

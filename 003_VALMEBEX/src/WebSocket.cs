@@ -4,12 +4,12 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
 
-namespace VALMEBEX.WebSync
+namespace VALMEBEX
 {
   /// <summary>
   /// An abstraction that represents the client side of a WebSocket; a secure, bi-directional, full-duplex connection.
   /// </summary>
-  public class WebSocket : Dynamic
+  public class WebSocket : BaseWebSocket
   {
 
 
@@ -40,7 +40,7 @@ namespace VALMEBEX.WebSync
     /// <summary>
     /// Gets the total amount of bytes waiting to be sent.
     /// </summary>
-    public int BufferedAmount
+    public override int BufferedAmount
     {
       get
       {
@@ -60,10 +60,19 @@ namespace VALMEBEX.WebSync
     /// <summary>
     /// Gets a value indicating if the connection is open.
     /// </summary>
-    public bool IsOpen
+    public override bool IsOpen
     {
-      private set;
-      get;
+      get { return this._IsOpen; }
+    }
+    private bool _IsOpen;
+
+
+    /// <summary>
+    /// Gets a value indicating if the connection is secure (wss).
+    /// </summary>
+    public override bool Secure
+    {
+      get { return this.RequestUri.Scheme == "wss"; }
     }
 
 
@@ -125,7 +134,7 @@ namespace VALMEBEX.WebSync
     /// Opens the connection.
     /// </summary>
     /// <param name="openArgs">The open args to use.</param>
-    public void Open(WebSocketOpenArgs openArgs)
+    public override void Open(WebSocketOpenArgs openArgs)
     {
       lock (this.StateLock)
       {
@@ -150,11 +159,11 @@ namespace VALMEBEX.WebSync
         this.Opening = true;
       }
       bool secure = this.RequestUri.Scheme == "wss";
-      this.Socket = new TcpSocket(this.RequestUri.DnsSafeHost, ServerPort, secure);
+      this.Socket = new TcpSocket(this.RequestUri.HostNameType == UriHostNameType.IPv6, secure);
       this.ReceiveBuffer = new ByteCollection();
       this.SendQueue = new List<WebSocketSendState>();
       this.OpenArgs = openArgs;
-      this.Socket.ConnectAsync(new TcpConnectArgs()
+      this.Socket.ConnectAsync(new TcpConnectArgs(this.RequestUri.DnsSafeHost, ServerPort, null, openArgs.HandshakeTimeout)
       {
         OnSuccess = ConnectSuccess,
         OnFailure = ConnectFailure
@@ -234,7 +243,7 @@ namespace VALMEBEX.WebSync
         headers.ToString() +
         "\r\n";
       byte[] requestBytes = Encoding.UTF8.GetBytes(requestString);
-      this.Socket.SendAsync(new TcpSendArgs(requestBytes, this.OpenArgs.HandshakeTimeout)
+      this.Socket.SendAsync(new TcpSendArgs(requestBytes, null, this.OpenArgs.HandshakeTimeout)
       {
         OnSuccess = HandshakeSendSuccess,
         OnFailure = HandshakeSendFailure
@@ -264,7 +273,7 @@ namespace VALMEBEX.WebSync
 
     private void HandshakeReceive()
     {
-      this.Socket.ReceiveAsync(new TcpReceiveArgs(this.OpenArgs.HandshakeTimeout)
+      this.Socket.ReceiveAsync(new TcpReceiveArgs(null, this.OpenArgs.HandshakeTimeout)
       {
         OnSuccess = HandshakeReceiveSuccess,
         OnFailure = HandshakeReceiveFailure
@@ -309,7 +318,7 @@ namespace VALMEBEX.WebSync
           if (statusParts.Length > 1)
           {
             int statusCode = 0;
-            if (ParseAssistant.TryParseInteger(statusParts[1], out statusCode))
+            if (ParseAssistant.TryParseIntegerValue(statusParts[1], out statusCode))
             {
               response.StatusCode = statusCode;
             }
@@ -323,7 +332,7 @@ namespace VALMEBEX.WebSync
                 break;
               case "content-length":
                 long contentLength = 0;
-                if (ParseAssistant.TryParseLong(responseHeaders[headerKey], out contentLength))
+                if (ParseAssistant.TryParseLongValue(responseHeaders[headerKey], out contentLength))
                 {
                   response.SetContentLength(contentLength);
                 }
@@ -366,7 +375,7 @@ namespace VALMEBEX.WebSync
           // Success.
           lock (this.StateLock)
           {
-            this.IsOpen = true;
+            this._IsOpen = true;
             this.Opening = false;
             RaiseOpenSuccess(this.OpenArgs, new WebSocketOpenSuccessArgs());
             // Process any messages that may have been queued while opening.
@@ -431,7 +440,7 @@ namespace VALMEBEX.WebSync
 
     private void Listen()
     {
-      this.Socket.ReceiveAsync(new TcpReceiveArgs(this.OpenArgs.StreamTimeout)
+      this.Socket.ReceiveAsync(new TcpReceiveArgs(null, this.OpenArgs.StreamTimeout)
       {
         OnSuccess = ListenSuccess,
         OnFailure = ListenFailure
@@ -704,7 +713,7 @@ namespace VALMEBEX.WebSync
     /// Sends a message to the server.
     /// </summary>
     /// <param name="sendArgs">The send args to use.</param>
-    public void Send(WebSocketSendArgs sendArgs)
+    public override void Send(WebSocketSendArgs sendArgs)
     {
       if (sendArgs.TextMessage == null && sendArgs.BinaryMessage == null)
       {
@@ -832,7 +841,7 @@ namespace VALMEBEX.WebSync
 
     private void SendNow(WebSocketSendArgs sendArgs, byte[] requestBytes)
     {
-      this.Socket.SendAsync(new TcpSendArgs(requestBytes, sendArgs.Timeout)
+      this.Socket.SendAsync(new TcpSendArgs(requestBytes, null, sendArgs.Timeout)
       {
         OnSuccess = SendNowSuccess,
         OnFailure = SendNowFailure
@@ -873,7 +882,7 @@ namespace VALMEBEX.WebSync
     /// <summary>
     /// Closes the connection with default arguments.
     /// </summary>
-    public void Close()
+    public override void Close()
     {
       this.Close(new WebSocketCloseArgs());
     }
@@ -883,7 +892,7 @@ namespace VALMEBEX.WebSync
     /// Closes the connection with the given arguments.
     /// </summary>
     /// <param name="closeArgs">The args to close gracefully with.</param>
-    public void Close(WebSocketCloseArgs closeArgs)
+    public override void Close(WebSocketCloseArgs closeArgs)
     {
       closeArgs.StatusCode = WebSocketStatusCode.Normal;
       closeArgs.Reason = null;
@@ -927,7 +936,7 @@ namespace VALMEBEX.WebSync
           }
           this.Socket.Close();
           this.Closing = false;
-          this.IsOpen = false;
+          this._IsOpen = false;
         }
         this.RaiseCloseComplete(closeArgs, new WebSocketCloseCompleteArgs()
         {

@@ -1,4 +1,4 @@
-namespace VALMEBEX.WebSync
+namespace VALMEBEX
 {
   /// <summary>
   /// Internal WebSocket active request state object.
@@ -6,13 +6,13 @@ namespace VALMEBEX.WebSync
   internal class WebSocketRequest
   {
     /// <summary>
-    /// The message request arguments.
+    /// The HTTP request arguments sent through the WebSocket.
     /// </summary>
-    public MessageRequestArgs Args { get; set; }
+    public HttpRequestArgs Args { get; set; }
 
     /// <summary>
     /// The callback to call when finished.
     /// </summary>
-    public SingleAction<MessageResponseArgs> Callback { get; set; }
+    public SingleAction<HttpResponseArgs> Callback { get; set; }
   }
 }
