@@ -162,6 +162,17 @@ namespace VALMEBEX.WebSync
 
 		#endregion
 
+		#region Core values
+
+		// The message classes call these unqualified, which binds to this class; they forward to the core serializer.
+		public static String SerializeString(String value) { return VALMEBEX.Serializer.SerializeString(value); }
+		public static String DeserializeString(String valueJson) { return VALMEBEX.Serializer.DeserializeString(valueJson); }
+		public static String SerializeGuid(Guid? value) { return VALMEBEX.Serializer.SerializeGuid(value); }
+		public static Guid? DeserializeGuid(String valueJson) { return VALMEBEX.Serializer.DeserializeGuid(valueJson); }
+		public static Boolean IsValidJson(String json) { return VALMEBEX.Serializer.IsValidJson(json); }
+
+		#endregion
+
 		#region Dictionary<String, Record>
 
 		public static String SerializeBoundRecords(Dictionary<String, Record> boundRecords)

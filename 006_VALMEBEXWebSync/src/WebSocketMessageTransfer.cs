@@ -69,8 +69,8 @@ namespace VALMEBEX.WebSync
         **/
         public int StreamTimeout
         {
-            get { return WebSocketTransfer.HandshakeTimeout; }
-            set { WebSocketTransfer.HandshakeTimeout = value; }
+            get { return WebSocketTransfer.StreamTimeout; }
+            set { WebSocketTransfer.StreamTimeout = value; }
         }
 
         /**

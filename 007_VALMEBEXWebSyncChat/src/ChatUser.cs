@@ -57,7 +57,7 @@ namespace VALMEBEX.WebSync.Chat {
         /// Each key in the set is parsed as a client ID and mapped to that client's records; the
         /// key order decides the order of the array.
         /// </summary>
-        internal void LoadClientSet(Dictionary<string, Dictionary<String, VALMEBEX.WebSync.Chat.Record>> clientSet) {
+        internal void LoadClientSet(Dictionary<string, Dictionary<String, VALMEBEX.WebSync.Record>> clientSet) {
             var clients = new List<ChatClient>();
 
             foreach (var clientId in clientSet.Keys) {
