@@ -602,7 +602,7 @@ namespace VALMEBEX.IceLink
 
 				LinkOfferAnswerArgs args = new LinkOfferAnswerArgs
 				{
-					Link = this,
+					Link = (Link)this,
 					Conference = Conference,
 					OfferAnswer = offerAnswer,
 					DynamicProperties = DynamicProperties
@@ -685,7 +685,7 @@ namespace VALMEBEX.IceLink
 			
 			LinkCandidateArgs args = new LinkCandidateArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Candidate = candidate,
 				DynamicProperties = DynamicProperties
@@ -983,7 +983,7 @@ namespace VALMEBEX.IceLink
 			{
 				createArgs.OnFailure(new CreateFailureArgs()
 				{
-					Link = this, DynamicProperties = createArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = createArgs.DynamicProperties,
 					Exception = ex
 				});
 			}
@@ -995,7 +995,7 @@ namespace VALMEBEX.IceLink
 			{
 				createArgs.OnSuccess(new CreateSuccessArgs()
 				{
-					Link = this, DynamicProperties = createArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = createArgs.DynamicProperties,
 					OfferAnswer = offerAnswer
 				});
 			}
@@ -1007,7 +1007,7 @@ namespace VALMEBEX.IceLink
 			{
 				createArgs.OnComplete(new CreateCompleteArgs()
 				{
-					Link = this, DynamicProperties = createArgs.DynamicProperties
+					Link = (Link)this, DynamicProperties = createArgs.DynamicProperties
 				});
 			}
 		}
@@ -1018,7 +1018,7 @@ namespace VALMEBEX.IceLink
 			{
 				acceptArgs.OnFailure(new AcceptFailureArgs()
 				{
-					Link = this, DynamicProperties = acceptArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = acceptArgs.DynamicProperties,
 					OfferAnswer = acceptArgs.OfferAnswer,
 					Exception = ex
 				});
@@ -1031,7 +1031,7 @@ namespace VALMEBEX.IceLink
 			{
 				acceptArgs.OnSuccess(new AcceptSuccessArgs()
 				{
-					Link = this, DynamicProperties = acceptArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = acceptArgs.DynamicProperties,
 					OfferAnswer = acceptArgs.OfferAnswer
 				});
 			}
@@ -1043,7 +1043,7 @@ namespace VALMEBEX.IceLink
 			{
 				acceptArgs.OnComplete(new AcceptCompleteArgs()
 				{
-					Link = this, DynamicProperties = acceptArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = acceptArgs.DynamicProperties,
 					OfferAnswer = acceptArgs.OfferAnswer
 				});
 			}
@@ -1055,7 +1055,7 @@ namespace VALMEBEX.IceLink
 			{
 				closeArgs.OnComplete(new CloseCompleteArgs()
 				{
-					Link = this, DynamicProperties = closeArgs.DynamicProperties,
+					Link = (Link)this, DynamicProperties = closeArgs.DynamicProperties,
 					Reason = closeArgs.Reason, Exception = exception
 				});
 			}
@@ -1080,7 +1080,7 @@ namespace VALMEBEX.IceLink
 
 			LinkInitArgs args = new LinkInitArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Initiator = initiator,
 				DynamicProperties = DynamicProperties
@@ -1137,7 +1137,7 @@ namespace VALMEBEX.IceLink
 
 			LinkUpArgs args = new LinkUpArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				NegotiatedStreams = NegotiatedStreams,
 				DynamicProperties = DynamicProperties
@@ -1217,7 +1217,7 @@ namespace VALMEBEX.IceLink
 
 			LinkOfferAnswerArgs args = new LinkOfferAnswerArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				OfferAnswer = offerAnswer,
 				DynamicProperties = DynamicProperties
@@ -1250,7 +1250,7 @@ namespace VALMEBEX.IceLink
 			{
 				LinkCandidateArgs args = new LinkCandidateArgs
 				{
-					Link = this,
+					Link = (Link)this,
 					Conference = Conference,
 					Candidate = candidate,
 					DynamicProperties = DynamicProperties
@@ -1298,7 +1298,7 @@ namespace VALMEBEX.IceLink
 
 			LinkDownArgs args = new LinkDownArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Exception = exception,
 				Reason = reason,
@@ -1342,7 +1342,7 @@ namespace VALMEBEX.IceLink
 		{
 			LinkReceiveSCTPArgs args = new LinkReceiveSCTPArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Message = message,
 				ChannelIndex = channelIndex,
@@ -1365,7 +1365,7 @@ namespace VALMEBEX.IceLink
 		{
 			LinkReceiveRTPArgs args = new LinkReceiveRTPArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Packet = packet,
 				Stream = stream,
@@ -1388,7 +1388,7 @@ namespace VALMEBEX.IceLink
 		{
 			LinkReceiveRTCPArgs args = new LinkReceiveRTCPArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Packets = packets,
 				Stream = stream,
@@ -1427,7 +1427,7 @@ namespace VALMEBEX.IceLink
 			
 				LinkSendRTPArgs args = new LinkSendRTPArgs
 				{
-					Link = this,
+					Link = (Link)this,
 					Conference = Conference,
 					Packet = packet,
 					Stream = stream,
@@ -1447,7 +1447,7 @@ namespace VALMEBEX.IceLink
 		{
 			LinkSendRTCPArgs args = new LinkSendRTCPArgs
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				Packets = packets,
 				Stream = stream,
@@ -1469,7 +1469,7 @@ namespace VALMEBEX.IceLink
 		{
 			LinkLocalAddressesArgs args = new LinkLocalAddressesArgs(localAddresses)
 			{
-				Link = this,
+				Link = (Link)this,
 				Conference = Conference,
 				DynamicProperties = DynamicProperties
 			};

@@ -1,15 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using VALMEBEX.IceLinkBouncyCastle.asn1;
-using VALMEBEX.IceLinkBouncyCastle.asn1.x509;
-using VALMEBEX.IceLinkBouncyCastle.bcpg.sig;
-using VALMEBEX.IceLinkBouncyCastle.crypto.prng;
-using VALMEBEX.IceLinkBouncyCastle.crypto.util;
-using VALMEBEX.IceLinkBouncyCastle.math;
-using VALMEBEX.IceLinkBouncyCastle.security;
-using VALMEBEX.IceLinkBouncyCastle.x509;
-using VALMEBEX.IceLinkBouncyCastle.x509.extension;
 
 namespace VALMEBEX.IceLink
 {
@@ -184,7 +175,7 @@ namespace VALMEBEX.IceLink
         {
         }
 
-        public X501Name(X501RelativeDistinguishedName[] rdnSequence)
+        public X501Name(params X501RelativeDistinguishedName[] rdnSequence)
         {
             RdnSequence = rdnSequence;
         }
@@ -249,7 +240,7 @@ namespace VALMEBEX.IceLink
         {
         }
 
-        public X501RelativeDistinguishedName(X501Attribute[] attributeTypeAndValues)
+        public X501RelativeDistinguishedName(params X501Attribute[] attributeTypeAndValues)
         {
             Attributes = attributeTypeAndValues;
         }

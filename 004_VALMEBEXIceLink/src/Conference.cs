@@ -1652,7 +1652,7 @@ namespace VALMEBEX.IceLink
 				{
 					if (!RaiseUnhandledException(exception))
 					{
-						AsyncException.AsyncThrow(exception, "SignalProvider -> SendOfferAnswer");
+						AsyncException.AsyncThrow(exception, "SignalProvider -> SendCandidate");
 					}
 				}
 			}

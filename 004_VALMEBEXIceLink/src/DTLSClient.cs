@@ -38,7 +38,7 @@ namespace VALMEBEX.IceLink
         private StreamProtocol streamProtocol;
 
         private DTLSUdpTransport Transport;
-        private DtlsClientProtocol Protocol;
+        private DTLSClientProtocol Protocol;
         private DtlsTransport Connection;
         private object ConnectionLock;
         private SingleAction<byte[]> SendCallback;
@@ -227,7 +227,8 @@ namespace VALMEBEX.IceLink
 
         /// <summary>
         /// Drains every record that is ready. The loop stops when Receive returns -1, and a return
-        /// of 0 carries no data and is skipped.
+        /// of 0 carries no data and is skipped. The wait is 1 ms: BouncyCastle 1.9 reads a wait of 0
+        /// as no timeout and would block here.
         /// </summary>
         private void ProcessReceived()
         {
@@ -238,7 +239,7 @@ namespace VALMEBEX.IceLink
                     int offset = 0;
                     while (offset != -1)
                     {
-                        offset = Connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 0);
+                        offset = Connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
                         if (offset > 0)
                         {
                             // The buffer is reused on the next pass, so the callback must copy the
@@ -298,10 +299,12 @@ namespace VALMEBEX.IceLink
         /// <returns>The keying material from the TLS connection.</returns>
         public byte[] GetKeyingMaterial()
         {
-            // Exports 60 bytes with the DTLS-SRTP label. The caller splits them into SRTP keys and
+            // 60 bytes exported with the DTLS-SRTP label. The caller splits them into SRTP keys and
             // salts. This is only valid after the handshake has completed.
-            return mContext.ExportKeyingMaterial(ExporterLabel.dtls_srtp, null, 60);
+            return KeyingMaterial;
         }
+
+        private byte[] KeyingMaterial;
 
         public override TlsSession GetSessionToResume()
         {
@@ -444,7 +447,7 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Unknown values map to -1, which then appears in the offered suite list as is.
         /// </summary>
-        private static int ConvertCipherSuite(global::VALMEBEX.IceLink.CipherSuite cipherSuite)
+        internal static int ConvertCipherSuite(global::VALMEBEX.IceLink.CipherSuite cipherSuite)
         {
             if (cipherSuite == global::VALMEBEX.IceLink.CipherSuite.Aes128Sha)
             {
@@ -556,6 +559,8 @@ namespace VALMEBEX.IceLink
         public override void NotifyHandshakeComplete()
         {
             base.NotifyHandshakeComplete();
+            // BouncyCastle clears the master secret when Connect returns, so the export is done here.
+            KeyingMaterial = mContext.ExportKeyingMaterial(ExporterLabel.dtls_srtp, null, 60);
             // The session is kept only when it can be resumed, so an earlier one is not
             // overwritten with null.
             TlsSession newSession = mContext.ResumableSession;

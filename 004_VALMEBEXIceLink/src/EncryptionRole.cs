@@ -33,6 +33,10 @@ namespace VALMEBEX.IceLink
         /// Indicates that the client should actively initiate media encryption
         /// if the other side is Passive.
         /// </summary>
-        ActivePassive = 3
+        ActivePassive = 3,
+        /// <summary>
+        /// The DTLS client, i.e. the active side.
+        /// </summary>
+        Client = Active
     }
 }

@@ -481,6 +481,7 @@ namespace VALMEBEX.IceLink
 			component.OnDTLSFinished = new EmptyAction(ProcessDTLSFinished);
 			component.OnSCTPFinished = new EmptyAction(ProcessSCTPFinished);
 			component.OnDTLSRemoteCertificate = new SingleAction<byte[]>(ProcessDTLSRemoteCertificate);
+			component.OnPeerClose = new SingleAction<string>(RaisePeerClose);
 			component.SetCandidateCallbacks();
 		}
 

@@ -1,4 +1,3 @@
-using VALMEBEX.IceLink.WebRTC;
 
 namespace VALMEBEX.IceLink
 {

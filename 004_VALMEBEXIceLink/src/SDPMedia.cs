@@ -80,8 +80,7 @@ namespace VALMEBEX.IceLink
             if (streamType == StreamType.Video) { return SDPMediaType.Video; }
             if (streamType == StreamType.Text) { return SDPMediaType.Text; }
             if (streamType == StreamType.Message) { return SDPMediaType.Message; }
-            // Application has no branch, so it yields null, and
-            // GetMediaType(GetStreamType("application")) is null rather than "application".
+            if (streamType == StreamType.Application) { return SDPMediaType.Application; }
             return null;
         }
     }

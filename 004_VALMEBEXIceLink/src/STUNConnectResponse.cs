@@ -9,7 +9,7 @@ namespace VALMEBEX.IceLink
         /// Creates a new instance of the class.
         /// </summary>
         public STUNConnectResponse(byte[] transactionId, bool success)
-            : base(success ? STUNMessageType.Success : STUNMessageType.Failure, transactionId)
+            : base(success ? STUNMessageType.SuccessResponse : STUNMessageType.ErrorResponse, transactionId)
         {
         }
     }

@@ -10,7 +10,7 @@ namespace VALMEBEX.IceLink
         /// Creates a new instance of the class.
         /// </summary>
         public STUNConnectionBindResponse(byte[] transactionId, bool success)
-            : base(success ? STUNMessageType.Success : STUNMessageType.Failure, transactionId)
+            : base(success ? STUNMessageType.SuccessResponse : STUNMessageType.ErrorResponse, transactionId)
         {
         }
     }

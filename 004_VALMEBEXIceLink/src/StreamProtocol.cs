@@ -15,6 +15,21 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Indicates the Stream Control Transmission Protocol (SCTP).
         /// </summary>
-        Sctp = 2
+        Sctp = 2,
+
+        /// <summary>
+        /// RTP with the secure profile (RTP/SAVP); the profile itself follows from the encryption modes.
+        /// </summary>
+        RtpSavp = Rtp,
+
+        /// <summary>
+        /// SCTP over DTLS (DTLS/SCTP).
+        /// </summary>
+        Dtls_Sctp = Sctp,
+
+        /// <summary>
+        /// Same as <see cref="Sctp"/>.
+        /// </summary>
+        SCTP = Sctp
     }
 }

@@ -328,7 +328,7 @@ namespace VALMEBEX.IceLink
                     //add create permission info
                     args.CreatePermissionInfo = new CreatePermissionInfo(request);
 
-                    if (Server.RaiseBeforeEvent(EventType.BeforeCreatePermission, ProtocolType.Udp, args))
+                    if (Server.RaiseBeforeEvent(EventType.BeforeCreatePermission, ProtocolType.Tcp, args))
                     {
                         //process
                         response = Server.ProcessCreatePermissionRequest((STUNCreatePermissionRequest)request, ClientAddress, out longTermKeyBytes);
@@ -337,7 +337,7 @@ namespace VALMEBEX.IceLink
                         args.CreatePermissionInfo = new CreatePermissionInfo(request, response);
 
                         //raise event
-                        Server.RaiseAfterEvent(EventType.AfterCreatePermission, ProtocolType.Udp, args);
+                        Server.RaiseAfterEvent(EventType.AfterCreatePermission, ProtocolType.Tcp, args);
 
                         if (Log.IsDebugEnabled) Log.DebugFormat("Processed TCP create-permission request from {0}.", ClientAddress.ToString());
                     }

@@ -198,7 +198,7 @@ namespace VALMEBEX.IceLink
             {
                 return null;
             }
-            return new ASN1Implicit<T>(tag, Asn1TagClass.Context, value);
+            return new ASN1Implicit<T>(tag, ASN1Class.ContextSpecific, value);
         }
 
         static ASN1Explicit<T> ExplicitWrap<T>(int tag, T value) where T : ASN1Any
@@ -207,7 +207,7 @@ namespace VALMEBEX.IceLink
             {
                 return null;
             }
-            return new ASN1Explicit<T>(tag, Asn1TagClass.Context, value);
+            return new ASN1Explicit<T>(tag, ASN1Class.ContextSpecific, value);
         }
 
         /// <summary>

@@ -1,16 +1,37 @@
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto.Tls;
 
-namespace VALMEBEX.IceLink.Dtls.BouncyCastle
+namespace VALMEBEX.IceLink
 {
     /// <summary>
     /// Adds debug logging around each handshake step; the behaviour is that of the base protocol,
-    /// with its own SecureRandom.
+    /// with its own SecureRandom. Cancel ends a running Connect by closing its transport.
     /// </summary>
-    internal class ClientProtocol : DtlsClientProtocol
+    internal class DTLSClientProtocol : DtlsClientProtocol
     {
-        public ClientProtocol() : base(new SecureRandom())
+        private DatagramTransport Transport;
+
+        public DTLSClientProtocol() : base(new SecureRandom())
         {
+        }
+
+        public override DtlsTransport Connect(TlsClient client, DatagramTransport transport)
+        {
+            Transport = transport;
+            return base.Connect(client, transport);
+        }
+
+        /// <summary>
+        /// The base protocol has no way to stop a handshake, so the transport is closed instead;
+        /// its next Receive throws and Connect gives up.
+        /// </summary>
+        public void Cancel()
+        {
+            DTLSUdpTransport transport = Transport as DTLSUdpTransport;
+            if (transport != null)
+            {
+                transport.Close();
+            }
         }
 
         protected override void ProcessCertificateRequest(ClientHandshakeState state, byte[] body)

@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using VALMEBEX.IceLink;
+using System.IO;
 using Org.BouncyCastle.Crypto.Tls;
 
-namespace VALMEBEX.IceLink.Dtls.BouncyCastle
+namespace VALMEBEX.IceLink
 {
     /// <summary>
     /// Packets sent between endpoints.
     /// </summary>
-    internal class UdpTransport : DatagramTransport
+    internal class DTLSUdpTransport : DatagramTransport
     {
         // minimum value = MTU (1500) - (IP (20) + UDP (8))
         private static int MIN_IP_OVERHEAD = 20;
@@ -19,20 +19,22 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         private static int UDP_OVERHEAD = 8;
         private int ReceiveLimit;
         private int SendLimit;
-        private List<DataBuffer> ReceivedPackets = new List<DataBuffer>();
+        private List<byte[]> ReceivedPackets = new List<byte[]>();
         private Object ReceivedPacketsLock = new Object();
-        private Action1<byte[]> SendCallback;
+        private SingleAction<byte[]> SendCallback;
         private ManagedCondition ReceiveLock;
+        private volatile bool Closed;
 
         /// <summary>
         /// Initializes the transport.
         /// </summary>
-        public UdpTransport(Action1<byte[]> sendCallback)
+        public DTLSUdpTransport(SingleAction<byte[]> sendCallback)
         {
-            // The MTU is fixed at 1500 rather than discovered. The receive limit assumes the
-            // smallest IP header and is 1472; the send limit assumes the largest (84) and is 1408.
+            // The MTU is fixed at 1500 rather than discovered. The send limit assumes the largest
+            // IP header (84) and is 1408. The receive limit is the largest UDP payload, because a
+            // whole handshake flight arrives as one datagram and a record must not be split.
             var mtu = 1500;
-            ReceiveLimit = mtu - MIN_IP_OVERHEAD - UDP_OVERHEAD;
+            ReceiveLimit = 65535 - MIN_IP_OVERHEAD - UDP_OVERHEAD;
             SendLimit = mtu - MAX_IP_OVERHEAD - UDP_OVERHEAD;
             SendCallback = sendCallback;
             ReceiveLock = new ManagedCondition();
@@ -54,13 +56,11 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// Pushes a message onto the transport.
         /// </summary>
         /// <param name="packet">Packet.</param>
-        public void Push(DataBuffer packet)
+        public void Push(byte[] packet)
         {
             lock (ReceivedPacketsLock)
             {
                 ReceivedPackets.Add(packet);
-                // Keep holds the buffer after the caller returns; Pull or Close frees it.
-                packet.Keep();
             }
             lock (ReceiveLock)
             {
@@ -78,15 +78,14 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                     // A packet longer than len is read in pieces: the rest stays at the head of
                     // the queue as a subset.
                     var length = MathAssistant.Min(len, packet.Length);
-                    BitAssistant.Copy(packet.Data, packet.Index, buf, off, length);
+                    BitAssistant.Copy(packet, 0, buf, off, length);
                     if (length == packet.Length)
                     {
                         ReceivedPackets.RemoveAt(0);
-                        packet.Free();
                     }
                     else
                     {
-                        ReceivedPackets[0] = packet.Subset(length, packet.Length - length);
+                        ReceivedPackets[0] = BitAssistant.SubArray(packet, length, packet.Length - length);
                     }
                     return length;
                 }
@@ -97,6 +96,8 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// <summary />
         public int Receive(byte[] buf, int off, int len, int waitMillis)
         {
+            // A closed transport ends a handshake that is still running (see DTLSClientProtocol.Cancel).
+            if (Closed) throw new IOException("DTLS transport closed.");
             lock (ReceiveLock)
             {
                 var message = Pull(buf, off, len);
@@ -122,13 +123,14 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// <summary />
         public void Close()
         {
+            Closed = true;
             lock (ReceivedPacketsLock)
             {
-                foreach (var packet in ReceivedPackets)
-                {
-                    packet.Free();
-                }
                 ReceivedPackets.Clear();
+            }
+            lock (ReceiveLock)
+            {
+                ReceiveLock.Pulse();
             }
         }
     }

@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using VALMEBEX.IceLink;
 
-namespace VALMEBEX.IceLink.Dtls
+namespace VALMEBEX.IceLink
 {
     // https://tools.ietf.org/html/rfc5246#section-6.2.1
 
-    internal class ContentType
+    internal class DTLSContentType
     {
         /// <summary>
         /// Record content-type codes, read from the first byte of every record header.
@@ -44,7 +43,7 @@ namespace VALMEBEX.IceLink.Dtls
 
     // https://tools.ietf.org/html/rfc5246#section-7.4
 
-    internal class HandshakeType
+    internal class DTLSHandshakeType
     {
         /// <summary>
         /// Handshake message type codes, read from the first byte of a handshake record's payload.
@@ -116,7 +115,7 @@ namespace VALMEBEX.IceLink.Dtls
 
     // https://tools.ietf.org/html/rfc6347#section-4.1
 
-    internal class Message
+    internal class DTLSMessage
     {
         /// <summary>
         /// One byte content type, two bytes version, two bytes epoch, six bytes sequence number and
@@ -124,14 +123,14 @@ namespace VALMEBEX.IceLink.Dtls
         /// </summary>
         private const int HeaderLength = 13;
 
-        public DataBuffer Raw { get; set; }
+        public byte[] Raw { get; set; }
         public int ContentType { get; set; }
         public int ProtocolVersionMajor { get; set; }
         public int ProtocolVersionMinor { get; set; }
         public int Epoch { get; set; }
         public long SequenceNumber { get; set; }
         public int Length { get; set; }
-        public DataBuffer Payload { get; set; }
+        public byte[] Payload { get; set; }
 
         public int HandshakeType { get; set; }
         public int HandshakeLength { get; set; }
@@ -144,7 +143,7 @@ namespace VALMEBEX.IceLink.Dtls
         /// Parses one record at offset. On success offsetPlus points just past the record; on too
         /// little data it returns null and offsetPlus equals offset.
         /// </summary>
-        public static Message Parse(DataBuffer data, int offset, out int offsetPlus)
+        public static DTLSMessage Parse(byte[] data, int offset, out int offsetPlus)
         {
             if (data.Length < (offset + HeaderLength))
             {
@@ -155,7 +154,7 @@ namespace VALMEBEX.IceLink.Dtls
 
             // The length field sits at bytes 11-12 and is peeked before the record is consumed so
             // that a truncated body is rejected without reading past the buffer.
-            var length = data.Read16(offset + 11 /* content_type + version + epoch + sequence_number */);
+            var length = NetworkBuffer.FromData16(data, offset + 11 /* content_type + version + epoch + sequence_number */);
             if (data.Length < (offset + HeaderLength + length))
             {
                 // Not enough data to be considered a valid message.
@@ -163,26 +162,24 @@ namespace VALMEBEX.IceLink.Dtls
                 return null;
             }
 
-            var msg = new Message();
+            var msg = new DTLSMessage();
             // Raw covers header and body together, 13 + length bytes.
-            msg.Raw = data.Subset(offset, HeaderLength + length);
-            msg.ContentType = data.Read8(offset, out offset);
-            msg.ProtocolVersionMajor = data.Read8(offset, out offset);
-            msg.ProtocolVersionMinor = data.Read8(offset, out offset);
-            msg.Epoch = data.Read16(offset, out offset);
-            msg.SequenceNumber = data.Read48(offset, out offset);
-            msg.Length = data.Read16(offset, out offset);
-            msg.Payload = data.Subset(offset, msg.Length);
+            msg.Raw = BitAssistant.SubArray(data, offset, HeaderLength + length);
+            msg.ContentType = data[offset];
+            msg.ProtocolVersionMajor = data[offset + 1];
+            msg.ProtocolVersionMinor = data[offset + 2];
+            msg.Epoch = NetworkBuffer.FromData16(data, offset + 3);
+            msg.SequenceNumber = ((long)NetworkBuffer.FromData16(data, offset + 5) << 32) | (long)NetworkBuffer.FromData32(data, offset + 7);
+            msg.Length = length;
+            offset += HeaderLength;
+            msg.Payload = BitAssistant.SubArray(data, offset, msg.Length);
             offset += msg.Length;
 
-            if (msg.ContentType == Dtls.ContentType.Handshake)
+            if (msg.ContentType == DTLSContentType.Handshake && msg.Length > 0)
             {
-                var handshakeData = msg.Payload;
-                var handshakeOffset = 0;
-
                 // Only the type byte is read; the length, sequence and fragment properties stay at
                 // 0 and HandshakePayload stays null.
-                msg.HandshakeType = handshakeData.Read8(handshakeOffset, out handshakeOffset);
+                msg.HandshakeType = msg.Payload[0];
             }
             else
             {
@@ -199,10 +196,10 @@ namespace VALMEBEX.IceLink.Dtls
         /// Reads records back to back until one is incomplete; leftover trailing bytes are dropped
         /// and empty input gives an empty array.
         /// </summary>
-        public static Message[] ParseMultiple(DataBuffer data)
+        public static DTLSMessage[] ParseMultiple(byte[] data)
         {
             var offset = 0;
-            var msgs = new List<Message>();
+            var msgs = new List<DTLSMessage>();
             while (true)
             {
                 var msg = Parse(data, offset, out offset);
@@ -218,12 +215,12 @@ namespace VALMEBEX.IceLink.Dtls
         public override string ToString()
         {
             var output = new StringBuilder();
-            output.Append(Dtls.ContentType.GetDisplayName(this.ContentType));
-            if (this.ContentType == Dtls.ContentType.Handshake)
+            output.Append(DTLSContentType.GetDisplayName(this.ContentType));
+            if (this.ContentType == DTLSContentType.Handshake)
             {
                 // The handshake name is shown only for handshake records, where HandshakeType was
                 // read from the payload.
-                output.Append(" - " + Dtls.HandshakeType.GetDisplayName(this.HandshakeType));
+                output.Append(" - " + DTLSHandshakeType.GetDisplayName(this.HandshakeType));
             }
             output.Append(
                 " (epoch: " + Epoch.ToString() +

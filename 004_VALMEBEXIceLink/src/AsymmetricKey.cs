@@ -1,0 +1,12 @@
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// Base of the key classes (RSAKey): whether the public and the private parts are present.
+    /// </summary>
+    public abstract class AsymmetricKey
+    {
+        public abstract bool HasPublic();
+
+        public abstract bool HasPrivate();
+    }
+}

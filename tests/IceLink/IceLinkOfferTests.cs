@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Threading;
+using VALMEBEX.IceLink;
+using Xunit;
+
+namespace VALMEBEX.Tests.IceLink
+{
+	/// <summary>
+	/// Links on 127.0.0.1 create offers and answers: the SDP fingerprint is that of the DTLS
+	/// certificate, and offer, answer and trickled candidates travel as JSON (the signalling form
+	/// 001 uses).
+	/// </summary>
+	public class IceLinkOfferTests
+	{
+		private static Link CreateLink(Certificate certificate, List<Candidate> candidates)
+		{
+			var link = new Link();
+			link.DtlsCertificate = certificate;
+			link.PrivateIPAddresses = new[] { "127.0.0.1" };
+			link.OnCandidate += e => { lock (candidates) { candidates.Add(e.Candidate); } };
+
+			var stream = new VALMEBEX.IceLink.Stream(StreamType.Audio, StreamProtocol.Rtp, new[] { new StreamFormat("opus", 48000, "2") }, EncryptionMode.Default);
+			var initialized = new ManualResetEventSlim();
+			link.Initialize(null, null, null, null, new[] { stream }, l => initialized.Set());
+			Assert.True(initialized.Wait(5000));
+			return link;
+		}
+
+		private static T Await<T>(System.Threading.Tasks.Task<T> task)
+		{
+			Assert.True(task.Wait(10000));
+			return task.Result;
+		}
+
+		[Fact]
+		public void OfferCarriesTheFingerprintOfTheGeneratedCertificate()
+		{
+			var certificate = Certificate.GenerateCertificate();
+			byte[] der = certificate.GetBytes();
+
+			// The certificate is valid DER that another parser reads, and its own parser checks
+			// the self-signature (a changed signature byte fails).
+			Assert.NotNull(Certificate.ParseBytes(der));
+			byte[] tampered = (byte[])der.Clone();
+			tampered[tampered.Length - 1] ^= 0x01;
+			Assert.Null(Certificate.ParseBytes(tampered));
+			Assert.Equal(new System.Security.Cryptography.X509Certificates.X509Certificate2(der).GetCertHash(), certificate.GetSha1Fingerprint());
+
+			var link = CreateLink(certificate, new List<Candidate>());
+			try
+			{
+				var offer = Await(link.CreateOfferAsync(new CreateArgs())).OfferAnswer;
+				Assert.True(offer.IsOffer);
+				SDPFingerprintAttribute fingerprint = null;
+				foreach (var media in SDPMessage.Parse(offer.SdpMessage).MediaDescriptions)
+				{
+					foreach (var attribute in media.MediaAttributes)
+					{
+						fingerprint = fingerprint ?? attribute as SDPFingerprintAttribute;
+					}
+				}
+				Assert.NotNull(fingerprint);
+				Assert.Equal("sha-256", fingerprint.HashFunction);
+				byte[] expected;
+				using (var sha256 = SHA256.Create())
+				{
+					expected = sha256.ComputeHash(der);
+				}
+				Assert.Equal(BitConverter.ToString(expected).Replace("-", ""), fingerprint.Fingerprint.Replace(":", "").ToUpperInvariant());
+			}
+			finally
+			{
+				link.Close();
+			}
+		}
+
+		[Fact]
+		public void OfferAnswerAndCandidatesTravelAsJson()
+		{
+			// The signalling path of 001: offer, answer and trickled candidates go across as JSON.
+			var offererCandidates = new List<Candidate>();
+			var offerer = CreateLink(Certificate.GenerateCertificate(), offererCandidates);
+			var answerer = CreateLink(Certificate.GenerateCertificate(), new List<Candidate>());
+			try
+			{
+				var offer = Await(offerer.CreateOfferAsync(new CreateArgs())).OfferAnswer;
+				var offerCopy = OfferAnswer.FromJson(offer.ToJson());
+				Assert.Equal(offer.SdpMessage, offerCopy.SdpMessage);
+				Assert.Equal(offer.TieBreaker, offerCopy.TieBreaker);
+				Assert.True(offerCopy.IsOffer);
+
+				Await(answerer.AcceptAsync(new AcceptArgs(offerCopy)));
+				var answer = Await(answerer.CreateAnswerAsync(new CreateArgs())).OfferAnswer;
+				var answerCopy = OfferAnswer.FromJson(answer.ToJson());
+				Assert.False(answerCopy.IsOffer);
+				Await(offerer.AcceptAsync(new AcceptArgs(answerCopy)));
+
+				// Local candidates are released once the answer is in.
+				Candidate candidate = null;
+				var deadline = DateTime.UtcNow.AddSeconds(5);
+				while (candidate == null && DateTime.UtcNow < deadline)
+				{
+					lock (offererCandidates) { if (offererCandidates.Count > 0) { candidate = offererCandidates[0]; } }
+					Thread.Sleep(20);
+				}
+				Assert.NotNull(candidate);
+				var candidateCopy = Candidate.FromJson(candidate.ToJson());
+				Assert.Equal(candidate.SdpCandidateAttribute, candidateCopy.SdpCandidateAttribute);
+				Assert.Equal(candidate.SdpMediaIndex, candidateCopy.SdpMediaIndex);
+				Assert.Contains("127.0.0.1", candidateCopy.SdpCandidateAttribute);
+				Assert.Equal(CandidateType.Private, candidateCopy.Type);
+				answerer.AddRemoteCandidate(candidateCopy);
+			}
+			finally
+			{
+				offerer.Close();
+				answerer.Close();
+			}
+		}
+
+		[Fact]
+		public void CandidateTypeFollowsTheSdpTypField()
+		{
+			// Conference only trusts private-only candidate sets; reflexive and relayed
+			// candidates must not count as private after a trip through JSON.
+			var srflx = Candidate.FromJson(new Candidate { SdpCandidateAttribute = "a=candidate:2 1 UDP 1694498815 127.0.0.2 50002 typ srflx raddr 127.0.0.1 rport 50000", SdpMediaIndex = 0 }.ToJson());
+			var relay = Candidate.FromJson(new Candidate { SdpCandidateAttribute = "a=candidate:3 1 UDP 16777215 127.0.0.3 50004 typ relay raddr 127.0.0.2 rport 50002", SdpMediaIndex = 1 }.ToJson());
+			Assert.Equal(CandidateType.Public, srflx.Type);
+			Assert.Equal(CandidateType.Relay, relay.Type);
+			Assert.Equal(1, relay.SdpMediaIndex);
+			Assert.Null(Candidate.FromJson("not json"));
+		}
+	}
+}
