@@ -60,9 +60,19 @@ namespace VALMEBEX.IceLink
 			isIndefinite = false;
 		}
 
+		/// <summary>
+		/// DER holds the shortest form: a leading 00 or FF that only repeats the sign of the next
+		/// byte is dropped (a random serial such as 00 12 34 56 is otherwise refused by readers).
+		/// </summary>
 		public override byte[] GetContents()
 		{
-			return Value;
+			var value = Value;
+			int start = 0;
+			while (start < value.Length - 1 && (value[start] == 0x00 || value[start] == 0xFF) && (value[start] & 0x80) == (value[start + 1] & 0x80))
+			{
+				start++;
+			}
+			return start == 0 ? value : BitAssistant.SubArray(value, start);
 		}
 
 		public static new ASN1Integer ParseContents(byte[] contents)

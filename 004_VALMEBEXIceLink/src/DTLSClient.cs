@@ -141,6 +141,11 @@ namespace VALMEBEX.IceLink
                         // send now
                         SendHandshakeFlight();
                     }
+                    else if (last1.ContentType == DTLSContentType.Alert)
+                    {
+                        // an alert ends the handshake, so the server must see it now
+                        SendHandshakeFlight();
+                    }
                     else if (HandshakeFlight.Count >= 2) // client key exchange
                     {
                         DTLSMessage last2 = HandshakeFlight[HandshakeFlight.Count - 2];

@@ -131,12 +131,12 @@ namespace VALMEBEX.IceLink
                     }
                 }
 
-                // A flight is sent whole when it ends in a message the client must answer, or in
-                // ChangeCipherSpec followed by Finished.
+                // A flight is sent whole when it ends in a message the client must answer, in
+                // ChangeCipherSpec followed by Finished, or in an alert that ends the handshake.
                 if (HandshakeFlight.Count >= 1)
                 {
                     DTLSMessage last1 = HandshakeFlight[HandshakeFlight.Count - 1];
-                    if (last1.ContentType == DTLSContentType.Handshake && (last1.HandshakeType == DTLSHandshakeType.ServerHelloDone || last1.HandshakeType == DTLSHandshakeType.HelloRequest || last1.HandshakeType == DTLSHandshakeType.HelloVerifyRequest))
+                    if (last1.ContentType == DTLSContentType.Alert || last1.ContentType == DTLSContentType.Handshake && (last1.HandshakeType == DTLSHandshakeType.ServerHelloDone || last1.HandshakeType == DTLSHandshakeType.HelloRequest || last1.HandshakeType == DTLSHandshakeType.HelloVerifyRequest))
                     {
                         SendHandshakeFlight();
                     }

@@ -123,7 +123,7 @@ namespace VALMEBEX.IceLink
         {
             get
             {
-                return string.Format("{0}:{1} BASE {2}", IPAddress, Port.ToString(), BaseCandidateString);
+                return string.Format("{0}:{1} BASE {2}:{3}", IPAddress, Port.ToString(), BaseCandidateIPAddress, BaseCandidatePort.ToString());
             }
         }
 

@@ -115,6 +115,8 @@ namespace VALMEBEX.IceLink
             if (localCandidate is ICEUdpRelayedCandidate)
             {
                 turnRelay = ((ICEUdpRelayedCandidate)localCandidate).ServerAddress;
+                // The relay forwards nothing to a peer without a permission, so one goes ahead of the checks.
+                ((ICEUdpRelayedCandidate)localCandidate).CreatePermission(new ICECreatePermissionArgs(candidatePair.RemoteCandidate));
             }
 
             if (Log.IsDebugEnabled)

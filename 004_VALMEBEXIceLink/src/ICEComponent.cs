@@ -266,7 +266,8 @@ namespace VALMEBEX.IceLink
             {
                 return;
             }
-            if (LocalNetwork.GetAddressType(localCandidate.IPAddress) != LocalNetwork.GetAddressType(remoteCandidate.IPAddress))
+            // An unspecified address (the 0.0.0.0 of an m-line without candidates) cannot be reached.
+            if (TransportAddress.IsAny(remoteCandidate.IPAddress) || LocalNetwork.GetAddressType(localCandidate.IPAddress) != LocalNetwork.GetAddressType(remoteCandidate.IPAddress))
             {
                 return;
             }
@@ -389,6 +390,10 @@ namespace VALMEBEX.IceLink
             }
         }
 
+        /// <summary>
+        /// The host candidate reports each datagram its broker sent; nothing more is needed here,
+        /// but the candidate calls these without a null check.
+        /// </summary>
         private void ProcessSendRequest(ICESendRequestArgs sendRequestArgs)
         {
         }
@@ -497,6 +502,18 @@ namespace VALMEBEX.IceLink
                     {
                         OnRTCPPackets(packets, localCandidate, remoteAddress);
                     }
+                    if (packets != null)
+                    {
+                        // The media stream sends a goodbye, with the reason, when it closes.
+                        foreach (RTCPPacket packet in packets)
+                        {
+                            if (packet is RTCPByePacket)
+                            {
+                                RaisePeerClose(((RTCPByePacket)packet).ReasonForLeaving);
+                                break;
+                            }
+                        }
+                    }
                 }
                 else
                 {
@@ -536,11 +553,7 @@ namespace VALMEBEX.IceLink
                 {
                     if (message.ContentType == DTLSContentType.Alert && message.Epoch > 0)
                     {
-                        PeerClosed = true;
-                        if (OnPeerClose != null)
-                        {
-                            OnPeerClose(null);
-                        }
+                        RaisePeerClose(null);
                         return;
                     }
                 }
@@ -555,6 +568,25 @@ namespace VALMEBEX.IceLink
             else if (dtlsServer != null)
             {
                 dtlsServer.Receive(data);
+            }
+        }
+
+        /// <summary>
+        /// Reports the peer's close once; a null reason becomes the agent's default text.
+        /// </summary>
+        private void RaisePeerClose(string reason)
+        {
+            lock (CloseLock)
+            {
+                if (PeerClosed || Closed)
+                {
+                    return;
+                }
+                PeerClosed = true;
+            }
+            if (OnPeerClose != null)
+            {
+                OnPeerClose(reason);
             }
         }
 
@@ -745,12 +777,12 @@ namespace VALMEBEX.IceLink
             bool opened;
             int srtpProtectionProfile;
             byte[] keyingMaterial = null;
-            SendDtlsCallback = new SingleAction<byte[]>(SendDtls);
+            SingleAction<byte[]> sendCallback = new SingleAction<byte[]>(SendDtls);
             try
             {
                 if (isClient)
                 {
-                    opened = DtlsClient.Open(SendDtlsCallback);
+                    opened = DtlsClient.Open(sendCallback);
                     srtpProtectionProfile = DtlsClient.SelectedSrtpProtectionProfile;
                     if (opened && !Closed)
                     {
@@ -759,7 +791,7 @@ namespace VALMEBEX.IceLink
                 }
                 else
                 {
-                    opened = DtlsServer.Open(SendDtlsCallback);
+                    opened = DtlsServer.Open(sendCallback);
                     srtpProtectionProfile = DtlsServer.SelectedSrtpProtectionProfile;
                     if (opened && !Closed)
                     {
@@ -841,8 +873,6 @@ namespace VALMEBEX.IceLink
                 }
             }
         }
-
-        private SingleAction<byte[]> SendDtlsCallback;
 
         private void FailDtls(string message)
         {

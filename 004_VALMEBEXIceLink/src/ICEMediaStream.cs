@@ -1431,7 +1431,9 @@ namespace VALMEBEX.IceLink
 			bool staleNonce = (e.Exception is STUNStaleNonceException);
 			bool tryAlternate = (e.Exception is STUNTryAlternateException);
 			bool serverError = (e.Exception is STUNServerErrorException);
-			bool unauthorized = (e.Exception is STUNUnauthorizedException);
+			// A 401 is answered with credentials once; a 401 to a request that already carried them
+			// (a nonce) means the credentials are wrong, and the allocation fails.
+			bool unauthorized = (e.Exception is STUNUnauthorizedException) && nonce == null;
 			bool allocationMismatch = (e.Exception is STUNAllocationMismatchException);
 
 			if (allocationMismatch)
