@@ -297,12 +297,13 @@ namespace VALMEBEX.IceLink.WebRTC
 						byte[] buffer = source.Read();
 						if (buffer != null)
 						{
-							for (int i = 0; i < mix.Length; i++)
+							// Samples are 16-bit little-endian; sums are clipped to the sample range.
+							for (int i = 0; i + 1 < mix.Length && i + 1 < buffer.Length; i += 2)
 							{
-								if (i < buffer.Length)
-								{
-									mix[i] += buffer[i];
-								}
+								int sum = (short)(mix[i] | (mix[i + 1] << 8)) + (short)(buffer[i] | (buffer[i + 1] << 8));
+								sum = MathAssistant.Max(MathAssistant.Min(sum, short.MaxValue), short.MinValue);
+								mix[i] = (byte)sum;
+								mix[i + 1] = (byte)(sum >> 8);
 							}
 						}
 					}

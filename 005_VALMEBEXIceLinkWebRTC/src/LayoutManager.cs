@@ -50,7 +50,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 			object[] remoteVideoControls = GetRemoteVideoControls();
 			// The layout is computed from the current client size and the number of remote
 			// controls, and remote frames are matched to controls by index.
-			Layout layout = GetLayout(Container.Width, Container.Height, remoteVideoControls.Length);
+			Layout layout = GetLayout(Container.ClientSize.Width, Container.ClientSize.Height, remoteVideoControls.Length);
 
 			//apply local layout
 			if (localVideoControl != null) {

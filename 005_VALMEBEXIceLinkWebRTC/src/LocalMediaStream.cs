@@ -2,8 +2,6 @@ using System;
 
 using VALMEBEX;
 using VALMEBEX.IceLink;
-using VALMEBEX.Audio;
-using VALMEBEX.Video;
 
 namespace VALMEBEX.IceLink.WebRTC
 {

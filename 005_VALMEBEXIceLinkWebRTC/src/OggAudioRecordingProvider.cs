@@ -1,5 +1,4 @@
 using VALMEBEX;
-using VALMEBEX.Audio;
 
 namespace VALMEBEX.IceLink.WebRTC
 {

@@ -1,7 +1,6 @@
 using System;
 
 using VALMEBEX;
-using VALMEBEX.Audio;
 
 namespace VALMEBEX.IceLink.WebRTC
 {

@@ -35,7 +35,7 @@ namespace VALMEBEX.IceLink.WebRTC
             Format = format;
             Registration = registration;
 
-            Log.InfoFormat("Creating data-channel encoder/packetizer: {0}", new object[] { registration.Key });
+            Log.InfoFormat("Creating data-channel encoder/packetizer: {0}", registration.Key);
             try
             {
                 // If creation throws, Codec stays null and Render only drains RTCP packets and
@@ -123,7 +123,7 @@ namespace VALMEBEX.IceLink.WebRTC
         {
             if (Codec != null)
             {
-                Log.InfoFormat("Destroying data-channel encoder/packetizer: {0}", new object[] { Codec.Key });
+                Log.InfoFormat("Destroying data-channel encoder/packetizer: {0}", Codec.Key);
                 try
                 {
                     Codec.DestroyInternal();

@@ -366,7 +366,8 @@ namespace VALMEBEX.IceLink.WebRTC
 		private bool IsKeyFrame(string codecEncodingName, byte[] encodedFrame)
 		{
 			if ((codecEncodingName.ToLower() == VideoStream.Vp8EncodingName.ToLower() && Vp8Padep.IsKeyFrame(encodedFrame))
-				|| (codecEncodingName.ToLower() == VideoStream.H264EncodingName.ToLower() && H264Padep.IsKeyFrame(encodedFrame)))
+				|| (codecEncodingName.ToLower() == VideoStream.H264EncodingName.ToLower() && H264Padep.IsKeyFrame(encodedFrame))
+				|| codecEncodingName.ToLower() == VideoStream.JpegEncodingName.ToLower()) // every JPEG frame stands alone
 			{
 				return true;
 			}

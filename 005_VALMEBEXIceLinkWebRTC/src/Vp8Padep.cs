@@ -92,9 +92,9 @@ namespace VALMEBEX.IceLink.WebRTC
 			if (IsKeyFrame(encodedKeyFrame) && encodedKeyFrame.Length >= 10)
 			{
 				var index = width ? 6 : 8;
-				var scaling = (encodedKeyFrame[index] >> 6) & 0x3;
-				var part1 = encodedKeyFrame[index] & 0x3f;
-				var part2 = encodedKeyFrame[index + 1] & 0xff;
+				var scaling = (encodedKeyFrame[index + 1] >> 6) & 0x3;
+				var part1 = encodedKeyFrame[index] & 0xff;
+				var part2 = encodedKeyFrame[index + 1] & 0x3f;
 				var dimension = (part2 * 256) + part1;
 
 				if (scaling == 0) dimension = dimension;

@@ -13,7 +13,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 		private LocalMediaStream LocalStream;
 		private MediaStream RemoteStream;
 
-		private ContextMenu Menu;
+		private System.Windows.Controls.ContextMenu Menu;
 		private MenuItem ToggleAudio;
 		private MenuItem ToggleVideo;
 		private MenuItem AudioDevices;
@@ -48,7 +48,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 			}
 
 			//build out menu items
-			Menu = new ContextMenu();
+			Menu = new System.Windows.Controls.ContextMenu();
 
 			ToggleAudio = new MenuItem() { Header = MuteAudioText };
 			ToggleVideo = new MenuItem() { Header = MuteVideoText };

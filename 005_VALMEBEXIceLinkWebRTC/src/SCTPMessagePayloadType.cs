@@ -8,27 +8,27 @@ namespace VALMEBEX.IceLink.WebRTC
     /// http://tools.ietf.org/html/draft-ietf-rtcweb-data-protocol-09
     /// </para>
     /// </remarks>
-    internal class SCTPWebRTCPayloadProtocolIdentifier
+    internal class SCTPMessagePayloadType
     {
         /// <summary>
         /// SCTP WebRTC Payload Protocol Identifier: WEBRTC DCEP.
         /// </summary>
-        public const long WebRTCDCEP = 50;
+        public const long PPID_WebRTC_DCEP = 50;
         /// <summary>
         /// SCTP WebRTC Payload Protocol Identifier: WEBRTC_STRING.
         /// </summary>
-        public const long WebRTCString = 51;
+        public const long PPID_WebRTC_String = 51;
         /// <summary>
         /// SCTP WebRTC Payload Protocol Identifier: WEBRTC_BINARY.
         /// </summary>
-        public const long WebRTCBinary = 53;
+        public const long PPID_WebRTC_Binary = 53;
         /// <summary>
         /// SCTP WebRTC Payload Protocol Identifier: WEBRTC_STRING_EMPTY.
         /// </summary>
-        public const long WebRTCEmptyString = 56;
+        public const long PPID_WebRTC_String_Empty = 56;
         /// <summary>
         /// SCTP WebRTC Payload Protocol Identifier: WEBRTC_BINARY_EMPTY.
         /// </summary>
-        public const long WebRTCEmptyBinary = 57;
+        public const long PPID_WebRTC_Binary_Empty = 57;
     }
 }

@@ -1,0 +1,68 @@
+using System;
+using VALMEBEX.IceLink.WebRTC;
+using Xunit;
+
+namespace VALMEBEX.Tests.WebRTC
+{
+	public class WebRTCCodecTests
+	{
+		/// <summary>
+		/// 20 ms of a 1 kHz tone at 8 kHz, 16-bit little-endian PCM.
+		/// </summary>
+		private static AudioBuffer Tone(int amplitude)
+		{
+			short[] samples = new short[160];
+			for (int i = 0; i < samples.Length; i++)
+			{
+				samples[i] = (short)(amplitude * Math.Sin(2 * Math.PI * 1000 * i / 8000.0));
+			}
+			return new AudioBuffer(AudioBuffer.BinaryFromShorts(samples));
+		}
+
+		private static void AssertToneSurvives(AudioCodec codec)
+		{
+			foreach (int amplitude in new int[] { 30000, 300 })
+			{
+				AudioBuffer tone = Tone(amplitude);
+				byte[] encoded = codec.Encode(tone);
+				Assert.Equal(160, encoded.Length);
+				short[] original = AudioBuffer.ShortsFromBinary(tone.Data);
+				short[] decoded = AudioBuffer.ShortsFromBinary(codec.Decode(encoded).Data);
+				Assert.Equal(original.Length, decoded.Length);
+				double signal = 0, noise = 0;
+				for (int i = 0; i < original.Length; i++)
+				{
+					signal += (double)original[i] * original[i];
+					noise += (double)(original[i] - decoded[i]) * (original[i] - decoded[i]);
+				}
+				// G.711 keeps about 6 bits of precision at every level: well over 25 dB SNR.
+				Assert.True(10 * Math.Log10(signal / noise) > 25, codec.GetType().Name + " SNR too low at amplitude " + amplitude);
+			}
+		}
+
+		[Fact]
+		public void G711CodecsCarryATone()
+		{
+			AssertToneSurvives(new PcmuCodec());
+			AssertToneSurvives(new PcmaCodec());
+		}
+
+		[Fact]
+		public void G711KnownCodeWords()
+		{
+			// Silence and full scale have fixed G.711 code words.
+			PcmuCodec pcmu = new PcmuCodec();
+			PcmaCodec pcma = new PcmaCodec();
+			AudioBuffer extremes = new AudioBuffer(AudioBuffer.BinaryFromShorts(new short[] { 0, short.MaxValue, short.MinValue }));
+			Assert.Equal(new byte[] { 0xFF, 0x80, 0x00 }, pcmu.Encode(extremes));
+			Assert.Equal(new byte[] { 0xD5, 0xAA, 0x2A }, pcma.Encode(extremes));
+		}
+
+		[Fact]
+		public void FecSelfTestsPass()
+		{
+			FecContextTest.RunAll();
+			FecReceiverTest.RunAll();
+		}
+	}
+}
