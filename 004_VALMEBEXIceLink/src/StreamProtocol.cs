@@ -23,11 +23,6 @@ namespace VALMEBEX.IceLink
         RtpSavp = Rtp,
 
         /// <summary>
-        /// SCTP over DTLS (DTLS/SCTP).
-        /// </summary>
-        Dtls_Sctp = Sctp,
-
-        /// <summary>
         /// Same as <see cref="Sctp"/>.
         /// </summary>
         SCTP = Sctp

@@ -269,7 +269,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// <param name="channelInfos">The data channel information collection.</param>
 		/// <param name="offerDtls">If set to <c>true</c>, offer Datagram Transport Layer Security (DTLS).</param>
 		public DataChannelStream(DataChannelInfo[] channelInfos, bool offerDtls)
-			: base(StreamType.DataChannel, StreamProtocol.Dtls_Sctp, GetStreamFormats(), offerDtls)
+			: base(StreamType.DataChannel, StreamProtocol.Rtp, GetStreamFormats(), offerDtls)
 		{
 			if (channelInfos == null)
 			{

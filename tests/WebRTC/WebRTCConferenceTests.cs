@@ -103,6 +103,28 @@ namespace VALMEBEX.Tests.WebRTC
 			}
 		}
 
+		[Fact]
+		public void RtpDataChannelTextArrivesAtThePeersChannel()
+		{
+			DataChannelInfo channelA = new DataChannelInfo("chat"), channelB = new DataChannelInfo("chat");
+			List<string> receivedB = new List<string>();
+			channelB.OnReceive = e => { lock (receivedB) { receivedB.Add(e.Data); } };
+			Peer a = CreatePeer("a", new VALMEBEX.IceLink.Stream[] { new DataChannelStream(channelA) }, CertificateA);
+			Peer b = CreatePeer("b", new VALMEBEX.IceLink.Stream[] { new DataChannelStream(channelB) }, CertificateB);
+			LinkUp(a, b);
+			try
+			{
+				Assert.True(WaitFor(() => a.Conference.SendData(channelA, "hello over rtp", "b") >= 0), "SendData failed");
+				Assert.True(WaitFor(() => { lock (receivedB) { return receivedB.Count > 0; } }), "nothing received");
+				Assert.Equal("hello over rtp", receivedB[0]);
+			}
+			finally
+			{
+				a.Conference.UnlinkAll();
+				b.Conference.UnlinkAll();
+			}
+		}
+
 		/// <summary>
 		/// Collects the audio it is given to play.
 		/// </summary>
@@ -260,6 +282,88 @@ namespace VALMEBEX.Tests.WebRTC
 				b.Conference.UnlinkAll();
 				mediaA.Stop();
 				mediaB.Stop();
+			}
+		}
+
+		/// <summary>
+		/// Counts the frames it is given to show.
+		/// </summary>
+		private class CountingVideoRenderProvider : NullVideoRenderProvider
+		{
+			public int Count;
+			public override void Render(VideoBuffer frame) { Interlocked.Increment(ref Count); }
+		}
+
+		private class LossPair
+		{
+			public DirectVideoCaptureProvider Capture = new DirectVideoCaptureProvider();
+			public CountingVideoRenderProvider Render = new CountingVideoRenderProvider();
+			public LocalMediaStream MediaA, MediaB;
+			public Peer A, B;
+		}
+
+		private static LossPair LinkLossPair(bool fec, int outgoingDrop, bool nack, int incomingDrop)
+		{
+			LossPair p = new LossPair();
+			UserMedia.GetMedia(new GetMediaArgs(false, true) { VideoCaptureProvider = p.Capture, CreateVideoRenderProvider = e => new NullVideoRenderProvider(), OnSuccess = e => p.MediaA = e.LocalStream });
+			UserMedia.GetMedia(new GetMediaArgs(false, true) { VideoCaptureProvider = new NullVideoCaptureProvider(), CreateVideoRenderProvider = e => p.Render, OnSuccess = e => p.MediaB = e.LocalStream });
+			p.A = CreatePeer("a", new VALMEBEX.IceLink.Stream[] { new VideoStream(p.MediaA) { DisableFEC = !fec, DropPacketProbability = outgoingDrop } }, CertificateA);
+			p.B = CreatePeer("b", new VALMEBEX.IceLink.Stream[] { new VideoStream(p.MediaB) { DisableNackBuffer = !nack, IncomingDropPacketProbability = incomingDrop } }, CertificateB);
+			LinkUp(p.A, p.B);
+			return p;
+		}
+
+		[Fact]
+		public void FecAndNackRecoverDroppedVideoPackets()
+		{
+			VideoStream.RegisterCodec(VideoStream.JpegEncodingName, 90000, VideoStream.JpegPayloadType, () => new JpegCodec(), true);
+			// A quarter of the packets is dropped: by the sender with FEC (what is never sent cannot
+			// be resent), by the receiver with NACK (the sender resends), and by the sender with neither.
+			LossPair[] pairs = { LinkLossPair(true, 25, false, 0), LinkLossPair(false, 0, true, 25), LinkLossPair(false, 25, false, 0) };
+			try
+			{
+				// Each 64x48 two-colour JPEG frame fits one packet: a frame is complete when its packet
+				// arrives or is recovered.
+				byte[] pixels = new byte[64 * 48 * 3];
+				for (int i = 0; i < pixels.Length; i += 3)
+				{
+					pixels[(i / 3) % 64 < 32 ? i + 2 : i] = 255;
+				}
+				Func<int, int> send = ms =>
+				{
+					int n = 0;
+					for (DateTime end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; n++)
+					{
+						foreach (LossPair p in pairs)
+						{
+							p.Capture.SendFrame(new VideoBuffer(64, 48, new VideoPlane(pixels), VideoFormat.RGB));
+						}
+						Thread.Sleep(10);
+					}
+					return n;
+				};
+				// FEC turns on from the third loss report (one a second): the first 3 s are not counted.
+				send(3000);
+				int[] counted = Array.ConvertAll(pairs, p => -p.Render.Count);
+				int sent = send(2000);
+				Thread.Sleep(500);
+				for (int k = 0; k < pairs.Length; k++)
+				{
+					counted[k] += pairs[k].Render.Count;
+				}
+				string counts = "FEC, NACK, neither: " + string.Join(", ", counted) + " of " + sent;
+				Assert.True(counted[0] >= sent / 3 && counted[0] > counted[2], counts);
+				Assert.True(counted[1] >= sent / 3 && counted[1] > counted[2], counts);
+			}
+			finally
+			{
+				foreach (LossPair p in pairs)
+				{
+					p.A.Conference.UnlinkAll();
+					p.B.Conference.UnlinkAll();
+					p.MediaA.Stop();
+					p.MediaB.Stop();
+				}
 			}
 		}
 
