@@ -8,7 +8,7 @@ namespace VALMEBEX
 	/// None of the methods here validate the input indexes, so every reading or writing position
 	/// must lie inside its array.
 	/// </summary>
-	public class Binary
+	public partial class Binary
 	{
 		/// <summary>
 		/// Returns a new 2-byte array. Only bits 0 to 15 of value are kept, so 65536 and 0 give the

@@ -5,7 +5,7 @@ using System;
 /// <summary>
 /// Automatically assumes NullLogger, transform to library-specific Log class
 /// </summary>
-public class Log
+public partial class Log
 {
     /// <summary>
     /// Created lazily on first read, so a provider assigned before any logging call replaces the

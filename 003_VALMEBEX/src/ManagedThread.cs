@@ -8,7 +8,7 @@ using System.Threading;
 /// until Start() is called.
 /// Uses .NET Thread
 /// </summary>
-public class ManagedThread
+public partial class ManagedThread
 {
 	/// <summary>
 	/// The SingleAction to execute. When this SingleAction returns the thread is considered dead.

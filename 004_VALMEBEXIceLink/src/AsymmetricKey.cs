@@ -8,5 +8,10 @@ namespace VALMEBEX.IceLink
         public abstract bool HasPublic();
 
         public abstract bool HasPrivate();
+
+        /// <summary>
+        /// The key algorithm (the DTLS code picks credentials and curves by it).
+        /// </summary>
+        public abstract AsymmetricKeyType Type { get; }
     }
 }

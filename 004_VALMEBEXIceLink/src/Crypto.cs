@@ -18,7 +18,7 @@ namespace VALMEBEX.IceLink
     /// ICE foundation and certificate code. (Within VALMEBEX.IceLink this class stands in front of
     /// the core VALMEBEX.Crypto, whose members this namespace does not use.)
     /// </summary>
-    internal static class Crypto
+    internal static partial class Crypto
     {
         /// <summary>
         /// Size in bits of the keys that <see cref="CreateRsaKey"/> makes.

@@ -520,16 +520,6 @@ namespace VALMEBEX.IceLink
                     connectionAddress = mediaDescription.ConnectionData.ConnectionAddress;
                 }
 
-                int port = mediaDescription.Media.TransportPort;
-                // Ports 0 and 9 are treated as placeholders and never become host candidates. Any
-                // other port on the media line becomes an implicit component 1 candidate at the
-                // line's connection address, or at the session-level address when the line has
-                // none.
-                if (port != 0 && port != 9)
-                {
-                    PerformAddRemoteCandidate(i, new ICEUdpHostCandidate(connectionAddress, port, 1, mediaDescription.Media.MediaType, i).ToSDPCandidateAttribute());
-                }
-
                 foreach (SDPAttribute attribute in mediaDescription.MediaAttributes)
                 {
                     if (attribute is SDPCandidateAttribute)
@@ -548,6 +538,17 @@ namespace VALMEBEX.IceLink
                             PerformAddRemoteCandidate(i, new ICEUdpHostCandidate(rtcpConnectionAddress, rtcpPort, 2, mediaDescription.Media.MediaType, i).ToSDPCandidateAttribute());
                         }
                     }
+                }
+
+                int port = mediaDescription.Media.TransportPort;
+                // Ports 0 and 9 are treated as placeholders and never become host candidates. Any
+                // other port on the media line becomes an implicit component 1 candidate at the
+                // line's connection address, or at the session-level address when the line has
+                // none. It comes after the a=candidate lines, so that an early candidate at the same
+                // address keeps its own type and priority.
+                if (port != 0 && port != 9)
+                {
+                    PerformAddRemoteCandidate(i, new ICEUdpHostCandidate(connectionAddress, port, 1, mediaDescription.Media.MediaType, i).ToSDPCandidateAttribute());
                 }
             }
 

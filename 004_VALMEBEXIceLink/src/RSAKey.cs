@@ -91,6 +91,14 @@ namespace VALMEBEX.IceLink
         #endregion
 
         /// <summary>
+        /// The key algorithm: RSA.
+        /// </summary>
+        public override AsymmetricKeyType Type
+        {
+            get { return AsymmetricKeyType.Rsa; }
+        }
+
+        /// <summary>
         /// Determines whether this RSAKey has a public section.
         /// </summary>
         /// <returns>True if there is a public section, false otherwise.</returns>

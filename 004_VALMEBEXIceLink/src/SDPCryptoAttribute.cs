@@ -114,7 +114,8 @@ namespace VALMEBEX.IceLink
         public byte[] GetKey()
         {
             if (CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA180 ||
-                CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132)
+                CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132 ||
+                CryptoSuite == SDPCryptoSuite.NULLHMACSHA180 || CryptoSuite == SDPCryptoSuite.NULLHMACSHA132)
             {
                 byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline]);
                 if (key.Length != 30)
@@ -135,7 +136,8 @@ namespace VALMEBEX.IceLink
         public byte[] GetSalt()
         {
             if (CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA180 ||
-                CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132)
+                CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132 ||
+                CryptoSuite == SDPCryptoSuite.NULLHMACSHA180 || CryptoSuite == SDPCryptoSuite.NULLHMACSHA132)
             {
                 byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline]);
                 if (key.Length != 30)

@@ -77,49 +77,6 @@ namespace VALMEBEX.IceLink {
         VALMEBEX.IceLink.VideoDegradationPreference VideoSimulcastDegradationPreference { get; set; }
     }
 
-    public interface ILog {
-        string Tag { get; }
-        void Flush();
-        void Verbose(string message);
-        void Verbose(string scope, string message);
-        void Verbose(string message, System.Exception ex);
-        void Verbose(string scope, string message, System.Exception ex);
-        void Debug(string message);
-        void Debug(string scope, string message);
-        void Debug(string message, System.Exception ex);
-        void Debug(string scope, string message, System.Exception ex);
-        void Info(string message);
-        void Info(string scope, string message);
-        void Info(string message, System.Exception ex);
-        void Info(string scope, string message, System.Exception ex);
-        void Warn(string message);
-        void Warn(string scope, string message);
-        void Warn(string message, System.Exception ex);
-        void Warn(string scope, string message, System.Exception ex);
-        void Error(string message);
-        void Error(string scope, string message);
-        void Error(string message, System.Exception ex);
-        void Error(string scope, string message, System.Exception ex);
-        void Fatal(string message);
-        void Fatal(string scope, string message);
-        void Fatal(string message, System.Exception ex);
-        void Fatal(string scope, string message, System.Exception ex);
-        void Log(VALMEBEX.IceLink.LogEvent logEvent);
-        void Log(string message);
-        void Log(string scope, string message);
-        /// <summary>
-        /// Takes a single LogLevel so callers can skip building an expensive message; the six
-        /// IsXxxEnabled properties answer the same question for one fixed level each.
-        /// </summary>
-        bool IsLogEnabled(VALMEBEX.IceLink.LogLevel level);
-        bool IsVerboseEnabled { get; }
-        bool IsDebugEnabled { get; }
-        bool IsInfoEnabled { get; }
-        bool IsWarnEnabled { get; }
-        bool IsErrorEnabled { get; }
-        bool IsFatalEnabled { get; }
-    }
-
     public interface IMediaElement : VALMEBEX.IceLink.IElement {
         bool Persistent { get; }
         bool Deactivated { get; set; }
@@ -350,20 +307,6 @@ namespace VALMEBEX.IceLink {
         VALMEBEX.IceLink.Future<object> ChangeVideoSinkOutput(VALMEBEX.IceLink.SinkOutput videoSinkOutput);
     }
 
-    public interface IRtpHeaderExtension {
-        /// <summary>
-        /// A byte array rather than a single number, so callers must not assume a one-byte
-        /// identifier.
-        /// </summary>
-        byte[] Id { get; }
-        int Length { get; }
-        /// <summary>
-        /// Writes the extension into buffer starting at offset; the caller must leave at least
-        /// Length bytes free from that offset.
-        /// </summary>
-        void FillBuffer(VALMEBEX.IceLink.DataBuffer buffer, int offset);
-    }
-
     public interface IStream {
         string Id { get; }
         string ExternalId { get; set; }
@@ -518,43 +461,6 @@ namespace VALMEBEX.IceLink {
         /// </summary>
         void Close();
         void Close(VALMEBEX.IceLink.WebSocketCloseArgs closeArgs);
-    }
-}
-
-namespace VALMEBEX.IceLink.Dtls {
-    internal interface IClient {
-        int SelectedSrtpProtectionProfile { get; }
-        /// <summary>
-        /// These callbacks are set-only and must be assigned before Open, or events raised during
-        /// the handshake have no handler.
-        /// </summary>
-        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnDataDecrypted { set; }
-        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnKeyingMaterialAvailable { set; }
-        VALMEBEX.IceLink.Action1<System.Exception> OnError { set; }
-        VALMEBEX.IceLink.Error Open();
-        void Send(VALMEBEX.IceLink.DataBuffer packet);
-        void Receive(VALMEBEX.IceLink.DataBuffer packet);
-        void Close();
-        /// <summary>
-        /// Yields the DTLS-exported keying material that the SRTP keys come from; it is only
-        /// available after OnKeyingMaterialAvailable has fired.
-        /// </summary>
-        byte[] GetKeyingMaterial();
-    }
-    /// <summary>
-    /// Same members as IClient, so client and server roles can be used alike once a DTLS session is
-    /// open.
-    /// </summary>
-    internal interface IServer {
-        int SelectedSrtpProtectionProfile { get; }
-        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnDataDecrypted { set; }
-        VALMEBEX.IceLink.Action1<VALMEBEX.IceLink.DataBuffer> OnKeyingMaterialAvailable { set; }
-        VALMEBEX.IceLink.Action1<System.Exception> OnError { set; }
-        VALMEBEX.IceLink.Error Open();
-        void Send(VALMEBEX.IceLink.DataBuffer packet);
-        void Receive(VALMEBEX.IceLink.DataBuffer packet);
-        void Close();
-        byte[] GetKeyingMaterial();
     }
 }
 

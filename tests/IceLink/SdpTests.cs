@@ -96,5 +96,19 @@ namespace VALMEBEX.Tests.IceLink
             Assert.Equal(8000L, pcmu.ClockRate);
             Assert.Null(SDPRtpMapAttribute.FromRegisteredPayloadType(96));
         }
+
+        [Fact]
+        public void NullCryptoSuiteKeyAndSaltParseBack()
+        {
+            // A stream with EncryptionMode.NullStrong offers this suite; the remote agent reads its key and salt.
+            byte[] key = new byte[16], salt = new byte[14];
+            key[0] = 1; salt[13] = 2;
+            var crypto = new SDPCryptoAttribute(1, SDPCryptoSuite.NULLHMACSHA180).SetKeySalt(key, salt);
+
+            var parsed = Assert.IsType<SDPCryptoAttribute>(SDPAttribute.Parse(crypto.ToString()));
+
+            Assert.Equal(key, parsed.GetKey());
+            Assert.Equal(salt, parsed.GetSalt());
+        }
     }
 }

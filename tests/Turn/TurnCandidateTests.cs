@@ -119,6 +119,28 @@ namespace VALMEBEX.Tests.Turn
             }
         }
 
+        [Fact]
+        public void EarlyCandidatesKeepTheRemoteRelayType()
+        {
+            // With early candidates the SDP's m-line carries the relay address too; the peer must still see a relay.
+            var a = CreatePeer("a", LocalTurnServer.Password);
+            var b = CreatePeer("b", null);
+            a.Conference.SuppressPrivateCandidates = true;
+            a.Conference.SuppressPublicCandidates = true;
+            a.Conference.CandidateMode = b.Conference.CandidateMode = CandidateMode.Early;
+            try
+            {
+                LinkUp(a, b);
+                Assert.Contains(CandidateType.Relay, b.UpLink.RemoteCandidateTypes);
+                Assert.True(b.UpLink.IsRelayed);
+            }
+            finally
+            {
+                a.Conference.UnlinkAll();
+                b.Conference.UnlinkAll();
+            }
+        }
+
         private class ListLog : LogProvider
         {
             public List<string> Lines = new List<string>();

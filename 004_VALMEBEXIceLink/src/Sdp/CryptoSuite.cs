@@ -35,7 +35,7 @@ namespace VALMEBEX.IceLink.Sdp
             // Suite names are compared by exact, case-sensitive string equality.
             if (cryptoSuite == AesCM128HmacSha180)
             {
-                return EncryptionMode.Aes128Strong;
+                return EncryptionMode.Default;
             }
             else if (cryptoSuite == AesCm128HmacSha132)
             {
@@ -64,7 +64,7 @@ namespace VALMEBEX.IceLink.Sdp
         /// <returns>A cryptographic suite.</returns>
         public static string GetCryptoSuite(EncryptionMode encryptionMode)
         {
-            if (encryptionMode == EncryptionMode.Aes128Strong)
+            if (encryptionMode == EncryptionMode.Default)
             {
                 return CryptoSuite.AesCM128HmacSha180;
             }

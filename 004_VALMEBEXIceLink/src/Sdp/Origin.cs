@@ -157,8 +157,8 @@ namespace VALMEBEX.IceLink.Sdp
             // address.
             return new Origin(values[5], sUsername)
             {
-                SessionId = Sdp.ParseAssistant.ParseLongValue(values[1]),
-                SessionVersion = Sdp.ParseAssistant.ParseLongValue(values[2]),
+                SessionId = ParseAssistant.ParseLongValue(values[1]),
+                SessionVersion = ParseAssistant.ParseLongValue(values[2]),
                 NetworkType = values[3],
                 AddressType = values[4]
             };

@@ -52,7 +52,7 @@ namespace VALMEBEX.IceLink.Sdp
         public static PacketTimeAttribute FromAttributeValue(string value)
         {
             // The parsed integer is stored as it is, with no range check.
-            return new PacketTimeAttribute() { PacketTime = Sdp.ParseAssistant.ParseIntegerValue(value) };
+            return new PacketTimeAttribute() { PacketTime = ParseAssistant.ParseIntegerValue(value) };
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace VALMEBEX.IceLink.Sdp
         {
             // ParseByteValue limits the value to a byte, but the 0 to 10 rule is not enforced
             // here.
-            return new QualityAttribute() { Quality = Sdp.ParseAssistant.ParseByteValue(value) };
+            return new QualityAttribute() { Quality = ParseAssistant.ParseByteValue(value) };
         }
 
         #endregion

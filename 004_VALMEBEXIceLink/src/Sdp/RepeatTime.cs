@@ -134,12 +134,12 @@ namespace VALMEBEX.IceLink.Sdp
             string[] values = s.Split(' ');
             // Only plain seconds are parsed. Unit suffixes such as "d" or "h" would not parse as
             // integers.
-            TimeSpan repeatInterval = new TimeSpan(0, 0, VALMEBEX.IceLink.Sdp.ParseAssistant.ParseIntegerValue(values[0]));
-            TimeSpan activeDuration = new TimeSpan(0, 0, VALMEBEX.IceLink.Sdp.ParseAssistant.ParseIntegerValue(values[1]));
+            TimeSpan repeatInterval = new TimeSpan(0, 0, ParseAssistant.ParseIntegerValue(values[0]));
+            TimeSpan activeDuration = new TimeSpan(0, 0, ParseAssistant.ParseIntegerValue(values[1]));
             RepeatTime repeatTime = new RepeatTime(repeatInterval, activeDuration);
             for (int c=2; c<values.Length; c++)
             {
-                repeatTime.AddOffset(new TimeSpan(0, 0, VALMEBEX.IceLink.Sdp.ParseAssistant.ParseIntegerValue(values[c])));
+                repeatTime.AddOffset(new TimeSpan(0, 0, ParseAssistant.ParseIntegerValue(values[c])));
             }
             return repeatTime;
         }

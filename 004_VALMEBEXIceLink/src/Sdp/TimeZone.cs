@@ -78,9 +78,9 @@ namespace VALMEBEX.IceLink.Sdp
             // Expects a single "time offset" pair with no "z=" prefix. Fewer than two values
             // throws an error.
             string[] values = s.Split(' ');
-            double adjustmentTime = VALMEBEX.IceLink.Sdp.ParseAssistant.ParseDoubleValue(values[0]);
+            double adjustmentTime = ParseAssistant.ParseDoubleValue(values[0]);
             // The offset must be plain integer seconds, with no unit suffix.
-            TimeSpan offset = new TimeSpan(0, 0, VALMEBEX.IceLink.Sdp.ParseAssistant.ParseIntegerValue(values[1]));
+            TimeSpan offset = new TimeSpan(0, 0, ParseAssistant.ParseIntegerValue(values[1]));
             return new TimeZone(adjustmentTime, offset);
         }
 

@@ -83,7 +83,7 @@ namespace VALMEBEX.IceLink.Srtp
 
         public static int EncryptionModeToProtectionProfileCode(EncryptionMode encryptionMode)
         {
-            if (encryptionMode == EncryptionMode.Aes128Strong)
+            if (encryptionMode == EncryptionMode.Default)
             {
                 return Aes128CmHmacSha180ProtectionProfileCode;
             }

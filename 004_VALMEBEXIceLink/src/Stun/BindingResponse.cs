@@ -15,7 +15,7 @@ namespace VALMEBEX.IceLink.Stun
         /// <param name="transactionId">The transaction ID.</param>
         /// <param name="success">Whether this response is a success or error.</param>
         public BindingResponse(DataBuffer transactionId, bool success)
-            : base(success ? MessageType.Success : MessageType.Error, transactionId)
+            : base(success ? MessageType.SuccessResponse : MessageType.ErrorResponse, transactionId)
         {
         }
     }

@@ -944,7 +944,7 @@ namespace VALMEBEX.IceLink.Stun
 			{
 				// The integrity value is computed from the header and attributes already written,
 				// so it must be set after the loop and before writing.
-				messageIntegrity.MessageBuffer = buffer.Subset(curOffset, offset);
+				messageIntegrity.MessageBuffer = buffer.Subset(curOffset, offset - curOffset);
 				messageIntegrity.WriteTo(buffer, offset, out offset);
 			}
 
@@ -952,7 +952,7 @@ namespace VALMEBEX.IceLink.Stun
 			{
 				// Set after message-integrity is written, so the fingerprint also covers the
 				// integrity attribute.
-				fingerprint.MessageBuffer = buffer.Subset(curOffset, offset);
+				fingerprint.MessageBuffer = buffer.Subset(curOffset, offset - curOffset);
 				fingerprint.WriteTo(buffer, offset, out offset);
 			}
 		}
@@ -1090,7 +1090,7 @@ namespace VALMEBEX.IceLink.Stun
 				// Each attribute gets the message bytes from the start up to its own position,
 				// which integrity and fingerprint checks need. A null result is skipped, but the
 				// offset has still advanced. A repeated type keeps the last occurrence.
-				var attribute = Attribute.ReadFrom(buffer, offset, out offset, transactionId, buffer.Subset(startOffset, offset));
+				var attribute = Attribute.ReadFrom(buffer, offset, out offset, transactionId, buffer.Subset(startOffset, offset - startOffset));
 				if (attribute != null)
 				{
 					message.SetAttribute(attribute);

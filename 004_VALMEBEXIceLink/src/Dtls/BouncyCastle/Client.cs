@@ -28,6 +28,8 @@ using Org.BouncyCastle.X509.Store;
 
 namespace VALMEBEX.IceLink.Dtls.BouncyCastle
 {
+    using ProtocolVersion = Org.BouncyCastle.Crypto.Tls.ProtocolVersion;
+
     /// <summary>
     /// DTLS client over BouncyCastle's blocking protocol: outgoing records go to SendCallback,
     /// incoming datagrams are pushed with Receive, and decrypted application data comes back
@@ -43,9 +45,9 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// Records produced before Connection exists are collected here so that a whole handshake
         /// flight leaves as one datagram.
         /// </summary>
-        private List<Message> HandshakeFlight = new List<Message>();
-        private UdpTransport Transport;
-        private ClientProtocol Protocol;
+        private List<DTLSMessage> HandshakeFlight = new List<DTLSMessage>();
+        private DTLSUdpTransport Transport;
+        private DTLSClientProtocol Protocol;
         private DtlsTransport Connection;
         
         /// <summary>
@@ -86,7 +88,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             private set;
         }
 
-        public DtlsCertificate Certificate
+        public Certificate Certificate
         {
             get;
             private set;
@@ -98,7 +100,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             private set;
         }
 
-        public DtlsProtocolVersion Version
+        public VALMEBEX.IceLink.ProtocolVersion Version
         {
             get;
             private set;
@@ -128,7 +130,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             private set;
         }
 
-        public Client(DtlsCertificate certificate, DtlsCipherSuite[] cipherSuites, DtlsProtocolVersion version, DtlsFingerprint remoteFingerprint, int[] protectionProfiles, Action1<byte[]> onRemoteCertificate, Action1<DataBuffer> sendCallback)
+        public Client(Certificate certificate, DtlsCipherSuite[] cipherSuites, VALMEBEX.IceLink.ProtocolVersion version, DtlsFingerprint remoteFingerprint, int[] protectionProfiles, Action1<byte[]> onRemoteCertificate, Action1<DataBuffer> sendCallback)
         {
             Certificate = certificate;
             PreferredCipherSuites = cipherSuites;
@@ -142,7 +144,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
 
             // The transport calls back for every record BouncyCastle writes; buffering versus
             // direct sending is decided in TransportCallback.
-            Transport = new UdpTransport(new Action1<byte[]>(TransportCallback));
+            Transport = new DTLSUdpTransport(TransportCallback);
         }
 
         /// <summary>
@@ -153,7 +155,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             try
             {
-                Protocol = new ClientProtocol();
+                Protocol = new DTLSClientProtocol();
                 Connection = Protocol.Connect(this, Transport);
 
                 lock (ConnectionLock)
@@ -196,10 +198,10 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                         _log.Debug(String.Format("Sending DTLS packet ({0} bytes).", packet.Length.ToString()));
                     }
 
-                    Message[] messages = Message.ParseMultiple(DataBuffer.Wrap(packet));
+                    DTLSMessage[] messages = DTLSMessage.ParseMultiple(packet);
                     if (messages != null)
                     {
-                        foreach (Message message in messages)
+                        foreach (DTLSMessage message in messages)
                         {
                             HandshakeFlight.Add(message);
                         }
@@ -211,16 +213,16 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                     // Anything else waits for more records.
                     if (HandshakeFlight.Count >= 1)
                     {
-                        Message message = HandshakeFlight[HandshakeFlight.Count - 1];
-                        if (message.ContentType == ContentType.Handshake && message.HandshakeType == HandshakeType.ClientHello)
+                        DTLSMessage message = HandshakeFlight[HandshakeFlight.Count - 1];
+                        if (message.ContentType == DTLSContentType.Handshake && message.HandshakeType == DTLSHandshakeType.ClientHello)
                         {
                             SendHandshakeFlight();
                             return;
                         }
                         else if (HandshakeFlight.Count >= 2)
                         {
-                            Message penultimateMessage = HandshakeFlight[HandshakeFlight.Count - 2];
-                            if (penultimateMessage.ContentType == ContentType.ChangeCipherSpec && message.ContentType == ContentType.Handshake)
+                            DTLSMessage penultimateMessage = HandshakeFlight[HandshakeFlight.Count - 2];
+                            if (penultimateMessage.ContentType == DTLSContentType.ChangeCipherSpec && message.ContentType == DTLSContentType.Handshake)
                             {
                                 SendHandshakeFlight();
                                 return;
@@ -241,11 +243,11 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// </summary>
         private void SendHandshakeFlight()
         {
-            DataBuffer dataBuffer = HandshakeFlight[0].Raw;
+            DataBuffer dataBuffer = DataBuffer.Wrap(HandshakeFlight[0].Raw);
 
             for (int i = 1; i < HandshakeFlight.Count; i++)
             {
-                dataBuffer.Append(HandshakeFlight[i].Raw);
+                dataBuffer.Append(DataBuffer.Wrap(HandshakeFlight[i].Raw));
             }
 
             HandshakeFlight.Clear();
@@ -294,7 +296,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                     // Transport is null after Close, and then only the drain runs.
                     if (Transport != null)
                     {
-                        Transport.Push(packet);
+                        Transport.Push(packet.ToArray());
                     }
 
                     ProcessReceived();
@@ -320,11 +322,11 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                 {
                     int receiveBytes = 0;
 
-                    // Loops until Receive returns -1 with a zero wait time, so every record
-                    // already queued is decrypted in one pass.
+                    // Loops until Receive returns -1 after a 1 ms wait (Bouncy Castle 1.9 reads a
+                    // wait of 0 as "no limit"), so every record already queued is decrypted in one pass.
                     while (receiveBytes != -1)
                     {
-                        receiveBytes = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 0);
+                        receiveBytes = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
 
                         if (receiveBytes > 0)
                         {
@@ -594,7 +596,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             get
             {
-                if (Version == DtlsProtocolVersion.Dtls12)
+                if (Version == VALMEBEX.IceLink.ProtocolVersion.Dtls12)
                 {
                     return ProtocolVersion.DTLSv12;
                 }
@@ -609,7 +611,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             get
             {
-                if (Version == DtlsProtocolVersion.Dtls12)
+                if (Version == VALMEBEX.IceLink.ProtocolVersion.Dtls12)
                 {
                     return ProtocolVersion.DTLSv12;
                 }
@@ -637,7 +639,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
 
         public override TlsAuthentication GetAuthentication()
         {
-            return new ClientAuthentication(mContext, Certificate, RemoteFingerprintAlgorithm, RemoteFingerprint, OnRemoteCertificate);
+            return new DTLSClientAuthentication(mContext, Certificate, RemoteFingerprintAlgorithm, RemoteFingerprint, OnRemoteCertificate == null ? null : new SingleAction<byte[]>(OnRemoteCertificate));
         }
 
         /// <summary>

@@ -11,6 +11,8 @@ using Org.BouncyCastle.Math;
 
 namespace VALMEBEX.IceLink.Dtls.BouncyCastle
 {
+    using ProtocolVersion = Org.BouncyCastle.Crypto.Tls.ProtocolVersion;
+
     /// <summary>
     /// Accepting side of a DTLS handshake over an in-memory datagram transport. Outgoing handshake
     /// records are buffered into flights; once the handshake completes, records go straight to the
@@ -19,9 +21,9 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
     internal class Server : DefaultTlsServer, IServer
     {
         private byte[] receiveBuffer;
-        private List<Message> HandshakeFlight = new List<Message>();
-        private UdpTransport Transport;
-        private ServerProtocol Protocol;
+        private List<DTLSMessage> HandshakeFlight = new List<DTLSMessage>();
+        private DTLSUdpTransport Transport;
+        private DTLSServerProtocol Protocol;
         private DtlsTransport Connection;
         private Object ConnectionLock;
         private Action1<DataBuffer> SendCallback;
@@ -31,17 +33,17 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         public int SelectedSrtpProtectionProfile { get; private set; }
         public bool Closed { get; private set; }
         public String RemoteFingerprintAlgorithm { get; private set; }
-        public DtlsCertificate Certificate { get; private set; }
+        public Certificate Certificate { get; private set; }
         public DtlsCipherSuite[] PreferredCipherSuites { get; private set; }
-        public DtlsProtocolVersion MinVersion { get; private set; }
-        public DtlsProtocolVersion MaxVersion { get; private set; }
+        public VALMEBEX.IceLink.ProtocolVersion MinVersion { get; private set; }
+        public VALMEBEX.IceLink.ProtocolVersion MaxVersion { get; private set; }
         public Action1<DataBuffer> OnKeyingMaterialAvailable { get; set; }
         public String RemoteFingerprint { get; private set; }
         public Action1<DataBuffer> OnDataDecrypted { get; set; }
         public Action1<Exception> OnError { get; set; }
         public Action1<byte[]> OnRemoteCertificate { get; private set; }
 
-        public Server(DtlsCertificate certificate, DtlsCipherSuite[] cipherSuites, DtlsProtocolVersion minVersion, DtlsProtocolVersion maxVersion, DtlsFingerprint remoteFingerprint,
+        public Server(Certificate certificate, DtlsCipherSuite[] cipherSuites, VALMEBEX.IceLink.ProtocolVersion minVersion, VALMEBEX.IceLink.ProtocolVersion maxVersion, DtlsFingerprint remoteFingerprint,
             int[] protectionProfiles, Action1<byte[]> onRemoteCertificate, Action1<DataBuffer> sendCallback)
         {
             Certificate = certificate;
@@ -59,7 +61,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             SendCallback = sendCallback;
             // The transport hands every record it writes to TransportCallback, so batching and
             // forwarding are decided there.
-            Transport = new UdpTransport(TransportCallback);
+            Transport = new DTLSUdpTransport(TransportCallback);
         }
 
         public Error Open()
@@ -67,7 +69,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             Error error;
             try
             {
-                Protocol = new ServerProtocol();
+                Protocol = new DTLSServerProtocol();
                 // Accept blocks until the handshake finishes or fails, pulling records that
                 // Receive pushes into Transport; Receive must run on another thread while this
                 // waits.
@@ -105,7 +107,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                 {
                     if (_log.IsDebugEnabled) _log.Debug(String.Format("Sending DTLS packet ({0} bytes).", packet.Length.ToString()));
 
-                    var messages = Message.ParseMultiple(DataBuffer.Wrap(packet));
+                    var messages = DTLSMessage.ParseMultiple(packet);
                     if (messages != null)
                     {
                         foreach (var message in messages)
@@ -120,8 +122,8 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                     if (HandshakeFlight.Count >= 1)
                     {
                         var last = HandshakeFlight[HandshakeFlight.Count - 1];
-                        if (last.ContentType == ContentType.Handshake && 
-                            (last.HandshakeType == HandshakeType.ServerHelloDone || last.HandshakeType == HandshakeType.HelloRequest || last.HandshakeType == HandshakeType.HelloVerifyRequest))
+                        if (last.ContentType == DTLSContentType.Handshake && 
+                            (last.HandshakeType == DTLSHandshakeType.ServerHelloDone || last.HandshakeType == DTLSHandshakeType.HelloRequest || last.HandshakeType == DTLSHandshakeType.HelloVerifyRequest))
                         {
                             SendHandshakeFlight();
                             return;
@@ -129,7 +131,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                         if (HandshakeFlight.Count >= 2)
                         {
                             var previous = HandshakeFlight[HandshakeFlight.Count - 2];
-                            if (previous.ContentType == ContentType.ChangeCipherSpec && last.ContentType == ContentType.Handshake)
+                            if (previous.ContentType == DTLSContentType.ChangeCipherSpec && last.ContentType == DTLSContentType.Handshake)
                             {
                                 SendHandshakeFlight();
                                 return;
@@ -148,10 +150,10 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             // The first message's buffer is reused and the rest are appended to it, so the
             // combined flight aliases HandshakeFlight[0].Raw.
-            DataBuffer combinedFlight = HandshakeFlight[0].Raw;
+            DataBuffer combinedFlight = DataBuffer.Wrap(HandshakeFlight[0].Raw);
             for (int i = 1; i < HandshakeFlight.Count; i++)
             {
-                combinedFlight.Append(HandshakeFlight[i].Raw);
+                combinedFlight.Append(DataBuffer.Wrap(HandshakeFlight[i].Raw));
             }
             // The list is cleared before the callback runs, so a reentrant send starts a new
             // flight.
@@ -174,7 +176,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                 // This lock serialises Push and the drain loop with the drain that runs in Open.
                 lock (ConnectionLock)
                 {
-                    if (Transport != null) Transport.Push(packet);
+                    if (Transport != null) Transport.Push(packet.ToArray());
                     ProcessReceived();
                 }
             }
@@ -191,11 +193,11 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
                 try
                 {
                     int length = 0;
-                    // The wait is 0 ms, so Receive returns -1 as soon as the queue is empty and
-                    // the loop ends without blocking.
+                    // The wait is 1 ms (Bouncy Castle 1.9 reads 0 as "no limit"), so Receive returns
+                    // -1 soon after the queue is empty and the loop ends.
                     while (length != -1)
                     {
-                        length = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 0);
+                        length = connection.Receive(receiveBuffer, 0, receiveBuffer.Length, 1);
                         if (length > 0)
                         {
                             OnDataDecrypted(DataBuffer.Wrap(receiveBuffer, 0, length));
@@ -246,7 +248,9 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             }
             if (Protocol != null)
             {
-                try { Protocol.Cancel(); }
+                // Bouncy Castle's server protocol has no Cancel; closing the transport below ends a
+                // running Accept.
+                try { }
                 catch (Exception) { }
                 finally { Protocol = null; }
             }
@@ -456,7 +460,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             get
             {
-                if (MaxVersion == DtlsProtocolVersion.Dtls10)
+                if (MaxVersion == VALMEBEX.IceLink.ProtocolVersion.Dtls10)
                 {
                     return ProtocolVersion.DTLSv10;
                 }
@@ -468,7 +472,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         {
             get
             {
-                if (MinVersion == DtlsProtocolVersion.Dtls12)
+                if (MinVersion == VALMEBEX.IceLink.ProtocolVersion.Dtls12)
                 {
                     return ProtocolVersion.DTLSv12;
                 }

@@ -11,6 +11,8 @@ using Org.BouncyCastle.Math;
 
 namespace VALMEBEX.IceLink.Dtls.BouncyCastle
 {
+    using CipherSuite = Org.BouncyCastle.Crypto.Tls.CipherSuite;
+
     internal class Utility
     {
         internal static SignatureAndHashAlgorithm GetSignatureAndHashAlgorithm(IList supportedSignatureAndHashAlgorithms, byte signatureAlgorithm)
@@ -33,7 +35,7 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
         /// 24-bit cert length, then the DER bytes. For a 500-byte certificate: 503, 500, then the
         /// bytes.
         /// </summary>
-        internal static global::Org.BouncyCastle.Crypto.Tls.Certificate GetCertificate(DtlsCertificate certificate)
+        internal static global::Org.BouncyCastle.Crypto.Tls.Certificate GetCertificate(Certificate certificate)
         {
             var buffer = certificate.GetBytes();
 
@@ -48,12 +50,12 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             }
         }
 
-        internal static AsymmetricKeyParameter GetRsaPrivateKey(DtlsCertificate certificate)
+        internal static AsymmetricKeyParameter GetRsaPrivateKey(Certificate certificate)
         {
             var asymmetricKey = certificate.Key;
             if (asymmetricKey.Type == VALMEBEX.IceLink.AsymmetricKeyType.Rsa)
             {
-                var rsaKey = (VALMEBEX.IceLink.RsaKey)asymmetricKey;
+                var rsaKey = (VALMEBEX.IceLink.RSAKey)asymmetricKey;
                 // The leading 1 makes each BigInteger read the bytes as a positive big-endian
                 // value.
                 return new RsaPrivateCrtKeyParameters(
@@ -69,9 +71,9 @@ namespace VALMEBEX.IceLink.Dtls.BouncyCastle
             return null;
         }
 
-        internal static AsymmetricKeyParameter GetEcdsaPrivateKey(DtlsCertificate certificate)
+        internal static AsymmetricKeyParameter GetEcdsaPrivateKey(Certificate certificate)
         {
-            var asymmetricKey = certificate.Key;
+            AsymmetricKey asymmetricKey = certificate.Key;
             if (asymmetricKey.Type == VALMEBEX.IceLink.AsymmetricKeyType.Ecdsa)
             {
                 return VALMEBEX.IceLink.BouncyCastle.EcdsaCrypto.GetPrivateKeyParameters((VALMEBEX.IceLink.EcdsaKey)asymmetricKey);

@@ -11,7 +11,7 @@ namespace VALMEBEX.IceLink.Stun.Turn
         /// <param name="transactionId"></param>
         /// <param name="success"></param>
         public ChannelBindResponse(DataBuffer transactionId, bool success)
-			: base(success ? MessageType.Success : MessageType.Failure, transactionId)
+			: base(success ? MessageType.SuccessResponse : MessageType.ErrorResponse, transactionId)
         {
         }
     }

@@ -1,0 +1,11 @@
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// The asymmetric key algorithms.
+    /// </summary>
+    public enum AsymmetricKeyType
+    {
+        Rsa = 1,
+        Ecdsa = 2,
+    }
+}

@@ -1,0 +1,32 @@
+namespace VALMEBEX.IceLink
+{
+    /// <summary>
+    /// A datagram transport: sends buffers and raises OnReceive for the buffers that arrive
+    /// (the ICE, DTLS and virtual transports derive from it).
+    /// </summary>
+    public abstract class Transport
+    {
+        /// <summary>
+        /// Whether the transport is closed.
+        /// </summary>
+        public abstract bool IsClosed { get; }
+
+        /// <summary>
+        /// Raised for each buffer that arrives.
+        /// </summary>
+        public abstract event Action1<DataBuffer> OnReceive;
+
+        /// <summary>
+        /// Sends a buffer.
+        /// </summary>
+        public abstract void Send(DataBuffer buffer);
+
+        /// <summary>
+        /// The round-trip time in milliseconds, or -1 where the transport does not measure it.
+        /// </summary>
+        public virtual int RoundTripTime
+        {
+            get { return -1; }
+        }
+    }
+}
