@@ -62,6 +62,11 @@ namespace VALMEBEX.IceLink
             this.Value = value;
         }
 
+        public ASN1BitString(byte[] valueBytes)
+        {
+            this.ValueBytes = valueBytes;
+        }
+
         public static ASN1BitString FromValueBytes(byte[] valueBytes)
         {
             return new ASN1BitString()

@@ -41,6 +41,14 @@ namespace VALMEBEX.IceLink
             this.Value = value;
         }
 
+        /// <summary>
+        /// Wraps a value in a context-specific tag.
+        /// </summary>
+        public static ASN1Explicit<T> Wrap(int tag, T value)
+        {
+            return new ASN1Explicit<T>(tag, ASN1Class.ContextSpecific, value);
+        }
+
         #endregion
 
         #region Serialization

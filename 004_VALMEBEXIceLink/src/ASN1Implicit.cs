@@ -21,6 +21,14 @@ namespace VALMEBEX.IceLink
 			Value = value;
 		}
 
+		/// <summary>
+		/// Gives a value a context-specific tag in place of its own.
+		/// </summary>
+		public static ASN1Implicit<T> Wrap(int tag, T value)
+		{
+			return new ASN1Implicit<T>(tag, ASN1Class.ContextSpecific, value);
+		}
+
 		public int Tag
 		{
 			get;

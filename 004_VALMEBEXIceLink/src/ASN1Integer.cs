@@ -22,6 +22,12 @@ namespace VALMEBEX.IceLink
 			Value = value;
 		}
 
+		public ASN1Integer(long value)
+			: this()
+		{
+			LongValue = value;
+		}
+
 		private byte[] _Value;
 		public byte[] Value
 		{

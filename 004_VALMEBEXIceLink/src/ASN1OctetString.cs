@@ -22,6 +22,12 @@ namespace VALMEBEX.IceLink
 			Value = value;
 		}
 
+		public ASN1OctetString(byte[] valueBytes)
+			: base()
+		{
+			ValueBytes = valueBytes;
+		}
+
 		private string _Value;
 		public string Value
 		{

@@ -15,7 +15,7 @@ namespace VALMEBEX.IceLink
 		{
 		}
 
-		public ASN1Sequence(ASN1Any[] values)
+		public ASN1Sequence(params ASN1Any[] values)
 			: base()
 		{
 			Values = values;

@@ -70,5 +70,15 @@ namespace VALMEBEX.IceLink
 		{
 			return new ASN1Unknown(tag, klass, isConstructed, isIndefinite, contents);
 		}
+
+		/// <summary>
+		/// Opens an explicitly tagged element: gives its tag and parses the value it holds.
+		/// </summary>
+		public static ASN1Any Unwrap(ASN1Any any, out int tag)
+		{
+			var u = (ASN1Unknown)any;
+			tag = u.Tag;
+			return ParseBytes(u.Value);
+		}
 	}
 }

@@ -40,7 +40,7 @@ namespace VALMEBEX.IceLink.X501 {
             // AttributeValue holds the encoded value element, not text, and is parsed again on
             // every call; the result is null when parsing yields nothing or the element is not one
             // of the four string types.
-            Asn1.Any any = Asn1.Any.ParseBytes(AttributeValue);
+            ASN1Any any = ASN1Any.ParseBytes(AttributeValue);
             if (any != null) {
                 return DirectoryString.FromAsn1(any);
             }
@@ -61,12 +61,12 @@ namespace VALMEBEX.IceLink.X501 {
         /// <summary>
         /// Converts the attribute to ASN.1.
         /// </summary>
-        public Asn1.Sequence ToAsn1() {
+        public ASN1Sequence ToAsn1() {
             // The stored encoding is parsed back into an element, so the value round-trips
             // whatever its ASN.1 type.
-            return new Asn1.Sequence(new Asn1.Any[] {
-                new Asn1.ObjectIdentifier(AttributeType),
-                Asn1.Any.ParseBytes(AttributeValue)
+            return new ASN1Sequence(new ASN1Any[] {
+                new ASN1ObjectIdentifier(AttributeType),
+                ASN1Any.ParseBytes(AttributeValue)
             });
         }
 
@@ -75,14 +75,14 @@ namespace VALMEBEX.IceLink.X501 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static Attribute FromAsn1(Asn1.Any any) {
-            Asn1.Sequence a = any as Asn1.Sequence;
+        public static Attribute FromAsn1(ASN1Any any) {
+            ASN1Sequence a = any as ASN1Sequence;
             if (a == null) { return null; }
             // Extra elements are ignored; the cast throws if the first element is not an
             // ObjectIdentifier. GetBytes keeps the value's raw encoding.
             if (a.Values.Length < 2) { return null; }
             return new Attribute() {
-                AttributeType = ((Asn1.ObjectIdentifier)a.Values[0]).Values,
+                AttributeType = ((ASN1ObjectIdentifier)a.Values[0]).Values,
                 AttributeValue = a.Values[1].GetBytes()
             };
         }

@@ -115,7 +115,7 @@ namespace VALMEBEX.IceLink.X501 {
         public static bool AreEqual(long[] type1, long[] type2) {
             // Compares by value. Reference equality would always fail, because every getter above
             // allocates a new array.
-            return Asn1.ObjectIdentifier.AreEqual(type1, type2);
+            return ASN1ObjectIdentifier.AreEqual(type1, type2);
         }
 
     }

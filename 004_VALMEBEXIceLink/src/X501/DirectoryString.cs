@@ -29,31 +29,31 @@ namespace VALMEBEX.IceLink.X501 {
         /// <summary>
         /// Converts the directory string to ASN.1 UTF-8.
         /// </summary>
-        public Asn1.Any ToAsn1Utf8() {
-            return new Asn1.Utf8String(Value);
+        public ASN1Any ToAsn1Utf8() {
+            return new ASN1Utf8String(Value);
         }
 
         /// <summary>
         /// Converts the directory string to ASN.1 Printable.
         /// </summary>
-        public Asn1.Any ToAsn1Printable() {
+        public ASN1Any ToAsn1Printable() {
             // Under ASN.1, PrintableString allows only a restricted character set.
-            return new Asn1.PrintableString(Value);
+            return new ASN1PrintableString(Value);
         }
 
         /// <summary>
         /// Converts the directory string to ASN.1 BMP.
         /// </summary>
-        public Asn1.Any ToAsn1Bmp() {
+        public ASN1Any ToAsn1Bmp() {
             // BMPString uses two bytes per character, and UniversalString uses four.
-            return new Asn1.BmpString(Value);
+            return new ASN1BmpString(Value);
         }
 
         /// <summary>
         /// Converts the directory string to ASN.1 Universal.
         /// </summary>
-        public Asn1.Any ToAsn1Universal() {
-            return new Asn1.UniversalString(Value);
+        public ASN1Any ToAsn1Universal() {
+            return new ASN1UniversalString(Value);
         }
 
         /// <summary>
@@ -61,22 +61,22 @@ namespace VALMEBEX.IceLink.X501 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static DirectoryString FromAsn1(Asn1.Any any) {
+        public static DirectoryString FromAsn1(ASN1Any any) {
             // The types are tried in order and the first match wins; any other element type gives
             // null.
-            Asn1.Utf8String utf8 = any as Asn1.Utf8String;
+            ASN1Utf8String utf8 = any as ASN1Utf8String;
             if (utf8 != null) {
                 return new DirectoryString(utf8.Value);
             }
-            Asn1.PrintableString print = any as Asn1.PrintableString;
+            ASN1PrintableString print = any as ASN1PrintableString;
             if (print != null) {
                 return new DirectoryString(print.Value);
             }
-            Asn1.BmpString bmp = any as Asn1.BmpString;
+            ASN1BmpString bmp = any as ASN1BmpString;
             if (bmp != null) {
                 return new DirectoryString(bmp.Value);
             }
-            Asn1.UniversalString uni = any as Asn1.UniversalString;
+            ASN1UniversalString uni = any as ASN1UniversalString;
             if (uni != null) {
                 return new DirectoryString(uni.Value);
             }

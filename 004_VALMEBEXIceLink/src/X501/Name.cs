@@ -46,14 +46,14 @@ namespace VALMEBEX.IceLink.X501 {
         /// <summary>
         /// Converts the X.501 attribute to ASN.1.
         /// </summary>
-        public Asn1.Any ToAsn1() {
-            List<Asn1.Any> sequence = new List<Asn1.Any>();
+        public ASN1Any ToAsn1() {
+            List<ASN1Any> sequence = new List<ASN1Any>();
             // Unlike GetAttribute, this requires RdnSequence to be non-null.
             for (int a = 0; a < RdnSequence.Length; a++) {
                 sequence.Add(RdnSequence[a].ToAsn1());
             }
             // RDNs are written in array order.
-            return new Asn1.Sequence(sequence.ToArray());
+            return new ASN1Sequence(sequence.ToArray());
         }
 
         /// <summary>
@@ -61,10 +61,10 @@ namespace VALMEBEX.IceLink.X501 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static Name FromAsn1(Asn1.Any any) {
+        public static Name FromAsn1(ASN1Any any) {
             // A non-Sequence gives null. An empty sequence gives a Name with an empty, non-null
             // RdnSequence.
-            Asn1.Sequence seq = any as Asn1.Sequence;
+            ASN1Sequence seq = any as ASN1Sequence;
             if (seq != null) {
                 Name output = new Name();
                 List<RelativeDistinguishedName> rdnSequence = new List<RelativeDistinguishedName>();

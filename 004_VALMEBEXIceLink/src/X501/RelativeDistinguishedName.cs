@@ -45,14 +45,14 @@ namespace VALMEBEX.IceLink.X501 {
         /// <summary>
         /// Converts the X.501 attribute to ASN.1.
         /// </summary>
-        public Asn1.Set ToAsn1() {
-            List<Asn1.Any> sequence = new List<Asn1.Any>();
+        public ASN1Set ToAsn1() {
+            List<ASN1Any> sequence = new List<ASN1Any>();
             // Attributes must be non-null here, unlike in GetAttribute.
             for (int a = 0; a < Attributes.Length; a++) {
                 sequence.Add(Attributes[a].ToAsn1());
             }
             // Elements are handed to the SET in array order.
-            return new Asn1.Set(sequence.ToArray());
+            return new ASN1Set(sequence.ToArray());
         }
 
         /// <summary>
@@ -60,8 +60,8 @@ namespace VALMEBEX.IceLink.X501 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static RelativeDistinguishedName FromAsn1(Asn1.Any any) {
-            Asn1.Set set = any as Asn1.Set;
+        public static RelativeDistinguishedName FromAsn1(ASN1Any any) {
+            ASN1Set set = any as ASN1Set;
             // A non-Set gives null. An empty set gives an empty, non-null Attributes array.
             if (set == null) { return null; }
             RelativeDistinguishedName output = new RelativeDistinguishedName();

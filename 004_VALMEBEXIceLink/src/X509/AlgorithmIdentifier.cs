@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using Null = VALMEBEX.IceLink.ASN1Null;
+using ObjectIdentifier = VALMEBEX.IceLink.ASN1ObjectIdentifier;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -231,7 +234,7 @@ namespace VALMEBEX.IceLink.X509
         /// </summary>
         public Sequence ToAsn1()
         {
-            var valueList = new List<Asn1.Any>();
+            var valueList = new List<ASN1Any>();
             valueList.Add(new ObjectIdentifier(Algorithm));
             // Absent parameters are left out of the sequence entirely rather than written as NULL.
             if (Parameters != null)
@@ -245,7 +248,7 @@ namespace VALMEBEX.IceLink.X509
         /// Converts an ASN.1 value to a value.
         /// </summary>
         /// <param name="any">The ASN.1 value.</param>
-        public static AlgorithmIdentifier FromAsn1(Asn1.Any any)
+        public static AlgorithmIdentifier FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

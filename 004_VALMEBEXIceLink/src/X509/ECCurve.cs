@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using BitString = VALMEBEX.IceLink.ASN1BitString;
+using OctetString = VALMEBEX.IceLink.ASN1OctetString;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -16,9 +18,9 @@ namespace VALMEBEX.IceLink.X509
         
         public byte[] Seed { get; set; }
 
-        public VALMEBEX.IceLink.Asn1.Any ToAsn1()
+        public VALMEBEX.IceLink.ASN1Any ToAsn1()
         {
-            var valueList = new List<Asn1.Any>();
+            var valueList = new List<ASN1Any>();
             valueList.Add(new OctetString(A));
             valueList.Add(new OctetString(B));
             // The seed is written only when set, so a null Seed yields a two-element sequence.
@@ -29,7 +31,7 @@ namespace VALMEBEX.IceLink.X509
             return new Sequence(valueList.ToArray());
         }
 
-        public static ECCurve FromAsn1(Asn1.Any any)
+        public static ECCurve FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

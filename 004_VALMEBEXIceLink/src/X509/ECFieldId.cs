@@ -1,6 +1,8 @@
 using System.Collections.Generic ;
 
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using ObjectIdentifier = VALMEBEX.IceLink.ASN1ObjectIdentifier;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -18,9 +20,9 @@ namespace VALMEBEX.IceLink.X509
 			set;
 		}
 
-		public VALMEBEX.IceLink.Asn1.Any ToAsn1()
+		public VALMEBEX.IceLink.ASN1Any ToAsn1()
 		{
-			var any = new List<VALMEBEX.IceLink.Asn1.Any>();
+			var any = new List<VALMEBEX.IceLink.ASN1Any>();
 			any.Add(new ObjectIdentifier(FieldType));
 			// Only the field type identifier is encoded; Parameters is not written out.
 			return new Sequence(any.ToArray());

@@ -1,5 +1,5 @@
 using System;
-using VALMEBEX.IceLink.Asn1;
+using ObjectIdentifier = VALMEBEX.IceLink.ASN1ObjectIdentifier;
 
 namespace VALMEBEX.IceLink.X509
 {

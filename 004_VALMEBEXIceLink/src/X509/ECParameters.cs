@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using Integer = VALMEBEX.IceLink.ASN1Integer;
+using Null = VALMEBEX.IceLink.ASN1Null;
+using ObjectIdentifier = VALMEBEX.IceLink.ASN1ObjectIdentifier;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -71,7 +75,7 @@ namespace VALMEBEX.IceLink.X509
             return new Null();
         }
 
-        public static ECParameters FromAsn1(Asn1.Any any)
+        public static ECParameters FromAsn1(ASN1Any any)
         {
             var objId = any as ObjectIdentifier;
             if (objId != null)

@@ -1,4 +1,4 @@
-using VALMEBEX.IceLink.Asn1;
+using OctetString = VALMEBEX.IceLink.ASN1OctetString;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -42,7 +42,7 @@ namespace VALMEBEX.IceLink.X509
             return new OctetString(Compress());
         }
 
-        public static ECPoint FromAsn1(Asn1.Any any)
+        public static ECPoint FromAsn1(ASN1Any any)
         {
             var octetString = any as OctetString;
             if (octetString == null) return null;

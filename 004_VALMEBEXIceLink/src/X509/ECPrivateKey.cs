@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using BitString = VALMEBEX.IceLink.ASN1BitString;
+using Integer = VALMEBEX.IceLink.ASN1Integer;
+using OctetString = VALMEBEX.IceLink.ASN1OctetString;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
+using Unknown = VALMEBEX.IceLink.ASN1Unknown;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -40,18 +45,18 @@ namespace VALMEBEX.IceLink.X509
             valueList.Add(new OctetString(PrivateKey));
             if (Parameters != null)
             {
-                valueList.Add(Explicit<Any>.Wrap(0, Parameters.ToAsn1()));
+                valueList.Add(ASN1Explicit<Any>.Wrap(0, Parameters.ToAsn1()));
             }
             if (PublicKey != null)
             {
                 // The public key is written with the 0x04 prefix from ECPoint, inside a bit string
                 // under tag 1.
-                valueList.Add(Explicit<BitString>.Wrap(1, new BitString(new ECPoint(PublicKey).ToAsn1().ValueBytes)));
+                valueList.Add(ASN1Explicit<BitString>.Wrap(1, new BitString(new ECPoint(PublicKey).ToAsn1().ValueBytes)));
             }
             return new Sequence(valueList.ToArray());
         }
 
-        public static ECPrivateKey FromAsn1(Asn1.Any any)
+        public static ECPrivateKey FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

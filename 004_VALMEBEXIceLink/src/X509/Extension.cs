@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using ObjectIdentifier = VALMEBEX.IceLink.ASN1ObjectIdentifier;
+using OctetString = VALMEBEX.IceLink.ASN1OctetString;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -43,13 +46,13 @@ namespace VALMEBEX.IceLink.X509
             // elements.
             if (Critical)
             {
-                valueList.Add(new VALMEBEX.IceLink.Asn1.Boolean(Critical));
+                valueList.Add(new VALMEBEX.IceLink.ASN1Boolean(Critical));
             }
             valueList.Add(new OctetString(ExtensionValue));
             return new Sequence(valueList.ToArray());
         }
 
-        public static Extension FromAsn1(Asn1.Any any)
+        public static Extension FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;
@@ -66,7 +69,7 @@ namespace VALMEBEX.IceLink.X509
                 // Three or more elements are read as identifier, critical flag and value; anything
                 // after the third is ignored.
                 result.ExtensionId = (seq.Values[0] as ObjectIdentifier).Values;
-                result.Critical = (seq.Values[1] as VALMEBEX.IceLink.Asn1.Boolean).Value;
+                result.Critical = (seq.Values[1] as VALMEBEX.IceLink.ASN1Boolean).Value;
                 result.ExtensionValue = (seq.Values[2] as OctetString).ValueBytes;
             }
             return result;

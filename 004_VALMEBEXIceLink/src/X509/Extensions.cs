@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -32,7 +33,7 @@ namespace VALMEBEX.IceLink.X509
             return new Sequence(valueList.ToArray());
         }
 
-        public static Extensions FromAsn1(Asn1.Any any)
+        public static Extensions FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using Integer = VALMEBEX.IceLink.ASN1Integer;
+using OctetString = VALMEBEX.IceLink.ASN1OctetString;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -41,7 +44,7 @@ namespace VALMEBEX.IceLink.X509
             if (seq.Values.Length < 3) return null;
             var result = new PrivateKeyInfo();
             int i = 0;
-            result.Version = (int)((VALMEBEX.IceLink.Asn1.Integer)seq.Values[i++]).LongValue;
+            result.Version = (int)((VALMEBEX.IceLink.ASN1Integer)seq.Values[i++]).LongValue;
             result.PrivateKeyAlgorithm = AlgorithmIdentifier.FromAsn1(seq.Values[i++]);
             result.PrivateKey = (seq.Values[i++] as OctetString).ValueBytes;
             return result;

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using BitString = VALMEBEX.IceLink.ASN1BitString;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -21,7 +23,7 @@ namespace VALMEBEX.IceLink.X509
             return new Sequence(valueList.ToArray());
         }
 
-        public static PublicKeyInfo FromAsn1(Asn1.Any any)
+        public static PublicKeyInfo FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

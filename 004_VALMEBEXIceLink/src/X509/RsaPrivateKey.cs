@@ -1,5 +1,7 @@
 using System;
-using VALMEBEX.IceLink.Asn1;
+using Any = VALMEBEX.IceLink.ASN1Any;
+using Integer = VALMEBEX.IceLink.ASN1Integer;
+using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 
 namespace VALMEBEX.IceLink.X509
 {
@@ -134,7 +136,7 @@ namespace VALMEBEX.IceLink.X509
                                             new Integer(_Coefficient) });
         }
 
-        public static RsaPrivateKey FromAsn1(Asn1.Any any)
+        public static RsaPrivateKey FromAsn1(ASN1Any any)
         {
             var seq = any as Sequence;
             if (seq == null) return null;

@@ -81,12 +81,12 @@ namespace VALMEBEX.IceLink.X509 {
         /// <summary>
         /// Converts the RSA public key to ASN.1. Appropriate output can be used in a PKCS#10 certificate signing request.
         /// </summary>
-        public Asn1.Sequence ToAsn1() {
+        public ASN1Sequence ToAsn1() {
             // Writes the padded field rather than the trimmed Modulus getter, so the leading zero
             // stays in the INTEGER.
-            return new Asn1.Sequence(
-                new Asn1.Integer(_Modulus),
-                new Asn1.Integer(_Exponent)
+            return new ASN1Sequence(
+                new ASN1Integer(_Modulus),
+                new ASN1Integer(_Exponent)
             );
         }
 
@@ -95,15 +95,15 @@ namespace VALMEBEX.IceLink.X509 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static RsaPublicKey FromAsn1(Asn1.Any any) {
-            Asn1.Sequence a = any as Asn1.Sequence;
+        public static RsaPublicKey FromAsn1(ASN1Any any) {
+            ASN1Sequence a = any as ASN1Sequence;
             if (a == null) { return null; }
             // Exactly two elements are required; the casts below throw if either element is not an
             // Integer.
             if (a.Values.Length != 2) { return null; }
             return new RsaPublicKey() {
-                Modulus = ((Asn1.Integer)a.Values[0]).Value,
-                Exponent = ((Asn1.Integer)a.Values[1]).Value
+                Modulus = ((ASN1Integer)a.Values[0]).Value,
+                Exponent = ((ASN1Integer)a.Values[1]).Value
             };
         }
 

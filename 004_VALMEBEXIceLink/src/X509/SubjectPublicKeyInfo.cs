@@ -16,12 +16,12 @@ namespace VALMEBEX.IceLink.X509 {
         /// <summary>
         /// Converts the subject public key info to ASN.1.
         /// </summary>
-        public Asn1.Sequence ToAsn1() {
+        public ASN1Sequence ToAsn1() {
             // Algorithm must be set, or this throws; the key bytes are always written as a BIT
             // STRING.
-            return new Asn1.Sequence(
+            return new ASN1Sequence(
                 Algorithm.ToAsn1(),
-                new Asn1.BitString(SubjectPublicKey)
+                new ASN1BitString(SubjectPublicKey)
             );
         }
 
@@ -30,15 +30,15 @@ namespace VALMEBEX.IceLink.X509 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static SubjectPublicKeyInfo FromAsn1(Asn1.Any any) {
-            Asn1.Sequence a = any as Asn1.Sequence;
+        public static SubjectPublicKeyInfo FromAsn1(ASN1Any any) {
+            ASN1Sequence a = any as ASN1Sequence;
             if (a == null) { return null; }
             // Extra elements are ignored; the cast throws if the second element is not a
             // BitString.
             if (a.Values.Length < 2) { return null; }
             return new SubjectPublicKeyInfo() {
                 Algorithm = AlgorithmIdentifier.FromAsn1(a.Values[0]),
-                SubjectPublicKey = ((Asn1.BitString)a.Values[1]).ValueBytes
+                SubjectPublicKey = ((ASN1BitString)a.Values[1]).ValueBytes
             };
         }
 

@@ -88,12 +88,12 @@ namespace VALMEBEX.IceLink.X509 {
         /// <summary>
         /// Gets the original ASN.1 structure.
         /// </summary>
-        public Asn1.Any SourceAsn { get; private set; }
+        public ASN1Any SourceAsn { get; private set; }
 
         /// <summary>
         /// Converts the TBS certificate to ASN.1.
         /// </summary>
-        public Asn1.Sequence ToAsn1() {
+        public ASN1Sequence ToAsn1() {
             // The version checks are skipped for input that had no version element, so such a
             // certificate re-encodes without one.
             if (!MissingVersion) {
@@ -117,16 +117,16 @@ namespace VALMEBEX.IceLink.X509 {
 
             // Elements are added in the fixed field order of the signed body; reordering the Add
             // calls changes the encoding.
-            List<Asn1.Any> asns = new List<Asn1.Any>();
+            List<ASN1Any> asns = new List<ASN1Any>();
 
             // Must go in explicitly tagged zero position.
             if (!MissingVersion) {
-                asns.Add(Asn1.Explicit<Asn1.Integer>.Wrap(0,
-                    new Asn1.Integer(Version)
+                asns.Add(ASN1Explicit<ASN1Integer>.Wrap(0,
+                    new ASN1Integer(Version)
                 ));
             }
 
-            asns.Add(new Asn1.Integer(SerialNumber));
+            asns.Add(new ASN1Integer(SerialNumber));
             asns.Add(SignatureAlgorithm.ToAsn1());
             asns.Add(Issuer.ToAsn1());
             asns.Add(Validity.ToAsn1());
@@ -135,20 +135,20 @@ namespace VALMEBEX.IceLink.X509 {
 
             // First of the last three fields (can only have one)
             if (IssuerUniqueId != null) {
-                asns.Add(Asn1.Implicit<Asn1.BitString>.Wrap(1, 
-                    new Asn1.BitString(IssuerUniqueId)
+                asns.Add(ASN1Implicit<ASN1BitString>.Wrap(1, 
+                    new ASN1BitString(IssuerUniqueId)
                 ));
             } else if (SubjectUniqueId != null) {
-                asns.Add(Asn1.Implicit<Asn1.BitString>.Wrap(2, 
-                    new Asn1.BitString(SubjectUniqueId)
+                asns.Add(ASN1Implicit<ASN1BitString>.Wrap(2, 
+                    new ASN1BitString(SubjectUniqueId)
                 ));
             } else if (Extensions != null) {
-                asns.Add(Asn1.Explicit<Asn1.Sequence>.Wrap(3,
+                asns.Add(ASN1Explicit<ASN1Sequence>.Wrap(3,
                     Extensions.ToAsn1()
                 ));
             }
 
-            return new Asn1.Sequence(asns.ToArray());
+            return new ASN1Sequence(asns.ToArray());
         }
 
         /// <summary>
@@ -156,8 +156,8 @@ namespace VALMEBEX.IceLink.X509 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static TbsCertificate FromAsn1(Asn1.Any any) {
-            Asn1.Sequence a = any as Asn1.Sequence;
+        public static TbsCertificate FromAsn1(ASN1Any any) {
+            ASN1Sequence a = any as ASN1Sequence;
             if (a == null) { return null; }
             // Six is the field count when the version element is absent.
             if (a.Values.Length < 6) { return null; }
@@ -168,16 +168,16 @@ namespace VALMEBEX.IceLink.X509 {
             // The version is taken to be present only when a tagged (Unknown) element is followed
             // by the Integer serial number; otherwise Version keeps its default of 0, which equals
             // Version1.
-            if (a.Values[0] is Asn1.Unknown && a.Values[1] is Asn1.Integer) {
+            if (a.Values[0] is ASN1Unknown && a.Values[1] is ASN1Integer) {
                 int parsedTag = -1;
                 // pos++ moves past the version, so the fields below start reading at index 1.
-                Asn1.Any unwrapped = Asn1.Unknown.Unwrap(a.Values[pos++], out parsedTag);
-                output.Version = (int)((Asn1.Integer)unwrapped).LongValue;
+                ASN1Any unwrapped = ASN1Unknown.Unwrap(a.Values[pos++], out parsedTag);
+                output.Version = (int)((ASN1Integer)unwrapped).LongValue;
             }
             else {
                 output.MissingVersion = true;
             }
-            output.SerialNumber = ((Asn1.Integer)a.Values[pos++]).Value;
+            output.SerialNumber = ((ASN1Integer)a.Values[pos++]).Value;
             output.SignatureAlgorithm = AlgorithmIdentifier.FromAsn1(a.Values[pos++]);
             output.Issuer = X501.Name.FromAsn1(a.Values[pos++]);
             output.Validity = Validity.FromAsn1(a.Values[pos++]);
@@ -187,12 +187,12 @@ namespace VALMEBEX.IceLink.X509 {
             // Additional fields
             while (a.Values.Length > pos) {
                 int parsedTag = -1;
-                Asn1.Any unwrapped = Asn1.Unknown.Unwrap(a.Values[pos++], out parsedTag);
+                ASN1Any unwrapped = ASN1Unknown.Unwrap(a.Values[pos++], out parsedTag);
 
                 if (parsedTag == 1) {
-                    output.IssuerUniqueId = ((Asn1.BitString)unwrapped).ValueBytes;
+                    output.IssuerUniqueId = ((ASN1BitString)unwrapped).ValueBytes;
                 } else if (parsedTag == 2) {
-                    output.SubjectUniqueId = ((Asn1.BitString)unwrapped).ValueBytes;
+                    output.SubjectUniqueId = ((ASN1BitString)unwrapped).ValueBytes;
                 } else if (parsedTag == 3) {
                     output.Extensions = Extensions.FromAsn1(unwrapped);
                 }

@@ -38,13 +38,13 @@ namespace VALMEBEX.IceLink.X509 {
         /// <summary>
         /// Converts the time to ASN.1.
         /// </summary>
-        public Asn1.Any ToAsn1() {
+        public ASN1Any ToAsn1() {
             // Type alone selects the encoding; Value is passed on without any conversion here.
             if (Type == TimeType.Utc) {
-                return new Asn1.UtcTime(Value);
+                return new ASN1UtcTime(Value);
             }
             else if (Type == TimeType.Generalized) {
-                return new Asn1.GeneralizedTime(Value);
+                return new ASN1GeneralizedTime(Value);
             }
             // Any other Type gives null.
             return null;
@@ -55,14 +55,14 @@ namespace VALMEBEX.IceLink.X509 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static Time FromAsn1(Asn1.Any any) {
+        public static Time FromAsn1(ASN1Any any) {
             // Records which form was read, so ToAsn1 writes the same form back; any other element
             // type gives null.
-            Asn1.UtcTime ut = any as Asn1.UtcTime;
+            ASN1UtcTime ut = any as ASN1UtcTime;
             if (ut != null) {
                 return new Time(ut.Value, TimeType.Utc);
             }
-            Asn1.GeneralizedTime gt = any as Asn1.GeneralizedTime;
+            ASN1GeneralizedTime gt = any as ASN1GeneralizedTime;
             if (gt != null) {
                 return new Time(gt.Value, TimeType.Generalized);
             }

@@ -34,9 +34,9 @@ namespace VALMEBEX.IceLink.X509 {
         /// <summary>
         /// Converts the time period to ASN.1.
         /// </summary>
-        public Asn1.Sequence ToAsn1() {
+        public ASN1Sequence ToAsn1() {
             // Both times must be set, or this throws; the start is always written before the end.
-            return new Asn1.Sequence(
+            return new ASN1Sequence(
                 NotBefore.ToAsn1(),
                 NotAfter.ToAsn1()
             );
@@ -47,8 +47,8 @@ namespace VALMEBEX.IceLink.X509 {
         /// </summary>
         /// <param name="any">The ASN.1 structure.</param>
         /// <returns></returns>
-        public static Validity FromAsn1(Asn1.Any any) {
-            Asn1.Sequence a = any as Asn1.Sequence;
+        public static Validity FromAsn1(ASN1Any any) {
+            ASN1Sequence a = any as ASN1Sequence;
             if (a == null) { return null; }
             // Fewer than two elements gives null; extra elements are ignored. Either time is null
             // when its element is neither UtcTime nor GeneralizedTime.
