@@ -114,11 +114,22 @@ namespace VALMEBEX
                 {
                     try
                     {
-                        using (Stream requestStream = request.EndGetRequestStream(asyncResult))
+                        // Written asynchronously too: a blocking Write on this pool thread waits for
+                        // Mono's own pool work, so a burst of requests starves the pool.
+                        Stream requestStream = request.EndGetRequestStream(asyncResult);
+                        requestStream.BeginWrite(content, 0, content.Length, (writeResult) =>
                         {
-                            requestStream.Write(content, 0, content.Length);
-                        }
-                        request.BeginGetResponse(ResponseCallback, new object[] { state, binary });
+                            try
+                            {
+                                requestStream.EndWrite(writeResult);
+                                requestStream.Close();
+                                request.BeginGetResponse(ResponseCallback, new object[] { state, binary });
+                            }
+                            catch (Exception ex)
+                            {
+                                Finish(state, null, ex);
+                            }
+                        }, null);
                     }
                     catch (Exception ex)
                     {
@@ -136,23 +147,39 @@ namespace VALMEBEX
         {
             object[] asyncState = (object[])asyncResult.AsyncState;
             HttpWebRequestTransferState state = (HttpWebRequestTransferState)asyncState[0];
-            HttpResponseArgs responseArgs = null;
-            Exception exception = null;
+            HttpWebResponse response = null;
             try
             {
-                using (HttpWebResponse response = (HttpWebResponse)state.Request.EndGetResponse(asyncResult))
+                response = (HttpWebResponse)state.Request.EndGetResponse(asyncResult);
+                MemoryStream content = new MemoryStream();
+                // Read asynchronously, for the same reason that the request body is written so.
+                response.GetResponseStream().CopyToAsync(content).ContinueWith((copy) =>
                 {
-                    using (Stream responseStream = response.GetResponseStream())
+                    HttpResponseArgs responseArgs = null;
+                    Exception exception = (copy.Exception == null) ? null : copy.Exception.InnerException;
+                    try
                     {
-                        responseArgs = CreateResponseArgs(state.RequestArgs, response, ReadAll(responseStream), (bool)asyncState[1]);
+                        if (exception == null)
+                        {
+                            responseArgs = CreateResponseArgs(state.RequestArgs, response, content.ToArray(), (bool)asyncState[1]);
+                        }
                     }
-                }
+                    catch (Exception ex)
+                    {
+                        exception = ex;
+                    }
+                    response.Close();
+                    Finish(state, responseArgs, exception);
+                }, System.Threading.Tasks.TaskScheduler.Default);
             }
             catch (Exception ex)
             {
-                exception = ex;
+                if (response != null)
+                {
+                    response.Close();
+                }
+                Finish(state, null, ex);
             }
-            Finish(state, responseArgs, exception);
         }
 
         private void RequestTimeout(object timerState)

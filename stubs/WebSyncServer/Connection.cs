@@ -30,6 +30,8 @@ namespace WebSyncServer
         {
             try
             {
+                // Without it, a reply written as head then body waits out the peer's delayed ACK (about 40 ms).
+                Tcp.NoDelay = true;
                 Out = Tcp.GetStream();
                 In = new BufferedStream(Out);
                 while (HandleRequest()) { }

@@ -295,7 +295,8 @@ namespace WebSyncServer
         /// <summary>A reply starts with the request's channel, id, client and extensions (less the session fields).</summary>
         private static JsonObject Base(JsonObject m)
         {
-            var reply = new JsonObject { { "channel", Str(m, "channel") } };
+            // A request with no channel gets a reply with none (System.Json would write null as "").
+            var reply = Str(m, "channel") == null ? new JsonObject() : new JsonObject { { "channel", Str(m, "channel") } };
             if (m.ContainsKey("id")) reply["id"] = m["id"];
             if (Str(m, "clientId") != null) reply["clientId"] = m["clientId"];
             reply["ext"] = CleanExt(m);

@@ -106,6 +106,26 @@ namespace VALMEBEX.Tests.Net
 		}
 
 		[Fact]
+		public void BurstOfAsyncPostsAllAnswered()
+		{
+			// Each async POST writes its body without blocking a pool thread, or a burst starves
+			// the pool that Mono's own request work runs on, and the requests time out.
+			HttpTransfer transfer = HttpTransferFactory.GetHttpTransfer();
+			int answered = 0, failed = 0;
+			ManualResetEvent done = new ManualResetEvent(false);
+			for (int i = 0; i < 200; i++)
+			{
+				transfer.SendAsync(new HttpRequestArgs { Url = Url, TextContent = "x", Timeout = 4000 }, (e) =>
+				{
+					if (e.Exception != null) Interlocked.Increment(ref failed);
+					if (Interlocked.Increment(ref answered) == 200) done.Set();
+				});
+			}
+			Assert.True(done.WaitOne(8000));
+			Assert.Equal(0, failed);
+		}
+
+		[Fact]
 		public void TimeoutAndRefusalEndInFailure()
 		{
 			HttpTransfer transfer = HttpTransferFactory.GetHttpTransfer();
