@@ -1,6 +1,4 @@
 using System;
-using System.Collections;
-using System.IO;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -148,51 +146,19 @@ namespace VALMEBEX.IceLink
             {
                 if (certificateRequest.SupportedSignatureAlgorithms == null)
                 {
-                    return new DefaultTlsSignerCredentials(mContext, GetCertificate(Certificate), rsaPrivateKey);
+                    return new DefaultTlsSignerCredentials(mContext, Dtls.BouncyCastle.Utility.GetCertificate(Certificate), rsaPrivateKey);
                 }
                 else
                 {
-                    SignatureAndHashAlgorithm signatureAndHashAlgorithm = GetSignatureAndHashAlgorithm(certificateRequest.SupportedSignatureAlgorithms, SignatureAlgorithm.rsa);
+                    SignatureAndHashAlgorithm signatureAndHashAlgorithm = Dtls.BouncyCastle.Utility.GetSignatureAndHashAlgorithm(certificateRequest.SupportedSignatureAlgorithms, SignatureAlgorithm.rsa);
                     if (signatureAndHashAlgorithm != null)
                     {
-                        return new DefaultTlsSignerCredentials(mContext, GetCertificate(Certificate), rsaPrivateKey, signatureAndHashAlgorithm);
+                        return new DefaultTlsSignerCredentials(mContext, Dtls.BouncyCastle.Utility.GetCertificate(Certificate), rsaPrivateKey, signatureAndHashAlgorithm);
                     }
                 }
             }
 
             return null;
-        }
-
-        internal static SignatureAndHashAlgorithm GetSignatureAndHashAlgorithm(IList supportedSignatureAndHashAlgorithms, byte signatureAlgorithm)
-        {
-            if (supportedSignatureAndHashAlgorithms != null)
-            {
-                foreach (SignatureAndHashAlgorithm supportedSignatureAndHashAlgorithm in supportedSignatureAndHashAlgorithms)
-                {
-                    if (supportedSignatureAndHashAlgorithm.Signature == signatureAlgorithm)
-                    {
-                        return supportedSignatureAndHashAlgorithm;
-                    }
-                }
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Builds a TLS Certificate message body: a 24-bit list length (cert length + 3), then a
-        /// 24-bit cert length, then the DER bytes.
-        /// </summary>
-        internal static Org.BouncyCastle.Crypto.Tls.Certificate GetCertificate(Certificate certificate)
-        {
-            byte[] buffer = certificate.GetBytes();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                TlsUtilities.WriteUint24(buffer.Length + 3, stream);
-                TlsUtilities.WriteUint24(buffer.Length, stream);
-                stream.Write(buffer, 0, buffer.Length);
-                stream.Seek(0, SeekOrigin.Begin);
-                return Org.BouncyCastle.Crypto.Tls.Certificate.Parse(stream);
-            }
         }
 
         internal static AsymmetricKeyParameter GetRsaPrivateKey(Certificate certificate)

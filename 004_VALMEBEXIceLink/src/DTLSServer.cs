@@ -421,12 +421,12 @@ namespace VALMEBEX.IceLink
             {
                 if (mSupportedSignatureAlgorithms == null)
                 {
-                    return new DefaultTlsSignerCredentials(mContext, DTLSClientAuthentication.GetCertificate(Certificate), privateKey);
+                    return new DefaultTlsSignerCredentials(mContext, Dtls.BouncyCastle.Utility.GetCertificate(Certificate), privateKey);
                 }
-                SignatureAndHashAlgorithm signatureAndHashAlgorithm = DTLSClientAuthentication.GetSignatureAndHashAlgorithm(mSupportedSignatureAlgorithms, SignatureAlgorithm.rsa);
+                SignatureAndHashAlgorithm signatureAndHashAlgorithm = Dtls.BouncyCastle.Utility.GetSignatureAndHashAlgorithm(mSupportedSignatureAlgorithms, SignatureAlgorithm.rsa);
                 if (signatureAndHashAlgorithm != null)
                 {
-                    return new DefaultTlsSignerCredentials(mContext, DTLSClientAuthentication.GetCertificate(Certificate), privateKey, signatureAndHashAlgorithm);
+                    return new DefaultTlsSignerCredentials(mContext, Dtls.BouncyCastle.Utility.GetCertificate(Certificate), privateKey, signatureAndHashAlgorithm);
                 }
             }
             return null;
@@ -437,7 +437,7 @@ namespace VALMEBEX.IceLink
             AsymmetricKeyParameter privateKey = DTLSClientAuthentication.GetRsaPrivateKey(Certificate);
             if (privateKey != null)
             {
-                return new DefaultTlsEncryptionCredentials(mContext, DTLSClientAuthentication.GetCertificate(Certificate), privateKey);
+                return new DefaultTlsEncryptionCredentials(mContext, Dtls.BouncyCastle.Utility.GetCertificate(Certificate), privateKey);
             }
             return null;
         }

@@ -9,22 +9,7 @@ namespace VALMEBEX.IceLink
     public class STUNFingerprintAttribute : STUNAttribute
     {
         private const uint XorValue = 0x5354554E;
-        private static uint[] CrcTable;
-
-        static STUNFingerprintAttribute()
-        {
-            // CRC-32 (ISO 3309 / ITU-T V.42), reflected polynomial 0xEDB88320.
-            CrcTable = new uint[256];
-            for (uint n = 0; n < 256; n++)
-            {
-                uint c = n;
-                for (int k = 0; k < 8; k++)
-                {
-                    c = ((c & 1) != 0) ? (0xEDB88320 ^ (c >> 1)) : (c >> 1);
-                }
-                CrcTable[n] = c;
-            }
-        }
+        private static Crc32 Crc = new Crc32(Crc32.Crc32Polynomial);
 
         /// <summary>
         /// Creates a new instance.
@@ -38,12 +23,7 @@ namespace VALMEBEX.IceLink
 
         private static uint GetChecksum(byte[] messageBytes)
         {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in messageBytes)
-            {
-                crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            }
-            return (crc ^ 0xFFFFFFFF) ^ XorValue;
+            return (uint)Crc.Compute(messageBytes, 0, messageBytes.Length) ^ XorValue;
         }
 
         #region Serialization

@@ -66,16 +66,7 @@ namespace VALMEBEX.Tests.Engine
 
 		private static void Wire(Peer from, Peer to)
 		{
-			from.Conference.OnLinkOfferAnswer += e =>
-			{
-				var json = e.OfferAnswer.ToJson();
-				ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveOfferAnswer(OfferAnswer.FromJson(json), from.Id));
-			};
-			from.Conference.OnLinkCandidate += e =>
-			{
-				var json = e.Candidate.ToJson();
-				ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveCandidate(Candidate.FromJson(json), from.Id));
-			};
+			InProcess.Forward(from.Conference, from.Id, to.Conference);
 		}
 
 		private static void LinkUp(Peer a, Peer b)
@@ -88,16 +79,7 @@ namespace VALMEBEX.Tests.Engine
 
 		private static bool WaitFor(Func<bool> condition)
 		{
-			var deadline = DateTime.UtcNow.AddMilliseconds(Wait);
-			while (DateTime.UtcNow < deadline)
-			{
-				if (condition())
-				{
-					return true;
-				}
-				Thread.Sleep(20);
-			}
-			return condition();
+			return InProcess.WaitFor(condition, Wait);
 		}
 
 		private static readonly Certificate CertificateA = Certificate.GenerateCertificate();

@@ -78,12 +78,7 @@ namespace VALMEBEX.Tests.Signal
 
 		private static bool WaitFor(Func<bool> condition)
 		{
-			var deadline = DateTime.UtcNow.AddMilliseconds(Wait);
-			while (!condition() && DateTime.UtcNow < deadline)
-			{
-				Thread.Sleep(20);
-			}
-			return condition();
+			return InProcess.WaitFor(condition, Wait);
 		}
 
 		/// <summary>Waits until each peer has a link up with each other one.</summary>

@@ -54,12 +54,8 @@ namespace VALMEBEX.Tests.Turn
         /// </summary>
         private static void LinkUp(Peer a, Peer b)
         {
-            foreach (var pair in new[] { new[] { a, b }, new[] { b, a } })
-            {
-                Peer from = pair[0], to = pair[1];
-                from.Conference.OnLinkOfferAnswer += e => { var json = e.OfferAnswer.ToJson(); ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveOfferAnswer(OfferAnswer.FromJson(json), from.Id)); };
-                from.Conference.OnLinkCandidate += e => { var json = e.Candidate.ToJson(); ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveCandidate(Candidate.FromJson(json), from.Id)); };
-            }
+            InProcess.Forward(a.Conference, a.Id, b.Conference);
+            InProcess.Forward(b.Conference, b.Id, a.Conference);
             Assert.True(a.Conference.Link(b.Id));
             Assert.True(a.Up.Wait(Wait) && b.Up.Wait(Wait), "link did not come up");
             Assert.True(a.Conference.SendSCTP(new SendSCTPArgs(a.Stream, 1, new SCTPMessage(Encoding.UTF8.GetBytes("hello"))), b.Id));

@@ -35,24 +35,10 @@ namespace VALMEBEX.Tests.WebRTC
 			return peer;
 		}
 
-		private static void Wire(Peer from, Peer to)
-		{
-			from.Conference.OnLinkOfferAnswer += e =>
-			{
-				string json = e.OfferAnswer.ToJson();
-				ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveOfferAnswer(OfferAnswer.FromJson(json), from.Id));
-			};
-			from.Conference.OnLinkCandidate += e =>
-			{
-				string json = e.Candidate.ToJson();
-				ThreadPool.QueueUserWorkItem(_ => to.Conference.ReceiveCandidate(Candidate.FromJson(json), from.Id));
-			};
-		}
-
 		private static void LinkUp(Peer a, Peer b)
 		{
-			Wire(a, b);
-			Wire(b, a);
+			InProcess.Forward(a.Conference, a.Id, b.Conference);
+			InProcess.Forward(b.Conference, b.Id, a.Conference);
 			Assert.True(a.Conference.Link(b.Id));
 			Assert.True(a.Up.Wait(Wait), "offering side did not come up");
 			Assert.True(b.Up.Wait(Wait), "answering side did not come up");
@@ -60,16 +46,7 @@ namespace VALMEBEX.Tests.WebRTC
 
 		private static bool WaitFor(Func<bool> condition)
 		{
-			DateTime deadline = DateTime.UtcNow.AddMilliseconds(Wait);
-			while (DateTime.UtcNow < deadline)
-			{
-				if (condition())
-				{
-					return true;
-				}
-				Thread.Sleep(20);
-			}
-			return condition();
+			return InProcess.WaitFor(condition, Wait);
 		}
 
 		[Fact]
