@@ -167,47 +167,14 @@ namespace VALMEBEX
 			}
 			catch (Exception ex)
 			{
-				Guard(() =>
-				{
-					try
-					{
-						RaiseAcceptFailure(acceptArgs, ex);
-					}
-					finally
-					{
-						RaiseAcceptComplete(acceptArgs);
-					}
-				});
+				Raise(ex, null, (e) => RaiseAcceptFailure(acceptArgs, e), () => RaiseAcceptComplete(acceptArgs));
 			}
 		}
 
 		private void AcceptCallback(IAsyncResult asyncResult)
 		{
 			TcpAcceptArgs acceptArgs = (TcpAcceptArgs)asyncResult.AsyncState;
-			Guard(() =>
-			{
-				try
-				{
-					Exception exception = null;
-					try
-					{
-						TcpSocket acceptSocket = new TcpSocket(_Socket.EndAccept(asyncResult), IPv6);
-						RaiseAcceptSuccess(acceptArgs, acceptSocket);
-					}
-					catch (Exception ex)
-					{
-						exception = ex;
-					}
-					if (exception != null)
-					{
-						RaiseAcceptFailure(acceptArgs, exception);
-					}
-				}
-				finally
-				{
-					RaiseAcceptComplete(acceptArgs);
-				}
-			});
+			Raise(null, () => RaiseAcceptSuccess(acceptArgs, new TcpSocket(_Socket.EndAccept(asyncResult), IPv6)), (e) => RaiseAcceptFailure(acceptArgs, e), () => RaiseAcceptComplete(acceptArgs));
 		}
 
 		/// <summary>
@@ -223,17 +190,7 @@ namespace VALMEBEX
 				timer = new TimeoutTimer((state) =>
 				{
 					Close();
-					Guard(() =>
-					{
-						try
-						{
-							RaiseConnectFailure(connectArgs, new Exception(string.Format("Connect to {0}:{1} timed out.", connectArgs.IPAddress, connectArgs.Port)), true);
-						}
-						finally
-						{
-							RaiseConnectComplete(connectArgs);
-						}
-					});
+					Raise(new Exception(string.Format("Connect to {0}:{1} timed out.", connectArgs.IPAddress, connectArgs.Port)), null, (e) => RaiseConnectFailure(connectArgs, e, true), () => RaiseConnectComplete(connectArgs));
 				}, null);
 				timer.Start(connectArgs.Timeout);
 			}
@@ -284,31 +241,7 @@ namespace VALMEBEX
 				// The timeout has already been reported.
 				return;
 			}
-			Guard(() =>
-			{
-				try
-				{
-					if (exception == null)
-					{
-						try
-						{
-							RaiseConnectSuccess(connectArgs);
-						}
-						catch (Exception ex)
-						{
-							exception = ex;
-						}
-					}
-					if (exception != null)
-					{
-						RaiseConnectFailure(connectArgs, exception, false);
-					}
-				}
-				finally
-				{
-					RaiseConnectComplete(connectArgs);
-				}
-			});
+			Raise(exception, () => RaiseConnectSuccess(connectArgs), (e) => RaiseConnectFailure(connectArgs, e, false), () => RaiseConnectComplete(connectArgs));
 		}
 
 		/// <summary>
@@ -342,34 +275,10 @@ namespace VALMEBEX
 			{
 				exception = ex;
 			}
+			bool timedOut = exception != null && IsTimeout(exception);
 			ThreadPool.QueueUserWorkItem((state) =>
 			{
-				Guard(() =>
-				{
-					try
-					{
-						bool timedOut = exception != null && IsTimeout(exception);
-						if (exception == null)
-						{
-							try
-							{
-								RaiseSendSuccess(sendArgs);
-							}
-							catch (Exception ex)
-							{
-								exception = ex;
-							}
-						}
-						if (exception != null)
-						{
-							RaiseSendFailure(sendArgs, exception, timedOut);
-						}
-					}
-					finally
-					{
-						RaiseSendComplete(sendArgs);
-					}
-				});
+				Raise(exception, () => RaiseSendSuccess(sendArgs), (e) => RaiseSendFailure(sendArgs, e, timedOut), () => RaiseSendComplete(sendArgs));
 			});
 		}
 
@@ -387,17 +296,7 @@ namespace VALMEBEX
 				timer = new TimeoutTimer((state) =>
 				{
 					Close();
-					Guard(() =>
-					{
-						try
-						{
-							RaiseReceiveFailure(receiveArgs, new Exception("Receive timed out."), true);
-						}
-						finally
-						{
-							RaiseReceiveComplete(receiveArgs);
-						}
-					});
+					Raise(new Exception("Receive timed out."), null, (e) => RaiseReceiveFailure(receiveArgs, e, true), () => RaiseReceiveComplete(receiveArgs));
 				}, null);
 				timer.Start(receiveArgs.Timeout);
 			}
@@ -436,33 +335,12 @@ namespace VALMEBEX
 				// The timeout has already been reported.
 				return;
 			}
-			Guard(() =>
+			Raise(exception, () =>
 			{
-				try
-				{
-					if (exception == null)
-					{
-						try
-						{
-							byte[] data = new byte[length];
-							Array.Copy(buffer, 0, data, 0, length);
-							RaiseReceiveSuccess(receiveArgs, data);
-						}
-						catch (Exception ex)
-						{
-							exception = ex;
-						}
-					}
-					if (exception != null)
-					{
-						RaiseReceiveFailure(receiveArgs, exception, false);
-					}
-				}
-				finally
-				{
-					RaiseReceiveComplete(receiveArgs);
-				}
-			});
+				byte[] data = new byte[length];
+				Array.Copy(buffer, 0, data, 0, length);
+				RaiseReceiveSuccess(receiveArgs, data);
+			}, (e) => RaiseReceiveFailure(receiveArgs, e, false), () => RaiseReceiveComplete(receiveArgs));
 		}
 
 		/// <summary>
@@ -526,13 +404,36 @@ namespace VALMEBEX
 		}
 
 		/// <summary>
-		/// Runs handlers on I/O and pool threads, where an exception would end the process.
+		/// Raises the success handler when there is no exception, the failure handler when there is
+		/// one or the success handler throws, then the complete handler. The handlers run on I/O and
+		/// pool threads, where an exception would end the process, so it is logged instead.
 		/// </summary>
-		private static void Guard(EmptyAction action)
+		private static void Raise(Exception exception, EmptyAction success, SingleAction<Exception> failure, EmptyAction complete)
 		{
 			try
 			{
-				action();
+				try
+				{
+					if (exception == null)
+					{
+						try
+						{
+							success();
+						}
+						catch (Exception ex)
+						{
+							exception = ex;
+						}
+					}
+					if (exception != null)
+					{
+						failure(exception);
+					}
+				}
+				finally
+				{
+					complete();
+				}
 			}
 			catch (Exception ex)
 			{
