@@ -41,8 +41,9 @@ namespace VALMEBEX
                         delimiterPos++;
                     }
                 } else {
-                    // Resets without rechecking the current character, so a partial match followed
-                    // by the real one is missed: "a--b" with "-b" finds no match.
+                    // Backs up to the character after the partial match's start, so a partial match
+                    // followed by the real one is found: "a--b" with "-b" gives "a-" and "".
+                    i -= delimiterPos;
                     delimiterPos = 0;
                 }
             }

@@ -55,5 +55,12 @@ namespace VALMEBEX.Tests.Core
 			Assert.Equal(new byte[] { 6, 5 }, NetworkBuffer.ReadStreamOpaque16(input));
 			Assert.Equal(0, input.Available);
 		}
+
+		[Fact]
+		public void SplitterFindsADelimiterAfterAPartialMatch()
+		{
+			Assert.Equal(new[] { "a-", "" }, Splitter.Split("a--b", "-b"));
+			Assert.Equal(new[] { "x\r", "y" }, Splitter.Split("x\r\r\ny", "\r\n"));
+		}
 	}
 }
