@@ -293,17 +293,17 @@ namespace VALMEBEX
 
     public static float ToFloatNetwork(byte[] value, int startIndex)
     {
-      // Reverses the caller's whole array in place, so the input is changed. startIndex is then
-      // applied to the reversed array, so it only lines up when the array holds exactly one 4-byte
-      // value.
+      // Reverses a copy of the 4 bytes at startIndex, so the caller's array is left as it is.
+      value = SubArray(value, startIndex, 4);
       Reverse(value);
-      return BitConverter.ToSingle(value, startIndex);
+      return BitConverter.ToSingle(value, 0);
     }
     public static double ToDoubleNetwork(byte[] value, int startIndex)
     {
-      // Same in-place reversal over the whole array; fits only an 8-byte array read at index 0.
+      // Same on a copy of the 8 bytes at startIndex.
+      value = SubArray(value, startIndex, 8);
       Reverse(value);
-      return BitConverter.ToDouble(value, startIndex);
+      return BitConverter.ToDouble(value, 0);
     }
     public static short ToShortNetwork(byte[] value, int startIndex) { return (short)Binary.FromBytes16(value, startIndex, false); }
     public static int ToIntegerFromShortNetwork(byte[] value, int startIndex) { return (int)Binary.FromBytes16(value, startIndex, false); }

@@ -19,6 +19,11 @@ namespace VALMEBEX.Tests.Core
 			Assert.Equal(-123456789, BitAssistant.ToIntegerNetwork(BitAssistant.GetIntegerBytesNetwork(-123456789), 0));
 			Assert.Equal(1.5f, BitAssistant.ToFloatNetwork(BitAssistant.GetFloatBytesNetwork(1.5f), 0));
 			Assert.Equal(-0.25, BitAssistant.ToDoubleNetwork(BitAssistant.GetDoubleBytesNetwork(-0.25), 0));
+			byte[] floats = BitAssistant.GetFloatBytesNetwork(2.5f);
+			Assert.Equal(2.5f, BitAssistant.ToFloatNetwork(new byte[] { 9, floats[0], floats[1], floats[2], floats[3] }, 1));
+			// Read twice: the first read leaves the caller's bytes as they were.
+			Assert.Equal(2.5f, BitAssistant.ToFloatNetwork(floats, 0));
+			Assert.Equal(2.5f, BitAssistant.ToFloatNetwork(floats, 0));
 			Assert.Equal(0x7FFFFFFF, BitAssistant.RightShiftInteger(-1, 1));
 			Assert.True(BitAssistant.SequencesAreEqual(new byte[] { 1, 2, 3 }, 1, new byte[] { 2, 3 }, 0, 2));
 		}
