@@ -39,6 +39,8 @@ namespace Example
             Console.WriteLine(ok ? "Done." : "No text arrived.");
             Leave(ann);
             Leave(bob);
+            // Exit here rather than return: Mono's shutdown can wait on an idle thread-pool worker for up to a minute.
+            Environment.Exit(ok ? 0 : 1);
             return ok ? 0 : 1;
         }
 
