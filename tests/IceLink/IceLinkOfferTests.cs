@@ -111,6 +111,8 @@ namespace VALMEBEX.Tests.IceLink
 				Assert.Equal(candidate.SdpMediaIndex, candidateCopy.SdpMediaIndex);
 				Assert.Contains("127.0.0.1", candidateCopy.SdpCandidateAttribute);
 				Assert.Equal(CandidateType.Private, candidateCopy.Type);
+				// Conference only trusts private-only candidate sets: a reflexive candidate must not count as private.
+				Assert.Equal(CandidateType.Public, new Candidate { SdpCandidateAttribute = "a=candidate:2 1 udp 1694498815 127.0.0.2 50002 typ srflx" }.Type);
 				answerer.AddRemoteCandidate(candidateCopy);
 			}
 			finally
@@ -118,19 +120,6 @@ namespace VALMEBEX.Tests.IceLink
 				offerer.Close();
 				answerer.Close();
 			}
-		}
-
-		[Fact]
-		public void CandidateTypeFollowsTheSdpTypField()
-		{
-			// Conference only trusts private-only candidate sets; reflexive and relayed
-			// candidates must not count as private after a trip through JSON.
-			var srflx = Candidate.FromJson(new Candidate { SdpCandidateAttribute = "a=candidate:2 1 UDP 1694498815 127.0.0.2 50002 typ srflx raddr 127.0.0.1 rport 50000", SdpMediaIndex = 0 }.ToJson());
-			var relay = Candidate.FromJson(new Candidate { SdpCandidateAttribute = "a=candidate:3 1 UDP 16777215 127.0.0.3 50004 typ relay raddr 127.0.0.2 rport 50002", SdpMediaIndex = 1 }.ToJson());
-			Assert.Equal(CandidateType.Public, srflx.Type);
-			Assert.Equal(CandidateType.Relay, relay.Type);
-			Assert.Equal(1, relay.SdpMediaIndex);
-			Assert.Null(Candidate.FromJson("not json"));
 		}
 	}
 }

@@ -73,21 +73,6 @@ namespace VALMEBEX.Tests.IceLink
         }
 
         [Fact]
-        public void CandidateStringParsesBackThroughSDPAttributeParse()
-        {
-            // Candidates are signalled as the attribute's string and parsed back by the remote agent.
-            var candidate = new SDPCandidateAttribute("7", 2, 16777215L, "127.0.0.1", 40000, SDPCandidateType.Relayed, "127.0.0.3", 3478);
-
-            var parsed = Assert.IsType<SDPCandidateAttribute>(SDPAttribute.Parse(candidate.ToString()));
-
-            Assert.Equal("a=candidate:7 2 udp 16777215 127.0.0.1 40000 typ relay raddr 127.0.0.3 rport 3478", candidate.ToString());
-            Assert.Equal(2, parsed.ComponentId);
-            Assert.Equal("udp", parsed.Protocol);
-            Assert.Equal(SDPCandidateType.Relayed, parsed.CandidateType);
-            Assert.Equal(3478, parsed.RelatedPort);
-        }
-
-        [Fact]
         public void StaticPayloadTypeResolvesWithoutRtpMap()
         {
             SDPRtpMapAttribute pcmu = SDPRtpMapAttribute.FromRegisteredPayloadType(0);

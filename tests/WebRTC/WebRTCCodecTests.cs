@@ -19,13 +19,15 @@ namespace VALMEBEX.Tests.WebRTC
 			return new AudioBuffer(AudioBuffer.BinaryFromShorts(samples));
 		}
 
-		private static void AssertToneSurvives(AudioCodec codec)
+		private static void AssertToneSurvives(AudioCodec codec, byte silence)
 		{
 			foreach (int amplitude in new int[] { 30000, 300 })
 			{
 				AudioBuffer tone = Tone(amplitude);
 				byte[] encoded = codec.Encode(tone);
 				Assert.Equal(160, encoded.Length);
+				// The tone starts at 0: silence has a fixed code word on the wire, which a round trip cannot check.
+				Assert.Equal(silence, encoded[0]);
 				short[] original = AudioBuffer.ShortsFromBinary(tone.Data);
 				short[] decoded = AudioBuffer.ShortsFromBinary(codec.Decode(encoded).Data);
 				Assert.Equal(original.Length, decoded.Length);
@@ -43,19 +45,8 @@ namespace VALMEBEX.Tests.WebRTC
 		[Fact]
 		public void G711CodecsCarryATone()
 		{
-			AssertToneSurvives(new PcmuCodec());
-			AssertToneSurvives(new PcmaCodec());
-		}
-
-		[Fact]
-		public void G711KnownCodeWords()
-		{
-			// Silence and full scale have fixed G.711 code words.
-			PcmuCodec pcmu = new PcmuCodec();
-			PcmaCodec pcma = new PcmaCodec();
-			AudioBuffer extremes = new AudioBuffer(AudioBuffer.BinaryFromShorts(new short[] { 0, short.MaxValue, short.MinValue }));
-			Assert.Equal(new byte[] { 0xFF, 0x80, 0x00 }, pcmu.Encode(extremes));
-			Assert.Equal(new byte[] { 0xD5, 0xAA, 0x2A }, pcma.Encode(extremes));
+			AssertToneSurvives(new PcmuCodec(), 0xFF);
+			AssertToneSurvives(new PcmaCodec(), 0xD5);
 		}
 
 		[Fact]

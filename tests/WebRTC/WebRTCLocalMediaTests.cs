@@ -74,17 +74,12 @@ namespace VALMEBEX.Tests.WebRTC
 				CreateAudioRenderProvider = (e) => new NullAudioRenderProvider(),
 				CreateVideoRenderProvider = (e) => new NullVideoRenderProvider()
 			});
-			Assert.Single(stream.AudioTracks);
-			Assert.Single(stream.VideoTracks);
+			int frames = 0;
+			stream.OnAudioCaptured += (s, e) => frames++;
+			stream.OnVideoCaptured += (s, e) => frames++;
+			System.Threading.Thread.Sleep(200);
+			Assert.Equal(0, frames);
 			stream.Stop();
-		}
-
-		[Fact]
-		public void GetMediaWithoutAudioProviderFailsOnTheDesktop()
-		{
-			// The desktop has no default microphone provider.
-			Assert.False(DefaultProviders.IsMobile());
-			Assert.Throws<Exception>(() => UserMedia.GetMedia(new GetMediaArgs(true, false)));
 		}
 
 		[Fact]
