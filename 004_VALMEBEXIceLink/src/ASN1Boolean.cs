@@ -37,11 +37,11 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// True is written as 0x01.
+        /// True is written as 0xFF, as DER requires.
         /// </summary>
         public override byte[] GetContents()
         {
-            return new byte[] { BitAssistant.CastByte(this.Value ? 1 : 0) };
+            return new byte[] { BitAssistant.CastByte(this.Value ? 0xFF : 0) };
         }
 
         #endregion

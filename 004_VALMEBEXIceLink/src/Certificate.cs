@@ -107,11 +107,11 @@ namespace VALMEBEX.IceLink
         /// <returns></returns>
         public byte[] GetSha1Fingerprint()
         {
-            // The cached value is reused until Regenerate clears it. ToX509 throws if no private
-            // key is present.
+            // The cached value is reused until Regenerate clears it. It is the hash of GetBytes,
+            // which throws when there is neither parsed DER nor a private key to sign with.
             if (_Sha1Fingerprint == null)
             {
-                _Sha1Fingerprint = ToX509().GetSha1Fingerprint();
+                _Sha1Fingerprint = Crypto.GetSha1Hash(GetBytes());
             }
             return _Sha1Fingerprint;
         }
@@ -124,7 +124,7 @@ namespace VALMEBEX.IceLink
         {
             if (_Sha256Fingerprint == null)
             {
-                _Sha256Fingerprint = ToX509().GetSha256Fingerprint();
+                _Sha256Fingerprint = Crypto.GetSha256Hash(GetBytes());
             }
             return _Sha256Fingerprint;
         }
@@ -250,14 +250,14 @@ namespace VALMEBEX.IceLink
         public static Certificate ParseBytes(byte[] bytes)
         {
             // Returns null for input that does not parse or for a certificate that fails the
-            // checks in FromX509.
+            // checks in FromX509. The result keeps the DER it was parsed from.
             var asn1 = ASN1Any.ParseBytes(bytes);
-            if (asn1 == null)
+            var certificate = asn1 == null ? null : FromAsn1(asn1);
+            if (certificate != null)
             {
-                return null;
+                certificate._Bytes = asn1.SourceData;
             }
-
-            return FromAsn1(asn1);
+            return certificate;
         }
 
         internal ASN1Sequence ToAsn1()
@@ -443,8 +443,8 @@ namespace VALMEBEX.IceLink
                 return null;
             }
 
-            // Holds only the public key, so this certificate can be fingerprinted from its cached
-            // parts but cannot be re-signed with ToX509.
+            // Holds only the public key, so ToX509 cannot re-sign it. ParseBytes keeps the parsed
+            // DER, which GetBytes and the fingerprints answer with.
             return new Certificate
             {
                 _SignatureAlgorithm = x509Certificate.SignatureAlgorithm,

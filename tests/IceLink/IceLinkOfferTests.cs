@@ -41,8 +41,29 @@ namespace VALMEBEX.Tests.IceLink
 			byte[] der = certificate.GetBytes();
 
 			// The certificate is valid DER that another parser reads, and its own parser checks
-			// the self-signature (a changed signature byte fails).
-			Assert.NotNull(Certificate.ParseBytes(der));
+			// the self-signature (a changed signature byte fails). A parsed certificate, also one
+			// with a critical extension (BOOLEAN TRUE, 0xFF), answers with the DER it was parsed
+			// from, and so does the re-encoding.
+			var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+			var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+			keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
+			var pair = keys.GenerateKeyPair();
+			generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+			generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=critical"));
+			generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=critical"));
+			generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+			generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+			generator.SetPublicKey(pair.Public);
+			generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
+			byte[] critical = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded();
+			foreach (var bytes in new[] { der, critical })
+			{
+				var parsed = Certificate.ParseBytes(bytes);
+				Assert.Equal(bytes, parsed.GetBytes());
+				Assert.Equal(SHA1.Create().ComputeHash(bytes), parsed.GetSha1Fingerprint());
+				Assert.Equal(SHA256.Create().ComputeHash(bytes), parsed.GetSha256Fingerprint());
+				Assert.Equal(bytes, X509Certificate.FromAsn1(ASN1Any.ParseBytes(bytes)).ToAsn1().GetBytes());
+			}
 			byte[] tampered = (byte[])der.Clone();
 			tampered[tampered.Length - 1] ^= 0x01;
 			Assert.Null(Certificate.ParseBytes(tampered));
