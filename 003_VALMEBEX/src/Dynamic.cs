@@ -57,26 +57,6 @@ namespace VALMEBEX
 			}
 		}
 
-		/// <summary>
-		/// Copies the other object's dynamic values into this one; a value under the same key is replaced.
-		/// </summary>
-		public void CopyFrom(Dynamic dynamic)
-		{
-			Dictionary<string, object> values;
-			lock (dynamic._DynamicPropertiesLock)
-			{
-				if (dynamic._DynamicProperties == null)
-				{
-					return;
-				}
-				values = new Dictionary<string, object>(dynamic._DynamicProperties);
-			}
-			foreach (KeyValuePair<string, object> value in values)
-			{
-				SetDynamicValue(value.Key, value.Value);
-			}
-		}
-
 		public bool UnsetDynamicValue(string key)
 		{
 			lock (_DynamicPropertiesLock)

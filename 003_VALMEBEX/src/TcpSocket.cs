@@ -33,15 +33,6 @@ namespace VALMEBEX
 		/// Creates a TCP socket.
 		/// </summary>
 		/// <param name="ipv6">Whether the socket uses IPv6.</param>
-		public TcpSocket(bool ipv6)
-			: this(ipv6, false)
-		{
-		}
-
-		/// <summary>
-		/// Creates a TCP socket.
-		/// </summary>
-		/// <param name="ipv6">Whether the socket uses IPv6.</param>
 		/// <param name="secure">Whether the connection is secured with TLS after connecting.</param>
 		public TcpSocket(bool ipv6, bool secure)
 		{
@@ -117,32 +108,6 @@ namespace VALMEBEX
 			{
 				IPEndPoint endPoint = GetEndPoint(false);
 				return (endPoint == null) ? 0 : endPoint.Port;
-			}
-		}
-
-		/// <summary>
-		/// Binds the socket to a local IP address and port.
-		/// </summary>
-		/// <param name="ipAddress">The IP address.</param>
-		/// <param name="port">The port. If zero, a free port is used.</param>
-		/// <param name="addressInUse">Set when the address is already in use.</param>
-		/// <returns>Whether the socket was bound.</returns>
-		public bool Bind(string ipAddress, int port, out bool addressInUse)
-		{
-			addressInUse = false;
-			try
-			{
-				_Socket.Bind(new IPEndPoint(IPAddress.Parse(ipAddress), port));
-				return true;
-			}
-			catch (SocketException ex)
-			{
-				if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
-				{
-					addressInUse = true;
-					return false;
-				}
-				throw;
 			}
 		}
 

@@ -56,20 +56,5 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 			}
 		}
-
-		public string ToJson()
-		{
-			return DataChannelInfo.ToJson(this);
-		}
-
-		public static string ToJson(DataChannelInfo dataChannelInfo)
-		{
-			return Serializer.SerializeDataChannelInfo(dataChannelInfo);
-		}
-
-		public static DataChannelInfo FromJson(string dataChannelInfoJson)
-		{
-			return Serializer.DeserializeDataChannelInfo(dataChannelInfoJson);
-		}
 	}
 }

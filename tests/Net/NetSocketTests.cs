@@ -8,31 +8,29 @@ namespace VALMEBEX.Tests.Net
 	public class NetSocketTests
 	{
 		[Fact]
-		public void TcpConnectAcceptSendReceive()
+		public void TcpConnectSendReceive()
 		{
-			bool inUse;
-			TcpSocket server = new TcpSocket(false);
-			Assert.True(server.Bind("127.0.0.1", 0, out inUse));
-			TcpSocket accepted = null;
-			ManualResetEvent acceptDone = new ManualResetEvent(false);
-			server.AcceptAsync(new TcpAcceptArgs(null) { OnSuccess = (e) => { accepted = e.AcceptSocket; acceptDone.Set(); } });
-
-			TcpSocket client = new TcpSocket(false);
+			System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			TcpSocket client = new TcpSocket(false, false);
 			ManualResetEvent connectDone = new ManualResetEvent(false);
-			client.ConnectAsync(new TcpConnectArgs("127.0.0.1", server.LocalPort, null, 2000) { OnSuccess = (e) => connectDone.Set() });
-			Assert.True(connectDone.WaitOne(5000) && acceptDone.WaitOne(5000));
-			Assert.Equal(client.LocalPort, accepted.RemotePort);
+			client.ConnectAsync(new TcpConnectArgs("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, null, 2000) { OnSuccess = (e) => connectDone.Set() });
+			System.Net.Sockets.Socket accepted = listener.AcceptSocket();
+			Assert.True(connectDone.WaitOne(5000));
+			Assert.Equal(client.LocalPort, ((System.Net.IPEndPoint)accepted.RemoteEndPoint).Port);
 
 			ManualResetEvent sent = new ManualResetEvent(false);
 			client.SendAsync(new TcpSendArgs(Encoding.UTF8.GetBytes("ping"), null, 2000) { OnSuccess = (e) => sent.Set() });
-			Assert.Equal("ping", Receive(accepted));
+			byte[] buffer = new byte[4];
+			accepted.ReceiveTimeout = 5000;
+			Assert.Equal("ping", Encoding.UTF8.GetString(buffer, 0, accepted.Receive(buffer)));
 			Assert.True(sent.WaitOne(5000));
 			accepted.Send(Encoding.UTF8.GetBytes("pong"));
 			Assert.Equal("pong", Receive(client));
 
 			client.Close();
-			server.Close();
 			accepted.Close();
+			listener.Stop();
 		}
 
 		private static string Receive(TcpSocket socket)
@@ -47,7 +45,7 @@ namespace VALMEBEX.Tests.Net
 		[Fact]
 		public void TcpRefusalAndReceiveTimeoutEndInFailure()
 		{
-			TcpSocket client = new TcpSocket(false);
+			TcpSocket client = new TcpSocket(false, false);
 			TcpConnectFailureArgs connectFailure = null;
 			ManualResetEvent done = new ManualResetEvent(false);
 			client.ConnectAsync(new TcpConnectArgs("127.0.0.1", NetHttpTests.FreePort(), null, 2000) { OnFailure = (e) => connectFailure = e, OnComplete = (e) => done.Set() });
@@ -58,7 +56,7 @@ namespace VALMEBEX.Tests.Net
 			// A server that accepts and never sends.
 			System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
 			listener.Start();
-			client = new TcpSocket(false);
+			client = new TcpSocket(false, false);
 			done.Reset();
 			client.ConnectAsync(new TcpConnectArgs("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, null, 2000) { OnComplete = (e) => done.Set() });
 			Assert.True(done.WaitOne(5000));

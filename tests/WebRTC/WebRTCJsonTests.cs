@@ -16,12 +16,6 @@ namespace VALMEBEX.Tests.WebRTC
 			ReliableDataChannel[] channels = ReliableDataChannel.FromJsonMultiple(ReliableDataChannel.ToJsonMultiple(new ReliableDataChannel[] { channel, new ReliableDataChannel("files") }));
 			Assert.Equal(new string[] { "chat", "files" }, new string[] { channels[0].Label, channels[1].Label });
 
-			DataChannelInfo info = new DataChannelInfo("status");
-			DataChannelInfo infoBack = DataChannelInfo.FromJson(info.ToJson());
-			Assert.Equal("status", infoBack.Label);
-			Assert.Equal(info.Cname, infoBack.Cname);
-			Assert.Equal(info.SynchronizationSource, infoBack.SynchronizationSource);
-
 			AudioCaptureInitializeArgs args = new AudioCaptureInitializeArgs() { ClockRate = 48000, Channels = 2, DeviceNumber = 1, Video = true, VideoWidth = 640, VideoHeight = 480 };
 			AudioCaptureInitializeArgs argsBack = AudioCaptureInitializeArgs.FromJson(args.ToJson());
 			Assert.Equal(48000, argsBack.ClockRate);
