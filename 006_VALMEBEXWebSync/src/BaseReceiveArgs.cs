@@ -70,6 +70,14 @@ namespace VALMEBEX.WebSync
         }
 
         /// <summary>
+        /// A flag indicating whether the data is binary.
+        /// </summary>
+        public bool IsBinary
+        {
+            get { return (DataBytes != null); }
+        }
+
+        /// <summary>
         /// The tag that the sender gave the data.
         /// </summary>
         public string Tag

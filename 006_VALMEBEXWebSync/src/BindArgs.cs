@@ -10,6 +10,25 @@ namespace VALMEBEX.WebSync
         /// <summary>
         /// Instantiate new settings.
         /// </summary>
+        /// <param name="key">Key of the record to bind.</param>
+        /// <param name="valueJson">Value of the record in JSON.</param>
+        public BindArgs(string key, string valueJson)
+        {
+            this.Record = new Record(key, valueJson);
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
+        /// <param name="record">Record to bind.</param>
+        public BindArgs(Record record)
+        {
+            this.Record = record;
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
         /// <param name="records">Records to bind.</param>
         public BindArgs(Record[] records)
         {
@@ -20,7 +39,19 @@ namespace VALMEBEX.WebSync
 
         #region Properties
 
+        /// <summary>
+        /// Record and Records share this one backing array.
+        /// </summary>
         internal Record[] _Records;
+
+        /// <summary>
+        /// Record to bind.
+        /// </summary>
+        public Record Record
+        {
+            get { return SharedGetRecord(this._Records); }
+            set { this._Records = SharedSetRecord(value); }
+        }
 
         /// <summary>
         /// Records to bind.

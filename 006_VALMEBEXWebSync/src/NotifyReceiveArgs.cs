@@ -1,7 +1,7 @@
 namespace VALMEBEX.WebSync
 {
     /// <summary>
-    /// Arguments for a notification received from another client.
+    /// Arguments for a notification received from another client, including who sent it.
     /// </summary>
     public class NotifyReceiveArgs : BaseReceiveArgs
     {
@@ -17,6 +17,18 @@ namespace VALMEBEX.WebSync
         public NotifyReceiveArgs(string dataJson, byte[] dataBytes, ConnectionType connectionType, int reconnectAfter) :
             base(dataJson, dataBytes, connectionType, reconnectAfter)
         {
+        }
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// Information about the client that sent the notification.
+        /// </summary>
+        public NotifyingClient NotifyingClient
+        {
+            get { return NotifyingClient.FromJson(GetExtensionValueJson(NotifyingClientExtensionName)); }
         }
 
         #endregion

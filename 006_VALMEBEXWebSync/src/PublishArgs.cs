@@ -3,11 +3,22 @@ using System;
 namespace VALMEBEX.WebSync
 {
     /// <summary>
-    /// Represents a publish operation.
+    /// Represents a publish operation; the data may be given as JSON or bytes and the other form is derived lazily.
     /// </summary>
     public class PublishArgs : BaseInputArgs
     {
         #region Constructors
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
+        /// <param name="channel">Channel to publish to.</param>
+        /// <param name="dataJson">Data in JSON.</param>
+        public PublishArgs(string channel, string dataJson)
+        {
+            this.Channel = channel;
+            this.DataJson = dataJson;
+        }
 
         /// <summary>
         /// Instantiate new settings.
@@ -19,6 +30,30 @@ namespace VALMEBEX.WebSync
         {
             this.Channel = channel;
             this.DataJson = dataJson;
+            this.Tag = tag;
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
+        /// <param name="channel">Channel to publish to.</param>
+        /// <param name="dataBytes">Data in binary.</param>
+        public PublishArgs(string channel, byte[] dataBytes)
+        {
+            this.Channel = channel;
+            this.DataBytes = dataBytes;
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
+        /// <param name="channel">Channel to publish to.</param>
+        /// <param name="dataBytes">Data in binary.</param>
+        /// <param name="tag">Custom tag.</param>
+        public PublishArgs(string channel, byte[] dataBytes, string tag)
+        {
+            this.Channel = channel;
+            this.DataBytes = dataBytes;
             this.Tag = tag;
         }
 
@@ -46,7 +81,14 @@ namespace VALMEBEX.WebSync
         /// </summary>
         public string DataJson
         {
-            get { return _DataJson; }
+            get
+            {
+                if (_DataJson == null && _DataBytes != null)
+                {
+                    _DataJson = Serializer.SerializeString(Crypto.Base64Encode(_DataBytes));
+                }
+                return _DataJson;
+            }
             set
             {
                 if (value != null && !Serializer.IsValidJson(value))
@@ -54,7 +96,41 @@ namespace VALMEBEX.WebSync
                     throw new Exception("The value is not valid JSON.");
                 }
                 _DataJson = value;
+                _DataBytes = null;
             }
+        }
+
+        /// <summary>
+        /// Data in binary.
+        /// </summary>
+        public byte[] DataBytes
+        {
+            get
+            {
+                if (_DataBytes == null && _DataJson != null)
+                {
+                    byte[] dataBytes;
+                    if (!Crypto.TryBase64Decode(Serializer.DeserializeString(_DataJson), out dataBytes))
+                    {
+                        dataBytes = null;
+                    }
+                    _DataBytes = dataBytes;
+                }
+                return _DataBytes;
+            }
+            set
+            {
+                _DataJson = null;
+                _DataBytes = value;
+            }
+        }
+
+        /// <summary>
+        /// A flag indicating whether the data is binary.
+        /// </summary>
+        public bool IsBinary
+        {
+            get { return (DataBytes != null); }
         }
 
         /// <summary>

@@ -10,5 +10,19 @@ namespace VALMEBEX.WebSync
         internal string[] _Channels;
 
         #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// The channel that the server unsubscribes.
+        /// </summary>
+        public string Channel { get { return SharedGetChannel(_Channels); } }
+
+        /// <summary>
+        /// The channels that the server unsubscribes.
+        /// </summary>
+        public string[] Channels { get { return SharedGetChannels(_Channels); } }
+
+        #endregion
     }
 }

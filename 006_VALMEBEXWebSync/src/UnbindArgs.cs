@@ -10,6 +10,24 @@ namespace VALMEBEX.WebSync
         /// <summary>
         /// Instantiate new settings.
         /// </summary>
+        /// <param name="key">Key of the record to unbind.</param>
+        public UnbindArgs(string key)
+        {
+            this._Records = SharedSetKey(key);
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
+        /// <param name="record">Record to unbind.</param>
+        public UnbindArgs(Record record)
+        {
+            this.Record = record;
+        }
+
+        /// <summary>
+        /// Instantiate new settings.
+        /// </summary>
         /// <param name="records">Records to unbind.</param>
         public UnbindArgs(Record[] records)
         {
@@ -20,7 +38,19 @@ namespace VALMEBEX.WebSync
 
         #region Properties
 
+        /// <summary>
+        /// Record and Records share this one backing array.
+        /// </summary>
         internal Record[] _Records;
+
+        /// <summary>
+        /// Record to unbind.
+        /// </summary>
+        public Record Record
+        {
+            get { return SharedGetRecord(this._Records); }
+            set { this._Records = SharedSetRecord(value); }
+        }
 
         /// <summary>
         /// Records to unbind.

@@ -76,7 +76,7 @@ namespace VALMEBEX.Tests.Chat
             Assert.Equal("bob", join.JoinedUser.UserId);
             Assert.Equal("Bob", join.UserNickname);
 
-            bob.Publish(new PublishArgs(channel, "\"hello ann\"", null));
+            bob.Publish(new PublishArgs(channel, "\"hello ann\""));
             JoinReceiveArgs message;
             Assert.True(received.TryTake(out message, 5000), "the message did not arrive");
             Assert.Equal("\"hello ann\"", message.DataJson);

@@ -56,7 +56,7 @@ namespace VALMEBEX.Tests.WebSync
                 Assert.True(restored.Wait(8000), "state was not restored");
                 Assert.NotEqual(firstId, client.ClientId);
                 Client other = server.Connect();
-                other.Publish(new PublishArgs(channel, "\"again\"", null));
+                other.Publish(new PublishArgs(channel, "\"again\""));
                 string data;
                 Assert.True(received.TryTake(out data, 5000));
                 Assert.Equal("\"again\"", data);
@@ -86,22 +86,14 @@ namespace VALMEBEX.Tests.WebSync
             var unsubscribed = new ManualResetEventSlim();
             subscriber.Unsubscribe(new UnsubscribeArgs(channel) { OnSuccess = e => unsubscribed.Set() });
             Assert.True(unsubscribed.Wait(5000));
-            publisher.Publish(new PublishArgs(channel, "\"not delivered\"", null));
-            publisher.Publish(new PublishArgs(marker, "\"marker\"", null));
+            publisher.Publish(new PublishArgs(channel, "\"not delivered\""));
+            publisher.Publish(new PublishArgs(marker, "\"marker\""));
             SubscribeReceiveArgs next;
             Assert.True(received.TryTake(out next, 5000));
             Assert.Equal(marker, next.Channel);
 
             WebSyncServerProcess.Disconnect(subscriber);
             WebSyncServerProcess.Disconnect(publisher);
-        }
-
-        /// <summary>The client to notify travels in the "fm.notify" extension, which the server reads.</summary>
-        private static NotifyArgs NotifyArgsTo(Guid clientId, string dataJson)
-        {
-            var notifyArgs = new NotifyArgs { DataJson = dataJson };
-            notifyArgs.SetExtensionValueJson(Extensible.NotifyClientIdExtensionName, "\"" + clientId + "\"", false);
-            return notifyArgs;
         }
 
         [Fact]
@@ -116,13 +108,13 @@ namespace VALMEBEX.Tests.WebSync
             bystander.OnNotify += e => stray.Add(e);
 
             var sent = new ManualResetEventSlim();
-            NotifyArgs notifyArgs = NotifyArgsTo(target.ClientId, "{\"n\":1}");
-            notifyArgs.OnSuccess = e => sent.Set();
-            sender.Notify(notifyArgs);
+            sender.Notify(new NotifyArgs(target.ClientId, "{\"n\":1}", "private") { OnSuccess = e => sent.Set() });
             NotifyReceiveArgs got;
             Assert.True(notified.TryTake(out got, 5000));
             Assert.True(sent.Wait(5000));
             Assert.Equal("{\"n\":1}", got.DataJson);
+            Assert.Equal("private", got.Tag);
+            Assert.Equal(sender.ClientId, got.NotifyingClient.ClientId);
             Assert.Empty(stray);
 
             WebSyncServerProcess.Disconnect(sender);
@@ -136,10 +128,7 @@ namespace VALMEBEX.Tests.WebSync
             Client sender = Server.Connect();
             var done = new ManualResetEventSlim();
             NotifyFailureArgs failure = null;
-            NotifyArgs notifyArgs = NotifyArgsTo(Guid.NewGuid(), "1");
-            notifyArgs.OnFailure = e => { failure = e; done.Set(); };
-            notifyArgs.OnSuccess = e => done.Set();
-            sender.Notify(notifyArgs);
+            sender.Notify(new NotifyArgs(Guid.NewGuid(), "1") { OnFailure = e => { failure = e; done.Set(); }, OnSuccess = e => done.Set() });
             Assert.True(done.Wait(5000));
             Assert.NotNull(failure);
             Assert.NotNull(failure.Exception);
@@ -152,7 +141,7 @@ namespace VALMEBEX.Tests.WebSync
             Client client = Server.Connect();
             var done = new ManualResetEventSlim();
             ServiceSuccessArgs success = null;
-            client.Service(new ServiceArgs { Channel = "/echo", DataJson = "{\"q\":2}", OnSuccess = e => { success = e; done.Set(); } });
+            client.Service(new ServiceArgs("/echo", "{\"q\":2}") { OnSuccess = e => { success = e; done.Set(); } });
             Assert.True(done.Wait(5000));
             Assert.Equal("/echo", success.Channel);
             Assert.Equal("{\"q\":2}", success.DataJson);
@@ -169,17 +158,17 @@ namespace VALMEBEX.Tests.WebSync
             WebSyncServerProcess.Subscribe(subscriber, new SubscribeArgs(channel) { OnReceive = e => received.Add(e) });
 
             var bound = new ManualResetEventSlim();
-            publisher.Bind(new BindArgs(new[] { new VALMEBEX.WebSync.Record("name", "\"alice\"") }) { OnSuccess = e => bound.Set() });
+            publisher.Bind(new BindArgs("name", "\"alice\"") { OnSuccess = e => bound.Set() });
             Assert.True(bound.Wait(5000));
-            publisher.Publish(new PublishArgs(channel, "1", null));
+            publisher.Publish(new PublishArgs(channel, "1"));
             SubscribeReceiveArgs first;
             Assert.True(received.TryTake(out first, 5000));
             Assert.Equal("\"alice\"", first.PublishingClient.BoundRecords["name"].ValueJson);
 
             var unbound = new ManualResetEventSlim();
-            publisher.Unbind(new UnbindArgs(new[] { new VALMEBEX.WebSync.Record("name") }) { OnSuccess = e => unbound.Set() });
+            publisher.Unbind(new UnbindArgs("name") { OnSuccess = e => unbound.Set() });
             Assert.True(unbound.Wait(5000));
-            publisher.Publish(new PublishArgs(channel, "2", null));
+            publisher.Publish(new PublishArgs(channel, "2"));
             SubscribeReceiveArgs second;
             Assert.True(received.TryTake(out second, 5000));
             Assert.False(second.PublishingClient.BoundRecords.ContainsKey("name"));
@@ -200,7 +189,7 @@ namespace VALMEBEX.Tests.WebSync
             client.StartBatch();
             for (int i = 0; i < 3; i++)
             {
-                client.Publish(new PublishArgs(channel, i.ToString(), null) { OnSuccess = e => done.Signal() });
+                client.Publish(new PublishArgs(channel, i.ToString()) { OnSuccess = e => done.Signal() });
             }
             client.EndBatch();
 
@@ -218,7 +207,7 @@ namespace VALMEBEX.Tests.WebSync
             var received = new BlockingCollection<SubscribeReceiveArgs>();
             WebSyncServerProcess.Subscribe(client, new SubscribeArgs(channel) { OnReceive = e => received.Add(e) });
 
-            client.Publish(new PublishArgs(channel, "\"over ws\"", null));
+            client.Publish(new PublishArgs(channel, "\"over ws\""));
             SubscribeReceiveArgs got;
             Assert.True(received.TryTake(out got, 5000));
             Assert.Equal(ConnectionType.WebSocket, got.ConnectionType);
@@ -266,7 +255,7 @@ namespace VALMEBEX.Tests.WebSync
             string channel = Channel();
             var received = new BlockingCollection<string>();
             WebSyncServerProcess.Subscribe(client, new SubscribeArgs(channel) { OnReceive = e => received.Add(e.DataJson) });
-            client.Publish(new PublishArgs(channel, "true", null));
+            client.Publish(new PublishArgs(channel, "true"));
             string data;
             Assert.True(received.TryTake(out data, 5000));
             WebSyncServerProcess.Disconnect(client);
