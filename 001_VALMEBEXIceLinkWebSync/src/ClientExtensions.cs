@@ -81,14 +81,6 @@ namespace VALMEBEX.IceLink.WebSync
                 UnlinkOnUserLeave = joinConferenceArgs.UnlinkOnUserLeave,
                 JoinShouldLink = joinConferenceArgs.ShouldLink
             };
-            // The state is stored under both channel names because chat callbacks report whichever
-            // channel they concern and look the state up by that name.
-            client.SetDynamicValue(state.ConferenceChannel, state);
-            client.SetDynamicValue(state.InstanceChannel, state);
-            // The conference keeps a back-reference so IceLink-raised offer/answer and candidate
-            // events can find the channel state to publish on.
-            conference.SetDynamicValue(State.ConferenceKey, state);
-
             // Join conference.
             var chatJoinArgs = new VALMEBEX.WebSync.Chat.JoinArgs(new string[] { state.ConferenceChannel, state.InstanceChannel }, UserNickname)
             {
@@ -108,6 +100,13 @@ namespace VALMEBEX.IceLink.WebSync
             // Copies extension values from the caller's arguments so they reach the server with
             // the join request.
             chatJoinArgs.CopyExtensions(joinConferenceArgs);
+            // The state is stored under both channel names because chat callbacks report whichever
+            // channel they concern and look the state up by that name.
+            client.SetDynamicValue(state.ConferenceChannel, state);
+            client.SetDynamicValue(state.InstanceChannel, state);
+            // The conference keeps a back-reference so IceLink-raised offer/answer and candidate
+            // events can find the channel state to publish on.
+            conference.SetDynamicValue(State.ConferenceKey, state);
             return client.Join(chatJoinArgs);
         }
 

@@ -156,6 +156,28 @@ namespace VALMEBEX.Tests.Signal
 		}
 
 		[Fact]
+		public void ARefusedJoinLeavesThePeerInItsRoom()
+		{
+			string channel = Channel();
+			Peer m = Join(channel);
+			Peer n = Join(channel);
+			Peer o = null;
+			try
+			{
+				AssertLinked(m, n);
+				var refused = Assert.Throws<Exception>(() => m.Client.JoinConference(new JoinConferenceArgs(channel.Substring(1), m.Conference)));
+				Assert.Contains("forward-slash", refused.Message);
+				o = Join(channel);
+				AssertLinked(m, n, o);
+			}
+			finally
+			{
+				Close(m, n);
+				if (o != null) Close(o);
+			}
+		}
+
+		[Fact]
 		public void ShouldLinkReturningFalseStopsTheLink()
 		{
 			string channel = Channel();
