@@ -14,7 +14,7 @@ using Org.BouncyCastle.Math;
 namespace VALMEBEX.IceLink
 {
     /// <summary>
-    /// Hashes, HMAC, secure random bytes and RSA keys and signatures for the STUN, SCTP cookie,
+    /// Hashes, HMAC and RSA keys and signatures for the STUN, SCTP cookie,
     /// ICE foundation and certificate code. (Within VALMEBEX.IceLink this class stands in front of
     /// the core VALMEBEX.Crypto, whose members this namespace does not use.)
     /// </summary>
@@ -24,8 +24,6 @@ namespace VALMEBEX.IceLink
         /// Size in bits of the keys that <see cref="CreateRsaKey"/> makes.
         /// </summary>
         public const int RsaKeySize = 2048;
-
-        private static readonly RandomNumberGenerator Random = new RNGCryptoServiceProvider();
 
         /// <summary>
         /// MD5 of the UTF-8 bytes of a string.
@@ -60,19 +58,6 @@ namespace VALMEBEX.IceLink
             {
                 return hmac.ComputeHash(data);
             }
-        }
-
-        /// <summary>
-        /// Cryptographically strong random bytes.
-        /// </summary>
-        public static byte[] SecureRandom(int length)
-        {
-            var bytes = new byte[length];
-            lock (Random)
-            {
-                Random.GetBytes(bytes);
-            }
-            return bytes;
         }
 
         /// <summary>

@@ -247,14 +247,6 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Reads UTF-8 text from <paramref name="offset" /> to the end.
-        /// </summary>
-        public string ReadUtf8String(int offset)
-        {
-            return ReadUtf8String(offset, Length - offset);
-        }
-
-        /// <summary>
         /// Reads UTF-8 text.
         /// </summary>
         public string ReadUtf8String(int offset, int length)
@@ -300,18 +292,12 @@ namespace VALMEBEX.IceLink
         public int Read16(int offset) { return (int)ReadN(offset, 2); }
         /// <summary>Reads two bytes and gives the offset after them.</summary>
         public int Read16(int offset, out int nextOffset) { nextOffset = offset + 2; return Read16(offset); }
-        /// <summary>Reads three bytes.</summary>
-        public int Read24(int offset) { return (int)ReadN(offset, 3); }
-        /// <summary>Reads three bytes and gives the offset after them.</summary>
-        public int Read24(int offset, out int nextOffset) { nextOffset = offset + 3; return Read24(offset); }
         /// <summary>Reads four bytes (unsigned).</summary>
         public long Read32(int offset) { return ReadN(offset, 4); }
         /// <summary>Reads four bytes (unsigned) and gives the offset after them.</summary>
         public long Read32(int offset, out int nextOffset) { nextOffset = offset + 4; return Read32(offset); }
         /// <summary>Reads eight bytes.</summary>
         public long Read64(int offset) { return ReadN(offset, 8); }
-        /// <summary>Reads eight bytes and gives the offset after them.</summary>
-        public long Read64(int offset, out int nextOffset) { nextOffset = offset + 8; return Read64(offset); }
 
         /// <summary>Writes one byte.</summary>
         public void Write8(int value, int offset) { WriteN(value, offset, 1); }
@@ -323,16 +309,12 @@ namespace VALMEBEX.IceLink
         public void Write16(int value, int offset, out int nextOffset) { Write16(value, offset); nextOffset = offset + 2; }
         /// <summary>Writes three bytes.</summary>
         public void Write24(int value, int offset) { WriteN(value, offset, 3); }
-        /// <summary>Writes three bytes and gives the offset after them.</summary>
-        public void Write24(int value, int offset, out int nextOffset) { Write24(value, offset); nextOffset = offset + 3; }
         /// <summary>Writes four bytes.</summary>
         public void Write32(long value, int offset) { WriteN(value, offset, 4); }
         /// <summary>Writes four bytes and gives the offset after them.</summary>
         public void Write32(long value, int offset, out int nextOffset) { Write32(value, offset); nextOffset = offset + 4; }
         /// <summary>Writes eight bytes.</summary>
         public void Write64(long value, int offset) { WriteN(value, offset, 8); }
-        /// <summary>Writes eight bytes and gives the offset after them.</summary>
-        public void Write64(long value, int offset, out int nextOffset) { Write64(value, offset); nextOffset = offset + 8; }
 
         private int ReadBits(int byteOffset, int bitOffset, int bits)
         {
@@ -386,29 +368,12 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Copies <paramref name="bytes" /> to the start.
-        /// </summary>
-        public void WriteBytes(byte[] bytes)
-        {
-            WriteBytes(bytes, 0);
-        }
-
-        /// <summary>
         /// Copies <paramref name="bytes" /> to <paramref name="offset" />.
         /// </summary>
         public void WriteBytes(byte[] bytes, int offset)
         {
             CheckRange(offset, bytes.Length);
             Buffer.BlockCopy(bytes, 0, Data, Index + offset, bytes.Length);
-        }
-
-        /// <summary>
-        /// Copies <paramref name="bytes" /> to <paramref name="offset" /> and gives the offset after them.
-        /// </summary>
-        public void WriteBytes(byte[] bytes, int offset, out int nextOffset)
-        {
-            WriteBytes(bytes, offset);
-            nextOffset = offset + bytes.Length;
         }
     }
 }

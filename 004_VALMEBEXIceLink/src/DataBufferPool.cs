@@ -22,11 +22,6 @@ namespace VALMEBEX.IceLink
         private static readonly DataBufferPool _Instance = new DataBufferPool();
 
         /// <summary>
-        /// The shared pool.
-        /// </summary>
-        public static DataBufferPool Instance { get { return _Instance; } }
-
-        /// <summary>
         /// The pool that buffers taken for <paramref name="type" /> come from.
         /// </summary>
         public static IDataBufferPool GetTracer(Type type)

@@ -34,14 +34,6 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Creates an error from a message.
-        /// </summary>
-        public Error(ErrorCode code, string message)
-            : this(code, new Exception(message))
-        {
-        }
-
-        /// <summary>
         /// The code and the message.
         /// </summary>
         public virtual string GetDescription()
@@ -63,46 +55,14 @@ namespace VALMEBEX.IceLink
     /// </summary>
     public enum ErrorCode
     {
-        ConnectionDeadStream = 1,
-        ConnectionInternalError,
-        ConnectionInvalidArchitecture,
-        ConnectionSimulcastNotSupported,
-        DataStreamDirectionCannotBeChanged,
-        DtlsInternalError,
+        ConnectionInvalidArchitecture = 1,
         DtlsKeyExchangeFailed,
-        DtlsNotReady,
-        IceConnectivityCheckFailed,
-        IceInvalidServerAssignmentError,
-        IceLocalRelayedDatagramCandidateError,
-        IceLocalRelayedStreamCandidateError,
-        IceLocalServerReflexiveCandidateError,
-        IceRefreshError,
-        IceRefreshTimeout,
-        IceSendError,
-        IncompatibleIceSetup,
-        LocalDescriptionError,
-        ReliableDataChannelOpenError,
-        ReliableDataChannelSendError,
-        RemoteDescriptionError,
-        SctpInternalError,
-        SctpInvalidState,
-        SctpNoPayloadData,
-        SctpUnsupportedStream,
-        SocketClosed,
-        SocketIPError,
-        SocketManagerInvalidState,
-        SocketReceiveError,
-        SocketSendError,
-        StreamDisabled,
-        StreamEncryptionMismatch,
         StunAddressFamilyNotSupported,
         StunBadRequest,
         StunIceRoleConflict,
         StunIntegrityCheckFailure,
         StunInvalidErrorCode,
         StunInvalidMessageIntegrity,
-        StunInvalidResponseType,
-        StunInvalidTransactionId,
         StunMissingUsername,
         StunServerError,
         StunStaleCredentials,
@@ -120,6 +80,5 @@ namespace VALMEBEX.IceLink
         StunTurnWrongCredentials,
         StunUnauthorized,
         StunUnknownAttribute,
-        StunUnknownStunErrorCode,
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace VALMEBEX.IceLink
 {
@@ -117,22 +116,6 @@ namespace VALMEBEX.IceLink
         public bool Reject(Exception exception)
         {
             return Settle(FutureState.Rejected, default(T), exception);
-        }
-
-        /// <summary>
-        /// Resolves the future on a thread-pool thread, so the callbacks do not run on the caller's.
-        /// </summary>
-        public void ResolveAsync(T result)
-        {
-            ThreadPool.QueueUserWorkItem(state => Resolve(result));
-        }
-
-        /// <summary>
-        /// Rejects the future on a thread-pool thread, so the callbacks do not run on the caller's.
-        /// </summary>
-        public void RejectAsync(Exception exception)
-        {
-            ThreadPool.QueueUserWorkItem(state => Reject(exception));
         }
     }
 }

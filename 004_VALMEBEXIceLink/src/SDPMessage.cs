@@ -76,14 +76,6 @@ namespace VALMEBEX.IceLink
         public SDPConnectionData ConnectionData { get; set; }
 
         /// <summary>
-        /// Gets the time descriptions ("t=" and "r=").
-        /// </summary>
-        public SDPTimeDescription[] TimeDescriptions
-        {
-            get { return _TimeDescriptions.ToArray(); }
-        }
-
-        /// <summary>
         /// Gets or sets the time zone adjustments ("z=").
         /// </summary>
         public SDPTimeZones TimeZoneAdjustments { get; set; }

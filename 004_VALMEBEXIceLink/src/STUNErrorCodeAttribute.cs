@@ -10,17 +10,6 @@ namespace VALMEBEX.IceLink
     {
         private STUNErrorCodeAttribute() { }
 
-        /// <summary>
-        /// Creates a new instance.
-        /// </summary>
-        /// <param name="code">The error code (300 to 699).</param>
-        /// <param name="reason">The reason phrase.</param>
-        public STUNErrorCodeAttribute(int code, string reason)
-        {
-            Code = code;
-            Reason = reason ?? string.Empty;
-        }
-
         private int _Code;
         /// <summary>
         /// The error code.

@@ -45,14 +45,6 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Creates an exception.
-        /// </summary>
-        public STUNException()
-            : this(null)
-        {
-        }
-
-        /// <summary>
         /// Creates an exception with a specified message.
         /// </summary>
         /// <param name="message">The message.</param>

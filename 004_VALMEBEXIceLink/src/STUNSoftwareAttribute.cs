@@ -10,15 +10,6 @@ namespace VALMEBEX.IceLink
     {
         private STUNSoftwareAttribute() { }
 
-        /// <summary>
-        /// Creates a new instance.
-        /// </summary>
-        /// <param name="value">The value.</param>
-        public STUNSoftwareAttribute(string value)
-        {
-            Value = value;
-        }
-
         private string _Value = null;
         /// <summary>
         /// The value.

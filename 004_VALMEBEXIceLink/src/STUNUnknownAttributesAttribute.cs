@@ -10,15 +10,6 @@ namespace VALMEBEX.IceLink
         private STUNUnknownAttributesAttribute() { }
 
         /// <summary>
-        /// Creates a new instance.
-        /// </summary>
-        /// <param name="types">The attribute types.</param>
-        public STUNUnknownAttributesAttribute(int[] types)
-        {
-            Types = types;
-        }
-
-        /// <summary>
         /// The attribute types.
         /// </summary>
         public int[] Types { get; set; }

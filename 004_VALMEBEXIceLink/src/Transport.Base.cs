@@ -20,13 +20,5 @@ namespace VALMEBEX.IceLink
         /// Sends a buffer.
         /// </summary>
         public abstract void Send(DataBuffer buffer);
-
-        /// <summary>
-        /// The round-trip time in milliseconds, or -1 where the transport does not measure it.
-        /// </summary>
-        public virtual int RoundTripTime
-        {
-            get { return -1; }
-        }
     }
 }

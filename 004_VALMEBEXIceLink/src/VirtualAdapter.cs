@@ -83,13 +83,6 @@ namespace VALMEBEX.IceLink
         private Dictionary<string, VirtualAdapter> Adapters = new Dictionary<string, VirtualAdapter>();
         private object AdaptersLock = new object();
 
-        /// <summary>
-        /// Creates an empty VirtualNetwork.
-        /// </summary>
-        public VirtualNetwork()
-        {
-        }
-
         internal void AddAdapter(VirtualAdapter adapter)
         {
             lock (AdaptersLock)

@@ -70,7 +70,8 @@ namespace VALMEBEX.Tests.IceLink
         public void ErrorResponseCodeSelectsTheRegisteredException()
         {
             var response = new STUNAllocateResponse(new STUNAllocateRequest().TransactionId, false);
-            response.SetErrorCode(new STUNErrorCodeAttribute(438, "Stale Nonce"));
+            // ERROR-CODE value: two reserved bytes, class 4, number 38 ('&'), the reason.
+            response.SetErrorCode(STUNErrorCodeAttribute.FromValueBytes(System.Text.Encoding.ASCII.GetBytes("\0\0\u0004&Stale Nonce")));
             response.SetNonce(new STUNNonceAttribute("n0nce"));
             response.SetRealm(new STUNRealmAttribute("example.org"));
             var parsed = STUNMessage.ParseBytes(response.GetBytes());

@@ -97,8 +97,8 @@ namespace VALMEBEX.Tests.OtherVersion
                 Assert.Equal(1, server.SelectedSrtpProtectionProfile);
 
                 var received = new BlockingCollection<string>();
-                server.OnDataDecrypted = b => received.Add("server:" + b.ReadUtf8String(0));
-                client.OnDataDecrypted = b => received.Add("client:" + b.ReadUtf8String(0));
+                server.OnDataDecrypted = b => received.Add("server:" + b.ReadUtf8String(0, b.Length));
+                client.OnDataDecrypted = b => received.Add("client:" + b.ReadUtf8String(0, b.Length));
                 client.Send(DataBuffer.Wrap(System.Text.Encoding.UTF8.GetBytes("hello server")));
                 string message;
                 Assert.True(received.TryTake(out message, 5000));
