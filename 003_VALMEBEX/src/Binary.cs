@@ -516,8 +516,8 @@ namespace VALMEBEX
 			// into it.
 			int totalLength = ( width * height ) * 2;
 			// planeDiff is the padding at the end of each row. For width 3 and stride 6 it is 3.
-			// When stride is 0 it is set to width.
-			int planeDiff = ( stride > 0 ) ? ( stride - width ) : ( width );
+			// When stride is 0 it is 0.
+			int planeDiff = ( stride > 0 ) ? ( stride - width ) : ( 0 );
 
 			int outputEnd = outputStart + totalLength;
 			if ( outputEnd > outputFrame.Length )
@@ -587,13 +587,16 @@ namespace VALMEBEX
 
 			else if ( rotation == 180 )
 			{
-				// The 180-degree rotation walks both planes backwards over lumaLength bytes. With
-				// stride 0 this is width * height. For width 3 and height 2, 6 pairs are written,
-				// starting from the last byte of each plane.
-				for ( int i = lumaLength - 1; i >= 0; i-- )
+				// The 180-degree rotation walks both planes backwards row by row, skipping any row
+				// padding. For width 3 and height 2, 6 pairs are written, starting from the last
+				// pixel of each plane.
+				for ( int row = rows - 1; row >= 1; row-- )
 				{
-					outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + i];
-					outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + i];
+					for ( int col = 1; col <= cols; col++ )
+					{
+						outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] - col];
+						outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] - col];
+					}
 				}
 			}
 			else
@@ -788,9 +791,8 @@ namespace VALMEBEX
 			// totalLength is the padded input size. For width 3, height 3, stride 4 and
 			// chunkLength 2 it is 24.
 			int totalLength = ( stride > 0 ) ? ( stride * height * chunkLength ) : ( planeLength );
-			// The rotation branches write from inputStart, not from 0, when outputStart is 0. Only
-			// the fallback copy uses outputStart as given.
-			int rotationOutputStart = ( outputStart > 0 ) ? ( outputStart ) : ( inputStart );
+			// The rotation branches write from outputStart, as the fallback copy does.
+			int rotationOutputStart = outputStart;
 			// planeDiff is the row padding in bytes. With stride 4, width 3 and chunkLength 2 it
 			// is 2. When stride is 0 it is 0.
 			int planeDiff = ( stride > 0) ? ( ( stride - width ) * chunkLength ) : ( 0 );
