@@ -34,9 +34,10 @@ namespace VALMEBEX
 			if (access == FileAccess.Read) {
 				fileStream = System.IO.File.OpenRead (Path);
 			} else if (access == FileAccess.Write) {
-				// Append keeps existing contents, creates the file if it is missing and starts
-				// writing at its end.
-				fileStream = System.IO.File.Open (Path, System.IO.FileMode.Append);
+				// OpenOrCreate keeps existing contents and creates the file if it is missing; the
+				// stream then starts writing at its end.
+				fileStream = System.IO.File.Open (Path, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+				fileStream.Seek (0, System.IO.SeekOrigin.End);
 			} else if (access == FileAccess.CreateReadWrite) {
 				// Create empties a file that exists.
 				fileStream = System.IO.File.Open (Path, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
