@@ -68,9 +68,10 @@ namespace VALMEBEX
                 TextBlock.Text += $"{text}{Environment.NewLine}";
                 if (ScrollViewer != null)
                 {
-                    // Scrolling to the viewer's height keeps the newest line in view; skipped when
+                    // Scrolling to the end of the content keeps the newest line in view; skipped when
                     // no ScrollViewer was given.
-                    ScrollViewer.ChangeView(null, ScrollViewer.ActualHeight, null);
+                    ScrollViewer.UpdateLayout();
+                    ScrollViewer.ChangeView(null, ScrollViewer.ScrollableHeight, null);
                 }
             }).AsTask();
         }
