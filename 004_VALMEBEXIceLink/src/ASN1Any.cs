@@ -562,7 +562,7 @@ namespace VALMEBEX.IceLink
         public static byte[] Encode128Long(long value)
         {
             byte[] bytes = BitAssistant.GetLongBytesNetwork(value);
-            var trimmedBytes = ASN1Any.Trim(bytes);
+            var trimmedBytes = ASN1Any.Trim(bytes, 1);
             return ASN1Any.Encode128(trimmedBytes);
         }
 
@@ -585,7 +585,7 @@ namespace VALMEBEX.IceLink
         public static byte[] Encode128Integer(int value)
         {
             byte[] bytes = BitAssistant.GetIntegerBytesNetwork(value);
-            var trimmedBytes = ASN1Any.Trim(bytes);
+            var trimmedBytes = ASN1Any.Trim(bytes, 1);
             return ASN1Any.Encode128(trimmedBytes);
         }
 
@@ -607,7 +607,7 @@ namespace VALMEBEX.IceLink
         public static byte[] Encode128Short(short value)
         {
             byte[] bytes = BitAssistant.GetShortBytesNetwork(value);
-            var trimmedBytes = ASN1Any.Trim(bytes);
+            var trimmedBytes = ASN1Any.Trim(bytes, 1);
             return ASN1Any.Encode128(trimmedBytes);
         }
 
