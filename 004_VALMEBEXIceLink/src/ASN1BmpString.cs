@@ -39,12 +39,12 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// The contents are written as UTF-8, not as two-byte characters, and the parser reads them
+        /// The contents are written as two-byte big-endian characters, and the parser reads them
         /// back the same way.
         /// </summary>
         public override byte[] GetContents()
         {
-            return Encoding.UTF8.GetBytes(this.Value);
+            return Encoding.BigEndianUnicode.GetBytes(this.Value);
         }
 
         #endregion
@@ -53,7 +53,7 @@ namespace VALMEBEX.IceLink
 
         public static ASN1BmpString ParseContents(byte[] contents)
         {
-            return new ASN1BmpString(Encoding.UTF8.GetString(contents, 0, contents.Length));
+            return new ASN1BmpString(Encoding.BigEndianUnicode.GetString(contents, 0, contents.Length));
         }
 
         #endregion
