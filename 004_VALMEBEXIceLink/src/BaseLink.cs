@@ -512,13 +512,14 @@ namespace VALMEBEX.IceLink
 				_HasCreated = true;
 				
 				// When accept finished first, this is the only point where buffered remote
-				// candidates get applied. Here an exception from AddRemoteCandidateInternal
-				// escapes, while the same loop in OnAcceptSuccess catches and logs per candidate.
+				// candidates get applied. As in OnAcceptSuccess, an exception from
+				// AddRemoteCandidateInternal is caught and logged per candidate.
 				if (HasAccepted)
 				{
 					foreach (Candidate candidate in EarlyCandidates)
 					{
-						AddRemoteCandidateInternal(candidate);
+						try { AddRemoteCandidateInternal(candidate); }
+						catch (Exception ex) { Log.Error("Could not add early remote candidate.", ex); }
 					}
 				}
 			}
