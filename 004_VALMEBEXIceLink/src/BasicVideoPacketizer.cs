@@ -66,13 +66,13 @@ namespace VALMEBEX.IceLink
                 Format = OutputFormat
             };
 
-            // Every data buffer gets its own header with the RTP marker set, so each buffer is
-            // flagged as ending a frame. Unlike the audio packetizer, no slot is left null here.
+            // Every data buffer gets its own header; only the last one has the RTP marker set,
+            // flagging the end of the frame. Unlike the audio packetizer, no slot is left null here.
             for (int i = 0; i < outputBuffer.RtpHeaders.Length; i++)
             {
                 outputBuffer.RtpHeaders[i] = new RtpPacketHeader()
                 {
-                    Marker = true
+                    Marker = (i == outputBuffer.RtpHeaders.Length - 1)
                 };
             }
 
