@@ -330,7 +330,7 @@ namespace VALMEBEX.IceLink
 
             // Every stream of the local group needs a remote stream and a local m-section with the
             // same mid; either one missing throws. mainBundlingMedia ends up as the m-section of
-            // the last stream in localStreams.
+            // the tagged stream in localStreams.
             string taggedMid = localGroup.TaggedMSection.MediaStreamIdentification;
             Stream[] localStreams = localGroup.Streams;
             Stream[] remoteStreams = remoteGroup.Streams;
@@ -367,7 +367,10 @@ namespace VALMEBEX.IceLink
                     throw new Exception(
                         String.Format("Cannot find a local media description corresponding to stream with mid {0}.", localStream.MediaStreamIdentification));
                 }
-                mainBundlingMedia = mediaDescription;
+                if (localStream.MediaStreamIdentification == taggedMid)
+                {
+                    mainBundlingMedia = mediaDescription;
+                }
             }
 
             // This walks every m-section of the offer, not only this group's, and makes each one
@@ -512,7 +515,7 @@ namespace VALMEBEX.IceLink
             }
             VALMEBEX.IceLink.Sdp.MediaDescription[] mediaDescriptions = description.SdpMessage.MediaDescriptions;
            
-            foreach (BundleGroup remoteGroup in remoteGroups)
+            foreach (BundleGroup remoteGroup in remoteGroups ?? new BundleGroup[0])
             {
                 Stream[] groupStreams = remoteGroup.Streams;
                 Stream taggedMSection = remoteGroup.TaggedMSection;
