@@ -192,8 +192,8 @@ namespace VALMEBEX.IceLink
 				}
 			}
 
-			if (_Listeners.Count == 0) {
-				_LastListener = null;
+			if (_LastListener != null && !_Listeners.ContainsKey(_LastListener.Id)) {
+				_LastListener = (_Listeners.Count == 1) ? _Listeners.Values.First() : null;
 			}
 
 			if (_Stopped) {
@@ -327,7 +327,7 @@ namespace VALMEBEX.IceLink
 			if (listener == null) {
 				lock (_Lock) {
 					List<String> listenerIdList = null;
-					if (_ListenerIdsByPt.TryGetValue(pt, out listenerIdList) && (listenerIdList != null) && listenerIdList.Count > 0 && _Listeners.TryGetValue(listenerIdList[0], out listener) && listenerIdList.Count < 2) {
+					if (_ListenerIdsByPt.TryGetValue(pt, out listenerIdList) && (listenerIdList != null) && listenerIdList.Count == 1 && _Listeners.TryGetValue(listenerIdList[0], out listener)) {
 						_log.Debug(Id, "Associated SSRC " + ssrc.ToString() + " with stream having payload type " + pt.ToString() + ".");
 						_RemoteSsrcByPt[pt] = new LongHolder(ssrc);
 						_ListenerIdByRemoteSsrcViaPt[ssrc] = listenerIdList[0];
