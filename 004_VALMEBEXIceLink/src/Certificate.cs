@@ -453,7 +453,8 @@ namespace VALMEBEX.IceLink
                 _ExpirationDate = tbs.Validity.NotAfter.Time,
                 _IssuerName = GetCommonName(tbs.Issuer),
                 _SubjectName = GetCommonName(tbs.Subject),
-                _Key = publicKey
+                _Key = publicKey,
+                _X509 = x509Certificate
             };
         }
 
