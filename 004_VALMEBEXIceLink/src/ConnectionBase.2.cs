@@ -168,11 +168,16 @@ namespace VALMEBEX.IceLink
 		/// </summary>
 		internal void RaiseCachedCandidates()
 		{
-			foreach (var promise in EarlyRemoteCandidatePromises)
+			RemoteCandidatePromise[] promises;
+			lock (EarlyRemoteCandidatePromises)
+			{
+				promises = EarlyRemoteCandidatePromises.ToArray();
+				EarlyRemoteCandidatePromises.Clear();
+			}
+			foreach (var promise in promises)
 			{
 				AddRemoteCandidatePromise(promise);
 			}
-			EarlyRemoteCandidatePromises.Clear();
 
 			DoSendCachedLocalCandidates();
 		}
@@ -509,13 +514,21 @@ namespace VALMEBEX.IceLink
 			// They are held here and replayed by RaiseCachedCandidates.
 			if (State == ConnectionState.New || State == ConnectionState.Initializing)
 			{
-				//keep early remote candidates for the connection when it is in the new or initializing states
-				EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
-				
-				//if the connection has transitioned to connecting (or beyond) while we were adding this early candidate, then raise the promise for the candidate now
-				if (State != ConnectionState.New && State != ConnectionState.Initializing)
+				var applyNow = false;
+				lock (EarlyRemoteCandidatePromises)
 				{
-					EarlyRemoteCandidatePromises.Clear();
+					//keep early remote candidates for the connection when it is in the new or initializing states
+					EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
+					
+					//if the connection has transitioned to connecting (or beyond) while we were adding this early candidate, then raise the promise for the candidate now
+					if (State != ConnectionState.New && State != ConnectionState.Initializing)
+					{
+						EarlyRemoteCandidatePromises.Remove(remoteCandidatePromise);
+						applyNow = true;
+					}
+				}
+				if (applyNow)
+				{
 					AddRemoteCandidatePromise(remoteCandidatePromise);
 				}
 			}
@@ -786,7 +799,11 @@ namespace VALMEBEX.IceLink
 					}
 					
 					//allow stream subclasses to process this sdp media description in its own way
-					this.ProcessSdpMediaDescription(stream, sdpMediaDescription, a, isLocalDescription, description.Renegotiation);
+					var mediaDescriptionError = this.ProcessSdpMediaDescription(stream, sdpMediaDescription, a, isLocalDescription, description.Renegotiation);
+					if (mediaDescriptionError != null)
+					{
+						return mediaDescriptionError;
+					}
 					
 					var streamDescriptionError = stream.ProcessSdpMediaDescription(sdpMessage, sdpMediaDescription, isLocalDescription, description.IsOffer, description.Renegotiation);
 					if (streamDescriptionError != null)
