@@ -336,14 +336,22 @@ namespace VALMEBEX.IceLink
             // spot until we get there so that we can preserve ordering
             if (State == ConnectionState.New || State == ConnectionState.Initializing)
             {
-                EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
-
-                // check to see if we initialized without raising the event
-                // since we locked and the underlying state may have changed,
-                // which is a very common situation with tests
-                if (State != ConnectionState.New && State != ConnectionState.Initializing)
+                var applyNow = false;
+                lock (ConnectionLock)
                 {
-                    EarlyRemoteCandidatePromises.Clear();
+                    EarlyRemoteCandidatePromises.Add(remoteCandidatePromise);
+
+                    // check to see if we initialized without raising the event
+                    // since we locked and the underlying state may have changed,
+                    // which is a very common situation with tests
+                    if (State != ConnectionState.New && State != ConnectionState.Initializing)
+                    {
+                        EarlyRemoteCandidatePromises.Remove(remoteCandidatePromise);
+                        applyNow = true;
+                    }
+                }
+                if (applyNow)
+                {
                     AddRemoteCandidatePromise(remoteCandidatePromise);
                 }
             }
@@ -364,11 +372,16 @@ namespace VALMEBEX.IceLink
         internal void RaiseCachedCandidates()
         {
             // Prior to raising events signal all remote candidates we have received that are in our queue
-            foreach (var remoteCandidatePromise in EarlyRemoteCandidatePromises)
+            RemoteCandidatePromise[] remoteCandidatePromises;
+            lock (ConnectionLock)
+            {
+                remoteCandidatePromises = EarlyRemoteCandidatePromises.ToArray();
+                EarlyRemoteCandidatePromises.Clear();
+            }
+            foreach (var remoteCandidatePromise in remoteCandidatePromises)
             {
                 AddRemoteCandidatePromise(remoteCandidatePromise);
             }
-            EarlyRemoteCandidatePromises.Clear();
 
             // Prior to raising events, signal any local candidates we have in our cache
             DoSendCachedLocalCandidates();
