@@ -156,9 +156,13 @@ namespace VALMEBEX.IceLink
                 string externalId = value.ExternalId;
                 if (externalId != null)
                 {
-                    // Removal is by key only. If another connection has since claimed the same
-                    // external id, its entry is removed too.
-                    _LookupByExternalId.Remove(externalId);
+                    // The entry is removed only if it still maps to this connection, so another
+                    // connection that has since claimed the same external id keeps its entry.
+                    Connection mapped;
+                    if (_LookupByExternalId.TryGetValue(externalId, out mapped) && ReferenceEquals(mapped, value))
+                    {
+                        _LookupByExternalId.Remove(externalId);
+                    }
                 }
 
                 // Detaching the handler stops a removed connection from editing the lookups later.
