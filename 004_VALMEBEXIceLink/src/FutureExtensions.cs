@@ -68,9 +68,9 @@ namespace VALMEBEX.IceLink
 			Promise<T> p = new Promise<T>();
 			task.ContinueWith(t =>
 			{
-				// A canceled task has no Exception, so it falls into this branch, and reading
-				// Result on it would then throw.
-				if (t.Exception == null)
+				// A canceled task has no Exception, so it is checked for separately before
+				// reading Result.
+				if (!t.IsCanceled && t.Exception == null)
 				{
 					p.Resolve(t.Result);
 				}
@@ -78,7 +78,7 @@ namespace VALMEBEX.IceLink
 				{
 					// The promise is rejected with the task's AggregateException, not the inner
 					// exception.
-					p.Reject(t.Exception);
+					p.Reject((Exception)t.Exception ?? new TaskCanceledException(t));
 				}
 			});
 			return p;
@@ -94,7 +94,7 @@ namespace VALMEBEX.IceLink
 			Promise<Unit<T>> p = new Promise<Unit<T>>();
 			task.ContinueWith(t =>
 			{
-				if (t.Exception == null)
+				if (!t.IsCanceled && t.Exception == null)
 				{
 					// Value-type results are boxed in a Unit so they can pass through a promise
 					// that needs a reference type.
@@ -102,7 +102,7 @@ namespace VALMEBEX.IceLink
 				}
 				else
 				{
-					p.Reject(t.Exception);
+					p.Reject((Exception)t.Exception ?? new TaskCanceledException(t));
 				}
 			});
 			return p;
@@ -118,14 +118,14 @@ namespace VALMEBEX.IceLink
 			Promise<object> p = new Promise<object>();
 			task.ContinueWith(t =>
 			{
-				if (t.Exception == null)
+				if (!t.IsCanceled && t.Exception == null)
 				{
 					// A plain Task has no result, so the promise resolves with null.
 					p.Resolve(null);
 				}
 				else
 				{
-					p.Reject(t.Exception);
+					p.Reject((Exception)t.Exception ?? new TaskCanceledException(t));
 				}
 			});
 			return p;
