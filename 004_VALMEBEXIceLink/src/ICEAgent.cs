@@ -1493,6 +1493,7 @@ namespace VALMEBEX.IceLink
         {
             lock (StateLock)
             {
+                if (State != ICEAgentState.Completing) return;
                 Log.Debug("Stopping threads...");
                 State = ICEAgentState.Completed;
                 CheckThread.Stop();
@@ -1849,7 +1850,7 @@ namespace VALMEBEX.IceLink
                     throw ex;
                 }
             }
-            catch {}
+            catch { throw; }
         }
 
         /// <summary>
@@ -1941,8 +1942,8 @@ namespace VALMEBEX.IceLink
         /// <summary>
         /// Only one disconnect may run at a time. A second request, or one made while the agent is
         /// Inactive, throws into the catch block below, which still raises OnDown and completes
-        /// that request with the exception. DisconnectArgs is then reset to null, so the later
-        /// Close callbacks complete nothing.
+        /// that request with the exception. DisconnectArgs is then reset to null only if it holds
+        /// that request, so a disconnect that is already running still completes.
         /// </summary>
         public void Disconnect(ICEDisconnectArgs disconnectArgs, bool deadStreamDetected, bool relayFailureDetected, bool peerClosed)
         {
@@ -1977,7 +1978,10 @@ namespace VALMEBEX.IceLink
             {
                 RaiseDown(disconnectArgs.Reason, deadStreamDetected, relayFailureDetected);
                 RaiseDisconnectComplete(disconnectArgs, ex);
-                DisconnectArgs = null;
+                lock (StateLock)
+                {
+                    if (DisconnectArgs == disconnectArgs) DisconnectArgs = null;
+                }
             }
         }
 
