@@ -100,12 +100,14 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Equals compares candidates, but the hash is the object's identity hash, so equal pairs
-        /// can hash differently in hash-based collections.
+        /// Equals compares candidates, and the hash combines the candidates' hashes to match.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                return (LocalCandidate.GetHashCode() * 397) ^ RemoteCandidate.GetHashCode();
+            }
         }
 
         public override bool Equals(object obj)
