@@ -2137,7 +2137,7 @@ namespace VALMEBEX.IceLink
 			}
 			if (packet.RTPTimestamp == 0)
 			{
-				packet.RTPTimestamp = (packetCount == 0 ? 0 : (long)((now.Ticks - FirstSendTicks) * SendRTPCyclesPerTick) - FirstSendRTPTimestamp);
+				packet.RTPTimestamp = (packetCount == 0 ? 0 : (long)((now.Ticks - FirstSendTicks) * SendRTPCyclesPerTick) + FirstSendRTPTimestamp);
 			}
 			if (packet.PacketCount == 0)
 			{
@@ -2459,7 +2459,7 @@ namespace VALMEBEX.IceLink
 
 			//validate message integrity
 			STUNMessageIntegrityAttribute messageIntegrityAttribute = request.GetMessageIntegrity();
-			if (!messageIntegrityAttribute.IsValid(STUN.CreateShortTermKey(Password)))
+			if (messageIntegrityAttribute == null || !messageIntegrityAttribute.IsValid(STUN.CreateShortTermKey(Password)))
 			{
 				if (Log.IsDebugEnabled)
 				{
