@@ -42,6 +42,7 @@ namespace VALMEBEX.IceLink
         private bool produceVerboseLoggingForSCTP;
         internal bool SctpIsServer;
         private bool newDATAAvailable;
+        private bool processIncomingSACK;
         private SingleAction<ManagedThread> ControlChunkTimeoutThread;
         private SCTPErrorChunk errorToCombineWithCookieEcho;
         private int numberOfPacketsSentSinceLastProcessorYield;
@@ -219,9 +220,9 @@ namespace VALMEBEX.IceLink
                         // chunks sent but not acked, and a fixed cap (MaximumStaticCWND 350)
                         // limits new transmissions.
                         AssociationState.CWND = 0;
-                        if (AssociationState.FreshestReceivedSACK != null && SCTPAssociationState.ProcessIncomingSACK)
+                        if (AssociationState.FreshestReceivedSACK != null && processIncomingSACK)
                         {
-                            SCTPAssociationState.ProcessIncomingSACK = false;
+                            processIncomingSACK = false;
                             sackDataAvailable = true;
                             SCTPSackChunk theSackChunk = AssociationState.FreshestReceivedSACK;
                             long cumulativeTSNACK = theSackChunk.CumulativeTSNACK;
@@ -239,7 +240,7 @@ namespace VALMEBEX.IceLink
                                 if (SCTPAuxilary.CompareTSNs(AAUBeforeThisSACK, cumulativeTSNACK) == 2)
                                 {
                                     SCTPDataChunk act = sendDATAQueue.GetNextChunk(AAUBeforeThisSACK);
-                                    long prev = act == null ? -1 : act.TSN;
+                                    long prev = AAUBeforeThisSACK;
                                     while (act != null && SCTPAuxilary.CompareTSNs(act.TSN, cumulativeTSNACK) != 1)
                                     {
                                         act.Acked = true;
@@ -281,9 +282,9 @@ namespace VALMEBEX.IceLink
 
                                 SCTPDataChunk dataQueueIterator = sendDATAQueue.GetFirstUnACKed();
 
-                                // Gap block bounds are offsets from the cumulative ack. When
-                                // nothing is recorded as acked (-1), an offset of 0 is used.
-                                long offSet = sendDATAQueue.AllAckedUpTo == -1 ? 0 : sendDATAQueue.AllAckedUpTo;
+                                // Gap block bounds are offsets from the cumulative ack
+                                // carried in this SACK.
+                                long offSet = cumulativeTSNACK;
                                 int startScanPoint = 1;
                                 for (int gapIndex = 0; gapIndex < gapsCount; gapIndex++)
                                 {
@@ -1355,7 +1356,7 @@ namespace VALMEBEX.IceLink
                 //this loop ends at current TSN, currentTSN-1 is when the last contiguous TSN range ended.
                 if (sackCumulativeTSNACK + tsnOffsetLen - 1 > 4294967295)
                 {
-                    AssociationState.GreatestCumulativeTSNReceived = tsnOffsetLen + 4294967295 - sackCumulativeTSNACK - 2;
+                    AssociationState.GreatestCumulativeTSNReceived = sackCumulativeTSNACK + tsnOffsetLen - 1 - 4294967296;
                 }
                 else
                 {
@@ -1399,13 +1400,13 @@ namespace VALMEBEX.IceLink
                     if (newSack)
                     {
                         signalExists = true;
-                        // This is a static flag, so it is shared by every manager instance. It
+                        // This flag belongs to this manager instance. It
                         // tells the send loop to reprocess FreshestReceivedSACK exactly once.
-                        SCTPAssociationState.ProcessIncomingSACK = true;
+                        processIncomingSACK = true;
                     }
                     else
                     {
-                        SCTPAssociationState.ProcessIncomingSACK = false;
+                        processIncomingSACK = false;
                     }
 
                     // The trigger is 2 (DefaultSACKCounter twice). A second packet with data sends
