@@ -543,7 +543,7 @@ namespace VALMEBEX.IceLink.Ice {
 		/// </returns>
 		/// <filterpriority>2</filterpriority>
 		public override int GetHashCode() {
-			return base.GetHashCode();   
+			return ((IPAddress == null) ? 0 : IPAddress.GetHashCode()) ^ Port;
 		}
 
 		/// <summary>
