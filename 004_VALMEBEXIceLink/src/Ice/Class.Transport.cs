@@ -531,6 +531,10 @@ namespace VALMEBEX.IceLink.Ice
 				}
 				_Scheduler.Add(_CandidatePairCheckSI);
 				_TransactionManager = gatherer.TransactionManager;
+				if (_State == TransportState.Closed)
+				{
+					_State = TransportState.New;
+				}
 				// Enters Checking before the gatherer, remote parameters and role are stored;
 				// handlers raised by this change see the earlier values.
 				State = TransportState.Checking;
