@@ -903,11 +903,11 @@ namespace VALMEBEX.IceLink.Ice
                     TransportAddress lookupAddress = new TransportAddress(remoteIPAddress, remotePort);
                     LocalRelayedCandidate localRelayedCandidate = null;
                     // Relayed traffic is attributed to the relayed candidate keyed by the relay
-                    // server's address; traffic from an unknown relay is dropped and the listen
-                    // loop ends here.
+                    // server's address; traffic from an unknown relay is dropped.
                     if (!LocalRelayedCandidates.TryGetValue(lookupAddress.ToString(), out localRelayedCandidate))
                     {
                         _Log.Error(string.Format("Could not find local server relayed candidate matching incoming binding request for remote IP {0} and relay server {1}:{2}.", remoteAddress.IPAddress, remoteIPAddress, remotePort.ToString()));
+                        if (State != IceGatheringState.Closed && State != IceGatheringState.Failed) DoListen();
                         return;
                     }
                     localCandidate = localRelayedCandidate;
@@ -934,6 +934,7 @@ namespace VALMEBEX.IceLink.Ice
                         if (!LocalRelayedCandidates.TryGetValue(lookupAddress.ToString(), out localRelayedCandidate))
                         {
                             _Log.Error(string.Format("Could not find local server relayed candidate matching incoming binding request for remote IP {0} and relay server {1}:{2}.", remoteAddress.IPAddress, remoteIPAddress, remotePort.ToString()));
+                            if (State != IceGatheringState.Closed && State != IceGatheringState.Failed) DoListen();
                             return;
                         }
                         localCandidate = localRelayedCandidate;
