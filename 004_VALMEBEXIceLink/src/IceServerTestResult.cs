@@ -93,7 +93,7 @@ namespace VALMEBEX.IceLink
 		public ServerAddress[] GetServerAddresses(int port)
 		{
 			// With no reflexive candidates and no public addresses, only public host addresses are
-			// kept.
+			// kept, or loopback when there are none.
 			return GetServerAddresses(port, new string[0]);
 		}
 
@@ -177,8 +177,7 @@ namespace VALMEBEX.IceLink
 			foreach (var candidate in hostCandidates)
 			{
 				var ipAddress = candidate.SdpCandidateAttribute.ConnectionAddress;
-				// Only addresses reachable as they are stay; with none, the result is an empty
-				// array.
+				// Only addresses reachable as they are stay; with none, loopback is used.
 				if (!TransportAddress.IsPrivate(ipAddress) &&
 					!TransportAddress.IsReserved(ipAddress) &&
 					!TransportAddress.IsLinkLocal(ipAddress) &&
@@ -186,6 +185,11 @@ namespace VALMEBEX.IceLink
 				{
 					serverAddresses.Add(new ServerAddress(ipAddress, port, new string[] { ipAddress }));
 				}
+			}
+			if (serverAddresses.Count == 0)
+			{
+				var loopback = System.Net.IPAddress.Loopback.ToString();
+				serverAddresses.Add(new ServerAddress(loopback, port, new string[] { loopback }));
 			}
 			return serverAddresses.ToArray();
 		}
