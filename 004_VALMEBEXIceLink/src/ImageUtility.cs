@@ -95,14 +95,13 @@ namespace VALMEBEX.IceLink
                 var bitmapStride = bitmapData.Stride;
                 var scanData = bitmapData.Scan0;
                 var scanOffset = 0;
-                var bufferOffset = 0;
+                var bufferOffset = dataBuffer.Index;
                 for (var y = 0; y < bitmapHeight; y++)
                 {
-                    // Exactly bufferStride bytes are copied per row; the bitmap stride may be
-                    // larger because GDI+ pads rows to four bytes, which is why the two offsets
-                    // advance separately. The buffer's data index is not applied here, so writing
-                    // starts at the array's first byte.
-                    Marshal.Copy((IntPtr)(scanData.ToInt64() + scanOffset), data, bufferOffset, bufferStride);
+                    // Up to bufferStride bytes are copied per row, never more than the bitmap stride;
+                    // the bitmap stride may differ because GDI+ pads rows to four bytes, which is why
+                    // the two offsets advance separately. Writing starts at the buffer's data index.
+                    Marshal.Copy((IntPtr)(scanData.ToInt64() + scanOffset), data, bufferOffset, Math.Min(bufferStride, bitmapStride));
                     scanOffset += bitmapStride;
                     bufferOffset += bufferStride;
                 }
@@ -210,7 +209,7 @@ namespace VALMEBEX.IceLink
                 var scanOffset = 0;
                 for (var y = 0; y < bufferHeight; y++)
                 {
-                    Marshal.Copy(data, bufferOffset, (IntPtr)(scanData.ToInt64() + scanOffset), bufferStride);
+                    Marshal.Copy(data, bufferOffset, (IntPtr)(scanData.ToInt64() + scanOffset), Math.Min(bufferStride, bitmapStride));
                     bufferOffset += bufferStride;
                     scanOffset += bitmapStride;
                 }
