@@ -83,8 +83,8 @@ namespace VALMEBEX.IceLink
             bool remove = true;
             if (topPacket == null)
             {
-                // Counts null removals; once there are more than MaxDepth of them, sequence
-                // tracking resets and any next packet is accepted.
+                // Counts consecutive null removals; once there are more than MaxDepth of them,
+                // sequence tracking resets and any next packet is accepted.
                 Empty++;
                 if (Empty > MaxDepth)
                 {
@@ -94,6 +94,7 @@ namespace VALMEBEX.IceLink
             }
             else
             {
+                Empty = 0;
                 // Wraps at 16 bits, so the packet expected after 65535 is 0.
                 int expectedSequenceNumber = (LastSequenceNumber + 1) & 0xFFFF;
                 int topSequenceNumber = topPacket.Packet.SequenceNumber;
@@ -146,12 +147,13 @@ namespace VALMEBEX.IceLink
             int sequenceNumber1 = packet1.Packet.SequenceNumber;
             int sequenceNumber2 = packet2.Packet.SequenceNumber;
             
-            // Compares raw numbers, ignoring 16-bit wraparound, so packet 0 sorts before 65535.
-            if (sequenceNumber1 < sequenceNumber2)
+            // Compares with 16-bit wraparound, so packet 65535 sorts before 0.
+            int delta = JitterBuffer.GetSequenceNumberDelta(sequenceNumber1, sequenceNumber2);
+            if (delta < 0)
             {
                 return CompareResult.Negative;
             }
-            else if (sequenceNumber1 > sequenceNumber2)
+            else if (delta > 0)
             {
                 return CompareResult.Positive;
             }
