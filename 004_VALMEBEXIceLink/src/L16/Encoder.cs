@@ -130,7 +130,9 @@ namespace VALMEBEX.IceLink.L16 {
                 }
                 //we are done, move to the broadcast queue
                 else {
-                    ReframeQueue.Enqueue(dataBuffer);
+                    DataBuffer whole = dataBuffer.Subset(0, dataBuffer.Length);
+                    whole.LittleEndian = OutputFormat.LittleEndian;
+                    ReframeQueue.Enqueue(whole);
                 }
             }
         }
