@@ -24,6 +24,10 @@ namespace VALMEBEX.IceLink
 		/// because the agent raises it from its own threads.
 		/// </summary>
 		private List<byte[]> _RemoteDtlsCertificates = new List<byte[]>();
+		/// <summary>
+		/// Negotiated streams by agent media index; null where the stream is disabled.
+		/// </summary>
+		private Stream[] _NegotiatedStreamsByMediaIndex;
 		private object _RemoteDtlsCertificatesLock = new object();
 
 		/// <summary>
@@ -841,14 +845,18 @@ namespace VALMEBEX.IceLink
 		private void OnAgentUp(ICEAgentUpArgs e)
 		{
 			var negotiatedStreams = new List<Stream>();
+			var negotiatedStreamsByMediaIndex = new Stream[e.MediaStreams.Length];
 			for (var i = 0; i < e.MediaStreams.Length; i ++)
 			{
 				var mediaStream = e.MediaStreams[i];
 				// Disabled streams are left out, so a negotiated index can differ from the agent's
 				// media index.
 				if (mediaStream.Disabled) continue;
-				negotiatedStreams.Add(Stream.FromICEMediaStream(mediaStream));
+				var negotiatedStream = Stream.FromICEMediaStream(mediaStream);
+				negotiatedStreams.Add(negotiatedStream);
+				negotiatedStreamsByMediaIndex[i] = negotiatedStream;
 			}
+			_NegotiatedStreamsByMediaIndex = negotiatedStreamsByMediaIndex;
 			_NegotiatedStreams = negotiatedStreams.ToArray();
 			RaiseUp();
 		}
@@ -956,7 +964,7 @@ namespace VALMEBEX.IceLink
 		{
 			var stream = Stream.FromICEMediaStream(mediaStream);
 			var streamFormat = GetMatchingStreamFormat(stream, mediaFormat);
-			var negotiatedStreams = NegotiatedStreams;
+			var negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 			// Out-of-range indexes give a null negotiated stream rather than throwing.
 			var negotiatedStream = (negotiatedStreams != null && mediaIndex < negotiatedStreams.Length) ? negotiatedStreams[mediaIndex] : null;
 			GetStream(mediaStream).DoRaiseReceiveRTP(this, packet, streamIndex, mediaIndex, negotiatedStream, streamFormat);
@@ -966,7 +974,7 @@ namespace VALMEBEX.IceLink
 		private void DoRaiseReceiveRTCP(RTCPPacket[] packets, ICEMediaStream mediaStream, int streamIndex, int mediaIndex)
 		{
 			var stream = Stream.FromICEMediaStream(mediaStream);
-			var negotiatedStreams = NegotiatedStreams;
+			var negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 			var negotiatedStream = (negotiatedStreams != null && mediaIndex < negotiatedStreams.Length) ? negotiatedStreams[mediaIndex] : null;
 			GetStream(mediaStream).DoRaiseReceiveRTCP(this, packets, streamIndex, mediaIndex, negotiatedStream);
 			RaiseReceiveRTCP(packets, stream, streamIndex, mediaIndex, negotiatedStream);
@@ -975,7 +983,7 @@ namespace VALMEBEX.IceLink
 		private void DoRaiseReceiveSCTP(SCTPMessage message, int channelIndex, ICEMediaStream mediaStream, int streamIndex, int mediaIndex)
 		{
 			var stream = Stream.FromICEMediaStream(mediaStream);
-			var negotiatedStreams = NegotiatedStreams;
+			var negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 			var negotiatedStream = (negotiatedStreams != null && mediaIndex < negotiatedStreams.Length) ? negotiatedStreams[mediaIndex] : null;
 			GetStream(mediaStream).DoRaiseReceiveSCTP(this, message, channelIndex, streamIndex, mediaIndex, negotiatedStream);
 			RaiseReceiveSCTP(message, channelIndex, stream, streamIndex, mediaIndex, negotiatedStream);
@@ -984,7 +992,7 @@ namespace VALMEBEX.IceLink
 		private void DoRaiseSendRTCP(RTCPPacket[] packets, ICEMediaStream mediaStream, int streamIndex, int mediaIndex)
 		{
 			var stream = Stream.FromICEMediaStream(mediaStream);
-			var negotiatedStreams = NegotiatedStreams;
+			var negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 			var negotiatedStream = (negotiatedStreams != null && mediaIndex < negotiatedStreams.Length) ? negotiatedStreams[mediaIndex] : null;
 			// Outgoing RTCP also reaches the stream's receive-RTCP handler, while the link raises
 			// its own send event.
