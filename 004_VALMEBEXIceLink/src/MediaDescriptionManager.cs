@@ -723,6 +723,11 @@ namespace VALMEBEX.IceLink
 
             UseDtls = requirements.UseDtls;
             UseSdes = requirements.UseSdes;
+            if (requirements.EncryptionPolicy == EncryptionPolicy.Disabled)
+            {
+                UseDtls = false;
+                UseSdes = false;
+            }
 
             LocalIceParameters = requirements.LocalIceParameters;
             //perform processing related to negotiating, finalizing, and validating media description parameters with the peer
