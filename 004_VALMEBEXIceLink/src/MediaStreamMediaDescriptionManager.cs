@@ -1219,6 +1219,15 @@ namespace VALMEBEX.IceLink
                 _LocalSendRtpStreamIds.Clear();
                 _LocalReceiveRtpStreamIds.Clear();
 
+                if (receiveEncodings != null)
+                {
+                    error = ProcessReceiveEncodings(receiveEncodings, sdpMediaDescription, isOffer, mediaStreamRequirements);
+                    if (error != null)
+                    {
+                        return error;
+                    }
+                }
+
                 if (sendEncodings != null)
                 {
                     error = ProcessSendEncodings(sendEncodings, sdpMediaDescription, isOffer, mediaStreamRequirements);
