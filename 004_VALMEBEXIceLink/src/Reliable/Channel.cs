@@ -133,13 +133,17 @@ namespace VALMEBEX.IceLink.Reliable
 
                     try
                     {
-                        // Only the last send's error is kept, so an earlier failure in this
-                        // sequence is lost if a later send succeeds.
+                        // The first send error in this sequence is kept, so a later successful
+                        // send does not hide an earlier failure.
                         Error innerTransportError = innerTransport.SendData(openMsg);
                         foreach (Message msgToSend in this._OutgoingBuffer)
                         {
                             msgToSend.StreamId = this.InnerTransportStreamId;
-                            innerTransportError = innerTransport.SendData(msgToSend);
+                            Error sendError = innerTransport.SendData(msgToSend);
+                            if (innerTransportError == null)
+                            {
+                                innerTransportError = sendError;
+                            }
                         }
                         this._OutgoingBuffer.Clear();
 
@@ -213,11 +217,11 @@ namespace VALMEBEX.IceLink.Reliable
 
                         if(innerTransportError != null)
                         {
-                            // A failed ack send marks the channel Failed but does not return, so
-                            // buffered messages are still sent and the state is then overwritten
-                            // with Opening and Open.
+                            // A failed ack send marks the channel Failed and stops here, so
+                            // buffered messages are not sent and the channel does not open.
                             this.Error = innerTransportError;
                             this.State = ChannelState.Failed;
+                            return false;
                         }
                     }
                     catch (Exception e)
