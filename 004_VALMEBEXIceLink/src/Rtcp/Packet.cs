@@ -160,7 +160,7 @@ namespace VALMEBEX.IceLink.Rtcp
             while (offset < buffer.Length)
             {
                 var next = NextLength(buffer, offset);
-                if (next > buffer.Length - offset)
+                if (next < 0 || next > buffer.Length - offset)
                 {
                     Log.Error("Malformed RTCP packet detected. Length indicates " + next.ToString() + " but the buffer is only " + (buffer.Length - offset).ToString());
                     return null;
