@@ -94,7 +94,7 @@ namespace VALMEBEX.IceLink.Rtp {
             id = buf.Read4(offset, 0);
             int textLength = buf.Read4(offset, 4) + 1;
             textUtf8 = buf.Subset(offset + 1, textLength).ToArray();
-            bytesRead = 2 + textLength;
+            bytesRead = 1 + textLength;
         }
 
         #endregion
