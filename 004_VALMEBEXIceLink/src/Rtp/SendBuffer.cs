@@ -75,6 +75,7 @@ namespace VALMEBEX.IceLink.Rtp
 				// Only the last packetized buffer in the frame is cached.
 				int index = frame.Buffers.Length - 1;
 				DataBuffer[] dataBuffers = null;
+				TBuffer packetizedBuffer = null;
 				PacketPair newPacketPair = null;
 				//Iterate backwards thru all buffers til we find a packetized one
 				for (; dataBuffers == null && index >= 0; index--)
@@ -83,6 +84,7 @@ namespace VALMEBEX.IceLink.Rtp
 					if (buffer.Format.IsPacketized)
 					{
 						dataBuffers = buffer.DataBuffers;
+						packetizedBuffer = buffer;
 					}
 				}
 				//Save the packet (header, datapayload) to the buffer
@@ -93,9 +95,9 @@ namespace VALMEBEX.IceLink.Rtp
 						// The cache takes its own hold on the payload, released by Free when a
 						// later packet evicts it from the slot.
 						dataBuffers[i].Keep();
-						// Headers from LastBuffer are paired by position with the data buffers, so
+						// Headers from the packetized buffer are paired by position with its data buffers, so
 						// it needs at least as many headers.
-						newPacketPair = new PacketPair(frame.LastBuffer.RtpHeaders[i], dataBuffers[i]);
+						newPacketPair = new PacketPair(packetizedBuffer.RtpHeaders[i], dataBuffers[i]);
 						int rtpSequenceNumber = newPacketPair.Header.SequenceNumber;
 						PacketPair oldPacketPair = _RtpPacketCache[rtpSequenceNumber % Length];
 						//Free the old data payload stored in the index
