@@ -1107,6 +1107,9 @@ namespace VALMEBEX.IceLink.Rtp
                     return false;
                 }                
                 DestroySender(sender);
+                var sendersList = new List<Sender<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>>(_Senders);
+                sendersList.Remove(sender);
+                _Senders = sendersList.ToArray();
                 return true;
             }
         }
@@ -1159,6 +1162,9 @@ namespace VALMEBEX.IceLink.Rtp
                     return false;
                 }
                 DestroyReceiver(receiver);
+                var receiversList = new List<Receiver<TFrame, TBuffer, TBufferCollection, TFormat, TFormatCollection>>(_Receivers);
+                receiversList.Remove(receiver);
+                _Receivers = receiversList.ToArray();
                 return true;
             }
         }
@@ -1425,11 +1431,6 @@ namespace VALMEBEX.IceLink.Rtp
             if (sender == null)
             {
                 return SendFrameErrorUnknownSynchronizationSource;
-            }
-            var outboundHandler = OnSendControlFrames;
-            if (outboundHandler != null)
-            {
-                outboundHandler(rtcp.Frames);
             }
             return sender.SendControlFrames(rtcp.Frames);
         }
