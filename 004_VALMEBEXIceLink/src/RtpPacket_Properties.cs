@@ -480,10 +480,9 @@ namespace VALMEBEX.IceLink
             {
                 if (_HeaderExtension == null)
                 {
-                    // The subset begins at the extension's own offset and is HeaderExtensionLength
-                    // long, so it covers the four-byte preamble and the data after it only as far
-                    // as that length allows.
-                    _HeaderExtension = Extension ? Buffer.Subset(HeaderExtensionOffset, HeaderExtensionLength) : null;
+                    // The subset begins at the extension's own offset and covers the four-byte
+                    // preamble and the HeaderExtensionLength bytes of data after it.
+                    _HeaderExtension = Extension ? Buffer.Subset(HeaderExtensionOffset, 4 + HeaderExtensionLength) : null;
                 }
                 return _HeaderExtension;
             }
@@ -603,7 +602,7 @@ namespace VALMEBEX.IceLink
             {
                 if (_Payload == null || _Payload.Length != PayloadLength)
                 {
-                    _Payload = Buffer.Subset(PayloadOffset);
+                    _Payload = Buffer.Subset(PayloadOffset, PayloadLength);
                 }
                 return _Payload;
             }
@@ -613,8 +612,9 @@ namespace VALMEBEX.IceLink
                 // current header is copied in front of it.
                 if (value.Length > Buffer.Length)
                 {
+                    var header = Header;
                     Buffer = value.Clone();
-                    Buffer.Prepend(Header);
+                    Buffer.Prepend(header);
                 }
                 else
                 {
@@ -626,9 +626,9 @@ namespace VALMEBEX.IceLink
                     }
                     else
                     {
-                        // The buffer only grows here and is never shrunk, so a shorter payload
-                        // leaves the old trailing bytes in place.
-                        if (HeaderLength + value.Length > Buffer.Length)
+                        // The buffer is resized to fit the payload, so a shorter payload does not
+                        // leave the old trailing bytes in place.
+                        if (HeaderLength + value.Length != Buffer.Length)
                         {
                             Buffer.Resize(HeaderLength + value.Length);
                         }
@@ -648,7 +648,7 @@ namespace VALMEBEX.IceLink
 
             // The buffer grows or shrinks by the difference in bytes; going from 1 to 3 sources
             // adds 8 bytes.
-            Buffer.Resize(Buffer.Length + newContributingSourcesLength - oldContributingSourcesLength);
+            Buffer.Resize(Buffer.Length + newContributingSourcesLength - oldContributingSourcesLength, ContributingSourcesOffset);
             ContributingSourceCount = newContributingSourceCount;
         }
 
@@ -733,10 +733,14 @@ namespace VALMEBEX.IceLink
                 var parsedHeaderExtension = Rtp.HeaderExtension.ParseBytes(HeaderExtension, registry);
                 parsedHeaderExtension.AbsSendTime = null;
                 // The extension is dropped only when nothing else is left; otherwise the parsed
-                // copy is thrown away and the packet keeps the old element.
+                // copy without the element is written back.
                 if (parsedHeaderExtension.ExtensionElementCount == 0)
                 {
                     HeaderExtension = null;
+                }
+                else
+                {
+                    HeaderExtension = parsedHeaderExtension.GetData();
                 }
             }
         }
