@@ -66,12 +66,12 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Both 1 and 0 step back to MaxTSN, so decrementing 1 skips 0. For example, 5 gives 4, 1
-        /// gives 4294967295, and 0 gives 4294967295.
+        /// Only 0 steps back to MaxTSN, so decrementing 1 gives 0. For example, 5 gives 4, 1
+        /// gives 0, and 0 gives 4294967295.
         /// </summary>
         public static long DecrementTSN(long tsn)
         {
-            if (tsn <= 1)
+            if (tsn <= 0)
             {
                 return SCTPConstants.MaxTSN;
             }
