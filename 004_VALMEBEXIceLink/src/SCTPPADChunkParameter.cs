@@ -12,9 +12,8 @@ namespace VALMEBEX.IceLink
 
         public SCTPPADChunkParameter(int length)
         {
-            // This check tests the field, which was initialized to 4, and not the argument. So it
-            // always passes, and any length is stored as given.
-            if (_length > 3 && _length < 65536 && (_length % 4) == 0)
+            // Only a length from 4 to 65535 is stored.
+            if (length > 3 && length < 65536)
             {
                 _length = length;
             }
@@ -51,8 +50,8 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// offsetPlus is the raw length with no padding added. For example, a length of 10 advances
-        /// the caller by 10 bytes, not 12.
+        /// offsetPlus is the length plus its padding to a 4-byte boundary. For example, a length of
+        /// 10 advances the caller by 12 bytes.
         /// </summary>
         public static SCTPPADChunkParameter ParseBytes(byte[] bytes, out int offsetPlus)
         {
@@ -60,7 +59,7 @@ namespace VALMEBEX.IceLink
             {
                 int len = BitAssistant.ToIntegerFromShortNetwork(bytes, 2);
 
-                offsetPlus = len;
+                offsetPlus = len + SCTPAuxilary.CalculatePaddingBytes(len);
                 return new SCTPPADChunkParameter(len);
             }
             catch (Exception)
