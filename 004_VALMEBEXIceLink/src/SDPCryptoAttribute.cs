@@ -71,7 +71,7 @@ namespace VALMEBEX.IceLink
                 string[] keyParamArray = value.Split(new char[] { ';' });
                 foreach (string keyParam in keyParamArray)
                 {
-                    string[] keyParamParts = keyParam.Split(new char[] { ':' });
+                    string[] keyParamParts = keyParam.Split(new char[] { ':' }, 2);
                     if (keyParamParts.Length == 2)
                     {
                         keyParams[keyParamParts[0]] = keyParamParts[1];
@@ -84,7 +84,7 @@ namespace VALMEBEX.IceLink
                 string[] keyParamArray = keyParamString.Split(new char[] { ';' });
                 foreach (string keyParam in keyParamArray)
                 {
-                    string[] keyParamParts = keyParam.Split(new char[] { ':' });
+                    string[] keyParamParts = keyParam.Split(new char[] { ':' }, 2);
                     if (keyParamParts.Length == 2)
                     {
                         keyParams[keyParamParts[0]] = keyParamParts[1];
@@ -117,7 +117,7 @@ namespace VALMEBEX.IceLink
                 CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132 ||
                 CryptoSuite == SDPCryptoSuite.NULLHMACSHA180 || CryptoSuite == SDPCryptoSuite.NULLHMACSHA132)
             {
-                byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline]);
+                byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline].Split(new char[] { '|' })[0]);
                 if (key.Length != 30)
                 {
                     throw new System.Exception("Unexpected key/salt length.");
@@ -139,7 +139,7 @@ namespace VALMEBEX.IceLink
                 CryptoSuite == SDPCryptoSuite.AESCM128HMACSHA132 ||
                 CryptoSuite == SDPCryptoSuite.NULLHMACSHA180 || CryptoSuite == SDPCryptoSuite.NULLHMACSHA132)
             {
-                byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline]);
+                byte[] key = System.Convert.FromBase64String(KeyParams[SDPCryptoKeyMethod.Inline].Split(new char[] { '|' })[0]);
                 if (key.Length != 30)
                 {
                     throw new System.Exception("Unexpected key/salt length.");
