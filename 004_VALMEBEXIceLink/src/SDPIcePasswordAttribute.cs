@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace VALMEBEX.IceLink {
 	/// <summary>
@@ -41,12 +43,24 @@ namespace VALMEBEX.IceLink {
         }
 
         /// <summary>
-        /// Derives the password from the ufrag, so equal ufrags give equal passwords; an MD5 hash
-        /// is 16 bytes, giving 32 hex characters, within range.
+        /// Derives the password from the ufrag and a per-process secret key, so equal ufrags give
+        /// equal passwords; an HMAC-SHA256 hash is 32 bytes, giving 64 hex characters, within range.
         /// </summary>
         public static String GeneratePassword(String ufrag) {
-            Byte[] passwordBytes = Crypto.GetMd5Hash(ufrag);
-            return BitAssistant.GetHexString(passwordBytes);
+            using (HMACSHA256 hmac = new HMACSHA256(_PasswordKey)) {
+                Byte[] passwordBytes = hmac.ComputeHash(Encoding.UTF8.GetBytes(ufrag));
+                return BitAssistant.GetHexString(passwordBytes);
+            }
+        }
+
+        private static readonly Byte[] _PasswordKey = CreatePasswordKey();
+
+        private static Byte[] CreatePasswordKey() {
+            Byte[] key = new Byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+                rng.GetBytes(key);
+            }
+            return key;
         }
 	}
 }
