@@ -63,11 +63,11 @@ namespace VALMEBEX.IceLink
             b.Append("z=");
             foreach (SDPTimeZone timeZone in TimeZones)
             {
-                b.Append(" "); b.Append(timeZone.ToString());
+                if (b.Length > 2) { b.Append(" "); } b.Append(timeZone.ToString());
             }
 
-            // The Trim removes the space after "z=" when the list is empty, giving just "z="; with
-            // entries the output is "z= <adj>...", keeping the space.
+            // Entries follow "z=" directly and are separated by single spaces, giving
+            // "z=<adj> <adj>..."; an empty list gives just "z=".
             return b.ToString().Trim();
         }
 
