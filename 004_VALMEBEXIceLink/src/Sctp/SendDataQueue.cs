@@ -297,7 +297,7 @@ namespace VALMEBEX.IceLink.Sctp
 
                         // Starts no lower than the earliest TSN still held, since earlier chunks
                         // have been purged.
-                        long firstTsnWeStillHave = DataChunk.MinTsns(EarliestTSN, DataChunk.IncrementTSN(curSackCumulativeTSNAck));
+                        long firstTsnWeStillHave = DataChunk.MaxTsns(EarliestTSN, DataChunk.IncrementTSN(curSackCumulativeTSNAck));
                         if (DataChunk.CompareTsns(firstTsnWeStillHave, notAckedPastTSN) != 1)
                         {
                             MarkChunksMissed(firstTsnWeStillHave, notAckedPastTSN);
