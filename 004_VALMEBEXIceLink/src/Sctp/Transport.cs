@@ -1935,7 +1935,7 @@ namespace VALMEBEX.IceLink.Sctp {
             }
             StateCookieChunkParameter stateCookieChunkParameter = new StateCookieChunkParameter(newCookie);
             // build the response
-            InitAckChunk chunk = new InitAckChunk(myVerificationTag, peerReceiverWindowCreditAvailable, clientOutboundStreams,
+            InitAckChunk chunk = new InitAckChunk(myVerificationTag, _TCB.AdvertisedReceiverWindowCredit, clientOutboundStreams,
                                                     _TCB.InboundStreams.Count, myVerificationTag, stateCookieChunkParameter, null,
                                                     unrecognizedParametersChunkParameter);
             // We announce our own partial reliability setting, not the negotiated result.
