@@ -539,6 +539,10 @@ namespace VALMEBEX.IceLink {
 					// fails and the whole SACK returns null.
 					for (int i = 0; i < numberOfGapAckBlocks; i++) {
 						gapAckBlocks[i] = SCTPGapAckBlock.ParseBytes(bytes, byteLocation, out offsetPlus);
+						if (gapAckBlocks[i] == null) {
+							offsetPlus = 0;
+							return null;
+						}
 						byteLocation = byteLocation + offsetPlus;
 					}
 					sackChunk.GapAckBlocks = gapAckBlocks;
