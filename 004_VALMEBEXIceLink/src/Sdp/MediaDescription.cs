@@ -1677,9 +1677,12 @@ namespace VALMEBEX.IceLink.Sdp
             Attribute[] val = null;
             _MediaAttributes.TryGetAttributes(AttributeType.RtpSsrcAttribute, out val);
             var res = new List<VALMEBEX.IceLink.Sdp.Rtp.SsrcAttribute>();
-            foreach (Attribute att in val)
+            if (val != null)
             {
-                res.Add((VALMEBEX.IceLink.Sdp.Rtp.SsrcAttribute)att);
+                foreach (Attribute att in val)
+                {
+                    res.Add((VALMEBEX.IceLink.Sdp.Rtp.SsrcAttribute)att);
+                }
             }
             return res.ToArray();
         }
@@ -1711,9 +1714,12 @@ namespace VALMEBEX.IceLink.Sdp
             Attribute[] val = null;
             _MediaAttributes.TryGetAttributes(AttributeType.RtpSsrcGroupAttribute, out val);
             var res = new List<VALMEBEX.IceLink.Sdp.Rtp.SsrcGroupAttribute>();
-            foreach (Attribute att in val)
+            if (val != null)
             {
-                res.Add((VALMEBEX.IceLink.Sdp.Rtp.SsrcGroupAttribute)att);
+                foreach (Attribute att in val)
+                {
+                    res.Add((VALMEBEX.IceLink.Sdp.Rtp.SsrcGroupAttribute)att);
+                }
             }
             return res.ToArray();
         }
