@@ -126,7 +126,7 @@ namespace VALMEBEX.IceLink.Sdp
             MediaStreamIdSemanticToken semanticToken = GetSemanticTokenFromString(semanticTokenString);
             if (parts.Length == 1)
             {
-                return new MediaStreamIdSemanticAttribute(semanticToken);
+                return new MediaStreamIdSemanticAttribute(semanticToken, null);
             }
 
             // Everything after the first space is kept as one string. For example, "WMS a b" gives
