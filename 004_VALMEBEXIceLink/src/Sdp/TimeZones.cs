@@ -63,7 +63,7 @@ namespace VALMEBEX.IceLink.Sdp
             builder.Append("z=");
             foreach (TimeZone value in Values)
             {
-                builder.Append(" ");
+                if (builder.Length > 2) { builder.Append(" "); }
                 builder.Append(value.ToString());
             }
             // Trim only removes padding at the ends. With no values the result is "z=".
