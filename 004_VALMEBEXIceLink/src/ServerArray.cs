@@ -105,13 +105,24 @@ namespace VALMEBEX.IceLink
             // build list of servers
             List<Server> servers = new List<Server>();
             // A server is started per address. If one Start throws, the servers started before it
-            // are not stored in _Servers, so Stop cannot reach them.
+            // are stopped before the exception is rethrown.
             foreach (string ipAddress in ipAddresses)
             {
                 Server server = new Server(TcpEnabled);
                 // Copied before Start so each server knows the public address from the outset.
                 server.PublicIPAddress = PublicIPAddress;
-                server.Start(ipAddress, port);
+                try
+                {
+                    server.Start(ipAddress, port);
+                }
+                catch
+                {
+                    foreach (Server started in servers)
+                    {
+                        started.Stop();
+                    }
+                    throw;
+                }
                 servers.Add(server);
             }
 
