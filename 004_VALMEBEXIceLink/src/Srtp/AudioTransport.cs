@@ -11,7 +11,7 @@ namespace VALMEBEX.IceLink.Srtp {
 			//SRTP is always big endian. If the format is supposed to be little
 			//endian, the samples will need to be swapped at a higher layer. In
 			//the case of Opus, we don't need to do anything.
-			payload.LittleEndian = format.LittleEndian;
+			payload.LittleEndian = false;
 			AudioBuffer buffer = (format.IsPacketized) ? new PacketizedAudioBuffer(payload, format, header) : new AudioBuffer(payload, format);
 			// The -1 passed here is an unset placeholder; the base GenerateFrame fills in the
 			// timestamps and sequence numbers after this returns.
