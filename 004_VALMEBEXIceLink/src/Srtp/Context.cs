@@ -603,20 +603,22 @@ namespace VALMEBEX.IceLink.Srtp
                             {
                                 originalTagSpecified.Write(encryptedBuffer.Subset(rtpLength), 0);
 
+                                var previousHighestSequenceNumber = _RtpDecryptionHighestSequenceNumber;
+                                var previousRoc = _RtpDecryptionRoc;
                                 long lastDecryptionRoc = 0;
                                 long decryptionIndex = GetRtpDecryptionPacketIndex(header.SequenceNumber, out lastDecryptionRoc);
 
                                 var hmacInput = encryptedBuffer.Subset(0, rtpLength + rtpHeaderLength);
                                 if (RtpDecryptionTagCheck(originalTagSpecified, hmacInput, lastDecryptionRoc, tagLength, rtpLength)) //correct, calculate
                                 {
-                                    var decrypted = _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true);
+                                    var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
                                     return new IceLink.Rtp.PacketPair(header, decrypted);
                                 }
                                 else if (header.SequenceNumber < 32768 && lastDecryptionRoc > 0) //wraparound case, go behind roc by 1
                                 {
                                     if (RtpDecryptionTagCheck(originalTagSpecified, hmacInput, lastDecryptionRoc - 1, tagLength, rtpLength))
                                     {
-                                        var decrypted = _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true);
+                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
 
                                         if (_log.IsDebugEnabled)
                                         {
@@ -637,6 +639,8 @@ namespace VALMEBEX.IceLink.Srtp
                                             header.PayloadType.ToString(),
                                             originalTagSpecified.Read32(0).ToString(),
                                             encryptedBuffer.ToHexString()));
+                                        _RtpDecryptionHighestSequenceNumber = previousHighestSequenceNumber;
+                                        _RtpDecryptionRoc = previousRoc;
                                         return null;
                                     }
                                 }
@@ -648,7 +652,7 @@ namespace VALMEBEX.IceLink.Srtp
 
                                     if (header.SequenceNumber >= 32768)
                                     {
-                                        var decrypted = _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true);
+                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
 
                                         if (_log.IsDebugEnabled)
                                         {
@@ -665,7 +669,7 @@ namespace VALMEBEX.IceLink.Srtp
                                     {
                                         _RtpDecryptionRoc++;
                                         decryptionIndex = GetRtpDecryptionPacketIndex(header.SequenceNumber, out lastDecryptionRoc);
-                                        var decrypted = _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true);
+                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
                                         return new IceLink.Rtp.PacketPair(header, decrypted);
                                     }
                                 }
@@ -677,6 +681,8 @@ namespace VALMEBEX.IceLink.Srtp
                                         header.PayloadType.ToString(),
                                         originalTagSpecified.Read32(0).ToString(),
                                         encryptedBuffer.ToHexString()));
+                                    _RtpDecryptionHighestSequenceNumber = previousHighestSequenceNumber;
+                                    _RtpDecryptionRoc = previousRoc;
                                     return null;
                                 }
                             }
