@@ -408,8 +408,8 @@ namespace VALMEBEX.IceLink.Srtp {
 		}
 
 		public override void DoSendControlFrames(MediaControlFrame[] controlFrames) {
-			var rtpTransport = _RtpTransport;
-			if (rtpTransport != null) {
+			var rtcpTransport = _RtcpTransport;
+			if (rtcpTransport != null) {
 				var packets = new VALMEBEX.IceLink.Rtcp.Packet[controlFrames.Length];
 				for (int i = 0; i < controlFrames.Length; i++) {
 					packets[i] = new VALMEBEX.IceLink.Rtcp.Packet(controlFrames[i].DataBuffer);
@@ -425,8 +425,8 @@ namespace VALMEBEX.IceLink.Srtp {
 					_log.Error("Could not encrypt RTCP packet.", e);
 				}
 				if (encryptedRtcpBuffer != null) {
-					// SRTCP is sent on the RTP transport, not on RtcpTransport.
-					rtpTransport.Send(encryptedRtcpBuffer);
+					// SRTCP is sent on the RTCP transport.
+					rtcpTransport.Send(encryptedRtcpBuffer);
 				}
 			}
 		}
