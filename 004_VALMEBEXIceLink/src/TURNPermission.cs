@@ -36,8 +36,8 @@ namespace VALMEBEX.IceLink
 
         public void ExtendTimeToExpiry()
         {
-            // Timeout after 24 hours.
-            SetTimeToExpiry(86400);
+            // Timeout after 5 minutes.
+            SetTimeToExpiry(300);
         }
 
         private void SetTimeToExpiry(int timeToExpiry)
