@@ -20,6 +20,8 @@ namespace VALMEBEX.IceLink
 
         public SingleAction<STUNMessage> Callback { get; set; }
 
+        public byte[] LongTermKeyBytes { get; set; }
+
         #endregion
     }
 
@@ -222,11 +224,13 @@ namespace VALMEBEX.IceLink
 
                 int parsedByteCount = 0;
                 STUNMessage request = STUNMessage.ParseBytes(ReceiveBuffer.ToArray(), out parsedByteCount);
-                if (request != null)
+                while (request != null)
                 {
                     ReceiveBuffer.RemoveRange(0, parsedByteCount);
 
                     Process(request, new SingleAction<STUNMessage>(ProcessBufferCallback));
+
+                    request = STUNMessage.ParseBytes(ReceiveBuffer.ToArray(), out parsedByteCount);
                 }
             }
         }
@@ -446,6 +450,7 @@ namespace VALMEBEX.IceLink
 
             Server.CheckNonce(request, ClientAddress, RelayOperation.Allocate);
             Server.Authenticate(request, ClientAddress, RelayOperation.Allocate, out longTermKeyBytes);
+            state.LongTermKeyBytes = longTermKeyBytes;
 
             if (Allocation == null)
             {
@@ -484,6 +489,14 @@ namespace VALMEBEX.IceLink
 
             STUNConnectResponse response = new STUNConnectResponse(request.TransactionId, true);
             response.SetConnectionId(new STUNConnectionIdAttribute(ConnectionId));
+            if (state.LongTermKeyBytes != null)
+            {
+                //set message integrity on response
+                response.SetMessageIntegrity(new STUNMessageIntegrityAttribute(state.LongTermKeyBytes));
+
+                //set fingerprint on response
+                response.SetFingerprint(new STUNFingerprintAttribute());
+            }
             state.Response = response;
 
             //start timeout for connection bind - client only has 30s to establish a new connection and issue a connection-bind
