@@ -94,7 +94,7 @@ namespace VALMEBEX.IceLink
                 int pow = 0;
                 for (int i = 0; i < 64; ++i)
                 {
-                    if (value <= BitAssistant.LeftShiftInteger(131071, i))
+                    if (value <= BitAssistant.LeftShiftLong(131071, i))
                     {
                         pow = i;
                         break;
