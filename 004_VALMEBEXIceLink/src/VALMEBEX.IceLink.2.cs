@@ -425,6 +425,8 @@ namespace VALMEBEX.IceLink
 
 		private static ManagedCondition _ThreadLock = new ManagedCondition();
 		private static volatile bool _Active;
+		private static volatile ManagedThread _Thread;
+		private static bool _Pending;
 		private static List<ICEUdpMessageBroker> _Brokers = new List<ICEUdpMessageBroker>();
 
 		private List<ICESendRequestArgs> _PendingArgs = new List<ICESendRequestArgs>();
@@ -497,6 +499,7 @@ namespace VALMEBEX.IceLink
 					_Active = true;
 					var thread = new ManagedThread(ThreadLoop);
 					thread.IsBackground = true;
+					_Thread = thread;
 					thread.Start();
 				}
 			}
@@ -565,6 +568,7 @@ namespace VALMEBEX.IceLink
 			}
 			lock (_ThreadLock)
 			{
+				_Pending = true;
 				_ThreadLock.Pulse();
 			}
 		}
@@ -617,7 +621,7 @@ namespace VALMEBEX.IceLink
 
 		private static void ThreadLoop(ManagedThread thread)
 		{
-			while (_Active)
+			while (_Active && _Thread == thread)
 			{
 				thread.LoopBegin();
 
@@ -625,6 +629,7 @@ namespace VALMEBEX.IceLink
 				lock (_ThreadLock)
 				{
 					brokersCopy = _Brokers.ToArray();
+					_Pending = false;
 				}
 				long now = GetCurrentTimestampInMilliSeconds();
 				// A value of -1 means no broker has a request waiting. The loop then halts with no
@@ -643,7 +648,7 @@ namespace VALMEBEX.IceLink
 				        // _Active is checked again under the lock so that a Stop arriving between
 				        // the loop test and here does not leave the thread halted with nothing
 				        // left to wake it.
-				        if (_Active)
+				        if (_Active && _Thread == thread && !_Pending)
 				        {
 				            _ThreadLock.Halt();
 				        }
@@ -660,7 +665,10 @@ namespace VALMEBEX.IceLink
 					}
 					lock (_ThreadLock)
 					{
-						_ThreadLock.Halt((int)sleepTime);
+						if (_Thread == thread && !_Pending)
+						{
+							_ThreadLock.Halt((int)sleepTime);
+						}
 					}
 				}
 
