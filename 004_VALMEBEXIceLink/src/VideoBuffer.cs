@@ -1794,8 +1794,8 @@ namespace VALMEBEX.IceLink
 			for (var i = 0; i < l_iPixels; i++)
 			{
 				var l_iY = yValues[i];
-				var l_iU = uValues[i / 4];
-				var l_iV = vValues[i / 4];
+				var l_iU = uValues[((i / this.Width) / 2) * (this.Width / 2) + ((i % this.Width) / 2)];
+				var l_iV = vValues[((i / this.Width) / 2) * (this.Width / 2) + ((i % this.Width) / 2)];
 				var l_iKr = 0.299;
 				var l_iKg = 0.587;
 				var l_iKb = 0.114;
