@@ -81,7 +81,10 @@ namespace VALMEBEX.IceLink.Virtual
 		public override void Send(DataBuffer buffer)
 		{
 			// Only queues the buffer; delivery happens on the loop thread.
-			_SendBuffer.AddLast(buffer);
+			lock (_SendBuffer)
+			{
+				_SendBuffer.AddLast(buffer);
+			}
 		}
 
 		private void CaptureLoop(ManagedThread thread)
@@ -99,8 +102,13 @@ namespace VALMEBEX.IceLink.Virtual
 					{
 						do
 						{
-							onReceive(_SendBuffer.First.Value);
-							_SendBuffer.RemoveFirst();
+							DataBuffer next;
+							lock (_SendBuffer)
+							{
+								next = _SendBuffer.First.Value;
+								_SendBuffer.RemoveFirst();
+							}
+							onReceive(next);
 						}
 						while (_SendBuffer.Count > 0);
 					}
