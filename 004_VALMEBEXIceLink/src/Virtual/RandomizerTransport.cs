@@ -197,7 +197,10 @@ namespace VALMEBEX.IceLink.Virtual
                         {
                             // A delayed packet is due at now plus the delay, with milliseconds
                             // converted to ticks.
-                            _ReceiveBuffer.AddFirst(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                            lock (_ReceiveBuffer)
+                            {
+                                _ReceiveBuffer.AddFirst(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                            }
                         }
                     }
                 }
@@ -225,7 +228,7 @@ namespace VALMEBEX.IceLink.Virtual
                     }
                     else
                     {
-                        _SendBuffer.AddFirst(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                        _SendBuffer.AddLast(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
                     }
                 }
                 else
@@ -337,17 +340,20 @@ namespace VALMEBEX.IceLink.Virtual
                     var onReceive = OnReceive;
                     if (onReceive != null)
                     {
-                        for (int i = 0; i < _ReceiveBuffer.Count; i++)
+                        lock (_ReceiveBuffer)
                         {
-                            var now = DateTime.UtcNow.Ticks;
-                            if (!_ReceiveBuffer.First.Value.IsReady(now))
+                            for (int i = 0; i < _ReceiveBuffer.Count; i++)
                             {
-                                //not ready to play this packet yet
-                                break;
-                            }
+                                var now = DateTime.UtcNow.Ticks;
+                                if (!_ReceiveBuffer.First.Value.IsReady(now))
+                                {
+                                    //not ready to play this packet yet
+                                    break;
+                                }
 
-                            onReceive(_ReceiveBuffer.First.Value.Buffer);
-                            _ReceiveBuffer.RemoveFirst();
+                                onReceive(_ReceiveBuffer.First.Value.Buffer);
+                                _ReceiveBuffer.RemoveFirst();
+                            }
                         }
                     }
                 }
