@@ -300,12 +300,16 @@ namespace VALMEBEX.IceLink
 
                 try
                 {
-                    VirtualPacket delivery = Receive(0);
+                    VirtualPacket delivery = Receive(threadReceiveArgs.Timeout);
                     if(delivery == null)
                     {
                         if(_IsClosed)
                         {
                             RaiseReceiveFailure(threadReceiveArgs, new Exception("Socket closed."), false);
+                        }
+                        else if (threadReceiveArgs.Timeout > 0)
+                        {
+                            RaiseReceiveFailure(threadReceiveArgs, new Exception("Receive timed out."), true);
                         }
                         else
                         {
