@@ -34,14 +34,14 @@ namespace VALMEBEX.IceLink.X509
             result.R = (seq.Values[i++] as Integer).Value;
             result.S = (seq.Values[i++] as Integer).Value;
             
-            // Odd-length values carry a leading sign byte, which is dropped.
-            if (result.R.Length % 2 == 1)
+            // Odd-length values with a leading zero sign byte have that byte dropped.
+            if (result.R.Length % 2 == 1 && result.R[0] == 0)
             {
                 // A 33-byte R with a leading zero becomes 32 bytes; this relies on the unsigned
                 // value being even in length.
                 result.R = BitAssistant.SubArray(result.R, 1);
             }
-            if (result.S.Length % 2 == 1)
+            if (result.S.Length % 2 == 1 && result.S[0] == 0)
             {
                 result.S = BitAssistant.SubArray(result.S, 1);
             }
