@@ -133,16 +133,18 @@ namespace VALMEBEX.IceLink.X509 {
             asns.Add(Subject.ToAsn1());
             asns.Add(SubjectPublicKeyInfo.ToAsn1());
 
-            // First of the last three fields (can only have one)
+            // Last three fields (each optional, in order)
             if (IssuerUniqueId != null) {
                 asns.Add(ASN1Implicit<ASN1BitString>.Wrap(1, 
                     new ASN1BitString(IssuerUniqueId)
                 ));
-            } else if (SubjectUniqueId != null) {
+            }
+            if (SubjectUniqueId != null) {
                 asns.Add(ASN1Implicit<ASN1BitString>.Wrap(2, 
                     new ASN1BitString(SubjectUniqueId)
                 ));
-            } else if (Extensions != null) {
+            }
+            if (Extensions != null) {
                 asns.Add(ASN1Explicit<ASN1Sequence>.Wrap(3,
                     Extensions.ToAsn1()
                 ));
