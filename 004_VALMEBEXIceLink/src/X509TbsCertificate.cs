@@ -84,17 +84,16 @@ namespace VALMEBEX.IceLink
             asn1Values.Add(Validity.ToAsn1());
             asn1Values.Add(Subject.ToAsn1());
             asn1Values.Add(SubjectPublicKeyInfo.ToAsn1());
-            // Only one optional trailing field is written, checked in the order issuer id, subject
-            // id, extensions.
+            // Optional trailing fields are written in the order issuer id, subject id, extensions.
             if (IssuerUniqueId != null)
             {
                 asn1Values.Add(MakeImplicitIssuerUniqueId(ASN1BitString.FromValueBytes(IssuerUniqueId)));
             }
-            else if (SubjectUniqueId != null)
+            if (SubjectUniqueId != null)
             {
                 asn1Values.Add(MakeImplicitSubjectUniqueId(ASN1BitString.FromValueBytes(SubjectUniqueId)));
             }
-            else if (Extensions != null)
+            if (Extensions != null)
             {
                 asn1Values.Add(MakeExplicitExtensions(Extensions.ToAsn1()));
             }
