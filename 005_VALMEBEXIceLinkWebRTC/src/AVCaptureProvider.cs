@@ -165,7 +165,7 @@ namespace VALMEBEX.IceLink.WebRTC
                         if (pointer == IntPtr.Zero) return;
                         // Bytes are copied from the native offset Index into a new array, so the
                         // output plane starts at 0 and outlives the native buffer.
-                        Marshal.Copy(pointer, data, plane.Index, plane.Length);
+                        Marshal.Copy(IntPtr.Add(pointer, plane.Index), data, 0, plane.Length);
                         VideoPlane vpOut = new VideoPlane(data, plane.Stride, 0, plane.Length);
                         vpsOut[vpsOutIndex] = vpOut;
                         vpsOutIndex++;
