@@ -233,6 +233,7 @@ namespace VALMEBEX.IceLink.WebRTC
             if (success)
             {
                 DeviceNumber = Capturer.DeviceNumber;
+                Resampler = null;
 
                 // The device may not support the requested rate. In that case a resampler converts
                 // from the actual rate to the requested one. For example, a 44100 Hz device with
