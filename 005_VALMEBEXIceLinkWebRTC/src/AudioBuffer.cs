@@ -253,9 +253,8 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// <param name="floatIndex">The index to the beginning of the float PCM data.</param>
 		public static void FloatsFromBinary(byte[] data, int index, int length, float[] floatData, int floatIndex)
 		{
-			// Steps by four bytes, so a length that is not a multiple of four still reads a last
-			// partial sample past index + length.
-			for (int i = index; i < index + length; i += 4)
+			// Steps by four bytes; trailing bytes short of a whole sample are not read.
+			for (int i = index; i + 4 <= index + length; i += 4)
 			{
 				floatData[floatIndex++] = SoundUtility.ReadPcmFloat(data, i);
 			}
@@ -338,9 +337,8 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// <param name="shortIndex">The index to the beginning of the short PCM data.</param>
 		public static void ShortsFromBinary(byte[] data, int index, int length, short[] shortData, int shortIndex)
 		{
-			// A length that is not even still reads one more sample starting at the last byte,
-			// past the array size returned above.
-			for (int i = index; i < index + length; i += 2)
+			// Steps by two bytes; a last byte short of a whole sample is not read.
+			for (int i = index; i + 2 <= index + length; i += 2)
 			{
 				shortData[shortIndex++] = SoundUtility.ReadPcmShort(data, i);
 			}
