@@ -296,7 +296,7 @@ namespace VALMEBEX.IceLink.WebRTC
 						{
 							// Each sample is scaled in place and clamped to the short range so it
 							// does not wrap around; volume 2 turns 20000 into 32767.
-							for (int i = buffer.Index; i < buffer.Length; i += 2)
+							for (int i = buffer.Index; i < buffer.Index + buffer.Length; i += 2)
 							{
 								float value = SoundUtility.ReadPcmShort(buffer.Data, i);
 								value *= Volume;
@@ -321,7 +321,7 @@ namespace VALMEBEX.IceLink.WebRTC
 						// The level is the RMS of the samples as floats; an empty buffer gives
 						// 0/0, which is NaN.
 						int numValues = buffer.Length / 2;
-						for (int i = buffer.Index; i < buffer.Length; i += 2)
+						for (int i = buffer.Index; i < buffer.Index + buffer.Length; i += 2)
 						{
 							short value = SoundUtility.ReadPcmShort(buffer.Data, i);
 							float floatValue = AudioBuffer.FloatFromShort(value);
