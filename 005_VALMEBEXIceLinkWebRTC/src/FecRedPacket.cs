@@ -174,19 +174,19 @@ namespace VALMEBEX.IceLink.WebRTC
 
                 int blockLength = 0;
                 // Check RED for more than one block.  Max 2 (hard-coded here) per RFC2198.
-                if ((BitAssistant.CastInteger(rtpPayload[payloadType1Offset]) & 0x80) > 0 && rtpPayload.Length > 15)
+                if ((BitAssistant.CastInteger(rtpPayload[payloadType1Offset]) & 0x80) > 0 && rtpPayload.Length > 3)
                 {
                     // Four-byte RED header of the primary block.
                     // [F bit|RED payload type|Timestamp offset|block length]
 
                     // Get the block length with [00000011] bitmask into the first byte.
-                    blockLength = ((3 & BitAssistant.CastInteger(rtpPayload[14])) << 8) + rtpPayload[15];
+                    blockLength = ((3 & BitAssistant.CastInteger(rtpPayload[2])) << 8) + rtpPayload[3];
 
-                    // Reposition.
-                    payloadType2Offset = 18 + blockLength;
+                    // The one-byte header of the second block follows the four-byte header.
+                    payloadType2Offset = 4;
 
                     // Check that the second block lies within the payload.
-                    if (blockLength > 0 && rtpPayload.Length > payloadType2Offset)
+                    if (blockLength > 0 && rtpPayload.Length >= payloadType2Offset + 1 + blockLength)
                     {
                         // Mask with [01111111] to get the payload type of the second block.
                         payloadType2 = BitAssistant.CastInteger(rtpPayload[payloadType2Offset]) & 0x7F;
