@@ -49,7 +49,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			for (int i = 0; i < Packets.Count; i++)
 			{
 				var existingPacket = Packets[i];
-				if (packet.SequenceNumber < existingPacket.SequenceNumber)
+				if (unchecked((short)(packet.SequenceNumber - existingPacket.SequenceNumber)) < 0)
 				{
 					Packets.Insert(i, packet);
 					return;
@@ -102,7 +102,7 @@ namespace VALMEBEX.IceLink.WebRTC
 					}
 					else
 					{
-						sequenceNumber++;
+						sequenceNumber = (sequenceNumber + 1) % 65536;
 						if (sequenceNumber != (long)packet.SequenceNumber)
 						{
 							return false; // missing packet
@@ -389,9 +389,10 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// <returns></returns>
 		public static H264Nalu GetNalu(byte[] encodedData, int nalStart)
 		{
-			// FindNalu returns the index after a 3-byte prefix, so subtracting 4 steps back before
-			// a 4-byte start code.
-			int nalEnd = FindNalu(encodedData, nalStart);
+			// FindNalu returns the index after a 3-byte prefix, so stepping back 3 bytes, plus a
+			// leading zero byte when present, reaches the start of the start code.
+			int nextStart = FindNalu(encodedData, nalStart);
+			int nalEnd = nextStart;
 
 			// no more NALs
 			if (nalEnd < 0)
@@ -400,7 +401,11 @@ namespace VALMEBEX.IceLink.WebRTC
 			}
 			else
 			{
-				nalEnd -= StartCode.Length;
+				nalEnd -= 3;
+				if (nalEnd > nalStart && encodedData[nalEnd - 1] == 0)
+				{
+					nalEnd--;
+				}
 			}
 
 			H264Nalu nalu = new H264Nalu(VALMEBEX.BitAssistant.SubArray(encodedData, nalStart, nalEnd - nalStart));
@@ -410,7 +415,11 @@ namespace VALMEBEX.IceLink.WebRTC
 			if (nalu.FBit || nalu.Type == 0)
 			{
 				// NALUs with the F bit set or type 0 are skipped by recursing to the next one.
-				return GetNalu(encodedData, nalEnd + 1);
+				if (nextStart < 0)
+				{
+					return null;
+				}
+				return GetNalu(encodedData, nextStart);
 			}
 
 			return nalu;

@@ -306,6 +306,11 @@ namespace VALMEBEX.IceLink.WebRTC
 			{
 				//Extract the payload of the NALU from the buffer.
 				H264Nalu nalu = H264Nalu.GetNalu(encodedData, pos);
+				if (nalu == null)
+				{
+					//Only skipped NALUs were left.
+					break;
+				}
 
 				//Samples containing fewer than maxPayloadSize are directly packetized using
 				//the Single NAL Unit packetization method. Samples containing more than
@@ -417,10 +422,15 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 				//else skip empty NALU
 
-				//Set the position.
-				pos += nalu.Payload.Length + H264Nalu.StartCode.Length + 1;
+				//Set the position past this NALU and any GetNalu skipped (F bit or type 0) before
+				//it, whichever start code length follows each.
+				while ((encodedData[pos] & H264Nalu.FBitMask) != 0 || (encodedData[pos] & H264Nalu.TypeMask) == 0)
+				{
+					pos = H264Nalu.FindNalu(encodedData, pos);
+				}
+				pos = H264Nalu.FindNalu(encodedData, pos);
 			}
-			while(pos < encodedData.Length);
+			while(pos >= 0 && pos < encodedData.Length);
 
 			//Flush the NALU accumulator.
 			if (nalus.Count > 0)
