@@ -490,9 +490,9 @@ namespace VALMEBEX.IceLink.WebRTC
 			var frameSize = 0;
 			foreach (var packet in packets)
 			{
-				// Size the frame from Payload alone. GetBytes below also adds indicator bytes, so
+				// Size the frame from GetBytes, which also adds indicator bytes, so
 				// this total must match what is copied.
-				frameSize += packet.Payload.Length;
+				frameSize += packet.GetBytes().Length;
 			}
 
 			//Create a frame.
