@@ -56,7 +56,8 @@ namespace VALMEBEX.IceLink.WebRTC {
 			using (MemoryStream memStream = new MemoryStream(encodedFrame)) {
 				// The decoded image is copied into a new Bitmap, whose pixel data does not depend
 				// on the stream after it is disposed.
-				using (Bitmap bitmap = new Bitmap(Image.FromStream(memStream))) {
+				using (Image image = Image.FromStream(memStream))
+				using (Bitmap bitmap = new Bitmap(image)) {
 					return ImageUtility.BitmapToBuffer(bitmap);
 				}
 			}
