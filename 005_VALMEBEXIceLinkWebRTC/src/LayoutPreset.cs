@@ -1289,7 +1289,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 						int wrapLayoutWidth = cWrapBaseX - cellMargin;
 						int wrapLayoutHeight = cWrapBaseY - cellMargin;
 						layoutFrames.AddRange(CalculateInlineFrames(
-							baseX + layoutWidth,
+							layoutWidth,
 							baseY + layoutHeight - wrapLayoutHeight,
 							wrapColumnCount,
 							wrapLayoutWidth,
@@ -1339,7 +1339,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 						int wrapLayoutHeight = rWrapBaseY - cellMargin;
 						layoutFrames.AddRange(CalculateInlineFrames(
 							baseX + layoutWidth - wrapLayoutWidth,
-							baseY + layoutHeight,
+							layoutHeight,
 							wrapRowCount,
 							wrapLayoutWidth,
 							wrapLayoutHeight
