@@ -179,8 +179,9 @@ namespace VALMEBEX.IceLink.WebRTC
 			{
 				// The suffix is built from the original Path each time, not from the previous
 				// candidate, so the names go "a-1.mkv", "a-2.mkv", and so on, not "a-1-2.mkv". A
-				// path with no '.' makes LastIndexOf return -1, and Substring then throws.
-				string ext = Path.Substring(Path.LastIndexOf("."));
+				// path with no '.' gets the suffix appended at the end.
+				int dot = Path.LastIndexOf(".");
+				string ext = dot < 0 ? string.Empty : Path.Substring(dot);
 				string pre = Path.Substring(0, Path.Length - ext.Length);
 				suffix = "-" + i.ToString();
 				openPath = pre + suffix + ext;
