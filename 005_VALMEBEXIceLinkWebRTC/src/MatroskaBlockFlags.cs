@@ -32,7 +32,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			get
 			{
-				return (byte)0x01;
+				return (byte)0x02;
 			}
 		}
 
@@ -47,7 +47,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				// The lacing values sit in bits 1 and 2 of the flags byte. These constants are
 				// compared against the whole byte, so a block with lacing plus other flags does
 				// not match them.
-				return (byte)0x11;
+				return (byte)0x06;
 			}
 		}
 
@@ -59,7 +59,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			get
 			{
-				return (byte)0x10;
+				return (byte)0x04;
 			}
 		}
 
