@@ -194,7 +194,7 @@ namespace VALMEBEX.IceLink.WebRTC
 
         /// <summary>
         /// Moves the other cluster's blocks into this one. Their relative timecodes are rebased by
-        /// adding this.Timecode minus cluster.Timecode; for example, with this at 1000, the other
+        /// adding cluster.Timecode minus this.Timecode; for example, with this at 1000, the other
         /// at 1500 and a block at 20, the block becomes 520. The other cluster's blocks are changed
         /// in place and shared, not copied.
         /// </summary>
@@ -208,14 +208,14 @@ namespace VALMEBEX.IceLink.WebRTC
                     {
                         // The difference is cast to int, so clusters whose timecodes are far apart
                         // wrap the result.
-                        blockGroup.Block.Timecode += (int)(Timecode - cluster.Timecode);
+                        blockGroup.Block.Timecode += (int)(cluster.Timecode - Timecode);
                     }
                 }
                 if (cluster.SimpleBlocks != null)
                 {
                     foreach (var simpleBlock in cluster.SimpleBlocks)
                     {
-                        simpleBlock.Timecode += (int)(Timecode - cluster.Timecode);
+                        simpleBlock.Timecode += (int)(cluster.Timecode - Timecode);
                     }
                 }
 
