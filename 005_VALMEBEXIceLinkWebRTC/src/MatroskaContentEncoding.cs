@@ -19,6 +19,7 @@ namespace VALMEBEX.IceLink.WebRTC
         public MatroskaContentEncoding()
             : base()
         {
+            ContentEncodingScope = MatroskaContentEncoding.DefaultContentEncodingScope;
         }
 
         /// <summary>
@@ -28,9 +29,9 @@ namespace VALMEBEX.IceLink.WebRTC
         public MatroskaContentEncoding(byte[] bytes)
             : this()
         {
-            // Any field that is absent keeps the C# default of 0. For ContentEncodingScope that
-            // differs from DefaultContentEncodingScope, which is 1, so a parsed element with no
-            // scope child reads back as 0.
+            // Any field that is absent keeps the value set by the parameterless constructor.
+            // ContentEncodingScope starts at DefaultContentEncodingScope, which is 1, so a parsed
+            // element with no scope child reads back as 1.
             var i = 0;
             while (i < bytes.Length)
             {
