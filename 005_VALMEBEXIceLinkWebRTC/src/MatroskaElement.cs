@@ -318,56 +318,63 @@ namespace VALMEBEX.IceLink.WebRTC
 				byte b = value[0];
 				if (b > 0x7F)
 				{
-					return ~b;
+					return b - 0x100;
 				}
+				return b;
 			}
 			else if (value.Length == 2)
 			{
 				int i = Binary.FromBytes16(value, 0, false);
 				if (i > 0x7FFF)
 				{
-					return ~i;
+					return i - 0x10000;
 				}
+				return i;
 			}
 			else if (value.Length == 3)
 			{
 				int i = Binary.FromBytes24(value, 0, false);
 				if (i > 0x7FFFFF)
 				{
-					return ~i;
+					return i - 0x1000000;
 				}
+				return i;
 			}
 			else if (value.Length == 4)
 			{
 				long i = Binary.FromBytes32(value, 0, false);
 				if (i > 0x7FFFFFFF)
 				{
-					return ~i;
+					return i - 0x100000000;
 				}
+				return i;
 			}
 			else if (value.Length == 5)
 			{
 				long i = Binary.FromBytes40(value, 0, false);
 				if (i > 0x7FFFFFFFFF)
 				{
-					return ~i;
+					return i - 0x10000000000;
 				}
+				return i;
 			}
 			else if (value.Length == 6)
 			{
 				long i = Binary.FromBytes48(value, 0, false);
 				if (i > 0x7FFFFFFFFFFF)
 				{
-					return ~i;
+					return i - 0x1000000000000;
 				}
+				return i;
 			}
 			else if (value.Length == 7)
 			{
 				long i = Binary.FromBytes56(value, 0, false);
 				if (i > 0x7FFFFFFFFFFFFF)
 				{
-					return ~i;
+					return i - 0x100000000000000;
 				}
+				return i;
 			}
 			else if (value.Length == 8)
 			{
@@ -376,6 +383,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				{
 					return ~i;
 				}
+				return i;
 			}
 			return 0;
 		}
