@@ -275,6 +275,10 @@ namespace VALMEBEX.IceLink.WebRTC
                 //
                 if (Clusters == null)
                 {
+                    if (segmentTrackNumberMap != null && segment.Clusters != null)
+                    {
+                        UpdateClusters(segment.Clusters, segmentTrackNumberMap);
+                    }
                     Clusters = segment.Clusters;
                 }
                 else if (segment.Clusters != null)
@@ -310,6 +314,10 @@ namespace VALMEBEX.IceLink.WebRTC
                     }
 
                     Clusters = newClusters.ToArray();
+                }
+                else if (tracksTrackNumberMap != null)
+                {
+                    UpdateClusters(Clusters, tracksTrackNumberMap);
                 }
             }
         }
