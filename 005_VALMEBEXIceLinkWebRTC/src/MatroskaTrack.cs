@@ -112,11 +112,16 @@ namespace VALMEBEX.IceLink.WebRTC
             if (track != null)
             {
                 var newTrackEntries = new List<MatroskaTrackEntry>();
-                // AddRange throws on a null collection, so both this track and the argument need
-                // non-null TrackEntries. Entries are appended with their numbers and UIDs left as
-                // they are.
-                newTrackEntries.AddRange(TrackEntries);
-                newTrackEntries.AddRange(track.TrackEntries);
+                // A null TrackEntries on either track contributes no entries. Entries are appended
+                // with their numbers and UIDs left as they are.
+                if (TrackEntries != null)
+                {
+                    newTrackEntries.AddRange(TrackEntries);
+                }
+                if (track.TrackEntries != null)
+                {
+                    newTrackEntries.AddRange(track.TrackEntries);
+                }
                 TrackEntries = newTrackEntries.ToArray();
             }
         }
