@@ -171,6 +171,7 @@ namespace VALMEBEX.IceLink.WebRTC
             Width = 0;
             Height = 0;
             KeyFrameWritten = false;
+            Closing = false;
 
             // The header is written immediately. Its segment size is patched in Close through
             // UpdateHeader.
