@@ -19,7 +19,7 @@ namespace VALMEBEX.IceLink.WebRTC {
         /// <summary>
         /// Gets the primary block in this packet.
         /// </summary>
-        public RedBlock Block { get { return Blocks == null ? null : Blocks[0]; } }
+        public RedBlock Block { get { return Blocks == null ? null : Blocks[Blocks.Length - 1]; } }
         /// <summary>
         /// Initializes a new instance of the RedPacket class.
         /// </summary>
@@ -73,9 +73,9 @@ namespace VALMEBEX.IceLink.WebRTC {
                     blockTimestampOffsets.Add(blockTimestampOffset);
                     index++;
                     var byteSet = BitAssistant.SubArray(packetBytes, index, 2);
-                    // The length starts after the 2 offset bits in this byte, so only its low 6
+                    // The length starts after the 6 offset bits in this byte, so only its low 2
                     // bits belong to the length.
-                    byteSet[0] = (byte)(byteSet[0] & 0x3f);
+                    byteSet[0] = (byte)(byteSet[0] & 0x3);
                     var blockLength = BitAssistant.ToIntegerFromShortNetwork(byteSet, 0);
                     blockLengths.Add(blockLength);
                     index += 2;
@@ -113,11 +113,11 @@ namespace VALMEBEX.IceLink.WebRTC {
             // get block bytes
             var bytes = new ByteCollection();
 
-            // Writing only the final block, the high bit on its header byte marks another header
-            // following rather than the last one.
+            // Writing only the final block, the high bit on its header byte stays clear to mark
+            // it as the last one.
             for (int i = 0; i < Blocks.Length; i++) {
                 var block = Blocks[i];
-                bytes.Add((byte)(0x80 | block.PayloadType));
+                bytes.Add((byte)(block.PayloadType));
 
                 // Only a single-block packet can be written; any earlier block throws before its
                 // header length is emitted.
