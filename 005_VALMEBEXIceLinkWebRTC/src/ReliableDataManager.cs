@@ -103,7 +103,8 @@ namespace VALMEBEX.IceLink.WebRTC
 					throw new Exception(string.Format("IceLink WebRTC: Channel ID {0} could not be retrieved.", args.ChannelIndex));
 				}
 
-				if (channel.State == ReliableChannelState.Open)
+				if ((channel.State == ReliableChannelState.Open) ||
+					((channel.State == ReliableChannelState.Requested) && (args.Message.PayloadType != SCTPMessagePayloadType.PPID_WebRTC_DCEP)))
 				{
 					//the remote may be sending additional messages in this state.
 					string strb = null;
@@ -172,8 +173,8 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 				else if (channel.State == ReliableChannelState.Requested)
 				{
-					// In Requested state only the ack is acted on; data that arrives before it is
-					// dropped here.
+					// In Requested state only the ack is acted on here; data that arrives before it is
+					// delivered above.
 					if (args.Message.PayloadType == SCTPMessagePayloadType.PPID_WebRTC_DCEP)
 					{
 						WebRTCDCEPMessage request = WebRTCDCEPMessage.ParseBytes(args.Message.Payload, 0);
@@ -222,6 +223,8 @@ namespace VALMEBEX.IceLink.WebRTC
 
 			// Messages are queued while the channel is not yet Requested or Open, and are flushed
 			// when the peer's open request is answered.
+			lock (ChannelsByGuidMap[channel.Identifier])
+			{
 			if ((ChannelsByGuidMap[channel.Identifier].State != ReliableChannelState.Open) && 
 				(ChannelsByGuidMap[channel.Identifier].State != ReliableChannelState.Requested))
 			{
@@ -237,6 +240,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 
 				SendSCTP(payload, ChannelsByGuidMap[channel.Identifier].SCTPChannelIndex, unordered, ppi);
+			}
 			}
 		}
 
@@ -284,6 +288,8 @@ namespace VALMEBEX.IceLink.WebRTC
 			}
 
 			Log.DebugFormat("IceLink WebRTC: opening channel {0} on request", incomingChannelID.ToString());
+			lock (ChannelBySCTPIDMap[incomingChannelID.ToString()])
+			{
 			// Open is set and the ack sent before the queue is flushed, so queued data follows the
 			// ack in order.
 			ChannelBySCTPIDMap[incomingChannelID.ToString()].State = ReliableChannelState.Open;
@@ -296,6 +302,7 @@ namespace VALMEBEX.IceLink.WebRTC
 
 			// The queue is replaced after the flush so no message is sent twice.
 			ChannelBySCTPIDMap[incomingChannelID.ToString()].OutgoingBuffer = new List<ReliableMessage>();
+			}
 		}
 
 		/// <summary>
