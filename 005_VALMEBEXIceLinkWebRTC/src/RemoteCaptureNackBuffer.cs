@@ -35,9 +35,13 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			// Find place where packet will be saved.
 			long packetIndex = GetPacketIndex(packet.SequenceNumber);
-			// The index is cast to int before the modulo, which is different from the cast order
-			// GetPacket uses.
-			int bufferIndex = (int)packetIndex % Buffer.Length;
+			if (packetIndex < 0)
+			{
+				// The packet is from before the start of the stream and has no slot.
+				return false;
+			}
+			// The modulo is applied before the cast to int, the same order GetPacket uses.
+			int bufferIndex = (int)(packetIndex % Buffer.Length);
 			RTPPacket existingPacket = Buffer[bufferIndex];
 			// A packet whose extended timestamp is older than the one already in the slot is
 			// rejected as stale.
@@ -46,9 +50,8 @@ namespace VALMEBEX.IceLink.WebRTC
 				return false;
 			}
 			Buffer[bufferIndex] = packet;
-			// Set on every write, including writes of older packets, so it tracks the latest write
-			// rather than the maximum index.
-			HighestPacketIndex = packetIndex;
+			// Only moves forward, so it tracks the maximum index written.
+			HighestPacketIndex = Math.Max(HighestPacketIndex, packetIndex);
 			return true;
 		}
 
@@ -67,6 +70,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			if (packet != null)
 			{
 				RecentTimestampsUsedToNack.Remove(packet.Timestamp.ToString());
+				RecentNackedPacketIndexes.Remove(packetIndex.ToString());
 				nackPacket = null;
 				return packet;
 			}
@@ -125,6 +129,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 			}
 			nackPacket.AddGenericNACK(rtcpGenericNackPacket);
+			RecentNackedPacketIndexes[packetIndexKey] = now.ToString();
 			return null;
 		}
 
