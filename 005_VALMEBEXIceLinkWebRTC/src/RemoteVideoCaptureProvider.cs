@@ -209,12 +209,13 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 				// Once the gap passes the NACK window, stop waiting for retransmissions and flush
 				// whatever was buffered up to this packet, in order.
-				if (packet.SequenceNumber - NextNackBufferSequenceNumber > NackBufferLength)
+				int nackBufferDelta = RTPPacket.GetSequenceNumberDelta(packet.SequenceNumber, NextNackBufferSequenceNumber);
+				if (nackBufferDelta > NackBufferLength)
 				{
-					for (int i = NextNackBufferSequenceNumber; i < packet.SequenceNumber; i++)
+					for (int i = 0; i < nackBufferDelta; i++)
 					{
 						RTCPGenericNackPacket nackPacket = null;
-						RTPPacket nackedPacket = NackBuffer.Read(i, -1, out nackPacket);
+						RTPPacket nackedPacket = NackBuffer.Read((NextNackBufferSequenceNumber + i) % 65536, -1, out nackPacket);
 						if (nackedPacket != null)
 						{
 							ProcessFec(nackedPacket);
