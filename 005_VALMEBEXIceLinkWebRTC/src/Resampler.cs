@@ -191,6 +191,14 @@ namespace VALMEBEX.IceLink.WebRTC
 			}
 			else
 			{
+				if (OutputPosition != 0)
+				{
+					//Pending output is written first, so keep the input apart from it.
+					var inputCopy = new byte[oldSampleCount * SAMPLE_LENGTH];
+					BitAssistant.Copy(oldBuffer, oldSampleBegin * SAMPLE_LENGTH, inputCopy, 0, oldSampleCount * SAMPLE_LENGTH);
+					oldBuffer = inputCopy;
+					oldSampleBegin = 0;
+				}
 				if (!Resample
 				(
 					oldBuffer,
