@@ -299,7 +299,17 @@ namespace VALMEBEX.IceLink.WebRTC
 					if (image == null) image = GetScreenImage(screenRegion);
 					// A failed grab skips the preview and forces a sleep of at least one second.
 					if (image == null) disableSleep = true;
-					else RaiseFrame(ImageUtility.BitmapToBuffer(image));
+					else
+					{
+						using (Bitmap scaledImage = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+						{
+							using (Graphics g = Graphics.FromImage(scaledImage))
+							{
+								g.DrawImage(image, 0, 0, width, height);
+							}
+							RaiseFrame(ImageUtility.BitmapToBuffer(scaledImage));
+						}
+					}
 				}
 
 				if (Preview != null && !disableSleep)
