@@ -31,7 +31,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			for (var i = 0; i < Fragments.Count; i++)
 			{
 				var otherFragment = Fragments[i];
-				if (fragment.SequenceNumber < otherFragment.SequenceNumber)
+				if ((Int16)(fragment.SequenceNumber - otherFragment.SequenceNumber) < 0)
 				{
 					Fragments.Insert(i, fragment);
 					return;
@@ -67,7 +67,7 @@ namespace VALMEBEX.IceLink.WebRTC
 						lastSequenceNumber = fragment.SequenceNumber;
 						continue;
 					}
-					lastSequenceNumber++;
+					lastSequenceNumber = (lastSequenceNumber + 1) & 0xFFFF;
 					if (lastSequenceNumber != fragment.SequenceNumber)
 					{
 						return false;
