@@ -239,13 +239,19 @@ namespace VALMEBEX.IceLink.WebRTC
 				if (IsMuted) RaiseFrame(VideoBuffer.CreateBlack(width, height));
 				else
 				{
-					// The grab is taken at most once per pass, and the same bitmap serves both the
-					// outgoing frame and the preview.
+					// The grab is taken at most once per pass, and the same grab serves both the
+					// outgoing frame, scaled to the computed size, and the preview.
 					if (image == null) image = GetScreenImage();
 					// A failed grab skips the preview for this pass and forces a sleep of at least
 					// one second, so a failing screen is not polled in a tight loop.
 					if (image == null) disableSleep = true;
-					else RaiseFrame(ImageUtility.BitmapToBuffer(image));
+					else
+					{
+						using (Bitmap scaled = ScaleImage(image, width, height))
+						{
+							RaiseFrame(ImageUtility.BitmapToBuffer(scaled));
+						}
+					}
 				}
 
 				if (Preview != null && !disableSleep)
@@ -300,6 +306,16 @@ namespace VALMEBEX.IceLink.WebRTC
 			// Stop spins until this flag is set, so every path out of the loop must reach this
 			// line.
 			ThreadExited = true;
+		}
+
+		private Bitmap ScaleImage(Bitmap image, int width, int height)
+		{
+			Bitmap scaled = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			using (Graphics g = Graphics.FromImage(scaled))
+			{
+				g.DrawImage(image, 0, 0, width, height);
+			}
+			return (scaled);
 		}
 
 		private Bitmap GetScreenImage()
