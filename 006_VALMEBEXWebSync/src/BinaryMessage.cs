@@ -18,8 +18,20 @@ namespace VALMEBEX.WebSync
     {
       byte[] rawData = message.DataBytes;
       // Clearing DataJson keeps the payload out of the JSON text so it travels only as raw bytes.
-      // This modifies the message that was passed in.
-      message.DataJson = null;
+      // This modifies the message that was passed in. A message without data sends no bytes;
+      // JSON data that is not Base64 has no binary form and is refused before the message changes.
+      if (rawData == null)
+      {
+        if (message.DataJson != null)
+        {
+          throw new Exception(String.Format("Message data bytes cannot be null (JSON: {0}).", message.DataJson));
+        }
+        rawData = new byte[0];
+      }
+      else
+      {
+        message.DataJson = null;
+      }
       String json = message.ToJson();
       byte[] messageBytes = Encoding.UTF8.GetBytes(json);
       // The frame is a 4-byte JSON length, a 4-byte data length, the UTF-8 JSON, then the raw
