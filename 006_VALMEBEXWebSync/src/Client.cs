@@ -1752,10 +1752,6 @@ namespace VALMEBEX.WebSync
             {
                 this.SubscribedChannels.Clear();
             }
-            lock (this.CustomOnReceivesLock)
-            {
-                this.CustomOnReceives.Clear();
-            }
         }
 
         private int AddSubscribedOnReceive(string tag, string[] channels, SingleAction<SubscribeReceiveArgs> onReceive, Dictionary<string, object> dynamicProperties, int reconnectAfter)
