@@ -382,10 +382,22 @@ namespace VALMEBEX
             if (this.SendQueue.Count > 0)
             {
               WebSocketSendState state = this.SendQueue[0];
+              this.SendQueue.RemoveAt(0);
+              this.Sending = true;
               this.SendNow(state.SendArgs, state.RequestBytes);
             }
           }
-          this.Listen();
+          WebSocketStatusCode receiveStatusCode;
+          Exception receiveException;
+          bool receiveInitiateClose;
+          if (this.ProcessReceiveBuffer(out receiveStatusCode, out receiveException, out receiveInitiateClose))
+          {
+            this.Listen();
+          }
+          else
+          {
+            this.CloseWithException(receiveException, receiveStatusCode, receiveInitiateClose);
+          }
         }
       }
       else
@@ -733,7 +745,7 @@ namespace VALMEBEX
 
     private void Send(WebSocketSendArgs sendArgs, WebSocketFrameType frameType)
     {
-      if (!this.IsOpen)
+      if (!this.IsOpen && !this.Opening)
       {
         return;
       }
@@ -799,14 +811,15 @@ namespace VALMEBEX
       if (sendArgs.BinaryMessage != null)
       {
         // Mask message.
+        byte[] maskedMessage = new byte[sendArgs.BinaryMessage.Length];
         for (int i = 0; i < sendArgs.BinaryMessage.Length; i++)
         {
           int byteMaskPos = i % 4;
-          sendArgs.BinaryMessage[i] = (byte)(sendArgs.BinaryMessage[i] ^ maskingSource[byteMaskPos]);
+          maskedMessage[i] = (byte)(sendArgs.BinaryMessage[i] ^ maskingSource[byteMaskPos]);
         }
 
         // Mask payload.
-        requestBytes.AddRange(sendArgs.BinaryMessage);
+        requestBytes.AddRange(maskedMessage);
       }
 
       lock (this.StateLock)
