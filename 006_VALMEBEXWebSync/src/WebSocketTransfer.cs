@@ -109,11 +109,14 @@ namespace VALMEBEX.WebSync
       {
         Timeout = webSocketRequest.Args.Timeout,
       };
-      // As with HTTP, JSON text is always set and binary is only added when IsBinary is true.
-      webSocketMessageArgs.TextMessage = Message.ToJsonMultiple(webSocketRequest.Args.Messages);
+      // Binary is set when IsBinary is true; otherwise JSON text is set.
       if (webSocketRequest.Args.IsBinary)
       {
         webSocketMessageArgs.BinaryMessage = Message.ToBinaryMultiple(webSocketRequest.Args.Messages);
+      }
+      else
+      {
+        webSocketMessageArgs.TextMessage = Message.ToJsonMultiple(webSocketRequest.Args.Messages);
       }
 
       // Set before Send so that a reply arriving during Send finds the request.
