@@ -677,9 +677,8 @@ namespace VALMEBEX
 			// totalLength is the padded input size. For width 3, height 2 and stride 3 it is 12.
 			// The 180-degree branch and the fallback read this many bytes.
 			int totalLength = ( stride > 0 ) ? ( stride * height * 2 ) : ( lumaLength * 2 );
-			// planeDiff here is stride - width even when stride is 0, which differs from
-			// InterleaveTransform.
-			int planeDiff = stride - width;
+			// planeDiff is the padding at the end of each row. When stride is 0 it is 0.
+			int planeDiff = ( stride > 0 ) ? ( stride - width ) : ( 0 );
 
 			int outputEnd = outputStart + ( lumaLength * 2 );
 			if ( outputEnd > outputFrame.Length )
