@@ -101,6 +101,56 @@ namespace VALMEBEX.Tests.Net
 			catch (Exception) { }
 		}
 
+		/// <summary>
+		/// Serves one connection: reads the handshake request, then runs steps with the stream and
+		/// the accepting handshake reply.
+		/// </summary>
+		private void StartRawServer(Action<NetworkStream, string> steps)
+		{
+			new Thread(() =>
+			{
+				try
+				{
+					using (TcpClient client = Listener.AcceptTcpClient())
+					{
+						NetworkStream stream = client.GetStream();
+						string request = "";
+						while (!request.EndsWith("\r\n\r\n"))
+						{
+							request += (char)stream.ReadByte();
+						}
+						string key = null;
+						foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None))
+						{
+							if (line.StartsWith("Sec-WebSocket-Key: "))
+							{
+								key = line.Substring(19);
+							}
+						}
+						string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+						steps(stream, string.Format(Accepted, accept));
+					}
+				}
+				catch (Exception) { }
+			}) { IsBackground = true }.Start();
+		}
+
+		/// <summary>
+		/// Reads one small masked frame from the client and returns its unmasked payload.
+		/// </summary>
+		private static byte[] ReadClientFrame(NetworkStream stream)
+		{
+			stream.ReadByte();
+			int length = stream.ReadByte() & 127;
+			byte[] mask = Read(stream, 4);
+			byte[] payload = Read(stream, length);
+			for (int i = 0; i < length; i++)
+			{
+				payload[i] ^= mask[i % 4];
+			}
+			return payload;
+		}
+
 		private static byte[] Read(NetworkStream stream, int length)
 		{
 			byte[] buffer = new byte[length];
@@ -162,6 +212,72 @@ namespace VALMEBEX.Tests.Net
 				Assert.True(done.WaitOne(5000), url);
 				Assert.NotNull(failure.Exception);
 			}
+		}
+
+		[Fact]
+		public void FramesSentWithTheHandshakeAreReadAndACloseIsEchoedIntact()
+		{
+			byte[] echoed = null;
+			ManualResetEvent serverDone = new ManualResetEvent(false);
+			StartRawServer((stream, handshake) =>
+			{
+				// The handshake reply, a text frame "hi" and a close frame (1000, "bye") in one write.
+				byte[] reply = Encoding.UTF8.GetBytes(handshake);
+				byte[] frames = new byte[] { 129, 2, (byte)'h', (byte)'i', 136, 5, 3, 232, (byte)'b', (byte)'y', (byte)'e' };
+				byte[] all = new byte[reply.Length + frames.Length];
+				reply.CopyTo(all, 0);
+				frames.CopyTo(all, reply.Length);
+				Write(stream, all);
+				echoed = ReadClientFrame(stream);
+				serverDone.Set();
+			});
+			string text = null;
+			WebSocketStreamFailureArgs failure = null;
+			ManualResetEvent closed = new ManualResetEvent(false);
+			WebSocket socket = new WebSocket(Url.Replace("http://", "ws://"));
+			socket.Open(new WebSocketOpenArgs
+			{
+				HandshakeTimeout = 5000,
+				OnReceive = (e) => text = e.TextMessage,
+				OnStreamFailure = (e) => { failure = e; closed.Set(); }
+			});
+			Assert.True(closed.WaitOne(5000), "the frames that came with the handshake were not read");
+			Assert.Equal("hi", text);
+			Assert.Equal(WebSocketStatusCode.Normal, failure.StatusCode);
+			Assert.Equal("Connection closed (bye).", failure.Exception.Message);
+			Assert.True(serverDone.WaitOne(5000));
+			Assert.Equal(new byte[] { 3, 232, (byte)'b', (byte)'y', (byte)'e' }, echoed);
+		}
+
+		[Fact]
+		public void ASendWhileOpeningReachesTheServerOnce()
+		{
+			string received = "";
+			ManualResetEvent serverDone = new ManualResetEvent(false);
+			StartRawServer((stream, handshake) =>
+			{
+				// Answers late, so the first send happens while the socket is still opening.
+				Thread.Sleep(500);
+				Write(stream, Encoding.UTF8.GetBytes(handshake));
+				received += Encoding.UTF8.GetString(ReadClientFrame(stream)) + ",";
+				Write(stream, new byte[] { 129, 3, (byte)'a', (byte)'c', (byte)'k' });
+				received += Encoding.UTF8.GetString(ReadClientFrame(stream));
+				serverDone.Set();
+			});
+			ManualResetEvent acked = new ManualResetEvent(false);
+			WebSocket socket = new WebSocket(Url.Replace("http://", "ws://"));
+			socket.Open(new WebSocketOpenArgs
+			{
+				HandshakeTimeout = 5000,
+				OnReceive = (e) => acked.Set()
+			});
+			socket.Send(new WebSocketSendArgs { TextMessage = "early" });
+			// The second send waits until the server has the first, so a repeat of it would come next.
+			Assert.True(acked.WaitOne(5000), "the send while opening did not reach the server");
+			socket.Send(new WebSocketSendArgs { TextMessage = "late" });
+			Assert.True(serverDone.WaitOne(5000), "the server got: " + received);
+			Assert.Equal("early,late", received);
+			socket.Close();
 		}
 	}
 }
