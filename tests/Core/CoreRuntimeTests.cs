@@ -80,6 +80,27 @@ namespace VALMEBEX.Tests.Core
 		}
 
 		[Fact]
+		public void WriteToInsideAFileThatExistedOverwritesItsBytes()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid() + ".bin");
+			try
+			{
+				System.IO.File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+				VALMEBEX.File file = new VALMEBEX.File(path);
+				file.Open(FileAccess.Write);
+				Assert.True(file.Write(new byte[] { 4 }, 0, 1));
+				Assert.True(file.WriteTo(0, new byte[] { 9 }, 0, 1));
+				Assert.True(file.Write(new byte[] { 5 }, 0, 1));
+				file.Close();
+				Assert.Equal(new byte[] { 9, 2, 3, 4, 5 }, System.IO.File.ReadAllBytes(path));
+			}
+			finally
+			{
+				System.IO.File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void DeferrerAndTimeoutTimerFire()
 		{
 			ManualResetEvent deferred = new ManualResetEvent(false);
