@@ -66,6 +66,34 @@ namespace VALMEBEX.Tests.WebSync
         }
 
         [Fact]
+        public void ACustomReceiveHandlerOutlivesAReconnect()
+        {
+            using (var server = new WebSyncServerProcess())
+            {
+                var restored = new ManualResetEventSlim();
+                var custom = new BlockingCollection<string>();
+                var client = new Client(server.Url);
+                var connected = new ManualResetEventSlim();
+                client.Connect(new ConnectArgs { OnSuccess = e => connected.Set(), OnStateRestored = e => restored.Set() });
+                Assert.True(connected.Wait(5000));
+                string channel = Channel();
+                WebSyncServerProcess.Subscribe(client, new SubscribeArgs(channel) { OnReceive = e => { } });
+                client.SetCustomOnReceive(channel, e => custom.Add(e.DataJson));
+
+                server.Restart();
+
+                Assert.True(restored.Wait(8000), "state was not restored");
+                Client other = server.Connect();
+                other.Publish(new PublishArgs(channel, "\"again\""));
+                string data;
+                Assert.True(custom.TryTake(out data, 5000), "the custom receive handler got nothing after the reconnect");
+                Assert.Equal("\"again\"", data);
+                WebSyncServerProcess.Disconnect(other);
+                WebSyncServerProcess.Disconnect(client);
+            }
+        }
+
+        [Fact]
         public void SubscriberReceivesAnotherClientsPublicationUntilItUnsubscribes()
         {
             Client subscriber = Server.Connect();
