@@ -98,6 +98,35 @@ namespace VALMEBEX.Tests.IceLink
 		}
 
 		[Fact]
+		public void ObjectIdentifierWithAZeroArcEncodes()
+		{
+			// 2.5.29.32.0 is anyPolicy: the last arc is 0, which encodes as one 0x00 byte.
+			var oid = new ASN1ObjectIdentifier(new long[] { 2, 5, 29, 32, 0 });
+			Assert.Equal(new Org.BouncyCastle.Asn1.DerObjectIdentifier("2.5.29.32.0").GetEncoded(), oid.GetBytes());
+		}
+
+		[Fact]
+		public void BmpStringIsWrittenAndReadAsTwoByteBigEndianCharacters()
+		{
+			// BMPString contents are two-byte big-endian characters, as another encoder writes them.
+			byte[] standard = new Org.BouncyCastle.Asn1.DerBmpString("Gr\u00fc\u00dfe").GetEncoded();
+			Assert.Equal(standard, new ASN1BmpString("Gr\u00fc\u00dfe").GetBytes());
+			Assert.Equal("Gr\u00fc\u00dfe", ((ASN1BmpString)ASN1Any.ParseBytes(standard)).Value);
+		}
+
+		[Fact]
+		public void CanceledTaskRejectsItsPromise()
+		{
+			var canceled = new CancellationTokenSource();
+			canceled.Cancel();
+			var promise = System.Threading.Tasks.Task.FromCanceled<string>(canceled.Token).AsPromise();
+			var plainPromise = ((System.Threading.Tasks.Task)System.Threading.Tasks.Task.FromCanceled(canceled.Token)).AsPromise();
+			Assert.True(SpinWait.SpinUntil(() => promise.State != FutureState.Pending && plainPromise.State != FutureState.Pending, 5000));
+			Assert.Equal(FutureState.Rejected, promise.State);
+			Assert.Equal(FutureState.Rejected, plainPromise.State);
+		}
+
+		[Fact]
 		public void OfferAnswerAndCandidatesTravelAsJson()
 		{
 			// The signalling path of 001: offer, answer and trickled candidates go across as JSON.
