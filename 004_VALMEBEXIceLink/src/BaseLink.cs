@@ -817,9 +817,9 @@ namespace VALMEBEX.IceLink
 					return -1;
 				}
 
-				Stream[] negotiatedStreams = NegotiatedStreams;
-				// Streams and NegotiatedStreams are matched by position. If negotiation produced
-				// fewer entries, or none for this index, the packet is dropped and -1 is returned.
+				Stream[] negotiatedStreams = ((Link)this)._NegotiatedStreamsByMediaIndex;
+				// Streams and the negotiated streams by media index are matched by position. If
+				// there is none for this index, the packet is dropped and -1 is returned.
 				if (negotiatedStreams != null && streamIndex < negotiatedStreams.Length)
 				{
 					Stream negotiatedStream = negotiatedStreams[streamIndex];

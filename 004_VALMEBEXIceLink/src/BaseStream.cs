@@ -144,9 +144,9 @@ namespace VALMEBEX.IceLink
             {
                 try
                 {
-                    Stream[] negotiatedStreams = e.NegotiatedStreams;
-                    // NegotiatedStream is null when the list is missing or mediaIndex is past its
-                    // end. For example, with 2 negotiated streams, index 2 gives null.
+                    Stream[] negotiatedStreams = e.Link == null ? null : e.Link._NegotiatedStreamsByMediaIndex;
+                    // NegotiatedStream is null when the list is missing, mediaIndex is past its
+                    // end or the stream at mediaIndex is disabled.
                     _OnLinkUp(new StreamLinkUpArgs
                     {
                         Stream = (Stream)this,
@@ -154,7 +154,7 @@ namespace VALMEBEX.IceLink
                         Conference = e.Conference,
                         Link = e.Link,
                         DynamicProperties = DynamicProperties,
-                        NegotiatedStreams = negotiatedStreams,
+                        NegotiatedStreams = e.NegotiatedStreams,
                         NegotiatedStream = negotiatedStreams != null && mediaIndex < negotiatedStreams.Length ? negotiatedStreams[mediaIndex] : null
                     });
                 }

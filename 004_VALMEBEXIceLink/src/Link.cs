@@ -27,7 +27,7 @@ namespace VALMEBEX.IceLink
 		/// <summary>
 		/// Negotiated streams by agent media index; null where the stream is disabled.
 		/// </summary>
-		private Stream[] _NegotiatedStreamsByMediaIndex;
+		internal Stream[] _NegotiatedStreamsByMediaIndex;
 		private object _RemoteDtlsCertificatesLock = new object();
 
 		/// <summary>
