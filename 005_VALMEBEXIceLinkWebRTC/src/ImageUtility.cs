@@ -42,11 +42,12 @@ namespace VALMEBEX.IceLink.WebRTC {
 				IntPtr scan0 = bitmapData.Scan0;
 
 				int i1 = 0;
-				int i2 = 0;
+				int i2 = buffer.Plane.Index;
 				for (int y = 0; y < height; y++) {
-					// Each row copies bufferStride bytes from the locked bitmap, whose own stride
-					// may be padded to a multiple of four, so the two offsets advance separately.
-					Marshal.Copy(new IntPtr(scan0.ToInt64() + i1), data, i2, bufferStride);
+					// Each row copies up to bufferStride bytes, never more than the bitmap stride, from
+					// the locked bitmap, whose own stride may be padded to a multiple of four, so the
+					// two offsets advance separately. Writing starts at the plane's Index.
+					Marshal.Copy(new IntPtr(scan0.ToInt64() + i1), data, i2, Math.Min(bufferStride, bitmapStride));
 					i1 += bitmapStride;
 					i2 += bufferStride;
 				}
@@ -92,7 +93,7 @@ namespace VALMEBEX.IceLink.WebRTC {
 				int i1 = plane.Index;
 				int i2 = 0;
 				for (int y = 0; y < height; y++) {
-					Marshal.Copy(data, i1, new IntPtr(scan0.ToInt64() + i2), bufferStride);
+					Marshal.Copy(data, i1, new IntPtr(scan0.ToInt64() + i2), Math.Min(bufferStride, bitmapStride));
 					i1 += bufferStride;
 					i2 += bitmapStride;
 				}
