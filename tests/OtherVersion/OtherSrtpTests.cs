@@ -68,6 +68,14 @@ namespace VALMEBEX.Tests.OtherVersion
         }
 
         [Fact]
+        public void RtcpParseRefusesBytesAfterTheLastCompletePacket()
+        {
+            // A receiver report followed by two bytes that cannot start another packet.
+            var buffer = DataBuffer.Wrap(new byte[] { 0x80, 201, 0x00, 0x01, 0x11, 0x22, 0x33, 0x44, 0xab, 0xcd });
+            Assert.Null(VALMEBEX.IceLink.Rtcp.Packet.Parse(buffer));
+        }
+
+        [Fact]
         public void SrtpRefusesTamperedPackets()
         {
             var pair = CreatePair();
