@@ -62,5 +62,29 @@ namespace VALMEBEX.Tests.WebRTC
 			Assert.Equal(Color.FromArgb(30, 20, 10).ToArgb(), shown.GetPixel(0, 0).ToArgb());
 			Assert.Equal(Color.FromArgb(30 + 21, 20, 10).ToArgb(), shown.GetPixel(3, 1).ToArgb());
 		}
+
+		[Fact]
+		public void ImageUtilityCopiesAFrameAtAnIndexWithRowsWiderThanTheBitmaps()
+		{
+			// A 3x2 frame at index 5 of a larger array, its rows padded to 16 bytes; the bitmap's
+			// 24-bit rows are 12 bytes.
+			Bitmap bitmap = new Bitmap(3, 2, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+			bitmap.SetPixel(0, 0, Color.FromArgb(30, 20, 10));
+			bitmap.SetPixel(2, 1, Color.FromArgb(60, 50, 40));
+			byte[] data = new byte[5 + 2 * 16];
+			for (int i = 0; i < data.Length; i++)
+			{
+				data[i] = 0xEE;
+			}
+			VideoBuffer buffer = new VideoBuffer(3, 2, new VideoPlane(data, 16, 5, 2 * 16), VideoFormat.RGB);
+			ImageUtility.BitmapToBuffer(bitmap, buffer);
+			Assert.Equal(new byte[] { 0xEE, 0xEE, 0xEE, 0xEE, 0xEE }, new System.ArraySegment<byte>(data, 0, 5));
+			Assert.Equal(new byte[] { 10, 20, 30 }, new System.ArraySegment<byte>(data, 5, 3));
+			Assert.Equal(new byte[] { 40, 50, 60 }, new System.ArraySegment<byte>(data, 5 + 16 + 6, 3));
+
+			Bitmap back = ImageUtility.BufferToBitmap(buffer);
+			Assert.Equal(Color.FromArgb(30, 20, 10).ToArgb(), back.GetPixel(0, 0).ToArgb());
+			Assert.Equal(Color.FromArgb(60, 50, 40).ToArgb(), back.GetPixel(2, 1).ToArgb());
+		}
 	}
 }
