@@ -95,5 +95,33 @@ namespace VALMEBEX.Tests.IceLink
             Assert.Equal(key, parsed.GetKey());
             Assert.Equal(salt, parsed.GetSalt());
         }
+
+        [Fact]
+        public void CryptoKeyWithLifetimeAndMkiParses()
+        {
+            // RFC 4568 inline key: key||salt, then lifetime and MKI:length.
+            byte[] keySalt = new byte[30];
+            keySalt[0] = 7; keySalt[29] = 9;
+            string value = "1 AES_CM_128_HMAC_SHA1_80 inline:" + Convert.ToBase64String(keySalt) + "|2^20|1:4";
+
+            var parsed = Assert.IsType<SDPCryptoAttribute>(SDPAttribute.Parse("a=crypto:" + value));
+
+            Assert.Equal(value, parsed.ToString().Substring("a=crypto:".Length));
+            Assert.Equal(7, parsed.GetKey()[0]);
+            Assert.Equal(9, parsed.GetSalt()[13]);
+        }
+
+        [Fact]
+        public void TimeZoneAdjustmentsRoundTrip()
+        {
+            var zones = new SDPTimeZones(new[] { new SDPTimeZone(2882844526, TimeSpan.FromHours(-1)), new SDPTimeZone(2898848070, TimeSpan.Zero) });
+
+            string line = zones.ToString();
+            SDPTimeZone[] parsed = SDPTimeZones.Parse(line).TimeZones;
+
+            Assert.Equal("z=2882844526 -3600 2898848070 0", line);
+            Assert.Equal(2, parsed.Length);
+            Assert.Equal(2898848070, parsed[1].AdjustmentTime);
+        }
     }
 }

@@ -68,6 +68,14 @@ namespace VALMEBEX.Tests.OtherVersion
             }
         }
 
+        [Fact]
+        public void MsidSemanticWithTokenOnlyRoundTrips()
+        {
+            var attribute = VALMEBEX.IceLink.Sdp.Attribute.Parse("a=msid-semantic:WMS");
+
+            Assert.Equal("a=msid-semantic:WMS", attribute.ToString());
+        }
+
         private static VALMEBEX.IceLink.Stun.Message CreateRequest(byte[] key)
         {
             var request = new VALMEBEX.IceLink.Stun.BindingRequest();
