@@ -341,7 +341,7 @@ namespace VALMEBEX.IceLink {
 		public SCTPPadChunk(int length) {
 			
 			//validate padding size
-			if (_length > 3 && _length < 65536 && (_length % 4 == 0)) {
+			if (length > 3 && length < 65536) {
 				_length = length;
 			}
 			else {
@@ -387,8 +387,8 @@ namespace VALMEBEX.IceLink {
 					return null;
 				}
 
-				// Advance by the declared length so the whole padding chunk is skipped.
-				offsetPlus = length;
+				// Advance by the declared length and its padding so the whole padding chunk is skipped.
+				offsetPlus = length + SCTPAuxilary.CalculatePaddingBytes(length);
 				return new SCTPPadChunk(length);
 			}
 			catch (System.Exception) {
