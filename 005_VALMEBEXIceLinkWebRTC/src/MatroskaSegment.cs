@@ -331,6 +331,10 @@ namespace VALMEBEX.IceLink.WebRTC
         {
             foreach (var track in tracks)
             {
+                if (track.TrackEntries == null)
+                {
+                    continue;
+                }
                 foreach (var trackEntry in track.TrackEntries)
                 {
                     trackNumberMap[trackEntry.TrackNumber.ToString()] = trackNumberIndex;
