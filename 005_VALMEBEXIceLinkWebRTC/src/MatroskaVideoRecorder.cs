@@ -144,11 +144,11 @@ namespace VALMEBEX.IceLink.WebRTC
             var index = 1;
             var suffix = String.Empty;
             // Appends -1, -2 and so on before the extension until the name is unused; for example,
-            // a.mkv becomes a-1.mkv. This needs a '.' in the path, because LastIndexOf returns -1
-            // otherwise and Substring throws.
+            // a.mkv becomes a-1.mkv. A path with no '.' gets the suffix appended at the end.
             while (File.Exists())
             {
-                var extension = Path.Substring(Path.LastIndexOf("."));
+                var dot = Path.LastIndexOf(".");
+                var extension = dot < 0 ? String.Empty : Path.Substring(dot);
                 var prefix = Path.Substring(0, Path.Length - extension.Length);
                 suffix = "-" + index;
                 openedPath = prefix + suffix + extension;
