@@ -199,6 +199,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			this.FileStream = new VALMEBEX.FileStream(this.File);
 			this.FileStream.LittleEndian = true; // little endian!
 			PresentationTimestamp = 0;
+			Closing = false;
 			WriteHeader();
 
 			return openPath;
