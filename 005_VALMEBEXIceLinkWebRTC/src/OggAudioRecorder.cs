@@ -187,6 +187,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			SequenceNumber = 0;
 			AbsoluteGranulePosition = 0;
 			StreamSerialNumber = 1;
+			Closing = false;
 
 			// Header pages must come first: page 0 is OpusHead with the BOS flag, and page 1 is
 			// OpusTags.
