@@ -124,7 +124,8 @@ namespace VALMEBEX.IceLink.WebRTC
 			string suffix = string.Empty;
 			while (this.File.Exists())
 			{
-				string ext = Path.Substring(Path.LastIndexOf("."));
+				int dot = Path.LastIndexOf(".");
+				string ext = dot < 0 ? string.Empty : Path.Substring(dot);
 				string pre = Path.Substring(0, Path.Length - ext.Length);
 				suffix = "-" + i.ToString();
 				openPath = pre + suffix + ext;
@@ -147,6 +148,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			Width = 0;
 			Height = 0;
 			KeyFrameWritten = false;
+			Closing = false;
 			WriteHeader();
 
 			return openPath;
