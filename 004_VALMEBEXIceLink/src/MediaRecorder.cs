@@ -99,11 +99,11 @@ namespace VALMEBEX.IceLink
                 File = new FileStream(Path);
                 int fileNumber = 1;
                 // On a name clash a number is inserted before the extension: "a.mp4" becomes
-                // "a-1.mp4", then "a-2.mp4". A path with no "." makes LastIndexOf return -1 and
-                // Substring throw, which the catch turns into a failed open.
+                // "a-1.mp4", then "a-2.mp4". A path with no "." gets the number appended at the end.
                 while (File.Exists())
                 {
-                    string extension = Path.Substring(Path.LastIndexOf("."));
+                    int dot = Path.LastIndexOf(".");
+                    string extension = dot < 0 ? string.Empty : Path.Substring(dot);
                     string pathWithoutExtension = Path.Substring(0, Path.Length - extension.Length);;
                     File = new FileStream(string.Format("{0}-{1}{2}", pathWithoutExtension, fileNumber.ToString(), extension));
                     fileNumber++;
