@@ -215,5 +215,71 @@ namespace VALMEBEX.Tests.WebRTC
 				System.IO.File.Delete(videoPath);
 			}
 		}
+
+		[Fact]
+		public void MatroskaSignedIntegersDecodeAsTwosComplement()
+		{
+			Assert.Equal(5L, MatroskaElement.ReadSignedInteger(new byte[] { 0x05 }));
+			Assert.Equal(-1L, MatroskaElement.ReadSignedInteger(new byte[] { 0xFF }));
+			Assert.Equal(128L, MatroskaElement.ReadSignedInteger(new byte[] { 0x00, 0x80 }));
+			Assert.Equal(-129L, MatroskaElement.ReadSignedInteger(new byte[] { 0xFF, 0x7F }));
+			Assert.Equal(1000L, MatroskaElement.ReadSignedInteger(new byte[] { 0, 0, 0, 0, 0, 0, 0x03, 0xE8 }));
+		}
+
+		[Fact]
+		public void MatroskaRecordersRecordAgainAfterReopen()
+		{
+			string audioPath = TempPath(".mka");
+			string videoPath = TempPath(".mkv");
+			MatroskaAudioRecorder audio = new MatroskaAudioRecorder(audioPath, AudioStream.PcmuEncodingName, 8000, 1);
+			MatroskaVideoRecorder video = new MatroskaVideoRecorder(videoPath, VideoStream.Vp8EncodingName);
+			byte[] frame = new byte[160];
+			byte[] keyFrame = new Vp8KeyFrameCodec().Encode(new VideoBuffer(64, 48, new VideoPlane(new byte[0]), VideoFormat.RGB));
+			List<string> paths = new List<string>();
+			try
+			{
+				for (int round = 0; round < 2; round++)
+				{
+					paths.Add(audio.Open());
+					paths.Add(video.Open());
+					Assert.True(audio.Write(frame));
+					Assert.True(video.Write(keyFrame, 64, 48, 0));
+					audio.Close();
+					video.Close();
+				}
+			}
+			finally
+			{
+				foreach (string path in paths)
+				{
+					System.IO.File.Delete(path);
+				}
+			}
+		}
+
+		[Fact]
+		public void MatroskaRecordersOpenAnExistingPathWithoutExtension()
+		{
+			string audioPath = TempPath(string.Empty);
+			string videoPath = TempPath(string.Empty);
+			System.IO.File.WriteAllBytes(audioPath, new byte[0]);
+			System.IO.File.WriteAllBytes(videoPath, new byte[0]);
+			MatroskaAudioRecorder audio = new MatroskaAudioRecorder(audioPath, AudioStream.PcmuEncodingName, 8000, 1);
+			MatroskaVideoRecorder video = new MatroskaVideoRecorder(videoPath, VideoStream.Vp8EncodingName);
+			try
+			{
+				Assert.Equal(audioPath + "-1", audio.Open());
+				audio.Close();
+				Assert.Equal(videoPath + "-1", video.Open());
+				video.Close();
+			}
+			finally
+			{
+				foreach (string path in new string[] { audioPath, audioPath + "-1", videoPath, videoPath + "-1" })
+				{
+					System.IO.File.Delete(path);
+				}
+			}
+		}
 	}
 }
