@@ -511,6 +511,10 @@ namespace VALMEBEX.IceLink.Srtp
                                     encrypted.Free();
                                 }
                             }
+                            else
+                            {
+                                buffer.Write(payload, headerLength);
+                            }
 
                             var hmacInput = buffer.Subset(0, length + rtpHeaderLength);
                             hmacInput.Write32(decryptionRoc, length);
