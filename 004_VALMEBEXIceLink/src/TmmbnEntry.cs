@@ -84,7 +84,7 @@ namespace VALMEBEX.IceLink
                 int pow = 0;
                 for (int i = 0; i < 64; ++i)
                 {
-                    if (value <= 131071 << i)
+                    if (value <= (long)131071 << i)
                     {
                         pow = i;
                         break;
