@@ -199,7 +199,7 @@ namespace VALMEBEX.IceLink.Virtual
                             // converted to ticks.
                             lock (_ReceiveBuffer)
                             {
-                                _ReceiveBuffer.AddFirst(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                                _ReceiveBuffer.AddLast(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
                             }
                         }
                     }
@@ -228,7 +228,10 @@ namespace VALMEBEX.IceLink.Virtual
                     }
                     else
                     {
-                        _SendBuffer.AddLast(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                        lock (_SendBuffer)
+                        {
+                            _SendBuffer.AddLast(new DelayedBuffer(buffer, now + (GetPacketDelay() * VALMEBEX.IceLink.Constants.TicksPerMillisecond)));
+                        }
                     }
                 }
                 else
@@ -299,18 +302,21 @@ namespace VALMEBEX.IceLink.Virtual
                 {
                     // Sends due packets from the head of the list and stops at the first one that
                     // is not yet due.
-                    for (int i = 0; i < _SendBuffer.Count; i++)
+                    lock (_SendBuffer)
                     {
-                        var now = DateTime.UtcNow.Ticks;
-                        // Timestamps are DateTime.UtcNow ticks, the same clock that Send uses.
-                        if (!_SendBuffer.First.Value.IsReady(now))
+                        for (int i = 0; i < _SendBuffer.Count; i++)
                         {
-                            //not ready to play this packet yet
-                            break;
-                        }
+                            var now = DateTime.UtcNow.Ticks;
+                            // Timestamps are DateTime.UtcNow ticks, the same clock that Send uses.
+                            if (!_SendBuffer.First.Value.IsReady(now))
+                            {
+                                //not ready to play this packet yet
+                                break;
+                            }
 
-                        InnerTransport.Send(_SendBuffer.First.Value.Buffer);
-                        _SendBuffer.RemoveFirst();
+                            InnerTransport.Send(_SendBuffer.First.Value.Buffer);
+                            _SendBuffer.RemoveFirst();
+                        }
                     }
 				}
 
