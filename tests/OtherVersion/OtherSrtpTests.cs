@@ -76,6 +76,41 @@ namespace VALMEBEX.Tests.OtherVersion
         }
 
         [Fact]
+        public void SrtpNullCipherProtectsAndUnprotectsRtp()
+        {
+            string profile = VALMEBEX.IceLink.Srtp.ProtectionProfile.NullHmacSha180ProtectionProfileString;
+            DataBuffer keyA = Bytes(16, 1), saltA = Bytes(14, 2), keyB = Bytes(16, 3), saltB = Bytes(14, 4);
+            var sender = new VALMEBEX.IceLink.Srtp.Context(profile, keyA, saltA, keyB, saltB);
+            var receiver = new VALMEBEX.IceLink.Srtp.Context(profile, keyB, saltB, keyA, saltA);
+            var payload = Bytes(40, 9);
+
+            var protectedRtp = sender.EncryptRtp(Header(1), payload);
+            Assert.True(protectedRtp.Subset(12, 40).SequenceEquals(payload));
+            var unprotected = receiver.DecryptRtp(protectedRtp);
+            Assert.NotNull(unprotected);
+            Assert.True(unprotected.Payload.SequenceEquals(payload));
+        }
+
+        [Fact]
+        public void SrtpFailedPacketsDoNotMoveTheRolloverState()
+        {
+            var pair = CreatePair();
+            Assert.NotNull(pair[1].DecryptRtp(pair[0].EncryptRtp(Header(40000), Bytes(40, 9))));
+
+            // Corrupt packets (their sequence number changed, so the tag fails) far from 40000.
+            foreach (var sequenceNumber in new[] { 10, 20000 })
+            {
+                var corrupt = DataBuffer.Wrap(pair[0].EncryptRtp(Header(40001), Bytes(40, 9)).ToArray());
+                corrupt.Write16(sequenceNumber, 2);
+                Assert.Null(pair[1].DecryptRtp(corrupt));
+            }
+
+            var next = pair[1].DecryptRtp(pair[0].EncryptRtp(Header(40002), Bytes(40, 9)));
+            Assert.NotNull(next);
+            Assert.Equal(40002, next.Header.SequenceNumber);
+        }
+
+        [Fact]
         public void SrtpRefusesTamperedPackets()
         {
             var pair = CreatePair();
