@@ -306,9 +306,9 @@ namespace VALMEBEX
       return BitConverter.ToDouble(value, 0);
     }
     public static short ToShortNetwork(byte[] value, int startIndex) { return (short)Binary.FromBytes16(value, startIndex, false); }
-    public static int ToIntegerFromShortNetwork(byte[] value, int startIndex) { return (int)Binary.FromBytes16(value, startIndex, false); }
+    public static int ToIntegerFromShortNetwork(byte[] value, int startIndex) { return Binary.FromBytes16(value, startIndex, false); }
     public static int ToIntegerNetwork(byte[] value, int startIndex) { return (int)Binary.FromBytes32(value, startIndex, false); }
-    public static long ToLongFromIntegerNetwork(byte[] value, int startIndex) { return (long)Binary.FromBytes32(value, startIndex, false); }
+    public static long ToLongFromIntegerNetwork(byte[] value, int startIndex) { return Binary.FromBytes32(value, startIndex, false); }
     public static long ToLongNetwork(byte[] value, int startIndex) { return Binary.FromBytes64(value, startIndex, false); }
     #endregion
     #endregion
