@@ -173,9 +173,9 @@ namespace VALMEBEX
 		public int Skip(int n)
 		{
 			int limit = MathAssistant.Min(Bytes.Length, Position + n);
-			int x = limit - Position;
+			int skipped = limit - Position;
 			Position = limit;
-			return x;
+			return skipped;
 		}
 	}
 }
