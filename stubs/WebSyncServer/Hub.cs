@@ -28,7 +28,7 @@ namespace WebSyncServer
         private const string SubscribersPrefix = "/fm/subscribers";
         private static readonly string[] ServerConnectionTypes = { "websocket", "long-polling" };
         private static readonly string[] InternalExtensions = { "fm.sessionId", "fm.ack", "fm.dbin", "fm.lcid", "fm.lsid", "fm.timeout" };
-        private readonly object L = new object();
+        private readonly object StateLock = new object();
         private readonly Dictionary<Guid, Member> Members = new Dictionary<Guid, Member>();
         private readonly int Timeout;
 
@@ -41,7 +41,7 @@ namespace WebSyncServer
         /// <summary>Wakes held streams so that they see a closed connection.</summary>
         public void Wake()
         {
-            lock (L) { Monitor.PulseAll(L); }
+            lock (StateLock) { Monitor.PulseAll(StateLock); }
         }
 
         /// <summary>Answers a JSON array of messages in order, one reply each; a lone /meta/connect is held.</summary>
@@ -54,7 +54,7 @@ namespace WebSyncServer
                 return Compact(Connect((JsonObject)requests[0], closed));
             }
             var replies = new JsonArray();
-            lock (L)
+            lock (StateLock)
             {
                 foreach (JsonValue request in requests) replies.Add(Answer((JsonObject)request));
             }
@@ -122,7 +122,7 @@ namespace WebSyncServer
 
         private JsonArray Connect(JsonObject m, Func<bool> closed)
         {
-            lock (L)
+            lock (StateLock)
             {
                 JsonObject reply = Base(m);
                 Member c = Find(m);
@@ -133,13 +133,13 @@ namespace WebSyncServer
                 }
                 var poll = new object();
                 c.Poll = poll;
-                Monitor.PulseAll(L);
+                Monitor.PulseAll(StateLock);
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(Timeout);
                 while (c.Queue.Count == 0 && !c.Gone && c.Poll == poll && !closed())
                 {
                     TimeSpan left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero) break;
-                    Monitor.Wait(L, left < TimeSpan.FromSeconds(1) ? left : TimeSpan.FromSeconds(1));
+                    Monitor.Wait(StateLock, left < TimeSpan.FromSeconds(1) ? left : TimeSpan.FromSeconds(1));
                 }
                 if (c.Poll == poll) c.Poll = null;
                 c.LastSeen = DateTime.UtcNow;
@@ -255,7 +255,7 @@ namespace WebSyncServer
                 AnnounceChange(c, channel, "unsubscribe");
             }
             c.Channels.Clear();
-            Monitor.PulseAll(L);
+            Monitor.PulseAll(StateLock);
         }
 
         /// <summary>Drops clients that have held no stream for a while, as if they had disconnected.</summary>
@@ -264,7 +264,7 @@ namespace WebSyncServer
             while (true)
             {
                 Thread.Sleep(1000);
-                lock (L)
+                lock (StateLock)
                 {
                     DateTime limit = DateTime.UtcNow.AddMilliseconds(-Math.Max(Timeout, 10000));
                     foreach (Member c in Members.Values.Where(o => o.Poll == null && o.LastSeen < limit).ToArray()) Remove(c);
@@ -275,7 +275,7 @@ namespace WebSyncServer
         private void Enqueue(Member c, JsonValue message)
         {
             c.Queue.Add(message);
-            Monitor.PulseAll(L);
+            Monitor.PulseAll(StateLock);
         }
 
         private Member Find(JsonObject m)
