@@ -200,8 +200,8 @@ namespace WebSyncServer
                 bool fin = (head[0] & 0x80) != 0;
                 int opcode = head[0] & 0x0F;
                 long length = head[1] & 0x7F;
-                if (length == 126) { byte[] l = ReadExactly(2); length = (l[0] << 8) | l[1]; }
-                else if (length == 127) { byte[] l = ReadExactly(8); length = 0; for (int i = 0; i < 8; i++) length = (length << 8) | l[i]; }
+                if (length == 126) { byte[] lengthBytes = ReadExactly(2); length = (lengthBytes[0] << 8) | lengthBytes[1]; }
+                else if (length == 127) { byte[] lengthBytes = ReadExactly(8); length = 0; for (int i = 0; i < 8; i++) length = (length << 8) | lengthBytes[i]; }
                 byte[] mask = (head[1] & 0x80) != 0 ? ReadExactly(4) : null;
                 byte[] payload = ReadExactly(length);
                 if (mask != null) for (int i = 0; i < payload.Length; i++) payload[i] ^= mask[i % 4];
