@@ -17,9 +17,7 @@ public class LittleEndianBuffer {
     /// and any negative value is cut down the same way.
     /// </summary>
     public static byte[] ToBytes8(int value) {
-        byte[] buf = new byte[] { (byte)value };
-
-        return buf;
+        return new byte[] { (byte)value };
     }
 
     public static byte[] ToBytes16(int value) {
