@@ -481,11 +481,11 @@ namespace VALMEBEX
 			}
 
 			//write inputframe back to output interleaved - ex. 1234, 1122
-			int inputIndex = outputStart;
+			int outputIndex = outputStart;
 			for ( int i = 0; i < planeLength; i++ )
 			{
-				outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + i];
-				outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + i];
+				outputFrame[outputIndex++] = inputFrame[inputPlaneOneStart + i];
+				outputFrame[outputIndex++] = inputFrame[inputPlaneTwoStart + i];
 			}
 		}
 
@@ -552,7 +552,7 @@ namespace VALMEBEX
 				lineStarts[i] = ( ( cols * i ) + ( planeDiff * ( i - 1 ) ) );
 			}
 
-			int inputIndex = outputStart;
+			int outputIndex = outputStart;
 			if ( rotation == 270 )
 			{
 				// The 270-degree rotation takes the input columns from right to left. Each becomes
@@ -563,8 +563,8 @@ namespace VALMEBEX
 					{
 						// lineStarts[row] - col steps back from the end of row row-1, so col 1 is
 						// the rightmost pixel.
-						outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] - col];
-						outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] - col];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] - col];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] - col];
 					}
 				}
 			}
@@ -579,8 +579,8 @@ namespace VALMEBEX
 					{
 						// Adding planeDiff turns the value just past row row-1 into the start of
 						// row row. For row 0 this is -planeDiff + planeDiff = 0.
-						outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] + col + planeDiff];
-						outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] + col + planeDiff];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] + col + planeDiff];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] + col + planeDiff];
 					}
 				}
 			}
@@ -594,8 +594,8 @@ namespace VALMEBEX
 				{
 					for ( int col = 1; col <= cols; col++ )
 					{
-						outputFrame[inputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] - col];
-						outputFrame[inputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] - col];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneOneStart + lineStarts[row] - col];
+						outputFrame[outputIndex++] = inputFrame[inputPlaneTwoStart + lineStarts[row] - col];
 					}
 				}
 			}
