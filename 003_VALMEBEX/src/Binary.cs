@@ -638,25 +638,25 @@ namespace VALMEBEX
 				return;
 			}
 
-			int inputPlaneOneStart;
-			int inputPlaneTwoStart;
+			int outputPlaneOneStart;
+			int outputPlaneTwoStart;
 			// With reversePlanes the odd bytes fill the first half of the output, so 0 1 2 3
 			// becomes 1 3 0 2.
 			if ( reversePlanes )
 			{
-				inputPlaneOneStart = outputStart + planeLength;
-				inputPlaneTwoStart = outputStart;
+				outputPlaneOneStart = outputStart + planeLength;
+				outputPlaneTwoStart = outputStart;
 			}
 			else
 			{
-				inputPlaneOneStart = outputStart;
-				inputPlaneTwoStart = outputStart + planeLength;
+				outputPlaneOneStart = outputStart;
+				outputPlaneTwoStart = outputStart + planeLength;
 			}
 
 			for ( int i = inputStart; i < inputStart + length; i += 2 )
 			{
-				outputFrame[inputPlaneOneStart++] = inputFrame[i];
-				outputFrame[inputPlaneTwoStart++] = inputFrame[i + 1];
+				outputFrame[outputPlaneOneStart++] = inputFrame[i];
+				outputFrame[outputPlaneTwoStart++] = inputFrame[i + 1];
 			}
 		}
 
@@ -687,17 +687,17 @@ namespace VALMEBEX
 				return;
 			}
 
-			int inputPlaneOneStart;
-			int inputPlaneTwoStart;
+			int outputPlaneOneStart;
+			int outputPlaneTwoStart;
 			if ( reversePlanes )
 			{
-				inputPlaneOneStart = outputStart + lumaLength;
-				inputPlaneTwoStart = outputStart;
+				outputPlaneOneStart = outputStart + lumaLength;
+				outputPlaneTwoStart = outputStart;
 			}
 			else
 			{
-				inputPlaneOneStart = outputStart;
-				inputPlaneTwoStart = outputStart + lumaLength;
+				outputPlaneOneStart = outputStart;
+				outputPlaneTwoStart = outputStart + lumaLength;
 			}
 
 			// As in the other transforms, entry row marks the position just past the last pair of
@@ -727,8 +727,8 @@ namespace VALMEBEX
 				{
 					for ( int row = 1; row < rows; row++ )
 					{
-						outputFrame[inputPlaneOneStart++] = inputFrame[lineStarts[row] - ( i + 1 )];
-						outputFrame[inputPlaneTwoStart++] = inputFrame[lineStarts[row] - ( i )];
+						outputFrame[outputPlaneOneStart++] = inputFrame[lineStarts[row] - ( i + 1 )];
+						outputFrame[outputPlaneTwoStart++] = inputFrame[lineStarts[row] - ( i )];
 					}
 				}
 			}
@@ -741,8 +741,8 @@ namespace VALMEBEX
 				{
 					for ( int row = rows - 2; row >= 0; row-- )
 					{
-						outputFrame[inputPlaneOneStart++] = inputFrame[lineStarts[row] + col];
-						outputFrame[inputPlaneTwoStart++] = inputFrame[lineStarts[row] + ( col + 1 )];
+						outputFrame[outputPlaneOneStart++] = inputFrame[lineStarts[row] + col];
+						outputFrame[outputPlaneTwoStart++] = inputFrame[lineStarts[row] + ( col + 1 )];
 					}
 				}
 			}
@@ -753,8 +753,8 @@ namespace VALMEBEX
 				// - 1 is the first byte of each pair and goes to plane one.
 				for ( int i = inputStart + totalLength - 1; i >= inputStart; i -= 2 )
 				{
-					outputFrame[inputPlaneOneStart++] = inputFrame[i - 1];
-					outputFrame[inputPlaneTwoStart++] = inputFrame[i];
+					outputFrame[outputPlaneOneStart++] = inputFrame[i - 1];
+					outputFrame[outputPlaneTwoStart++] = inputFrame[i];
 				}
 			}
 
