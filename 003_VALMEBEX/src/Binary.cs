@@ -904,154 +904,154 @@ namespace VALMEBEX
 		{
 			// Each key is the expected hex of the bytes, and the value is the number. This
 			// dictionary is checked with little-endian order.
-			Dictionary<string, int> uTests16 = new Dictionary<string, int>();
-			uTests16.Add( "ffff", 65535 );
-			uTests16.Add( "0000", 0 );
-			uTests16.Add( "ff00", 255 );
-			uTests16.Add( "00ff", 65280 );
+			Dictionary<string, int> littleEndianTests16 = new Dictionary<string, int>();
+			littleEndianTests16.Add( "ffff", 65535 );
+			littleEndianTests16.Add( "0000", 0 );
+			littleEndianTests16.Add( "ff00", 255 );
+			littleEndianTests16.Add( "00ff", 65280 );
 
 			// The same values as above, checked with big-endian order, so each key is the reversed
 			// byte order of the matching entry above.
-			Dictionary<string, int> mTests16 = new Dictionary<string, int>();
-			mTests16.Add( "ffff", 65535 );
-			mTests16.Add( "0000", 0 );
-			mTests16.Add( "00ff", 255 );
-			mTests16.Add( "ff00", 65280 );
+			Dictionary<string, int> bigEndianTests16 = new Dictionary<string, int>();
+			bigEndianTests16.Add( "ffff", 65535 );
+			bigEndianTests16.Add( "0000", 0 );
+			bigEndianTests16.Add( "00ff", 255 );
+			bigEndianTests16.Add( "ff00", 65280 );
 
 			// Both directions are checked: number to hex, and hex back to number.
-			foreach ( string test in uTests16.Keys )
+			foreach ( string test in littleEndianTests16.Keys )
 			{
-				int value = uTests16[test];
+				int value = littleEndianTests16[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes16( value, true ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes16( BitAssistant.GetHexBytes( test ), 0, true ) == value );
 			}
 
-			foreach ( string test in mTests16.Keys )
+			foreach ( string test in bigEndianTests16.Keys )
 			{
-				int value = mTests16[test];
+				int value = bigEndianTests16[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes16( value, false ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes16( BitAssistant.GetHexBytes( test ), 0, false ) == value );
 			}
 
-			Dictionary<string, int> uTests24 = new Dictionary<string, int>();
-			uTests24.Add( "ffffff", 16777215 );
-			uTests24.Add( "000000", 0 );
-			uTests24.Add( "ffff00", 65535 );
-			uTests24.Add( "00ffff", 16776960 );
-			uTests24.Add( "ff0000", 255 );
-			uTests24.Add( "00ff00", 65280 );
-			uTests24.Add( "0000ff", 16711680 );
+			Dictionary<string, int> littleEndianTests24 = new Dictionary<string, int>();
+			littleEndianTests24.Add( "ffffff", 16777215 );
+			littleEndianTests24.Add( "000000", 0 );
+			littleEndianTests24.Add( "ffff00", 65535 );
+			littleEndianTests24.Add( "00ffff", 16776960 );
+			littleEndianTests24.Add( "ff0000", 255 );
+			littleEndianTests24.Add( "00ff00", 65280 );
+			littleEndianTests24.Add( "0000ff", 16711680 );
 
-			Dictionary<string, int> mTests24 = new Dictionary<string, int>();
-			mTests24.Add( "ffffff", 16777215 );
-			mTests24.Add( "000000", 0 );
-			mTests24.Add( "00ffff", 65535 );
-			mTests24.Add( "ffff00", 16776960 );
-			mTests24.Add( "0000ff", 255 );
-			mTests24.Add( "00ff00", 65280 );
-			mTests24.Add( "ff0000", 16711680 );
+			Dictionary<string, int> bigEndianTests24 = new Dictionary<string, int>();
+			bigEndianTests24.Add( "ffffff", 16777215 );
+			bigEndianTests24.Add( "000000", 0 );
+			bigEndianTests24.Add( "00ffff", 65535 );
+			bigEndianTests24.Add( "ffff00", 16776960 );
+			bigEndianTests24.Add( "0000ff", 255 );
+			bigEndianTests24.Add( "00ff00", 65280 );
+			bigEndianTests24.Add( "ff0000", 16711680 );
 
-			foreach ( string test in uTests24.Keys )
+			foreach ( string test in littleEndianTests24.Keys )
 			{
-				int value = uTests24[test];
+				int value = littleEndianTests24[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes24( value, true ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes24( BitAssistant.GetHexBytes( test ), 0, true ) == value );
 			}
 
-			foreach ( string test in mTests24.Keys )
+			foreach ( string test in bigEndianTests24.Keys )
 			{
-				int value = mTests24[test];
+				int value = bigEndianTests24[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes24( value, false ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes24( BitAssistant.GetHexBytes( test ), 0, false ) == value );
 			}
 
 			// The values go up to 4294967295, which is why the 32-bit tests use long.
-			Dictionary<string, long> uTests32 = new Dictionary<string, long>();
-			uTests32.Add( "ffffffff", 4294967295 );
-			uTests32.Add( "00000000", 0 );
-			uTests32.Add( "ffffff00", 16777215 );
-			uTests32.Add( "00ffffff", 4294967040 );
-			uTests32.Add( "ffff0000", 65535 );
-			uTests32.Add( "00ffff00", 16776960 );
-			uTests32.Add( "0000ffff", 4294901760 );
-			uTests32.Add( "ff000000", 255 );
-			uTests32.Add( "00ff0000", 65280 );
-			uTests32.Add( "0000ff00", 16711680 );
-			uTests32.Add( "000000ff", 4278190080 );
+			Dictionary<string, long> littleEndianTests32 = new Dictionary<string, long>();
+			littleEndianTests32.Add( "ffffffff", 4294967295 );
+			littleEndianTests32.Add( "00000000", 0 );
+			littleEndianTests32.Add( "ffffff00", 16777215 );
+			littleEndianTests32.Add( "00ffffff", 4294967040 );
+			littleEndianTests32.Add( "ffff0000", 65535 );
+			littleEndianTests32.Add( "00ffff00", 16776960 );
+			littleEndianTests32.Add( "0000ffff", 4294901760 );
+			littleEndianTests32.Add( "ff000000", 255 );
+			littleEndianTests32.Add( "00ff0000", 65280 );
+			littleEndianTests32.Add( "0000ff00", 16711680 );
+			littleEndianTests32.Add( "000000ff", 4278190080 );
 
-			Dictionary<string, long> mTests32 = new Dictionary<string, long>();
-			mTests32.Add( "ffffffff", 4294967295 );
-			mTests32.Add( "00000000", 0 );
-			mTests32.Add( "00ffffff", 16777215 );
-			mTests32.Add( "ffffff00", 4294967040 );
-			mTests32.Add( "0000ffff", 65535 );
-			mTests32.Add( "00ffff00", 16776960 );
-			mTests32.Add( "ffff0000", 4294901760 );
-			mTests32.Add( "000000ff", 255 );
-			mTests32.Add( "0000ff00", 65280 );
-			mTests32.Add( "00ff0000", 16711680 );
-			mTests32.Add( "ff000000", 4278190080 );
+			Dictionary<string, long> bigEndianTests32 = new Dictionary<string, long>();
+			bigEndianTests32.Add( "ffffffff", 4294967295 );
+			bigEndianTests32.Add( "00000000", 0 );
+			bigEndianTests32.Add( "00ffffff", 16777215 );
+			bigEndianTests32.Add( "ffffff00", 4294967040 );
+			bigEndianTests32.Add( "0000ffff", 65535 );
+			bigEndianTests32.Add( "00ffff00", 16776960 );
+			bigEndianTests32.Add( "ffff0000", 4294901760 );
+			bigEndianTests32.Add( "000000ff", 255 );
+			bigEndianTests32.Add( "0000ff00", 65280 );
+			bigEndianTests32.Add( "00ff0000", 16711680 );
+			bigEndianTests32.Add( "ff000000", 4278190080 );
 
-			foreach ( string test in uTests32.Keys )
+			foreach ( string test in littleEndianTests32.Keys )
 			{
-				long value = uTests32[test];
+				long value = littleEndianTests32[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes32( value, true ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes32( BitAssistant.GetHexBytes( test ), 0, true ) == value );
 			}
 
-			foreach ( string test in mTests32.Keys )
+			foreach ( string test in bigEndianTests32.Keys )
 			{
-				long value = mTests32[test];
+				long value = bigEndianTests32[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes32( value, false ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes32( BitAssistant.GetHexBytes( test ), 0, false ) == value );
 			}
 
-			Dictionary<string, long> uTests40 = new Dictionary<string, long>();
-			uTests40.Add( "ffffffffff", 1099511627775 );
-			uTests40.Add( "0000000000", 0 );
-			uTests40.Add( "ffffffff00", 4294967295 );
-			uTests40.Add( "00ffffffff", 1099511627520 );
-			uTests40.Add( "ffffff0000", 16777215 );
-			uTests40.Add( "00ffffff00", 4294967040 );
-			uTests40.Add( "0000ffffff", 1099511562240 );
-			uTests40.Add( "ffff000000", 65535 );
-			uTests40.Add( "00ffff0000", 16776960 );
-			uTests40.Add( "0000ffff00", 4294901760 );
-			uTests40.Add( "000000ffff", 1099494850560 );
-			uTests40.Add( "ff00000000", 255 );
-			uTests40.Add( "00ff000000", 65280 );
-			uTests40.Add( "0000ff0000", 16711680 );
-			uTests40.Add( "000000ff00", 4278190080 );
-			uTests40.Add( "00000000ff", 1095216660480 );
+			Dictionary<string, long> littleEndianTests40 = new Dictionary<string, long>();
+			littleEndianTests40.Add( "ffffffffff", 1099511627775 );
+			littleEndianTests40.Add( "0000000000", 0 );
+			littleEndianTests40.Add( "ffffffff00", 4294967295 );
+			littleEndianTests40.Add( "00ffffffff", 1099511627520 );
+			littleEndianTests40.Add( "ffffff0000", 16777215 );
+			littleEndianTests40.Add( "00ffffff00", 4294967040 );
+			littleEndianTests40.Add( "0000ffffff", 1099511562240 );
+			littleEndianTests40.Add( "ffff000000", 65535 );
+			littleEndianTests40.Add( "00ffff0000", 16776960 );
+			littleEndianTests40.Add( "0000ffff00", 4294901760 );
+			littleEndianTests40.Add( "000000ffff", 1099494850560 );
+			littleEndianTests40.Add( "ff00000000", 255 );
+			littleEndianTests40.Add( "00ff000000", 65280 );
+			littleEndianTests40.Add( "0000ff0000", 16711680 );
+			littleEndianTests40.Add( "000000ff00", 4278190080 );
+			littleEndianTests40.Add( "00000000ff", 1095216660480 );
 
-			Dictionary<string, long> mTests40 = new Dictionary<string, long>();
-			mTests40.Add( "ffffffffff", 1099511627775 );
-			mTests40.Add( "0000000000", 0 );
-			mTests40.Add( "00ffffffff", 4294967295 );
-			mTests40.Add( "ffffffff00", 1099511627520 );
-			mTests40.Add( "0000ffffff", 16777215 );
-			mTests40.Add( "00ffffff00", 4294967040 );
-			mTests40.Add( "ffffff0000", 1099511562240 );
-			mTests40.Add( "000000ffff", 65535 );
-			mTests40.Add( "0000ffff00", 16776960 );
-			mTests40.Add( "00ffff0000", 4294901760 );
-			mTests40.Add( "ffff000000", 1099494850560 );
-			mTests40.Add( "00000000ff", 255 );
-			mTests40.Add( "000000ff00", 65280 );
-			mTests40.Add( "0000ff0000", 16711680 );
-			mTests40.Add( "00ff000000", 4278190080 );
-			mTests40.Add( "ff00000000", 1095216660480 );
+			Dictionary<string, long> bigEndianTests40 = new Dictionary<string, long>();
+			bigEndianTests40.Add( "ffffffffff", 1099511627775 );
+			bigEndianTests40.Add( "0000000000", 0 );
+			bigEndianTests40.Add( "00ffffffff", 4294967295 );
+			bigEndianTests40.Add( "ffffffff00", 1099511627520 );
+			bigEndianTests40.Add( "0000ffffff", 16777215 );
+			bigEndianTests40.Add( "00ffffff00", 4294967040 );
+			bigEndianTests40.Add( "ffffff0000", 1099511562240 );
+			bigEndianTests40.Add( "000000ffff", 65535 );
+			bigEndianTests40.Add( "0000ffff00", 16776960 );
+			bigEndianTests40.Add( "00ffff0000", 4294901760 );
+			bigEndianTests40.Add( "ffff000000", 1099494850560 );
+			bigEndianTests40.Add( "00000000ff", 255 );
+			bigEndianTests40.Add( "000000ff00", 65280 );
+			bigEndianTests40.Add( "0000ff0000", 16711680 );
+			bigEndianTests40.Add( "00ff000000", 4278190080 );
+			bigEndianTests40.Add( "ff00000000", 1095216660480 );
 
-			foreach ( string test in uTests40.Keys )
+			foreach ( string test in littleEndianTests40.Keys )
 			{
-				long value = uTests40[test];
+				long value = littleEndianTests40[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes40( value, true ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes40( BitAssistant.GetHexBytes( test ), 0, true ) == value );
 			}
 
-			foreach ( string test in mTests40.Keys )
+			foreach ( string test in bigEndianTests40.Keys )
 			{
-				long value = mTests40[test];
+				long value = bigEndianTests40[test];
 				Binary.Check( BitAssistant.GetHexString( VALMEBEX.Binary.ToBytes40( value, false ) ) == test );
 				Binary.Check( VALMEBEX.Binary.FromBytes40( BitAssistant.GetHexBytes( test ), 0, false ) == value );
 			}
