@@ -18,7 +18,7 @@ public partial class ManagedThread
 	
 	public object State { get; set; }
 	
-	//Instance of a .NET Thread. Created when shortLived is false in the constructor and configures the IsBackground property as well.
+	//Instance of a .NET Thread. Created in the constructor when shortLived is false.
 	//When null then Start will use a .NET ThreadPool thread.
 	private Thread Thread = null;
 	/// <summary>
