@@ -6,10 +6,10 @@ namespace VALMEBEX
 public class HttpResponseReceivedArgs
 {
 	/// <summary>
-	/// Gets or sets the request that was used to make the request.
+	/// Gets or sets the arguments that the request was made with.
 	/// </summary>
 	/// <value>
-	/// The request.
+	/// The request arguments.
 	/// </value>
 	public HttpRequestArgs RequestArgs { get; set; }
 
