@@ -775,7 +775,7 @@ namespace VALMEBEX
       }
       if (sendArgs.BinaryMessage == null)
       {
-        // Close message.
+        // No payload: the mask bit and a length of 0.
         requestBytes.Add(128);
       }
       else if (sendArgs.BinaryMessage.Length < 126)
