@@ -1708,7 +1708,7 @@ namespace VALMEBEX.WebSync
                     responseArgs.Response.Tag,
                     responseArgs.Response.Channels,
                     subscribeArgs.OnReceive,
-                    (Dictionary<string, object>)subscribeArgs.DynamicProperties,
+                    subscribeArgs.DynamicProperties,
                     this.LastInterval
                 );
 
@@ -2451,7 +2451,7 @@ namespace VALMEBEX.WebSync
                 {
                     throw new Exception(string.Format("The server subscribed the client to [{0}], but the client did not supply a callback to handle received messages. A callback must be specified in the client's OnServerSubscribe event.", string.Join(", ", serverAction.Channels)));
                 }
-                reconnectAfter = this.AddSubscribedOnReceive(serverAction.Tag, serverAction.Channels, onReceive, (Dictionary<string, object>)serverAction.DynamicProperties, reconnectAfter);
+                reconnectAfter = this.AddSubscribedOnReceive(serverAction.Tag, serverAction.Channels, onReceive, serverAction.DynamicProperties, reconnectAfter);
             }
             else if (serverAction.BayeuxChannel == "/meta/unsubscribe")
             {
