@@ -50,7 +50,7 @@ namespace VALMEBEX.WebSync
         public override void SendMessagesAsync(MessageRequestArgs requestArgs, SingleAction<MessageResponseArgs> callback)
         {
             HttpRequestArgs httpRequestArgs = MessageRequestArgsToHttpRequestArgs(requestArgs);
-            ((Dynamic)httpRequestArgs).SetDynamicValue(CallbackKey, callback);
+            httpRequestArgs.SetDynamicValue(CallbackKey, callback);
 
             HttpTransfer.SendAsync(httpRequestArgs, SendMessagesAsyncCallback);
         }
@@ -71,10 +71,10 @@ namespace VALMEBEX.WebSync
                 return;
             }
 
-            var callback = (SingleAction<MessageResponseArgs>)((Dynamic)httpResponseArgs.RequestArgs).GetDynamicValue(CallbackKey);
+            var callback = (SingleAction<MessageResponseArgs>)httpResponseArgs.RequestArgs.GetDynamicValue(CallbackKey);
             if (callback != null)
             {
-                ((Dynamic)httpResponseArgs.RequestArgs).UnsetDynamicValue(CallbackKey);
+                httpResponseArgs.RequestArgs.UnsetDynamicValue(CallbackKey);
 
                 callback(HttpResponseArgsToMessageResponseArgs(httpResponseArgs));
             }
