@@ -123,7 +123,7 @@ namespace VALMEBEX.WebSync.Subscribers
     #endregion
 
     #region subscribedClientDeserializer
-    private static VALMEBEX.EmptyFunction<Dictionary<string, SubscribedClient[]>> subscribedClientDeserializer1 = delegate()
+    private static VALMEBEX.EmptyFunction<Dictionary<string, SubscribedClient[]>> createSubscribedClientsCallback = delegate()
     {
       return new Dictionary<string, SubscribedClient[]>();
     };
@@ -147,7 +147,7 @@ namespace VALMEBEX.WebSync.Subscribers
     #endregion
 
     #region subscriberChangeDeserializer
-    private static VALMEBEX.EmptyFunction<SubscriberChange> subscriberChangeDeserializer1 = delegate()
+    private static VALMEBEX.EmptyFunction<SubscriberChange> createSubscriberChangeCallback = delegate()
     {
       return new SubscriberChange();
     };
@@ -181,7 +181,7 @@ namespace VALMEBEX.WebSync.Subscribers
     #region DeserializeSubscribedClients()
     public static Dictionary<string, SubscribedClient[]> DeserializeSubscribedClients(string subscribedClientsJson)
     {
-      return VALMEBEX.Serializer.DeserializeObject<Dictionary<string, SubscribedClient[]>>(subscribedClientsJson, subscribedClientDeserializer1, subscribedClientDeserializer);
+      return VALMEBEX.Serializer.DeserializeObject<Dictionary<string, SubscribedClient[]>>(subscribedClientsJson, createSubscribedClientsCallback, subscribedClientDeserializer);
     }
     #endregion
 
@@ -197,7 +197,7 @@ namespace VALMEBEX.WebSync.Subscribers
 
     public static SubscriberChange DeserializeSubscriberChange(string subscriberChangeJson)
     {
-      return VALMEBEX.Serializer.DeserializeObjectFast<SubscriberChange>(subscriberChangeJson, subscriberChangeDeserializer1, subscriberChangeDeserializer);
+      return VALMEBEX.Serializer.DeserializeObjectFast<SubscriberChange>(subscriberChangeJson, createSubscriberChangeCallback, subscriberChangeDeserializer);
     }
     #endregion
 
