@@ -14,9 +14,8 @@ namespace VALMEBEX.IceLink.WebSync
         #region Fields
 
         /// <summary>
-        /// Both the join/leave tag and the join nickname share one value; incoming users are
-        /// recognised as conference participants only when their nickname equals this tag, so
-        /// changing one without the other stops peers from linking.
+        /// The join/leave tag and the join nickname share one value; incoming users are
+        /// recognised as conference participants only when their nickname equals UserNickname.
         /// </summary>
         private const string JoinLeaveTag = "fm.icelink.websync";
         private const string UserNickname = "fm.icelink.websync";
@@ -82,12 +81,12 @@ namespace VALMEBEX.IceLink.WebSync
                 JoinShouldLink = joinConferenceArgs.ShouldLink
             };
             // Join conference.
-            var chatJoinArgs = new VALMEBEX.WebSync.Chat.JoinArgs(new string[] { state.ConferenceChannel, state.InstanceChannel }, UserNickname)
+            var chatJoinArgs = new VALMEBEX.WebSync.Chat.JoinArgs(new string[] { state.ConferenceChannel, state.InstanceChannel }, JoinLeaveTag)
             {
                 // The instance id becomes the chat user id, which remote peers use as the peer id
                 // when linking and addressing signalling.
                 UserId = state.InstanceId,
-                UserNickname = JoinLeaveTag,
+                UserNickname = UserNickname,
                 RequestUrl = joinConferenceArgs.RequestUrl,
                 Synchronous = joinConferenceArgs.Synchronous,
                 OnSuccess = OnJoinSuccess,
@@ -204,7 +203,7 @@ namespace VALMEBEX.IceLink.WebSync
                 {
                     RaiseJoinReceive(state, e);
                 }
-                else if (e.PublishingUser.UserNickname == JoinLeaveTag)
+                else if (e.PublishingUser.UserNickname == UserNickname)
                 {
                     if (e.Tag == State.OfferAnswerTag)
                     {
@@ -261,7 +260,7 @@ namespace VALMEBEX.IceLink.WebSync
         /// </summary>
         private static void OnUserJoin(UserJoinArgs e)
         {
-            if (e.JoinedUser.UserNickname == JoinLeaveTag)
+            if (e.JoinedUser.UserNickname == UserNickname)
             {
                 var state = e.Client.GetDynamicValue(e.Channel) as State;
                 if (state != null)
@@ -295,7 +294,7 @@ namespace VALMEBEX.IceLink.WebSync
         /// </summary>
         private static void OnUserLeave(UserLeaveArgs e)
         {
-            if (e.LeftUser.UserNickname == JoinLeaveTag)
+            if (e.LeftUser.UserNickname == UserNickname)
             {
                 var state = e.Client.GetDynamicValue(e.Channel) as State;
                 if (state != null)
