@@ -141,8 +141,8 @@ namespace VALMEBEX.WebSync
         {
             int hash = 17;
             // Channel is never null, because its setter rejects null, so this call cannot throw;
-            // the result is (17 * 23 + channel hash) * 23 + tag hash, wrapping on overflow in the
-            // default unchecked context.
+            // the result is 17 * 23 + channel hash, then * 23 + tag hash when there is a tag,
+            // wrapping on overflow in the default unchecked context.
             hash = hash * 23 + Channel.GetHashCode();
             if (Tag != null)
             {
