@@ -191,8 +191,8 @@ namespace VALMEBEX.IceLink.WebSync
 
         /// <summary>
         /// Messages on the conference channel always go to the application; messages on the
-        /// instance channel are treated as signalling only when the sender carries the join/leave
-        /// tag and the tag matches a signalling type.
+        /// instance channel are treated as signalling only when the sender carries the conference
+        /// nickname and the tag matches a signalling type.
         /// </summary>
         private static void OnJoinReceive(JoinReceiveArgs e)
         {
@@ -255,7 +255,7 @@ namespace VALMEBEX.IceLink.WebSync
         }
 
         /// <summary>
-        /// Only users that joined with the conference tag start a link; other chat users on the
+        /// Only users that joined with the conference nickname start a link; other chat users on the
         /// channel are ignored without logging.
         /// </summary>
         private static void OnUserJoin(UserJoinArgs e)
