@@ -57,12 +57,12 @@ namespace VALMEBEX.WebSync
 		/// </summary>
 		private Publication[] StealPublications()
 		{
-			int queryLength = Math.Min(MaxBatchSize, Publications.Count);
-			if (queryLength <= 0)
+			int batchLength = Math.Min(MaxBatchSize, Publications.Count);
+			if (batchLength <= 0)
 			{
-				queryLength = Publications.Count;
+				batchLength = Publications.Count;
 			}
-			var localPublications = new Publication[queryLength];
+			var localPublications = new Publication[batchLength];
 			for (int x = 0; x < localPublications.Length; x++)
 			{
 				localPublications[x] = Publications[x];
