@@ -163,10 +163,10 @@ namespace VALMEBEX.WebSync
 							}
 						}
 
-						var localException2 = Exception;
-						if (localException2 != null)
+						var onException = Exception;
+						if (onException != null)
 						{
-							localException2(localException);
+							onException(localException);
 						}
 					}
 				}
