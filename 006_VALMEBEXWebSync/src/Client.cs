@@ -876,7 +876,7 @@ namespace VALMEBEX.WebSync
                     this.ServerTimeout = 25000;
                 }
 
-                int bestInt = Int32.MaxValue;
+                int bestIndex = Int32.MaxValue;
 
                 foreach (ConnectionType srvType in responseArgs.Response.SupportedConnectionTypes)
                 {
@@ -884,22 +884,22 @@ namespace VALMEBEX.WebSync
                     {
                         if (this.SupportedConnectionTypes[i] == srvType)
                         {
-                            if (i < bestInt)
+                            if (i < bestIndex)
                             {
-                                bestInt = i;
+                                bestIndex = i;
                             }
                             break;
                         }
                     }
                 }
 
-                if (bestInt < 0 || bestInt > this.SupportedConnectionTypes.Length)
+                if (bestIndex < 0 || bestIndex > this.SupportedConnectionTypes.Length)
                 {
                     responseArgs.Exception = new Exception("Could not negotiate a connection type with the server.");
                 }
                 else
                 {
-                    this.ConnectionType = this.SupportedConnectionTypes[bestInt];
+                    this.ConnectionType = this.SupportedConnectionTypes[bestIndex];
                 }
             }
             if (responseArgs.Exception != null)
