@@ -2591,10 +2591,10 @@ namespace VALMEBEX.WebSync
                 {
                     int index = key.IndexOf("|");
                     string timeoutString = key.Substring(0, index);
-                    string otherString = key.Substring(index + 1);
+                    string synchronousAndUrl = key.Substring(index + 1);
                     int timeout = ParseAssistant.ParseIntegerValue(timeoutString);
-                    bool synchronous = (otherString.Substring(0, 1) == "1" ? true : false);
-                    string url = otherString.Substring(1);
+                    bool synchronous = (synchronousAndUrl.Substring(0, 1) == "1" ? true : false);
+                    string url = synchronousAndUrl.Substring(1);
                     ClientRequest[] requests = queueCopy[key].ToArray();
                     this.SendMany(requests, url, synchronous, timeout);
                 }
