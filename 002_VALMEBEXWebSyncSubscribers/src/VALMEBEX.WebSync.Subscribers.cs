@@ -373,14 +373,14 @@ namespace VALMEBEX.WebSync.Subscribers
           // callbacks are stored on the client, not just on the args, because Client_OnReceive
           // only gets the receive args and the channel name. Example:
           // "fm.subscribers.onClientSubscribe/fm/subscribers/chat".
-          string custom = Base.SubscribersChannelPrefix + channel;
+          string subscribersChannel = Base.SubscribersChannelPrefix + channel;
           // A callback that was not set is stored as null, and Client_OnReceive skips it.
-          client.SetDynamicValue(GetOnClientSubscribeKey(custom), onClientSubscribe);
-          client.SetDynamicValue(GetOnClientUnsubscribeKey(custom), onClientUnsubscribe);
-          client.SetDynamicValue(GetDynamicPropertiesKey(custom), args.MethodArgs.DynamicProperties);
+          client.SetDynamicValue(GetOnClientSubscribeKey(subscribersChannel), onClientSubscribe);
+          client.SetDynamicValue(GetOnClientUnsubscribeKey(subscribersChannel), onClientUnsubscribe);
+          client.SetDynamicValue(GetDynamicPropertiesKey(subscribersChannel), args.MethodArgs.DynamicProperties);
           // Messages on the companion channel go to Client_OnReceive instead of the app's normal
           // receive handler.
-          args.Client.SetCustomOnReceive(custom, Client_OnReceive);
+          args.Client.SetCustomOnReceive(subscribersChannel, Client_OnReceive);
         }
       }
     }
