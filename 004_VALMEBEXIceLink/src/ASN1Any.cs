@@ -699,50 +699,50 @@ namespace VALMEBEX.IceLink
                 Log.ErrorFormat("Timestamp format is incorrect: {0}.", timestampString);
                 return DateTime.UtcNow;
             }
-            string timestampSansZteries = timestampString.Substring(0, timestampString.Length - 1);
+            string timestampWithoutZ = timestampString.Substring(0, timestampString.Length - 1);
             // An odd digit count or fewer than six digits is rejected. Fractional seconds and
             // offsets are not supported.
-            if (timestampSansZteries.Length % 2 > 0 || timestampSansZteries.Length < "YYMMDD".Length)
+            if (timestampWithoutZ.Length % 2 > 0 || timestampWithoutZ.Length < "YYMMDD".Length)
             {
                 Log.ErrorFormat("Timestamp format is incorrect: {0}.", timestampString);
                 return DateTime.UtcNow;
             }
             // Missing hour, minute or second fields are filled with zeros one at a time, so
             // "YYMMDD" grows to "YYMMDDhhmmss".
-            if (timestampSansZteries.Length == "YYMMDD".Length)
+            if (timestampWithoutZ.Length == "YYMMDD".Length)
             {
-                timestampSansZteries += "00";
+                timestampWithoutZ += "00";
             }
-            if (timestampSansZteries.Length == "YYMMDDhh".Length)
+            if (timestampWithoutZ.Length == "YYMMDDhh".Length)
             {
-                timestampSansZteries += "00";
+                timestampWithoutZ += "00";
             }
-            if (timestampSansZteries.Length == "YYMMDDhhmm".Length)
+            if (timestampWithoutZ.Length == "YYMMDDhhmm".Length)
             {
-                timestampSansZteries += "00";
+                timestampWithoutZ += "00";
             }
             // Only a 12-digit result is treated as a two-digit year. A 14-digit GeneralizedTime
             // string skips this step.
-            if (timestampSansZteries.Length == "YYMMDDhhmmss".Length)
+            if (timestampWithoutZ.Length == "YYMMDDhhmmss".Length)
             {
                 // two-digit years of 50 and above belong to the 1900s
-                int utcTimeOffset = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(0, 2));
+                int utcTimeOffset = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(0, 2));
                 if (utcTimeOffset >= 50)
                 {
-                    timestampSansZteries = "19" + timestampSansZteries;
+                    timestampWithoutZ = "19" + timestampWithoutZ;
                 }
                 else
                 {
-                    timestampSansZteries = "20" + timestampSansZteries;
+                    timestampWithoutZ = "20" + timestampWithoutZ;
                 }
             }
             int i = 0;
-            int year = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 4)); i += 4;
-            int month = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 2)); i += 2;
-            int day = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 2)); i += 2;
-            int hour = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 2)); i += 2;
-            int minute = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 2)); i += 2;
-            int second = ParseAssistant.ParseIntegerValue(timestampSansZteries.Substring(i, 2)); i += 2;
+            int year = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 4)); i += 4;
+            int month = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 2)); i += 2;
+            int day = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 2)); i += 2;
+            int hour = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 2)); i += 2;
+            int minute = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 2)); i += 2;
+            int second = ParseAssistant.ParseIntegerValue(timestampWithoutZ.Substring(i, 2)); i += 2;
             // The DateTime is created with an unspecified kind, not UTC, even though the input
             // ends in Z.
             return new DateTime(year, month, day, hour, minute, second);
