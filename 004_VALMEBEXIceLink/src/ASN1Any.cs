@@ -474,14 +474,14 @@ namespace VALMEBEX.IceLink
                 var u = i / 7;
                 var x = (int)MathAssistant.Floor(ASN1Any.IntToDouble(i) / 8d);
                 var y = i % 8;
-                var tmp = value[x];
+                var group = value[x];
                 if (y == 7)
                 {
-                    tmp &= 0x7F;
+                    group &= 0x7F;
                 }
                 else if (y == 6)
                 {
-                    tmp &= 0xFE;
+                    group &= 0xFE;
                 }
                 else
                 {
@@ -489,13 +489,13 @@ namespace VALMEBEX.IceLink
                     l &= ASN1Any.Encode128LowerBytes[y];
                     var r = (x == 0) ? 0 : value[x - 1] & 0xFF;
                     r &= ASN1Any.Encode128UpperBytes[y];
-                    tmp = (byte)((l >> (7 - y)) | (r << (y + 1)));
+                    group = (byte)((l >> (7 - y)) | (r << (y + 1)));
                 }
                 if (u < (encodedValue.Length - 1))
                 {
-                    tmp |= 0x80;
+                    group |= 0x80;
                 }
-                encodedValue[u] = tmp;
+                encodedValue[u] = group;
             }
             // Leading groups that carry no data (0x80) are dropped, but a final single group is
             // kept.
