@@ -1088,23 +1088,23 @@ namespace VALMEBEX.IceLink
 			};
 
 			int streamIndex = 0;
-			// Each stream gets two indexes: its position among streams of the same type (temp) and
+			// Each stream gets two indexes: its position among streams of the same type (typeIndex) and
 			// its absolute position in Streams. Any type not listed in the switch gets 0 as its
 			// type index.
 			int appStreamIndex = 0, audioStreamIndex = 0, msgStreamIndex = 0, textStreamIndex = 0, videoStreamIndex = 0;
 			foreach (Stream stream in Streams)
 			{
-				int temp = 0;
+				int typeIndex = 0;
 				switch (stream.Type)
 				{
-					case StreamType.Application: temp = appStreamIndex++; break;
-					case StreamType.Audio: temp = audioStreamIndex++; break;
-					case StreamType.Message: temp = msgStreamIndex++; break;
-					case StreamType.Text: temp = textStreamIndex++; break;
-					case StreamType.Video: temp = videoStreamIndex++; break;
+					case StreamType.Application: typeIndex = appStreamIndex++; break;
+					case StreamType.Audio: typeIndex = audioStreamIndex++; break;
+					case StreamType.Message: typeIndex = msgStreamIndex++; break;
+					case StreamType.Text: typeIndex = textStreamIndex++; break;
+					case StreamType.Video: typeIndex = videoStreamIndex++; break;
 				}
 
-				stream.RaiseInit(args, temp, streamIndex);
+				stream.RaiseInit(args, typeIndex, streamIndex);
 				streamIndex++;
 			}
 
@@ -1151,17 +1151,17 @@ namespace VALMEBEX.IceLink
 			int appStreamIndex = 0, audioStreamIndex = 0, msgStreamIndex = 0, textStreamIndex = 0, videoStreamIndex = 0;
 			foreach (Stream stream in Streams)
 			{
-				int temp = 0;
+				int typeIndex = 0;
 				switch (stream.Type)
 				{
-					case StreamType.Application: temp = appStreamIndex++; break;
-					case StreamType.Audio: temp = audioStreamIndex++; break;
-					case StreamType.Message: temp = msgStreamIndex++; break;
-					case StreamType.Text: temp = textStreamIndex++; break;
-					case StreamType.Video: temp = videoStreamIndex++; break;
+					case StreamType.Application: typeIndex = appStreamIndex++; break;
+					case StreamType.Audio: typeIndex = audioStreamIndex++; break;
+					case StreamType.Message: typeIndex = msgStreamIndex++; break;
+					case StreamType.Text: typeIndex = textStreamIndex++; break;
+					case StreamType.Video: typeIndex = videoStreamIndex++; break;
 				}
 
-				stream.RaiseUp(args, temp, streamIndex);
+				stream.RaiseUp(args, typeIndex, streamIndex);
 				streamIndex++;
 			}
 
@@ -1315,17 +1315,17 @@ namespace VALMEBEX.IceLink
 			int appStreamIndex = 0, audioStreamIndex = 0, msgStreamIndex = 0, textStreamIndex = 0, videoStreamIndex = 0;
 			foreach (Stream stream in Streams)
 			{
-				int temp = 0;
+				int typeIndex = 0;
 				switch (stream.Type)
 				{
-					case StreamType.Application: temp = appStreamIndex++; break;
-					case StreamType.Audio: temp = audioStreamIndex++; break;
-					case StreamType.Message: temp = msgStreamIndex++; break;
-					case StreamType.Text: temp = textStreamIndex++; break;
-					case StreamType.Video: temp = videoStreamIndex++; break;
+					case StreamType.Application: typeIndex = appStreamIndex++; break;
+					case StreamType.Audio: typeIndex = audioStreamIndex++; break;
+					case StreamType.Message: typeIndex = msgStreamIndex++; break;
+					case StreamType.Text: typeIndex = textStreamIndex++; break;
+					case StreamType.Video: typeIndex = videoStreamIndex++; break;
 				}
 
-				stream.RaiseDown(args, temp, streamIndex);
+				stream.RaiseDown(args, typeIndex, streamIndex);
 				streamIndex++;
 			}
 
