@@ -593,7 +593,7 @@ namespace VALMEBEX.IceLink
             long verificationtag = AssociationState.PeerVerificationTag;
             var packetChunks = new List<SCTPChunk>();
             bool canHoldMoreChunks = true;
-            bool thingsAreLefOut = false;
+            bool somethingLeftOut = false;
             if (sendControlChunkQueue.Count > 0)
             {
                 var ctrlChunk = sendControlChunkQueue.Dequeue();
@@ -620,7 +620,7 @@ namespace VALMEBEX.IceLink
 
                 if (sendControlChunkQueue.Count > 0)
                 {
-                    thingsAreLefOut = true;
+                    somethingLeftOut = true;
                 }
             }
 
@@ -648,13 +648,13 @@ namespace VALMEBEX.IceLink
                     }
                     else
                     {
-                        thingsAreLefOut = true;
+                        somethingLeftOut = true;
                     }
 
                 }
                 else
                 {
-                    thingsAreLefOut = true;
+                    somethingLeftOut = true;
                 }
 
             }
@@ -707,12 +707,12 @@ namespace VALMEBEX.IceLink
                     }
                     if (nextDataChunkToBeExaminedForSending != null)
                     {
-                        thingsAreLefOut = true;
+                        somethingLeftOut = true;
                     }
                 }
                 else
                 {
-                    thingsAreLefOut = true;
+                    somethingLeftOut = true;
                 }
             }
 
@@ -737,7 +737,7 @@ namespace VALMEBEX.IceLink
             {
                 packet = null;
             }
-            return thingsAreLefOut;
+            return somethingLeftOut;
         }
 
         /// <summary>
