@@ -646,14 +646,14 @@ namespace VALMEBEX.IceLink
                         // A copy is stored so that later edits to the description's attribute,
                         // such as the rewrite in UpdateRemoteDescriptionDtlsRole, do not change
                         // the saved role.
-                        var temp_setup = new SetupAttribute(setup.Setup);
+                        var setupCopy = new SetupAttribute(setup.Setup);
                         if (isLocalDescription)
                         {
-                            _LocalDTLSRole = temp_setup;
+                            _LocalDTLSRole = setupCopy;
                         }
                         else
                         {
-                            _RemoteDTLSRole = temp_setup;
+                            _RemoteDTLSRole = setupCopy;
                         }
                     }
                 }
