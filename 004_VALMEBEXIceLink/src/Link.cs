@@ -745,9 +745,9 @@ namespace VALMEBEX.IceLink
 
 		private void OnDisconnectComplete(ICEDisconnectCompleteArgs e)
 		{
-			var successObj = (SingleAction<Exception>)e.GetDynamicValue("complete");
+			var completeObj = (SingleAction<Exception>)e.GetDynamicValue("complete");
 			e.UnsetDynamicValue("complete");
-			successObj(e.Exception); // raise provided success
+			completeObj(e.Exception); // raise provided complete
 		}
 
 		internal override int SendRTPInternal (RTPPacket packet, int payloadType, int mediaIndex)
