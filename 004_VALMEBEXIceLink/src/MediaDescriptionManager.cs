@@ -244,12 +244,12 @@ namespace VALMEBEX.IceLink
 
             if(UseDtls)
             {
-                var dtlsparams1 = requirements.DtlsParameters;
-                if(dtlsparams1 != null)
+                var dtlsParameters = requirements.DtlsParameters;
+                if(dtlsParameters != null)
                 {
                     UseDtls = true;
 
-                    var dtlsparamsFingerprint = dtlsparams1.Fingerprint;
+                    var dtlsparamsFingerprint = dtlsParameters.Fingerprint;
                     if (dtlsparamsFingerprint == null)
                     {
                         throw new Exception(string.Format("Cannot create SDP media description for local stream {0}: stream is setup to use DTLS but the DTLS fingerprint has not been set in local DTLS parameters.", requirements.StreamId));
@@ -259,15 +259,15 @@ namespace VALMEBEX.IceLink
                     result.AddMediaAttribute(fingerprintattr);
                     // An offer made during renegotiation always sends actpass, whatever role was
                     // configured.
-                    if (dtlsparams1.Role == DtlsRole.Auto || (isOffer && renegotiation))
+                    if (dtlsParameters.Role == DtlsRole.Auto || (isOffer && renegotiation))
                     {
                         result.AddMediaAttribute(new SetupAttribute(Setup.ActPass));
                     }
-                    else if (dtlsparams1.Role == DtlsRole.Client)
+                    else if (dtlsParameters.Role == DtlsRole.Client)
                     {
                         result.AddMediaAttribute(new SetupAttribute(Setup.Active));
                     }
-                    else if (dtlsparams1.Role == DtlsRole.Server)
+                    else if (dtlsParameters.Role == DtlsRole.Server)
                     {
                         result.AddMediaAttribute(new SetupAttribute(Setup.Passive));
                     }
