@@ -298,9 +298,9 @@ namespace VALMEBEX.IceLink {
 				BytesReceived = this.BytesReceived
 			};
 
-			var tslocal = CoreTransportRtp;
-			if (tslocal != null) {
-				dataStreamStats.Transport = tslocal.GetStats();
+			var transport = CoreTransportRtp;
+			if (transport != null) {
+				dataStreamStats.Transport = transport.GetStats();
 			}
 
 			return dataStreamStats;
