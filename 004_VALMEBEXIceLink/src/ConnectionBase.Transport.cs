@@ -367,8 +367,8 @@ namespace VALMEBEX.IceLink
         private List<RemoteCandidatePromise> EarlyRemoteCandidatePromises = new List<RemoteCandidatePromise>();
 
         //
-        // Make helper function to raise cached remotecandidates and local candidates
-        // so that outside of this point we are garenteed to be in an non terminated state.
+        // Raises the cached remote candidates and local candidates in one place
+        // so that outside of this point we are guaranteed to be in a non-terminated state.
         internal void RaiseCachedCandidates()
         {
             // Prior to raising events signal all remote candidates we have received that are in our queue
