@@ -2758,7 +2758,7 @@ namespace VALMEBEX.IceLink
 					Username = serverAllocateArgs.Username,
 					Realm = serverAllocateArgs.Realm,
 					Password = serverAllocateArgs.Password,
-					DynamicProperties = (Dictionary<string, object>)serverAllocateArgs.DynamicProperties,
+					DynamicProperties = serverAllocateArgs.DynamicProperties,
 					MediaStream = this,
 					Exception = ex
 				});
@@ -2776,7 +2776,7 @@ namespace VALMEBEX.IceLink
 					Username = serverAllocateArgs.Username,
 					Realm = serverAllocateArgs.Realm,
 					Password = serverAllocateArgs.Password,
-					DynamicProperties = (Dictionary<string, object>)serverAllocateArgs.DynamicProperties,
+					DynamicProperties = serverAllocateArgs.DynamicProperties,
 					MediaStream = this,
 					ServerReflexiveCandidate = serverReflexiveCandidate,
 					RelayedCandidate = relayedCandidate
@@ -2795,7 +2795,7 @@ namespace VALMEBEX.IceLink
 					Username = serverAllocateArgs.Username,
 					Realm = serverAllocateArgs.Realm,
 					Password = serverAllocateArgs.Password,
-					DynamicProperties = (Dictionary<string, object>)serverAllocateArgs.DynamicProperties,
+					DynamicProperties = serverAllocateArgs.DynamicProperties,
 					MediaStream = this
 				});
 			}
@@ -2809,7 +2809,7 @@ namespace VALMEBEX.IceLink
 				{
 					ServerAddress = serverBindArgs.ServerAddress,
 					HostCandidate = serverBindArgs.HostCandidate,
-					DynamicProperties = (Dictionary<string, object>)serverBindArgs.DynamicProperties,
+					DynamicProperties = serverBindArgs.DynamicProperties,
 					MediaStream = this,
 					Exception = ex
 				});
@@ -2824,7 +2824,7 @@ namespace VALMEBEX.IceLink
 				{
 					ServerAddress = serverBindArgs.ServerAddress,
 					HostCandidate = serverBindArgs.HostCandidate,
-					DynamicProperties = (Dictionary<string, object>)serverBindArgs.DynamicProperties,
+					DynamicProperties = serverBindArgs.DynamicProperties,
 					MediaStream = this,
 					ServerReflexiveCandidate = serverReflexiveCandidate
 				});
@@ -2839,7 +2839,7 @@ namespace VALMEBEX.IceLink
 				{
 					ServerAddress = serverBindArgs.ServerAddress,
 					HostCandidate = serverBindArgs.HostCandidate,
-					DynamicProperties = (Dictionary<string, object>)serverBindArgs.DynamicProperties,
+					DynamicProperties = serverBindArgs.DynamicProperties,
 					MediaStream = this
 				});
 			}
