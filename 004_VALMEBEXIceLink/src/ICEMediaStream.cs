@@ -2153,8 +2153,7 @@ namespace VALMEBEX.IceLink
 
 		private void ValidateRrPacket(RTCPRrPacket packet)
 		{
-			RTCPRrPacket rrPacket = (RTCPRrPacket)packet;
-			rrPacket.SynchronizationSource = SynchronizationSource;
+			packet.SynchronizationSource = SynchronizationSource;
 			//receiver reports can have report blocks
 			ValidateReportPacket(packet);
 		}
