@@ -1096,7 +1096,7 @@ namespace VALMEBEX.IceLink
 
             if (packet.UnrecognizedChunksThatShouldBeReportedToSender != null)
             {
-                var unrecognizedChunksRequiringReporting = (SCTPChunk[])packet.UnrecognizedChunksThatShouldBeReportedToSender;
+                var unrecognizedChunksRequiringReporting = packet.UnrecognizedChunksThatShouldBeReportedToSender;
                 if (unrecognizedChunksRequiringReporting.Length > 0)
                 {
 
