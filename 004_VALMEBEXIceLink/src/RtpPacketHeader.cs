@@ -230,8 +230,8 @@ namespace VALMEBEX.IceLink
 
             buffer.Write16(SequenceNumber, offset + 2);
 
-            buffer.Write32((long)Timestamp, offset + 4);
-            buffer.Write32((long)SynchronizationSource, offset + 8);
+            buffer.Write32(Timestamp, offset + 4);
+            buffer.Write32(SynchronizationSource, offset + 8);
 
             if (ContributingSourceCount > 0)
             {
