@@ -169,7 +169,7 @@ namespace VALMEBEX.IceLink
             msg.ProtocolVersionMajor = data[offset + 1];
             msg.ProtocolVersionMinor = data[offset + 2];
             msg.Epoch = NetworkBuffer.FromData16(data, offset + 3);
-            msg.SequenceNumber = ((long)NetworkBuffer.FromData16(data, offset + 5) << 32) | (long)NetworkBuffer.FromData32(data, offset + 7);
+            msg.SequenceNumber = ((long)NetworkBuffer.FromData16(data, offset + 5) << 32) | NetworkBuffer.FromData32(data, offset + 7);
             msg.Length = length;
             offset += HeaderLength;
             msg.Payload = BitAssistant.SubArray(data, offset, msg.Length);
