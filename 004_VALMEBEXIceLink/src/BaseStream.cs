@@ -279,11 +279,11 @@ namespace VALMEBEX.IceLink
             var _OnUnhandledException = OnUnhandledException;
             if (_OnUnhandledException != null)
             {
-                var _e = new UnhandledExceptionArgs { Exception = exception };
+                var args = new UnhandledExceptionArgs { Exception = exception };
 
                 try
                 {
-                    _OnUnhandledException(_e);
+                    _OnUnhandledException(args);
                 }
                 catch (Exception ex)
                 {
@@ -292,7 +292,7 @@ namespace VALMEBEX.IceLink
                     AsyncException.AsyncThrow(ex, "Stream -> OnUnhandledException");
                 }
 
-                return _e.Handled;
+                return args.Handled;
             }
 
             return false;
