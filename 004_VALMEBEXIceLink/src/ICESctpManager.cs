@@ -27,7 +27,7 @@ namespace VALMEBEX.IceLink
         private const int DefaultAssociationSACKTimeoutInMillisec = 500;
         private const long DefaultDelayBeforeSackInMilliseconds = 500;
         private const int SCTPNumberOfSendsBeforeProcessorYield = 0;
-        private const int SCTPsleepForProcessorAfter50Sends = 1;
+        private const int SCTPProcessorYieldSleepInMilliseconds = 1;
         private const int T3InitialExtensionInMilliseconds = 1000;
         private const int SCTPInitRetransmitIntervalInMilliseconds = 200;
         private const int InitTimeoutExtension = 6000;
@@ -538,7 +538,7 @@ namespace VALMEBEX.IceLink
                         // taken. The loop sleeps 1 ms before every packet it sends.
                         if (numberOfPacketsSentSinceLastProcessorYield >= SCTPNumberOfSendsBeforeProcessorYield)
                         {
-                            ManagedThread.Sleep(SCTPsleepForProcessorAfter50Sends);
+                            ManagedThread.Sleep(SCTPProcessorYieldSleepInMilliseconds);
                             numberOfPacketsSentSinceLastProcessorYield = 0;
                             SendSCTP(encodedMessage);
                         }
