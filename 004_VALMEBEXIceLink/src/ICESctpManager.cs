@@ -47,7 +47,7 @@ namespace VALMEBEX.IceLink
         private SCTPErrorChunk errorToCombineWithCookieEcho;
         private int numberOfPacketsSentSinceLastProcessorYield;
         private SCTPAssociationState AssociationState;
-        private bool ShutdownInitated;
+        private bool ShutdownInitiated;
         private bool Active;
         private ManagedThread OutgoingQueueThread;
 
@@ -752,7 +752,7 @@ namespace VALMEBEX.IceLink
                 if (produceVerboseLoggingForSCTP) Log.DebugFormat("SCTP Manager passing an SCTP packet to Ice Component to encrypt and send to peer at {0}", SCTPAuxilary.GetCurrentTimestampInMilliSeconds().ToString());
                 Component.EncryptAndSendWithDTLS(packet.GetBytes());
             }
-            else if (!ShutdownInitated)
+            else if (!ShutdownInitiated)
             {
                 throw new Exception("Component not available");
             }
@@ -1887,7 +1887,7 @@ namespace VALMEBEX.IceLink
         public void Close()
         {
             Log.Debug("SCTP: Shutdown association");
-            ShutdownInitated = true;
+            ShutdownInitiated = true;
             lock (_SendLock)
             {
                 AssociationState.State = AssociationClosed;
@@ -1927,7 +1927,7 @@ namespace VALMEBEX.IceLink
                 _SendLock.Pulse();
 
             }
-            // Cleared last. With ShutdownInitated already set, SendSCTP then drops packets instead
+            // Cleared last. With ShutdownInitiated already set, SendSCTP then drops packets instead
             // of throwing.
             Component = null;
         }
