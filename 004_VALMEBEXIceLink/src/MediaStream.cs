@@ -1731,13 +1731,13 @@ namespace VALMEBEX.IceLink
 
             // multiplexing support
 
-            bool multiplextingSupported = sdpMediaDescription.SupportsRtcpMultiplexing;
-            if (!multiplextingSupported)
-                multiplextingSupported = sdpMessage.GetSessionLevelRtcpMultiplexingSupport();
+            bool descriptionSupportsMultiplexing = sdpMediaDescription.SupportsRtcpMultiplexing;
+            if (!descriptionSupportsMultiplexing)
+                descriptionSupportsMultiplexing = sdpMessage.GetSessionLevelRtcpMultiplexingSupport();
 
             // The AND makes multiplexing support one-way. Once any description lacks rtcp-mux, it
             // stays false for this stream.
-            MultiplexingSupported = (MultiplexingSupported && multiplextingSupported);
+            MultiplexingSupported = (MultiplexingSupported && descriptionSupportsMultiplexing);
 
             // directions and validation
 
