@@ -1019,8 +1019,7 @@ namespace VALMEBEX.IceLink
 
 		private Stream GetStream(ICEMediaStream mediaStream)
 		{
-			var stream = (mediaStream.GetDynamicValue(StreamKey) as Stream);
-			return stream;
+			return mediaStream.GetDynamicValue(StreamKey) as Stream;
 		}
 
 		/// <summary>
