@@ -33,17 +33,17 @@ namespace VALMEBEX.IceLink
 
 		public override byte[] GetContents()
 		{
-			var evs = new List<byte[]>();
+			var encodedValues = new List<byte[]>();
 			foreach (var value in Values)
 			{
-				evs.Add(value.GetBytes());
+				encodedValues.Add(value.GetBytes());
 			}
-			Sort.QuickSort<byte[]>(evs, CompareByteArrays);
+			Sort.QuickSort<byte[]>(encodedValues, CompareByteArrays);
 
 			var bytes = new ByteCollection();
-			foreach (var ev in evs)
+			foreach (var encodedValue in encodedValues)
 			{
-				bytes.AddRange(ev);
+				bytes.AddRange(encodedValue);
 			}
 
 			return bytes.ToArray();
