@@ -39,15 +39,15 @@ namespace VALMEBEX.IceLink
 			}
 
 			// The sort works on a copy, so the caller's order in Values is left unchanged.
-			var vs = new List<ASN1Any>();
+			var sortedValues = new List<ASN1Any>();
 			foreach (var value in Values)
 			{
-				vs.Add(value);
+				sortedValues.Add(value);
 			}
-			Sort.QuickSort<ASN1Any>(vs, SortValues);
+			Sort.QuickSort<ASN1Any>(sortedValues, SortValues);
 
 			var bytes = new ByteCollection();
-			foreach (var value in vs)
+			foreach (var value in sortedValues)
 			{
 				if (value != null)
 				{
