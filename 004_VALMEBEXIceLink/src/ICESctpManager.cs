@@ -1744,13 +1744,13 @@ namespace VALMEBEX.IceLink
             long peerVerificationTag = incomingINITChunk.InitiateTag;
             long peerARWND = incomingINITChunk.A_RWND;
 
-            int local_MIS = incomingINITChunk.MIS;
+            int peerMIS = incomingINITChunk.MIS;
             // Outbound channels are the smaller of our requested count and the peer's inbound
             // limit. Zero closes the association.
             int negotiatedNumberOfChannels = AssociationState.OutboundChannels.Count;
-            if (local_MIS < negotiatedNumberOfChannels)
+            if (peerMIS < negotiatedNumberOfChannels)
             {
-                negotiatedNumberOfChannels = local_MIS;
+                negotiatedNumberOfChannels = peerMIS;
             }
             if (negotiatedNumberOfChannels == 0)
             {
