@@ -23,7 +23,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPChunkListChunkParameter(byte[] chunkList)
         {
-            chunkParameterType = 32771;
+            chunkParameterType = SCTPParameterType.ChunkList;
             ChunkList = chunkList;
         }
 

@@ -142,12 +142,12 @@ namespace VALMEBEX.IceLink {
 					}
 
 					//check if it is a particular known TLV parameter
-					if (parameter.Type == 7 && parseFurtherParametersThatAreNotRecognized) {
+					if (parameter.Type == SCTPParameterType.StateCookie && parseFurtherParametersThatAreNotRecognized) {
 						//the state cookie
 						initAndAckChunk.StateCookieChunk = (SCTPStateCookieChunkParameter)parameter;
 
 					}
-					else if (parameter.Type == 5 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.IPv4Address && parseFurtherParametersThatAreNotRecognized) {
 						//IPv4 address
 						SCTPIPv4ChunkParameter[] ipv4Parameters = new SCTPIPv4ChunkParameter[1];
 
@@ -165,16 +165,16 @@ namespace VALMEBEX.IceLink {
 						ipv4Parameters[ipv4Parameters.Length - 1] = (SCTPIPv4ChunkParameter)parameter;
 						initAndAckChunk.IPv4Addresses = ipv4Parameters;
 					}
-					else if (parameter.Type == 8 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.UnrecognizedParameter && parseFurtherParametersThatAreNotRecognized) {
 						//unrecognized chunk parameter - basically this is chunk-in-chunk notation 
 						//this should not happen in a valid packet, but does not hurt to parse it anyway
 						initAndAckChunk.UnrecognizedParameter = (SCTPUnrecognizedParameterChunkParameter)parameter;
 					}
-					else if (parameter.Type == 11 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.HostNameAddress && parseFurtherParametersThatAreNotRecognized) {
 						//the hostname address chunk
 						initAndAckChunk.HostNameAddress = (SCTPHostNameAddressChunkParameter)parameter;
 					}
-					else if (parameter.Type == 0xC000 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.ForwardTSNSupportedParameter && parseFurtherParametersThatAreNotRecognized) {
 						if (initAndAckChunk.SCTPPartialReliabilityParameters == null) {
 							// Partial reliability can be switched on here or by a
 							// ForwardCumulativeTSN entry in the supported extensions list. Both
@@ -185,13 +185,13 @@ namespace VALMEBEX.IceLink {
 							initAndAckChunk.SCTPPartialReliabilityParameters.SCTPPartialReliabilitySupportedByThisEndpoint = true;
 						}
 					}
-					else if (parameter.Type == 0x8008 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.SupportedExtensionsParameter && parseFurtherParametersThatAreNotRecognized) {
 						initAndAckChunk.SupportedExtensionsChunks = ((SCTPSupportedExtensionsChunkParameter)parameter).SupportedChunkExtensions;
 						// This runs after SupportedExtensionsChunks is set, because the method
 						// reads that array. If it ran before, the array would still be null.
 						initAndAckChunk.UpdateSupportedFunctionalityFromTheListOfSupportedExtensions();
 					}
-					else if (parameter.Type == 0x8002 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.RandomParameter && parseFurtherParametersThatAreNotRecognized) {
 						if (initAndAckChunk.AuthenticatedChunksParameters == null) {
 							// Random, HMAC list and chunk list can arrive in any order. The first
 							// one creates the shared object and later ones fill in their own
@@ -203,7 +203,7 @@ namespace VALMEBEX.IceLink {
 							initAndAckChunk.AuthenticatedChunksParameters.Random = ((SCTPRandomChunkParameter)parameter).RandomNumber;
 						}
 					}
-					else if (parameter.Type == 0x8004 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.RequestedHMACAlgorithmParameter && parseFurtherParametersThatAreNotRecognized) {
 						if (initAndAckChunk.AuthenticatedChunksParameters == null) {
 							initAndAckChunk.AuthenticatedChunksParameters = new SCTPAuthenticatedChunksParameters(true, null, ((SCTPRequestedHMACAlgorithmChunkParameter)parameter).HMACIdentifiers, null);
 						}
@@ -212,7 +212,7 @@ namespace VALMEBEX.IceLink {
 							initAndAckChunk.AuthenticatedChunksParameters.HMACIdentifiers = ((SCTPRequestedHMACAlgorithmChunkParameter)parameter).HMACIdentifiers;
 						}
 					}
-					else if (parameter.Type == 0x8003 && parseFurtherParametersThatAreNotRecognized) {
+					else if (parameter.Type == SCTPParameterType.ChunkList && parseFurtherParametersThatAreNotRecognized) {
 						byte[] chunkIDs = ((SCTPChunkListChunkParameter)parameter).ChunkList;
 						// An empty chunk list does not turn on authentication support.
 						if (chunkIDs.Length > 0) {
@@ -898,44 +898,43 @@ namespace VALMEBEX.IceLink {
 			}
 			
 			//compare type
-			//the enumeration of the parameter types is not used because they need to be defined as integers
-			if (parameterType == 0x0001) {
+			if (parameterType == SCTPParameterType.HeartbeatInfo) {
 				return SCTPHeartbeatInfoChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x0005) {
+			else if (parameterType == SCTPParameterType.IPv4Address) {
 				return SCTPIPv4ChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x0009){
+			else if (parameterType == SCTPParameterType.CookiePreservative){
 				return SCTPCookiePreservativeChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x0008) {
+			else if (parameterType == SCTPParameterType.UnrecognizedParameter) {
 				return SCTPUnrecognizedParameterChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x0007) {
+			else if (parameterType == SCTPParameterType.StateCookie) {
 				return SCTPStateCookieChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x000B){
+			else if (parameterType == SCTPParameterType.HostNameAddress){
 				return SCTPHostNameAddressChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x000C) {
+			else if (parameterType == SCTPParameterType.SupportedAddressTypes) {
 				return SCTPSupportedAddressTypesChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x8005) {
+			else if (parameterType == SCTPParameterType.Pad) {
 				return SCTPPADChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0xC000) {
+			else if (parameterType == SCTPParameterType.ForwardTSNSupportedParameter) {
 				return SCTPForwardTSNSupportedChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x8008) {
+			else if (parameterType == SCTPParameterType.SupportedExtensionsParameter) {
 				return SCTPSupportedExtensionsChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x8002) {
+			else if (parameterType == SCTPParameterType.RandomParameter) {
 				return SCTPRandomChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x8004) {
+			else if (parameterType == SCTPParameterType.RequestedHMACAlgorithmParameter) {
 				return SCTPRequestedHMACAlgorithmChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
-			else if (parameterType == 0x8003) {
+			else if (parameterType == SCTPParameterType.ChunkList) {
 				return SCTPChunkListChunkParameter.ParseBytes(bytes, out offsetPlus);
 			}
 			else {
@@ -947,7 +946,7 @@ namespace VALMEBEX.IceLink {
 		/// This lists parameter types that are reported even when they are handled.
 		/// </summary>
 		public static bool IsInManualListOfUnrecognizedChunkParameterThatMustBeReported(int parameter) {
-			if (parameter == 0xC000) {
+			if (parameter == SCTPParameterType.ForwardTSNSupportedParameter) {
 				return true;
 			}
 			return false;
@@ -960,7 +959,7 @@ namespace VALMEBEX.IceLink {
 		#region Constructors
 
 		public SCTPHeartbeatInfoChunkParameter(byte[] senderSpecificHeartbeatInfo) {
-			this.chunkParameterType = 0x0001;
+			this.chunkParameterType = SCTPParameterType.HeartbeatInfo;
 			this.SenderSpecificHeartbeatInfo = senderSpecificHeartbeatInfo;
 		}
 
@@ -1040,7 +1039,7 @@ namespace VALMEBEX.IceLink {
 		#region Constructors
 
 		public SCTPIPv4ChunkParameter(string ipv4Address) {
-			this.chunkParameterType = 0x0005;
+			this.chunkParameterType = SCTPParameterType.IPv4Address;
 			this.IPv4Address = ipv4Address;
 		}
 
@@ -1065,7 +1064,7 @@ namespace VALMEBEX.IceLink {
 			try {
 
 				//we want to send our IP address
-				totalByteCollection.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(0x0005));
+				totalByteCollection.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.IPv4Address));
 
 				//IPv4 total length 
 				totalByteCollection.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(0x0008));
@@ -1105,7 +1104,7 @@ namespace VALMEBEX.IceLink {
 		#region Constructors
 
 		public SCTPRandomChunkParameter(byte[] randomNumber) {
-			this.chunkParameterType = 0x8002;
+			this.chunkParameterType = SCTPParameterType.RandomParameter;
 			this.RandomNumber = randomNumber;
 		}
 
@@ -1162,7 +1161,7 @@ namespace VALMEBEX.IceLink {
 		#region Constructors
 
 		public SCTPRequestedHMACAlgorithmChunkParameter(int[] hmacIdentifiers) {
-			this.chunkParameterType = 0x8004;
+			this.chunkParameterType = SCTPParameterType.RequestedHMACAlgorithmParameter;
 			this.HMACIdentifiers = hmacIdentifiers;
 		}
 

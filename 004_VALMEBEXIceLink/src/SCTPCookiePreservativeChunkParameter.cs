@@ -20,7 +20,7 @@ namespace VALMEBEX.IceLink
         {
             cookieIncrement = (long)MathAssistant.Min((long)uint.MaxValue, cookieIncrement);
 
-            chunkParameterType = 9;
+            chunkParameterType = SCTPParameterType.CookiePreservative;
             SuggestedCookieLifeSpanIncrement = cookieIncrement;
         }
 
@@ -39,7 +39,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Params
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(9));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.CookiePreservative));
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(8));
             ret.AddRange(BitAssistant.GetIntegerBytesFromLongNetwork(parameter.SuggestedCookieLifeSpanIncrement));
 

@@ -24,7 +24,7 @@ namespace VALMEBEX.IceLink
         public SCTPForwardTSNSupportedChunkParameter()
         {
             // 49152 is 0xC000, the Forward-TSN-Supported type.
-            chunkParameterType = 49152;
+            chunkParameterType = SCTPParameterType.ForwardTSNSupportedParameter;
         }
 
         public override byte[] GetBytes()
@@ -37,7 +37,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Params
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(49152));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.ForwardTSNSupportedParameter));
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(parameter._length));
 
             return ret.ToArray();

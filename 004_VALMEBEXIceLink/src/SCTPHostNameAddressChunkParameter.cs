@@ -14,7 +14,7 @@ namespace VALMEBEX.IceLink
     {
         public SCTPHostNameAddressChunkParameter(string hostName)
         {
-            chunkParameterType = 11;
+            chunkParameterType = SCTPParameterType.HostNameAddress;
             HostName = hostName;
         }
 
@@ -34,7 +34,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Params
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(11));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.HostNameAddress));
 
             // Host Name
             byte[] hostNameBytes = Encoding.UTF8.GetBytes(parameter.HostName);

@@ -260,8 +260,8 @@ namespace VALMEBEX.IceLink
 
 					// Type 0x8005 is accepted and ignored here. The manual check below still
 					// applies to it.
-					if (param.Type == 0x8005) {
-					} else if ((param.Type == 0x05) && (areCurrentlyInParametersToBeProcessedState)) {
+					if (param.Type == SCTPParameterType.Pad) {
+					} else if ((param.Type == SCTPParameterType.IPv4Address) && (areCurrentlyInParametersToBeProcessedState)) {
 						// IPv4
 						SCTPIPv4ChunkParameter[] ipv4Addresses;
 						// The array grows by one per address, keeping the order of arrival.
@@ -275,16 +275,16 @@ namespace VALMEBEX.IceLink
 						}
 						ipv4Addresses [ipv4Addresses.Length - 1] = (SCTPIPv4ChunkParameter)param;
 						ret.IPv4Addresses = ipv4Addresses;
-					} else if ((param.Type == 0x9) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.CookiePreservative) && (areCurrentlyInParametersToBeProcessedState)) {
 						// Cookie preservative - suggested cookie life-span increment
 						ret.SuggestedCookieLifeSpanIncrement = (SCTPCookiePreservativeChunkParameter)param;
-					} else if ((param.Type == 0x0B) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.HostNameAddress) && (areCurrentlyInParametersToBeProcessedState)) {
 						// Host Name Address
 						ret.HostNameAddress = (SCTPHostNameAddressChunkParameter)param;
-					} else if ((param.Type == 0x0C) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.SupportedAddressTypes) && (areCurrentlyInParametersToBeProcessedState)) {
 						// Supported address types
 						ret.SupportedAddressTypes = (SCTPSupportedAddressTypesChunkParameter)param;
-					} else if ((param.Type == 0xC000) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.ForwardTSNSupportedParameter) && (areCurrentlyInParametersToBeProcessedState)) {
 						// Forward TSN supported
 						if (ret.SCTPPartialReliabilityParameters == null) {
 							// Forward TSN can arrive here or through Supported Extensions. Either
@@ -294,11 +294,11 @@ namespace VALMEBEX.IceLink
 						} else {
 							ret.SCTPPartialReliabilityParameters.SCTPPartialReliabilitySupportedByThisEndpoint = true;
 						}
-					} else if ((param.Type == 0x8008) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.SupportedExtensionsParameter) && (areCurrentlyInParametersToBeProcessedState)) {
 						// The extension list also switches on the features it names.
 						ret.SupportedExtensionsChunks = ((SCTPSupportedExtensionsChunkParameter)param).SupportedChunkExtensions;
 						ret.UpdateSupportedFunctionalityFromTheListOfSupportedExtensions();
-					} else if ((param.Type == 0x8002) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.RandomParameter) && (areCurrentlyInParametersToBeProcessedState)) {
 						// Random, HMAC and chunk-list may arrive in any order. The first one
 						// creates the parameters and later ones fill in their own field.
 						if (ret.AuthenticatedChunksParameters == null) {
@@ -311,7 +311,7 @@ namespace VALMEBEX.IceLink
 							ret.AuthenticatedChunksParameters.SCTPAuthenticatedChunksSupportedByThisEndpoint = true;
 							ret.AuthenticatedChunksParameters.Random = ((SCTPRandomChunkParameter)param).RandomNumber;
 						}
-					} else if ((param.Type == 0x8004) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.RequestedHMACAlgorithmParameter) && (areCurrentlyInParametersToBeProcessedState)) {
 						if (ret.AuthenticatedChunksParameters == null) {
 							ret.AuthenticatedChunksParameters =
 								new SCTPAuthenticatedChunksParameters (true,
@@ -322,7 +322,7 @@ namespace VALMEBEX.IceLink
 							ret.AuthenticatedChunksParameters.SCTPAuthenticatedChunksSupportedByThisEndpoint = true;
 							ret.AuthenticatedChunksParameters.HMACIdentifiers = ((SCTPRequestedHMACAlgorithmChunkParameter)param).HMACIdentifiers;
 						}
-					} else if ((param.Type == 0x8003) && (areCurrentlyInParametersToBeProcessedState)) {
+					} else if ((param.Type == SCTPParameterType.ChunkList) && (areCurrentlyInParametersToBeProcessedState)) {
 						var chunkList = ((SCTPChunkListChunkParameter)param).ChunkList;
 						// An empty chunk list is ignored and does not turn on authentication
 						// support.

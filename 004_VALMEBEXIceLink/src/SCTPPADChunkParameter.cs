@@ -22,7 +22,7 @@ namespace VALMEBEX.IceLink
                 throw new Exception("Valid padding parameter size is between 4 and 65536 bytes");
             }
 
-            chunkParameterType = 32773;
+            chunkParameterType = SCTPParameterType.Pad;
         }
 
         public override byte[] GetBytes()
@@ -35,7 +35,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Params
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(32773));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.Pad));
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(parameter._length));
             int temp = parameter._length - 4;
             byte[] tempBytes = new byte[4];

@@ -19,7 +19,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPStateCookieChunkParameter(SCTPStateCookie stateCookie)
         {
-            chunkParameterType = 7;
+            chunkParameterType = SCTPParameterType.StateCookie;
             StateCookie = stateCookie;
         }
 
@@ -28,7 +28,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPStateCookieChunkParameter(byte[] stateCookieBytes)
         {
-            chunkParameterType = 7;
+            chunkParameterType = SCTPParameterType.StateCookie;
             StateCookieBytes = stateCookieBytes;
         }
                 
@@ -50,7 +50,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
         
             //Type, short
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(7));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.StateCookie));
 
             //Length, short
             byte[] stateCookieBytes = parameter.StateCookie != null ? parameter.StateCookie.GetBytes() : parameter.StateCookieBytes;

@@ -20,7 +20,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPSupportedAddressTypesChunkParameter(int[] addressTypes)
         {
-            chunkParameterType = 12;
+            chunkParameterType = SCTPParameterType.SupportedAddressTypes;
             AddressTypes = addressTypes;
         }
 
@@ -40,7 +40,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Params
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(12));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.SupportedAddressTypes));
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(4 + 2 * parameter.AddressTypes.Length));
 
             for (int i = 0; i < parameter.AddressTypes.Length; i++)

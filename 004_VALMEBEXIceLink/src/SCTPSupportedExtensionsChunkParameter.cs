@@ -16,7 +16,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPSupportedExtensionsChunkParameter(byte[] extensions)
         {
-            chunkParameterType = 32776;
+            chunkParameterType = SCTPParameterType.SupportedExtensionsParameter;
             SupportedChunkExtensions = extensions;
         }
 

@@ -22,7 +22,7 @@ namespace VALMEBEX.IceLink
         /// </summary>
         public SCTPUnrecognizedParameterChunkParameter(SCTPTLVParameter[] chunkParameter)
         {
-            chunkParameterType = 8;
+            chunkParameterType = SCTPParameterType.UnrecognizedParameter;
             UnrecognizedParameters = chunkParameter;
         }
 
@@ -42,7 +42,7 @@ namespace VALMEBEX.IceLink
             ByteCollection ret = new ByteCollection();
 
             //Type
-            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(8));
+            ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.UnrecognizedParameter));
 
             // Unrecognized Parameters
             foreach (SCTPTLVParameter tlv in parameter.UnrecognizedParameters)
