@@ -169,14 +169,14 @@ namespace VALMEBEX.IceLink
                 lock (_Lock)
                 {
                     long[] ret = new long[_TsnDATADictionary.Count];
-                    int temp = 0;
+                    int index = 0;
 
                     SCTPLinkedListNode node = _TsnDATALinkedList.First;
                     while (node != null)
                     {
-                        ret[temp] = node.Value.TSN;
+                        ret[index] = node.Value.TSN;
                         node = node.Next;
-                        temp++;
+                        index++;
                     }
 
                     return ret;
