@@ -40,9 +40,9 @@ namespace VALMEBEX.IceLink
             ret.AddRange(parameter.MeaningfulData);
 
             //Padding
-            int temp = 4 - len % 4;
-            if (temp != 4)
-                ret.AddRange(new byte[temp]);
+            int paddingLength = 4 - len % 4;
+            if (paddingLength != 4)
+                ret.AddRange(new byte[paddingLength]);
 
             return ret.ToArray();
         }
