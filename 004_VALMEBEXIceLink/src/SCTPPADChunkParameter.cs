@@ -37,13 +37,13 @@ namespace VALMEBEX.IceLink
             //Params
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(SCTPParameterType.Pad));
             ret.AddRange(BitAssistant.GetShortBytesFromIntegerNetwork(parameter._length));
-            int temp = parameter._length - 4;
-            byte[] tempBytes = new byte[4];
+            int remaining = parameter._length - 4;
+            byte[] zeroBlock = new byte[4];
             // Writes one 4-byte zero block for each started group of 4 bytes beyond the header.
             // For example, length 12 writes two blocks, giving 12 bytes in all.
-            for (; temp > 0; temp -= 4)
+            for (; remaining > 0; remaining -= 4)
             {
-                ret.AddRange(tempBytes);
+                ret.AddRange(zeroBlock);
             }
 
             return ret.ToArray();
