@@ -56,8 +56,7 @@ namespace VALMEBEX.IceLink
             try
             {
                 offsetPlus = bytes.Length;
-                SCTPGenericChunkParameter generic = new SCTPGenericChunkParameter(bytes);
-                return generic;
+                return new SCTPGenericChunkParameter(bytes);
             }
             catch (Exception)
             {
@@ -79,8 +78,7 @@ namespace VALMEBEX.IceLink
             {
                 // Round-trips the parameter through its own encoding. If serializing or re-parsing
                 // fails, the method returns null.
-                SCTPGenericChunkParameter generic = new SCTPGenericChunkParameter(parameter.GetBytes());
-                return generic;
+                return new SCTPGenericChunkParameter(parameter.GetBytes());
             }
             catch (Exception)
             {
