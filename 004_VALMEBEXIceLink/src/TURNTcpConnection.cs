@@ -560,8 +560,7 @@ namespace VALMEBEX.IceLink
                 throw new STUNBadRequestException();
             }
 
-            STUNConnectionBindResponse response = new STUNConnectionBindResponse(request.TransactionId, true);
-            return response;
+            return new STUNConnectionBindResponse(request.TransactionId, true);
         }
 
         public bool UpdateWithClientDataConnection(TURNTcpConnection clientDataConnection)
