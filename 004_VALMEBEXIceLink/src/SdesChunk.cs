@@ -174,7 +174,7 @@ namespace VALMEBEX.IceLink
             int dataBufferSize = (int)FixedPayloadHeaderLength;
             foreach (SdesItem sdesItem in sourceDescriptionItems)
             {
-                dataBufferSize += (int)sdesItem.DataBuffer.Length;
+                dataBufferSize += sdesItem.DataBuffer.Length;
             }
             // Always adds 1 to 4 bytes. This leaves room for a zero end octet even when the size
             // is already a multiple of 4: 4+6=10 becomes 12, and 12 becomes 16.
@@ -190,7 +190,7 @@ namespace VALMEBEX.IceLink
             foreach (SdesItem sdesItem in sourceDescriptionItems)
             {
                 DataBuffer.Write(sdesItem.DataBuffer, itemOffset);
-                itemOffset += (int)sdesItem.DataBuffer.Length;
+                itemOffset += sdesItem.DataBuffer.Length;
             }
 
             Length = dataBufferSize;

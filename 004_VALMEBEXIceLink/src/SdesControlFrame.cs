@@ -112,7 +112,7 @@ namespace VALMEBEX.IceLink
             // word-aligned.
             foreach (SdesChunk chunk in chunks)
             {
-                dataBufferSize += (int)chunk.DataBuffer.Length;
+                dataBufferSize += chunk.DataBuffer.Length;
             }
 
             DataBuffer = DataBuffer.Allocate(dataBufferSize);
@@ -128,7 +128,7 @@ namespace VALMEBEX.IceLink
             foreach (SdesChunk chunk in chunks)
             {
                 DataBuffer.Write(chunk.DataBuffer, chunkOffset);
-                chunkOffset += (int)chunk.DataBuffer.Length;
+                chunkOffset += chunk.DataBuffer.Length;
             }
         }
     }
