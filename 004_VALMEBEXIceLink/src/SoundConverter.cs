@@ -85,7 +85,7 @@ namespace VALMEBEX.IceLink
                 {
                     // Channels are converted first, so the resampler only handles the output
                     // channel count.
-                    DataBuffer newDataBuffer = _DataBufferPool.Take(SoundUtility.CalculateOutputLengthForChannelCount((int)inputDataBuffer.Length, inputChannelCount, outputChannelCount), inputDataBuffer.LittleEndian);
+                    DataBuffer newDataBuffer = _DataBufferPool.Take(SoundUtility.CalculateOutputLengthForChannelCount(inputDataBuffer.Length, inputChannelCount, outputChannelCount), inputDataBuffer.LittleEndian);
                     SoundUtility.ConvertChannelCount(inputDataBuffer, inputChannelCount, newDataBuffer, outputChannelCount);
                     // False on this first step; this guard only matters if the steps are
                     // reordered.

@@ -172,7 +172,7 @@ namespace VALMEBEX.IceLink
                 {
                     // Otherwise the silence would complete frames nobody wants. Only its remainder
                     // modulo one frame is kept, as zeros, so no frame of old data is emitted.
-                    _PendingDataOffset = (_PendingDataOffset + (int)numberOfSilentBytes) % (int)_PendingData.Length;
+                    _PendingDataOffset = (_PendingDataOffset + numberOfSilentBytes) % _PendingData.Length;
 
                     // clear away any backlog (overflow scenario)
                     _PendingData.Set(0, 0, _PendingDataOffset);
@@ -225,9 +225,9 @@ namespace VALMEBEX.IceLink
                                     
             while (inputDataOffset < inputDataBuffer.Length)
             {
-                int pendingDataLength = (int)(_PendingData.Length - _PendingDataOffset);
+                int pendingDataLength = _PendingData.Length - _PendingDataOffset;
                 // Copies only enough to fill the pending frame; the rest of the input loops.
-                int copyLength = MathAssistant.Min((int)inputDataBuffer.Length - inputDataOffset, pendingDataLength);
+                int copyLength = MathAssistant.Min(inputDataBuffer.Length - inputDataOffset, pendingDataLength);
 
                 // copy data into pending space
                 _PendingData.Write(inputDataBuffer.Subset(inputDataOffset, copyLength), _PendingDataOffset);
@@ -246,7 +246,7 @@ namespace VALMEBEX.IceLink
 
                     // Copies into a pooled buffer, so _PendingData can be reused at once after
                     // raising.
-                    DataBuffer outputDataBuffer = _DataBufferPool.Take((int)_PendingData.Length, _PendingData.LittleEndian);
+                    DataBuffer outputDataBuffer = _DataBufferPool.Take(_PendingData.Length, _PendingData.LittleEndian);
                     try
                     {
                         outputDataBuffer.Write(_PendingData);
