@@ -396,10 +396,10 @@ namespace VALMEBEX.IceLink.Rtp
 		{
 			try
 			{
-				int num1 = PrepareBufferForSend(buffer, frame);
-				if (num1 != MediaTransport<VALMEBEX.IceLink.Rtp.AudioFrame, VALMEBEX.IceLink.Rtp.AudioBuffer, VALMEBEX.IceLink.Rtp.AudioBufferCollection, VALMEBEX.IceLink.Rtp.AudioFormat, VALMEBEX.IceLink.Rtp.AudioFormatCollection>.SendFrameSuccess)
+				int prepareResult = PrepareBufferForSend(buffer, frame);
+				if (prepareResult != MediaTransport<VALMEBEX.IceLink.Rtp.AudioFrame, VALMEBEX.IceLink.Rtp.AudioBuffer, VALMEBEX.IceLink.Rtp.AudioBufferCollection, VALMEBEX.IceLink.Rtp.AudioFormat, VALMEBEX.IceLink.Rtp.AudioFormatCollection>.SendFrameSuccess)
 				{
-					return num1;
+					return prepareResult;
 				}
 
 				// FEC is switched on and off by ProcessReportBlock according to the reported loss.
@@ -731,9 +731,9 @@ namespace VALMEBEX.IceLink.Rtp
 			if (buffer.SequenceNumbers == null)
 			{
 				buffer.SequenceNumbers = new Int64[buffer.DataBuffers.Length];
-				for (int num = 0; num < buffer.SequenceNumbers.Length; num++)
+				for (int i = 0; i < buffer.SequenceNumbers.Length; i++)
 				{
-					buffer.SequenceNumbers[num] = -1;
+					buffer.SequenceNumbers[i] = -1;
 				}
 			}
 			// Unpacketized buffers hold whole RTP packets from the encoder. Each one is split into
@@ -741,14 +741,14 @@ namespace VALMEBEX.IceLink.Rtp
 			if (!buffer.IsPacketized)
 			{
 				buffer.RtpHeaders = new RtpPacketHeader[buffer.DataBuffers.Length];
-				for (int num = 0; num < buffer.DataBuffers.Length; num++)
+				for (int i = 0; i < buffer.DataBuffers.Length; i++)
 				{
 					// encoders don't know about RTP headers and just want
 					// the frame buffer. once we receive it, we can extract
 					// the RTP header and un-pack the packet.
-					var rtpPacket = VALMEBEX.IceLink.Rtp.RtpPacket.Wrap(buffer.DataBuffers[num]);
-					buffer.RtpHeaders[num] = RtpPacketHeader.ReadFrom(rtpPacket.Header);
-					buffer.DataBuffers[num] = rtpPacket.Payload;
+					var rtpPacket = VALMEBEX.IceLink.Rtp.RtpPacket.Wrap(buffer.DataBuffers[i]);
+					buffer.RtpHeaders[i] = RtpPacketHeader.ReadFrom(rtpPacket.Header);
+					buffer.DataBuffers[i] = rtpPacket.Payload;
 				}
 			}
 			// Headers and payloads must pair one to one. Everything below indexes both arrays by
@@ -758,15 +758,15 @@ namespace VALMEBEX.IceLink.Rtp
 				_log.Error(_LogScope, String.Format("Discarding outbound frame. Buffer is missing RTP headers."));
 				return MediaTransport<VALMEBEX.IceLink.Rtp.AudioFrame, VALMEBEX.IceLink.Rtp.AudioBuffer, VALMEBEX.IceLink.Rtp.AudioBufferCollection, VALMEBEX.IceLink.Rtp.AudioFormat, VALMEBEX.IceLink.Rtp.AudioFormatCollection>.SendFrameErrorMissingRtpHeaders;
 			}
-			for (int num = 0; num < buffer.DataBuffers.Length; num++)
+			for (int i = 0; i < buffer.DataBuffers.Length; i++)
 			{
-				if (buffer.RtpHeaders[num] == null)
+				if (buffer.RtpHeaders[i] == null)
 				{
-					buffer.RtpHeaders[num] = new RtpPacketHeader();
+					buffer.RtpHeaders[i] = new RtpPacketHeader();
 				}
 
 				// set the header extensions if requested
-				RtpPacketHeader rtpHeader = buffer.RtpHeaders[num];
+				RtpPacketHeader rtpHeader = buffer.RtpHeaders[i];
 				// Every extension element and the extension block use the one-byte form. The
 				// elements must match the block's form, so it is set in one place.
 				var usedTwoByte = HeaderExtensionForm.OneByte;
@@ -807,12 +807,12 @@ namespace VALMEBEX.IceLink.Rtp
 
 				// Only buffers not yet numbered take a fresh sequence number. A frame prepared
 				// again keeps its numbers, and a retransmission is not counted as a new packet.
-				if (buffer.SequenceNumbers[num] == -1)
+				if (buffer.SequenceNumbers[i] == -1)
 				{
 					// set it
 					Int64 mediaSequenceNumber = 0;
 					rtpHeader.SequenceNumber = GetNextRtpSequenceNumber(out mediaSequenceNumber);
-					buffer.SequenceNumbers[num] = mediaSequenceNumber;
+					buffer.SequenceNumbers[i] = mediaSequenceNumber;
 				}
 				else
 				{
@@ -834,7 +834,7 @@ namespace VALMEBEX.IceLink.Rtp
 						_log.Error(_LogScope, logText.ToString());
 						// A buffer that already has a media sequence number but a negative header
 						// value is given that number mod 65536, so resends keep a stable position.
-						rtpHeader.SequenceNumber = (int)(buffer.SequenceNumbers[num] % 0x10000);
+						rtpHeader.SequenceNumber = (int)(buffer.SequenceNumbers[i] % 0x10000);
 					}
 				}
 
@@ -852,7 +852,7 @@ namespace VALMEBEX.IceLink.Rtp
 					// When the frame already carries an RTP timestamp, the offset and base are
 					// zeroed once per frame. Any later stamp made by GetRtpTimestamp, such as one
 					// in a sender report, is then in the same unshifted scale.
-					if (num == 0)
+					if (i == 0)
 					{
 						_RtpTimestampOffset = 0;
 						_SendBaseTimestamp = 0;
