@@ -633,25 +633,25 @@ namespace VALMEBEX.IceLink.Reliable
         /// Any other number throws; ReceiveSctpMessage calls this before its try block, so the
         /// exception reaches the transport's handler.
         /// </summary>
-        internal static SctpPayloadProtocolIdentifier GetPpiFromLong(long num)
+        internal static SctpPayloadProtocolIdentifier GetPpiFromLong(long value)
         {
-            if (num == 53)
+            if (value == 53)
             {
                 return SctpPayloadProtocolIdentifier.WebRtcBinary;
             }
-            if (num == 50)
+            if (value == 50)
             {
                 return SctpPayloadProtocolIdentifier.WebRtcDcep;
             }
-            if (num == 57)
+            if (value == 57)
             {
                 return SctpPayloadProtocolIdentifier.WebRtcEmptyBinary;
             }
-            if (num == 56)
+            if (value == 56)
             {
                 return SctpPayloadProtocolIdentifier.WebRtcEmptyString;
             }
-            if (num == 51)
+            if (value == 51)
             {
                 return SctpPayloadProtocolIdentifier.WebRtcString;
             }
