@@ -1302,11 +1302,11 @@ namespace VALMEBEX.IceLink.Sdp
         public VALMEBEX.IceLink.Sdp.Rtp.MapAttribute[] GetRtpMapAttributes()
         {
             List<VALMEBEX.IceLink.Sdp.Rtp.MapAttribute> result = new List<VALMEBEX.IceLink.Sdp.Rtp.MapAttribute>();
-            Attribute[] tmp = null;
+            Attribute[] attributes = null;
 
-            if (_MediaAttributes.TryGetAttributes(AttributeType.RtpMapAttribute, out tmp))
+            if (_MediaAttributes.TryGetAttributes(AttributeType.RtpMapAttribute, out attributes))
             {
-                foreach (Attribute attribute in tmp)
+                foreach (Attribute attribute in attributes)
                 {
                     result.Add((VALMEBEX.IceLink.Sdp.Rtp.MapAttribute)attribute);
                 }

@@ -783,7 +783,7 @@ namespace VALMEBEX.IceLink.Sdp
                 else if (line[0] == 't')
                 {
                     // Get time description.
-                    string temp = line;
+                    string timeDescriptionText = line;
                     // Following "r=" lines belong to the current "t=" line. Advancing c here keeps
                     // the outer loop from reading them again.
                     for (int i = c + 1; i < lines.Length; i++)
@@ -793,12 +793,12 @@ namespace VALMEBEX.IceLink.Sdp
                         {
                             break;
                         }
-                        temp += "\n" + repeatLine;
+                        timeDescriptionText += "\n" + repeatLine;
                         c++;
                     }
 
                     // Parse time description.
-                    message.AddTimeDescription(TimeDescription.Parse(temp));
+                    message.AddTimeDescription(TimeDescription.Parse(timeDescriptionText));
                 }
                 // Time zone adjustment.
                 else if (line[0] == 'z')
@@ -821,7 +821,7 @@ namespace VALMEBEX.IceLink.Sdp
                 else if (line[0] == 'm')
                 {
                     // Get media description.
-                    string temp = line;
+                    string mediaDescriptionText = line;
                     // Every line up to the next "m=" belongs to this media section. Advancing c
                     // keeps these lines out of the session-level branches.
                     for (int i = c + 1; i < lines.Length; i++)
@@ -831,12 +831,12 @@ namespace VALMEBEX.IceLink.Sdp
                         {
                             break;
                         }
-                        temp += "\n" + mediaLine;
+                        mediaDescriptionText += "\n" + mediaLine;
                         c++;
                     }
 
                     // Parse media description.
-                    message.AddMediaDescription(VALMEBEX.IceLink.Sdp.MediaDescription.Parse(temp));
+                    message.AddMediaDescription(VALMEBEX.IceLink.Sdp.MediaDescription.Parse(mediaDescriptionText));
                 }
             }
             return message;
