@@ -1011,28 +1011,28 @@ namespace VALMEBEX.IceLink.Stun
 
 			int startOffset = offset;
 
-			//read message type bits
-			int type = (buffer.Read8(offset, out offset) & 0x01);
+			//read the high message class bit
+			int highClassBit = (buffer.Read8(offset, out offset) & 0x01);
 
 			//read method bits
 			var method = (int)(buffer.Read8(offset) & 0x0F);
 
-			//read message class bits
-			var c = (int)(buffer.Read8(offset, out offset) & 0x10);
+			//read the low message class bit
+			var lowClassBit = (int)(buffer.Read8(offset, out offset) & 0x10);
 
 			//read message class
 			MessageType messageType = MessageType.Request;
 			// Class decoding: 0/0x00 is Request, 1/0x00 is SuccessResponse, 1/0x10 is
 			// ErrorResponse, and 0/0x10 is Indication.
-			if (type == 0x01 && c == 0x00)
+			if (highClassBit == 0x01 && lowClassBit == 0x00)
 			{
 				messageType = MessageType.SuccessResponse;
 			}
-			else if (type == 0x01 && c == 0x10)
+			else if (highClassBit == 0x01 && lowClassBit == 0x10)
 			{
 				messageType = MessageType.ErrorResponse;
 			}
-			else if (type == 0x00 && c == 0x10)
+			else if (highClassBit == 0x00 && lowClassBit == 0x10)
 			{
 				messageType = MessageType.Indication;
 			}
