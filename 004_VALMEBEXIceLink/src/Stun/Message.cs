@@ -1015,10 +1015,10 @@ namespace VALMEBEX.IceLink.Stun
 			int highClassBit = (buffer.Read8(offset, out offset) & 0x01);
 
 			//read method bits
-			var method = (int)(buffer.Read8(offset) & 0x0F);
+			var method = buffer.Read8(offset) & 0x0F;
 
 			//read the low message class bit
-			var lowClassBit = (int)(buffer.Read8(offset, out offset) & 0x10);
+			var lowClassBit = buffer.Read8(offset, out offset) & 0x10;
 
 			//read message class
 			MessageType messageType = MessageType.Request;
