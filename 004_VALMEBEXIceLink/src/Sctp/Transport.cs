@@ -635,7 +635,7 @@ namespace VALMEBEX.IceLink.Sctp {
 
                 lock (_StateLock) {
                     long postTime = Scheduler.GetCurrentTime();
-                    int earliestNextResend = (int)ScheduledItem.Unset;
+                    int earliestNextResend = ScheduledItem.Unset;
                     if (_SendDataQueue.Count > 0) {
                         if (_RetransmissionTimer.IsTimerActive()) {
                             // The next run matches the retransmission timer's expiry, clamped at
