@@ -70,16 +70,16 @@ namespace VALMEBEX.IceLink.X509
             // skipped.
             while (seq.Values.Length > i)
             {
-                int n = -1;
-                var any2 = Unknown.Unwrap(seq.Values[i++], out n);
-                if (n == 0)
+                int tag = -1;
+                var unwrapped = Unknown.Unwrap(seq.Values[i++], out tag);
+                if (tag == 0)
                 {
-                    result.Parameters = ECParameters.FromAsn1(any2);
+                    result.Parameters = ECParameters.FromAsn1(unwrapped);
                 }
-                else if (n == 1)
+                else if (tag == 1)
                 {
                     // A public key in a format other than uncompressed gives a null PublicKey.
-                    result.PublicKey = ECPoint.FromAsn1(new OctetString((any2 as BitString).ValueBytes)).Value;
+                    result.PublicKey = ECPoint.FromAsn1(new OctetString((unwrapped as BitString).ValueBytes)).Value;
                 }
             }
             return result;
