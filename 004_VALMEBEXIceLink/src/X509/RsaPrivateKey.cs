@@ -114,10 +114,10 @@ namespace VALMEBEX.IceLink.X509
             if (block == null) return null;
             if (block.Length % 2 == 0)
             {
-                var block2 = new byte[block.Length + 1];
-                block2[0] = 0;
-                BitAssistant.Copy(block, 0, block2, 1, block.Length);
-                block = block2;
+                var paddedBlock = new byte[block.Length + 1];
+                paddedBlock[0] = 0;
+                BitAssistant.Copy(block, 0, paddedBlock, 1, block.Length);
+                block = paddedBlock;
             }
             return block;
         }
