@@ -642,8 +642,7 @@ namespace VALMEBEX.IceLink.Rtp
 
 				try
 				{
-					bool success = SendEncryptedRtpBuffer(encryptedRtpBuffer);
-					return success;
+					return SendEncryptedRtpBuffer(encryptedRtpBuffer);
 				}
 				finally
 				{
