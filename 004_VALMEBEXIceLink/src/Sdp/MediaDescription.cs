@@ -1367,8 +1367,7 @@ namespace VALMEBEX.IceLink.Sdp
             else
             {
                 // An empty typed array is returned, so callers always get an array and never null.
-                Attribute[] list = new Sdp.Rtp.ExtMapAttribute[] {};
-                return list;
+                return new Sdp.Rtp.ExtMapAttribute[] {};
             }
         }
 
