@@ -217,7 +217,7 @@ namespace VALMEBEX.IceLink.WebRTC
 						var packetSize = PacketSize;
 						if (packetSize == 0)
 						{
-							return new byte[][] { EncodeInternal2(frame) };
+							return new byte[][] { ResampleAndEncode(frame) };
 						}
 						else
 						{
@@ -249,7 +249,7 @@ namespace VALMEBEX.IceLink.WebRTC
 									// The start of this frame tops up the held bytes to make one
 									// full packet.
 									BitAssistant.Copy(frameData, frameIndex, completingPacketData, completingPacketDataSize, remainingPacketDataSize);
-									encodedPackets[ep++] = EncodeInternal2(frame.Clone(completingPacketData, 0, completingPacketData.Length));
+									encodedPackets[ep++] = ResampleAndEncode(frame.Clone(completingPacketData, 0, completingPacketData.Length));
 									frameIndex += remainingPacketDataSize;
 									frameLength -= remainingPacketDataSize;
 									PacketOverflowLength = 0;
@@ -257,7 +257,7 @@ namespace VALMEBEX.IceLink.WebRTC
 
 								while (frameLength >= packetSize)
 								{
-									encodedPackets[ep++] = EncodeInternal2(frame.Clone(frameData, frameIndex, packetSize));
+									encodedPackets[ep++] = ResampleAndEncode(frame.Clone(frameData, frameIndex, packetSize));
 									frameIndex += packetSize;
 									frameLength -= packetSize;
 								}
@@ -286,7 +286,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			return null;
 		}
 
-		internal byte[] EncodeInternal2(AudioBuffer frame)
+		internal byte[] ResampleAndEncode(AudioBuffer frame)
 		{
 			if (_Resampler == null
 				&& ClockRate != CaptureClockRate)
