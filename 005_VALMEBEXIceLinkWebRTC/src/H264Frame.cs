@@ -445,8 +445,8 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			int naluIndex = start;
 			// The scan stops 3 bytes from the end, so index + 2 stays in range.
-			int arrayLengthMinus2 = encodedData.Length - 3;
-			while (naluIndex < arrayLengthMinus2)
+			int scanEnd = encodedData.Length - 3;
+			while (naluIndex < scanEnd)
 			{
 				// Matches 00 00 01, which also finds the tail of a 4-byte start code.
 				if (encodedData[naluIndex] == StartCode[1] && encodedData[naluIndex + 1] == StartCode[2] && encodedData[naluIndex + 2] == StartCode[3])
@@ -457,7 +457,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			}
 
 			// Returns -1 when no start code is found.
-			if (naluIndex + 1 > arrayLengthMinus2)
+			if (naluIndex + 1 > scanEnd)
 			{
 				return -1;
 			}
