@@ -41,15 +41,15 @@ namespace VALMEBEX.IceLink.WebRTC {
 				int bitmapStride = bitmapData.Stride;
 				IntPtr scan0 = bitmapData.Scan0;
 
-				int i1 = 0;
-				int i2 = buffer.Plane.Index;
+				int bitmapOffset = 0;
+				int bufferOffset = buffer.Plane.Index;
 				for (int y = 0; y < height; y++) {
 					// Each row copies up to bufferStride bytes, never more than the bitmap stride, from
 					// the locked bitmap, whose own stride may be padded to a multiple of four, so the
 					// two offsets advance separately. Writing starts at the plane's Index.
-					Marshal.Copy(new IntPtr(scan0.ToInt64() + i1), data, i2, Math.Min(bufferStride, bitmapStride));
-					i1 += bitmapStride;
-					i2 += bufferStride;
+					Marshal.Copy(new IntPtr(scan0.ToInt64() + bitmapOffset), data, bufferOffset, Math.Min(bufferStride, bitmapStride));
+					bitmapOffset += bitmapStride;
+					bufferOffset += bufferStride;
 				}
 			}
 			finally {
@@ -90,12 +90,12 @@ namespace VALMEBEX.IceLink.WebRTC {
 
 				// Reading starts at the plane's Index, so a plane that is a window into a larger
 				// array is honoured.
-				int i1 = plane.Index;
-				int i2 = 0;
+				int bufferOffset = plane.Index;
+				int bitmapOffset = 0;
 				for (int y = 0; y < height; y++) {
-					Marshal.Copy(data, i1, new IntPtr(scan0.ToInt64() + i2), Math.Min(bufferStride, bitmapStride));
-					i1 += bufferStride;
-					i2 += bitmapStride;
+					Marshal.Copy(data, bufferOffset, new IntPtr(scan0.ToInt64() + bitmapOffset), Math.Min(bufferStride, bitmapStride));
+					bufferOffset += bufferStride;
+					bitmapOffset += bitmapStride;
 				}
 			}
 			finally {
