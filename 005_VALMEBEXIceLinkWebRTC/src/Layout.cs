@@ -82,7 +82,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			var localFrame = LocalFrame;
 			var remoteFrames = RemoteFrames;
 			// Only the upper bound is checked; a negative index throws IndexOutOfRangeException.
-			if (localFrame != null && (Int32)remoteFrameIndex < remoteFrames.Length)
+			if (localFrame != null && remoteFrameIndex < remoteFrames.Length)
 			{
 				SwapFrames(localFrame, remoteFrames[remoteFrameIndex]);
 			}
@@ -98,7 +98,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			var remoteFrames = RemoteFrames;
 			int length = remoteFrames.Length;
 			// Out-of-range upper indices are silently ignored; negative ones throw.
-			if ((int)remoteFrameIndex1 < length && (int)remoteFrameIndex2 < length)
+			if (remoteFrameIndex1 < length && remoteFrameIndex2 < length)
 			{
 				SwapFrames(remoteFrames[remoteFrameIndex1], remoteFrames[remoteFrameIndex2]);
 			}
@@ -174,23 +174,23 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// </summary>
 		public static LayoutFrame GetScaledFrame(LayoutScale scale, int outerWidth, int outerHeight, int innerWidth, int innerHeight)
 		{
-			int x = (Int32)0;
-			int y = (Int32)0;
+			int x = 0;
+			int y = 0;
 			int scaleOuterWidth = outerWidth;
 			int scaleOuterHeight = outerHeight;
 			// If any dimension is zero, that axis collapses to zero size at the outer centre,
 			// which also avoids division by zero.
-			if (outerWidth == (Int32)0 || outerHeight == (Int32)0 || innerWidth == (Int32)0 || innerHeight == (Int32)0)
+			if (outerWidth == 0 || outerHeight == 0 || innerWidth == 0 || innerHeight == 0)
 			{
-				if (outerWidth == (Int32)0 || innerWidth == (Int32)0)
+				if (outerWidth == 0 || innerWidth == 0)
 				{
-					scaleOuterWidth = (Int32)0;
-					x = outerWidth / (Int32)2;
+					scaleOuterWidth = 0;
+					x = outerWidth / 2;
 				}
-				if (outerHeight == (Int32)0 || innerHeight == (Int32)0)
+				if (outerHeight == 0 || innerHeight == 0)
 				{
-					scaleOuterHeight = (Int32)0;
-					y = outerHeight / (Int32)2;
+					scaleOuterHeight = 0;
+					y = outerHeight / 2;
 				}
 			}
 			else if (scale == LayoutScale.Contain)
@@ -200,12 +200,12 @@ namespace VALMEBEX.IceLink.WebRTC
 				if (oar > iar)
 				{
 					scaleOuterWidth = (Int32)(outerHeight * iar);
-					x = (outerWidth - scaleOuterWidth) / (Int32)2;
+					x = (outerWidth - scaleOuterWidth) / 2;
 				}
 				else if (oar < iar)
 				{
 					scaleOuterHeight = (Int32)(outerWidth / iar);
-					y = (outerHeight - scaleOuterHeight) / (Int32)2;
+					y = (outerHeight - scaleOuterHeight) / 2;
 				}
 			}
 			else if (scale == LayoutScale.Cover)
@@ -217,12 +217,12 @@ namespace VALMEBEX.IceLink.WebRTC
 					// Cover overflows the box, so x or y becomes negative. Example: outer 300x300,
 					// inner 2:1 gives width 600 and x -150.
 					scaleOuterWidth = (Int32)(outerHeight * iar);
-					x = (outerWidth - scaleOuterWidth) / (Int32)2;
+					x = (outerWidth - scaleOuterWidth) / 2;
 				}
 				else if (oar > iar)
 				{
 					scaleOuterHeight = (Int32)(outerWidth / iar);
-					y = (outerHeight - scaleOuterHeight) / (Int32)2;
+					y = (outerHeight - scaleOuterHeight) / 2;
 				}
 			}
 			// Stretch and equal aspect ratios fall through and return the whole outer box.
