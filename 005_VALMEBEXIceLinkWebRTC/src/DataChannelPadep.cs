@@ -23,7 +23,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				var ticksDifference = packetTicks - LastPacketTicks;
 				if (ticksDifference > 0)
 				{
-					var sampleRate = (Int64)TimeSpan.TicksPerSecond / ticksDifference;
+					var sampleRate = TimeSpan.TicksPerSecond / ticksDifference;
 					if (sampleRate > 0)
 					{
 						Timestamp += clockRate / sampleRate;

@@ -97,13 +97,13 @@ namespace VALMEBEX.IceLink.WebRTC
 				{
 					if (sequenceNumber == null)
 					{
-						sequenceNumber = (long)packet.SequenceNumber;
+						sequenceNumber = packet.SequenceNumber;
 						continue;
 					}
 					else
 					{
 						sequenceNumber = (sequenceNumber + 1) % 65536;
-						if (sequenceNumber != (long)packet.SequenceNumber)
+						if (sequenceNumber != packet.SequenceNumber)
 						{
 							return false; // missing packet
 						}

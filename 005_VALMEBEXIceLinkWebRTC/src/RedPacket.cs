@@ -117,7 +117,7 @@ namespace VALMEBEX.IceLink.WebRTC {
             // it as the last one.
             for (int i = 0; i < Blocks.Length; i++) {
                 var block = Blocks[i];
-                bytes.Add((byte)(block.PayloadType));
+                bytes.Add(block.PayloadType);
 
                 // Only a single-block packet can be written; any earlier block throws before its
                 // header length is emitted.
