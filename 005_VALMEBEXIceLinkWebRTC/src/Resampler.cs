@@ -32,7 +32,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		private byte[] Output;
 		private int OutputPosition;
 		private double Time;
-		private const double EpsilonZero = 1e-21;
+		private const double BesselI0Epsilon = 1e-21;
 
 		/// <summary>
 		/// Creates a new resampler.
@@ -502,7 +502,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// Zeroth-order modified Bessel function by power series. It stops when the next term drops
 		/// below 1e-21 of the sum.
 		/// </summary>
-		private static double Zero(double x)
+		private static double BesselI0(double x)
 		{
 			double sum = 1.0;
 			double a = 1.0;
@@ -513,7 +513,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			t *= t;
 			a *= t;
 			sum += a;
-			while (a >= EpsilonZero * sum)
+			while (a >= BesselI0Epsilon * sum)
 			{
 				t = xt / i;
 				i++;
@@ -529,7 +529,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			double tmp;
 			double fg2;
-			double ReciprocalZeroBeta;
+			double ReciprocalBesselI0Beta;
 			double ReciprocalCoefficientCount;
 			double tmpCoefficientCount;
 			double npibyLp;
@@ -545,14 +545,14 @@ namespace VALMEBEX.IceLink.WebRTC
 				coefficients[i] = MathAssistant.Sin(fg2 * npibyLp) / npibyLp;	/*filter coefficients, ideal rectangular LP filter */
 			}
 
-			ReciprocalZeroBeta = 1.0 / Zero(beta);	/*Normalise kaiser window for I0(0)=1 */
+			ReciprocalBesselI0Beta = 1.0 / BesselI0(beta);	/*Normalise kaiser window for I0(0)=1 */
 			ReciprocalCoefficientCount = 1.0 / (double)(coefficientCount - 1);
 			for (i = 1; i < coefficientCount; i++)
 			{	/*spectral kaiser window of beta*/
 				tmpCoefficientCount = (double)i * ReciprocalCoefficientCount;
 				tmp = 1.0 - tmpCoefficientCount * tmpCoefficientCount;
 				tmp = tmp < 0 ? 0 : tmp;
-				coefficients[i] *= (Zero(beta * MathAssistant.Sqrt(tmp)) * ReciprocalZeroBeta);
+				coefficients[i] *= (BesselI0(beta * MathAssistant.Sqrt(tmp)) * ReciprocalBesselI0Beta);
 			}
 		}
 		
