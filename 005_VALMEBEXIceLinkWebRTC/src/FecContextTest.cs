@@ -401,15 +401,15 @@ namespace VALMEBEX.IceLink.WebRTC
         FecSequenceNumber = ConstructMediaPackets(5);
 
         // Every second media packet is not protected in this example.
-        List<FecRawPacket> not_protected_list = new List<FecRawPacket>();
+        List<FecRawPacket> protected_list = new List<FecRawPacket>();
 
-        // Even positions (M1, M3, M5) are the packets protected, despite the list's name. Odd
+        // Even positions (M1, M3, M5) are the packets protected. Odd
         // positions are left unprotected.
         int temp = 0;
         int media_packet_index = 0;
         while (media_packet_index != MediaPacketList.Count) {
           if (temp % 2 == 0) {
-            not_protected_list.Add(MediaPacketList[media_packet_index]);
+            protected_list.Add(MediaPacketList[media_packet_index]);
           }
           //forward the media_packet_index
           media_packet_index++;
@@ -417,7 +417,7 @@ namespace VALMEBEX.IceLink.WebRTC
         }
 
         // Construct bitmask for the protection.
-        AssertIsTrue(FecContext.Generate(not_protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
+        AssertIsTrue(FecContext.Generate(protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
         // Only one FEC packet.
         AssertIsTrue(1 == FecPacketList.Count);
 
@@ -461,7 +461,7 @@ namespace VALMEBEX.IceLink.WebRTC
         FecSequenceNumber = ConstructMediaPackets(21);
 
         // Every second media packet is not protected in this example.
-        List<FecRawPacket> not_protected_list = new List<FecRawPacket>();
+        List<FecRawPacket> protected_list = new List<FecRawPacket>();
 
         // This covers 11 protected packets out of 21, spread over a sequence range of 21, so the
         // mask must span beyond consecutive packets.
@@ -469,7 +469,7 @@ namespace VALMEBEX.IceLink.WebRTC
         int media_packet_index = 0;
         while (media_packet_index != MediaPacketList.Count) {
           if (temp % 2 == 0) {
-            not_protected_list.Add(MediaPacketList[media_packet_index]);
+            protected_list.Add(MediaPacketList[media_packet_index]);
           }
           //forward the media_packet_index
           media_packet_index++;
@@ -477,7 +477,7 @@ namespace VALMEBEX.IceLink.WebRTC
         }
 
         // Construct bitmask for the protection.
-        AssertIsTrue(FecContext.Generate(not_protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
+        AssertIsTrue(FecContext.Generate(protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
         // 5 FEC packets. (Non consecutive protection extension adds one packet.)
         AssertIsTrue(5 == FecPacketList.Count);
 
@@ -528,13 +528,13 @@ namespace VALMEBEX.IceLink.WebRTC
         FecSequenceNumber = ConstructMediaPacketsSeqNum(21, 65530);
 
         // Every second media packet is not protected in this example.
-        List<FecRawPacket> not_protected_list = new List<FecRawPacket>();
+        List<FecRawPacket> protected_list = new List<FecRawPacket>();
 
         int temp = 0;
         int media_packet_index = 0;
         while (media_packet_index != MediaPacketList.Count) {
           if (temp % 2 == 0) {
-            not_protected_list.Add(MediaPacketList[media_packet_index]);
+            protected_list.Add(MediaPacketList[media_packet_index]);
           }
           //forward the media_packet_index
           media_packet_index++;
@@ -542,7 +542,7 @@ namespace VALMEBEX.IceLink.WebRTC
         }
 
         // Construct bitmask for the protection.
-        AssertIsTrue(FecContext.Generate(not_protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
+        AssertIsTrue(FecContext.Generate(protected_list, prot_rate, 0, false, FecMaskType.Bursty, FecPacketList));
         // 5 FEC packets. (Non consecutive protection extension adds one packet.)
         AssertIsTrue(5 == FecPacketList.Count);
 
