@@ -629,27 +629,27 @@ namespace VALMEBEX.IceLink.WebRTC
 		{
 			switch (type)
 			{
-				case 5:
+				case Idr:
 					return Idr;
-				case 8:
+				case Pps:
 					return Pps;
-				case 6:
+				case Sei:
 					return Sei;
-				case 1:
+				case Slice:
 					return Slice;
-				case 7:
+				case Sps:
 					return Sps;
-				case 24:
+				case StapA:
 					return StapA;
-				case 25:
+				case StapB:
 					return StapB;
-				case 26:
+				case Mtap16:
 					return Mtap16;
-				case 27:
+				case Mtap24:
 					return Mtap24;
-				case 28:
+				case FuA:
 					return FuA;
-				case 29:
+				case FuB:
 					return FuA;
 				default:
 					return Unknown;
