@@ -35,6 +35,8 @@ namespace VALMEBEX.IceLink
 		bool _HasOpened = false;
 		bool _IsOpened = false;
 		internal Stream[] _NegotiatedStreams = null;
+		// Negotiated streams by agent media index; null where the stream is disabled.
+		internal Stream[] _NegotiatedStreamsByMediaIndex = null;
 		bool Initialized = false;
 		CreateArgs CreateArgs = null;
 		AcceptArgs AcceptArgs = null;
@@ -817,7 +819,7 @@ namespace VALMEBEX.IceLink
 					return -1;
 				}
 
-				Stream[] negotiatedStreams = ((Link)this)._NegotiatedStreamsByMediaIndex;
+				Stream[] negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 				// Streams and the negotiated streams by media index are matched by position. If
 				// there is none for this index, the packet is dropped and -1 is returned.
 				if (negotiatedStreams != null && streamIndex < negotiatedStreams.Length)

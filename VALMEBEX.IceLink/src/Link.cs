@@ -24,10 +24,6 @@ namespace VALMEBEX.IceLink
 		/// because the agent raises it from its own threads.
 		/// </summary>
 		private List<byte[]> _RemoteDtlsCertificates = new List<byte[]>();
-		/// <summary>
-		/// Negotiated streams by agent media index; null where the stream is disabled.
-		/// </summary>
-		internal Stream[] _NegotiatedStreamsByMediaIndex;
 		private object _RemoteDtlsCertificatesLock = new object();
 
 		/// <summary>
