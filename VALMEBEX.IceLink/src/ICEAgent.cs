@@ -1833,24 +1833,20 @@ namespace VALMEBEX.IceLink
             {
                 throw new Exception("Media stream is not ready.");
             }
+            ICEMediaStream mediaStream = MediaStreams[mediaIndex];
+            if (mediaStream.Disabled)
+            {
+                throw new Exception("Media stream is unsupported by peer.");
+            }
             try
             {
-                ICEMediaStream mediaStream = MediaStreams[mediaIndex];
-                if (mediaStream.Disabled)
-                {
-                    throw new Exception("Media stream is unsupported by peer.");
-                }
-                try
-                {
-                    mediaStream.SendSCTP(sendArgs);
-                }
-                catch (Exception ex)
-                {
-                    Disconnect(new ICEDisconnectArgs(string.Format("Could not send SCTP. {0}", ex.Message)));
-                    throw ex;
-                }
+                mediaStream.SendSCTP(sendArgs);
             }
-            catch { throw; }
+            catch (Exception ex)
+            {
+                Disconnect(new ICEDisconnectArgs(string.Format("Could not send SCTP. {0}", ex.Message)));
+                throw ex;
+            }
         }
 
         /// <summary>
