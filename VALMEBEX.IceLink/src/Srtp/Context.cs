@@ -615,14 +615,14 @@ namespace VALMEBEX.IceLink.Srtp
                                 var hmacInput = encryptedBuffer.Subset(0, rtpLength + rtpHeaderLength);
                                 if (RtpDecryptionTagCheck(originalTagSpecified, hmacInput, lastDecryptionRoc, tagLength, rtpLength)) //correct, calculate
                                 {
-                                    var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
+                                    var decrypted = DecryptRtpPayload(encryptedPayload, header.SynchronizationSource, decryptionIndex);
                                     return new IceLink.Rtp.PacketPair(header, decrypted);
                                 }
                                 else if (header.SequenceNumber < 32768 && lastDecryptionRoc > 0) //wraparound case, go behind roc by 1
                                 {
                                     if (RtpDecryptionTagCheck(originalTagSpecified, hmacInput, lastDecryptionRoc - 1, tagLength, rtpLength))
                                     {
-                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
+                                        var decrypted = DecryptRtpPayload(encryptedPayload, header.SynchronizationSource, decryptionIndex);
 
                                         if (_log.IsDebugEnabled)
                                         {
@@ -656,7 +656,7 @@ namespace VALMEBEX.IceLink.Srtp
 
                                     if (header.SequenceNumber >= 32768)
                                     {
-                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
+                                        var decrypted = DecryptRtpPayload(encryptedPayload, header.SynchronizationSource, decryptionIndex);
 
                                         if (_log.IsDebugEnabled)
                                         {
@@ -673,7 +673,7 @@ namespace VALMEBEX.IceLink.Srtp
                                     {
                                         _RtpDecryptionRoc++;
                                         decryptionIndex = GetRtpDecryptionPacketIndex(header.SequenceNumber, out lastDecryptionRoc);
-                                        var decrypted = _RtpDecryptionCounter != null ? _RtpDecryptionCounter.Decrypt(encryptedPayload, header.SynchronizationSource, decryptionIndex, true) : (encryptedPayload != null ? encryptedPayload.Keep() : null);
+                                        var decrypted = DecryptRtpPayload(encryptedPayload, header.SynchronizationSource, decryptionIndex);
                                         return new IceLink.Rtp.PacketPair(header, decrypted);
                                     }
                                 }
@@ -707,6 +707,18 @@ namespace VALMEBEX.IceLink.Srtp
                 }
                 return null;
             }
+        }
+
+        /// <summary>
+        /// With a null cipher there is no decryption counter, so the payload is kept as it is.
+        /// </summary>
+        private DataBuffer DecryptRtpPayload(DataBuffer encryptedPayload, long ssrc, long decryptionIndex)
+        {
+            if (_RtpDecryptionCounter != null)
+            {
+                return _RtpDecryptionCounter.Decrypt(encryptedPayload, ssrc, decryptionIndex, true);
+            }
+            return (encryptedPayload != null) ? encryptedPayload.Keep() : null;
         }
 
         private bool RtpDecryptionTagCheck(DataBuffer sourceTag, DataBuffer hmacInput, long decryptionRoc, int tagLength, int rtpLength)
