@@ -40,9 +40,7 @@ namespace VALMEBEX.IceLink
             ret.AddRange(parameter.MeaningfulData);
 
             //Padding
-            int paddingLength = 4 - len % 4;
-            if (paddingLength != 4)
-                ret.AddRange(new byte[paddingLength]);
+            SCTPAuxilary.AddPadding(ret);
 
             return ret.ToArray();
         }
