@@ -18,9 +18,6 @@ namespace VALMEBEX.IceLink
 
     internal class SCTPChunkListChunkParameter : SCTPTLVParameter
     {
-        /// <summary>
-        /// Type code 32771 is 0x8003, the chunk-list parameter type shown in the layout above.
-        /// </summary>
         public SCTPChunkListChunkParameter(byte[] chunkList)
         {
             chunkParameterType = SCTPParameterType.ChunkList;

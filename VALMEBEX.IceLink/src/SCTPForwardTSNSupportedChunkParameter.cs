@@ -23,7 +23,6 @@ namespace VALMEBEX.IceLink
 
         public SCTPForwardTSNSupportedChunkParameter()
         {
-            // 49152 is 0xC000, the Forward-TSN-Supported type.
             chunkParameterType = SCTPParameterType.ForwardTSNSupportedParameter;
         }
 

@@ -12,7 +12,7 @@ namespace VALMEBEX.IceLink
     internal class SCTPSupportedExtensionsChunkParameter : SCTPTLVParameter
     {
         /// <summary>
-        /// 32776 is 0x8008. Each byte in the array is one supported chunk type.
+        /// Each byte in the array is one supported chunk type.
         /// </summary>
         public SCTPSupportedExtensionsChunkParameter(byte[] extensions)
         {
