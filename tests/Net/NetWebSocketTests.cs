@@ -51,25 +51,12 @@ namespace VALMEBEX.Tests.Net
 				using (TcpClient client = Listener.AcceptTcpClient())
 				{
 					NetworkStream stream = client.GetStream();
-					string request = "";
-					while (!request.EndsWith("\r\n\r\n"))
-					{
-						request += (char)stream.ReadByte();
-					}
-					string key = null;
-					foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None))
-					{
-						if (line.StartsWith("Sec-WebSocket-Key: "))
-						{
-							key = line.Substring(19);
-						}
-					}
+					string accept = ReadHandshake(stream);
 					if (handshake == null)
 					{
 						Thread.Sleep(10000);
 						return;
 					}
-					string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
 					Write(stream, Encoding.UTF8.GetBytes(string.Format(handshake, accept)));
 					while (true)
 					{
@@ -102,6 +89,27 @@ namespace VALMEBEX.Tests.Net
 		}
 
 		/// <summary>
+		/// Reads the handshake request and returns the Sec-WebSocket-Accept value for its key.
+		/// </summary>
+		private static string ReadHandshake(NetworkStream stream)
+		{
+			string request = "";
+			while (!request.EndsWith("\r\n\r\n"))
+			{
+				request += (char)stream.ReadByte();
+			}
+			string key = null;
+			foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None))
+			{
+				if (line.StartsWith("Sec-WebSocket-Key: "))
+				{
+					key = line.Substring(19);
+				}
+			}
+			return Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+		}
+
+		/// <summary>
 		/// Serves one connection: reads the handshake request, then runs steps with the stream and
 		/// the accepting handshake reply.
 		/// </summary>
@@ -114,21 +122,7 @@ namespace VALMEBEX.Tests.Net
 					using (TcpClient client = Listener.AcceptTcpClient())
 					{
 						NetworkStream stream = client.GetStream();
-						string request = "";
-						while (!request.EndsWith("\r\n\r\n"))
-						{
-							request += (char)stream.ReadByte();
-						}
-						string key = null;
-						foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None))
-						{
-							if (line.StartsWith("Sec-WebSocket-Key: "))
-							{
-								key = line.Substring(19);
-							}
-						}
-						string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-						steps(stream, string.Format(Accepted, accept));
+						steps(stream, string.Format(Accepted, ReadHandshake(stream)));
 					}
 				}
 				catch (Exception) { }
