@@ -17,18 +17,7 @@ namespace VALMEBEX.Tests.IceLink
 		[Fact]
 		public void X509TbsCertificateEncodesAUniqueIdAndTheExtensions()
 		{
-			var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-			var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
-			keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
-			var pair = keys.GenerateKeyPair();
-			generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
-			generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=ids"));
-			generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=ids"));
-			generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-			generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-			generator.SetPublicKey(pair.Public);
-			generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
-			var der = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded();
+			var der = CertificateWithACriticalExtension("ids");
 			var tbs = X509Certificate.FromAsn1(ASN1Any.ParseBytes(der)).Certificate;
 			Assert.NotNull(tbs.Extensions);
 			int count = tbs.ToAsn1().Values.Length;
@@ -59,6 +48,26 @@ namespace VALMEBEX.Tests.IceLink
 			return task.Result;
 		}
 
+		/// <summary>
+		/// The DER of a self-signed certificate that another library generated, with a critical
+		/// BasicConstraints extension.
+		/// </summary>
+		internal static byte[] CertificateWithACriticalExtension(string commonName)
+		{
+			var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+			var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+			keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
+			var pair = keys.GenerateKeyPair();
+			generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+			generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=" + commonName));
+			generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=" + commonName));
+			generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+			generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+			generator.SetPublicKey(pair.Public);
+			generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
+			return generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded();
+		}
+
 		[Fact]
 		public void OfferCarriesTheFingerprintOfTheGeneratedCertificate()
 		{
@@ -69,18 +78,7 @@ namespace VALMEBEX.Tests.IceLink
 			// the self-signature (a changed signature byte fails). A parsed certificate, also one
 			// with a critical extension (BOOLEAN TRUE, 0xFF), answers with the DER it was parsed
 			// from, and so does the re-encoding.
-			var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-			var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
-			keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
-			var pair = keys.GenerateKeyPair();
-			generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
-			generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=critical"));
-			generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=critical"));
-			generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-			generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-			generator.SetPublicKey(pair.Public);
-			generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
-			byte[] critical = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded();
+			byte[] critical = CertificateWithACriticalExtension("critical");
 			foreach (var bytes in new[] { der, critical })
 			{
 				var parsed = Certificate.ParseBytes(bytes);

@@ -40,18 +40,7 @@ namespace VALMEBEX.Tests.OtherVersion
         [Fact]
         public void TbsCertificateEncodesAUniqueIdAndTheExtensions()
         {
-            var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-            var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
-            keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
-            var pair = keys.GenerateKeyPair();
-            generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
-            generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=ids"));
-            generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=ids"));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(pair.Public);
-            generator.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints, true, new Org.BouncyCastle.Asn1.X509.BasicConstraints(true));
-            var der = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded();
+            var der = VALMEBEX.Tests.IceLink.IceLinkOfferTests.CertificateWithACriticalExtension("ids");
             var tbs = VALMEBEX.IceLink.X509.Certificate.FromAsn1(ASN1Any.ParseBytes(der)).TbsCertificate;
             Assert.NotNull(tbs.Extensions);
             int count = tbs.ToAsn1().Values.Length;
