@@ -14,20 +14,6 @@ namespace VALMEBEX.Tests.IceLink
 	/// </summary>
 	public class IceLinkOfferTests
 	{
-		[Fact]
-		public void X509TbsCertificateEncodesAUniqueIdAndTheExtensions()
-		{
-			var der = CertificateWithACriticalExtension("ids");
-			var tbs = X509Certificate.FromAsn1(ASN1Any.ParseBytes(der)).Certificate;
-			Assert.NotNull(tbs.Extensions);
-			int count = tbs.ToAsn1().Values.Length;
-
-			tbs.IssuerUniqueId = new byte[] { 0x01, 0x02 };
-			var values = tbs.ToAsn1().Values;
-			Assert.Equal(count + 1, values.Length);
-			Assert.Equal(0xA3, values[values.Length - 1].GetBytes()[0]);
-		}
-
 		private static Link CreateLink(Certificate certificate, List<Candidate> candidates)
 		{
 			var link = new Link();
@@ -118,6 +104,20 @@ namespace VALMEBEX.Tests.IceLink
 			{
 				link.Close();
 			}
+		}
+
+		[Fact]
+		public void X509TbsCertificateEncodesAUniqueIdAndTheExtensions()
+		{
+			var der = CertificateWithACriticalExtension("ids");
+			var tbs = X509Certificate.FromAsn1(ASN1Any.ParseBytes(der)).Certificate;
+			Assert.NotNull(tbs.Extensions);
+			int count = tbs.ToAsn1().Values.Length;
+
+			tbs.IssuerUniqueId = new byte[] { 0x01, 0x02 };
+			var values = tbs.ToAsn1().Values;
+			Assert.Equal(count + 1, values.Length);
+			Assert.Equal(0xA3, values[values.Length - 1].GetBytes()[0]);
 		}
 
 		[Fact]
