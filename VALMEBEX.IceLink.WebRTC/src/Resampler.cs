@@ -194,9 +194,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				if (OutputPosition != 0)
 				{
 					//Pending output is written first, so keep the input apart from it.
-					var inputCopy = new byte[oldSampleCount * SAMPLE_LENGTH];
-					BitAssistant.Copy(oldBuffer, oldSampleBegin * SAMPLE_LENGTH, inputCopy, 0, oldSampleCount * SAMPLE_LENGTH);
-					oldBuffer = inputCopy;
+					oldBuffer = BitAssistant.SubArray(oldBuffer, oldSampleBegin * SAMPLE_LENGTH, oldSampleCount * SAMPLE_LENGTH);
 					oldSampleBegin = 0;
 				}
 				if (!Resample
