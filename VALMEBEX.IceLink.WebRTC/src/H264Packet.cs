@@ -422,9 +422,9 @@ namespace VALMEBEX.IceLink.WebRTC
 				}
 				//else skip empty NALU
 
-				//Set the position past this NALU and any GetNalu skipped (F bit or type 0) before
-				//it, whichever start code length follows each.
-				while ((encodedData[pos] & H264Nalu.FBitMask) != 0 || (encodedData[pos] & H264Nalu.TypeMask) == 0)
+				//Set the position past this NALU and any GetNalu skipped (F bit or unknown type)
+				//before it, whichever start code length follows each.
+				while ((encodedData[pos] & H264Nalu.FBitMask) != 0 || H264NaluType.GetNaluType(encodedData[pos]) == H264NaluType.Unknown)
 				{
 					pos = H264Nalu.FindNalu(encodedData, pos);
 				}
