@@ -273,27 +273,23 @@ namespace VALMEBEX.IceLink.WebRTC
                 //
                 // clusters
                 //
+                // Block track numbers are rewritten here, after the entries were renumbered,
+                // so that blocks still point at their own tracks.
+                if (tracksTrackNumberMap != null && Clusters != null)
+                {
+                    UpdateClusters(Clusters, tracksTrackNumberMap);
+                }
+                if (segmentTrackNumberMap != null && segment.Clusters != null)
+                {
+                    UpdateClusters(segment.Clusters, segmentTrackNumberMap);
+                }
+
                 if (Clusters == null)
                 {
-                    if (segmentTrackNumberMap != null && segment.Clusters != null)
-                    {
-                        UpdateClusters(segment.Clusters, segmentTrackNumberMap);
-                    }
                     Clusters = segment.Clusters;
                 }
                 else if (segment.Clusters != null)
                 {
-                    // Block track numbers are rewritten here, after the entries were renumbered,
-                    // so that blocks still point at their own tracks.
-                    if (tracksTrackNumberMap != null)
-                    {
-                        UpdateClusters(Clusters, tracksTrackNumberMap);
-                    }
-                    if (segmentTrackNumberMap != null)
-                    {
-                        UpdateClusters(segment.Clusters, segmentTrackNumberMap);
-                    }
-
                     var newClusters = new List<MatroskaCluster>();
                     newClusters.AddRange(Clusters);
                     var clusterIndex = 0;
@@ -314,10 +310,6 @@ namespace VALMEBEX.IceLink.WebRTC
                     }
 
                     Clusters = newClusters.ToArray();
-                }
-                else if (tracksTrackNumberMap != null)
-                {
-                    UpdateClusters(Clusters, tracksTrackNumberMap);
                 }
             }
         }
