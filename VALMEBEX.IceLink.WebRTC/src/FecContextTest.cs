@@ -403,8 +403,7 @@ namespace VALMEBEX.IceLink.WebRTC
         // Every second media packet is not protected in this example.
         List<FecRawPacket> protected_list = new List<FecRawPacket>();
 
-        // Even positions (M1, M3, M5) are the packets protected. Odd
-        // positions are left unprotected.
+        // Even positions (M1, M3, M5) are the packets protected. Odd positions are left unprotected.
         int temp = 0;
         int media_packet_index = 0;
         while (media_packet_index != MediaPacketList.Count) {
