@@ -14,8 +14,8 @@ using Org.BouncyCastle.Math;
 namespace VALMEBEX.IceLink
 {
     /// <summary>
-    /// Hashes, HMAC and RSA keys and signatures for the STUN, SCTP cookie,
-    /// ICE foundation and certificate code. (Within VALMEBEX.IceLink this class stands in front of
+    /// Hashes, HMAC, secure random bytes and RSA keys and signatures for the STUN, SCTP cookie,
+    /// ICE foundation, ICE password and certificate code. (Within VALMEBEX.IceLink this class stands in front of
     /// the core VALMEBEX.Crypto, whose members this namespace does not use.)
     /// </summary>
     internal static partial class Crypto
@@ -24,6 +24,8 @@ namespace VALMEBEX.IceLink
         /// Size in bits of the keys that <see cref="CreateRsaKey"/> makes.
         /// </summary>
         public const int RsaKeySize = 2048;
+
+        private static readonly RandomNumberGenerator Random = new RNGCryptoServiceProvider();
 
         /// <summary>
         /// MD5 of the UTF-8 bytes of a string.
@@ -58,6 +60,27 @@ namespace VALMEBEX.IceLink
             {
                 return hmac.ComputeHash(data);
             }
+        }
+
+        public static byte[] GetHmacSha256(byte[] key, byte[] data)
+        {
+            using (var hmac = new HMACSHA256(key))
+            {
+                return hmac.ComputeHash(data);
+            }
+        }
+
+        /// <summary>
+        /// Cryptographically strong random bytes.
+        /// </summary>
+        public static byte[] SecureRandom(int length)
+        {
+            var bytes = new byte[length];
+            lock (Random)
+            {
+                Random.GetBytes(bytes);
+            }
+            return bytes;
         }
 
         /// <summary>

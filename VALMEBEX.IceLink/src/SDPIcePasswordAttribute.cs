@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace VALMEBEX.IceLink {
@@ -47,20 +46,10 @@ namespace VALMEBEX.IceLink {
         /// equal passwords; an HMAC-SHA256 hash is 32 bytes, giving 64 hex characters, within range.
         /// </summary>
         public static String GeneratePassword(String ufrag) {
-            using (HMACSHA256 hmac = new HMACSHA256(_PasswordKey)) {
-                Byte[] passwordBytes = hmac.ComputeHash(Encoding.UTF8.GetBytes(ufrag));
-                return BitAssistant.GetHexString(passwordBytes);
-            }
+            Byte[] passwordBytes = Crypto.GetHmacSha256(_PasswordKey, Encoding.UTF8.GetBytes(ufrag));
+            return BitAssistant.GetHexString(passwordBytes);
         }
 
-        private static readonly Byte[] _PasswordKey = CreatePasswordKey();
-
-        private static Byte[] CreatePasswordKey() {
-            Byte[] key = new Byte[32];
-            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
-                rng.GetBytes(key);
-            }
-            return key;
-        }
+        private static readonly Byte[] _PasswordKey = Crypto.SecureRandom(32);
 	}
 }
