@@ -990,9 +990,8 @@ namespace VALMEBEX.IceLink
 			var stream = Stream.FromICEMediaStream(mediaStream);
 			var negotiatedStreams = _NegotiatedStreamsByMediaIndex;
 			var negotiatedStream = (negotiatedStreams != null && mediaIndex < negotiatedStreams.Length) ? negotiatedStreams[mediaIndex] : null;
-			// Outgoing RTCP also reaches the stream's receive-RTCP handler, while the link raises
-			// its own send event.
-			GetStream(mediaStream).DoRaiseReceiveRTCP(this, packets, streamIndex, mediaIndex, negotiatedStream);
+			// Outgoing RTCP is raised on the link's send event only, never on the stream's
+			// receive-RTCP handler.
 			RaiseSendRTCP(packets, stream, streamIndex, mediaIndex, negotiatedStream);
 		}
 

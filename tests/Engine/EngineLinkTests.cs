@@ -146,10 +146,14 @@ namespace VALMEBEX.Tests.Engine
 				Assert.Equal(960L, b.RtpPackets[0].Timestamp);
 
 				var app = new RTCPAppPacket(0) { Name = Encoding.ASCII.GetBytes("TEST"), Data = new byte[] { 1, 2, 3, 4 } };
+				var ownReceived = new List<RTCPPacket>();
+				b.Stream.OnLinkReceiveRTCP += e => { lock (ownReceived) { ownReceived.AddRange(e.Packets); } };
 				Assert.True(b.Conference.SendRTCP(b.Stream, app, "a") > 0);
 				Assert.True(WaitFor(() => { lock (a.RtcpPackets) { return a.RtcpPackets.Exists(p => p is RTCPAppPacket); } }));
 				var received = (RTCPAppPacket)a.RtcpPackets.Find(p => p is RTCPAppPacket);
 				Assert.Equal(app.Data, received.Data);
+				// What b sends never comes back through its own stream's receive handler.
+				lock (ownReceived) { Assert.DoesNotContain(app, ownReceived); }
 			}
 			finally
 			{
