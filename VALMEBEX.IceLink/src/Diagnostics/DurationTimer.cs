@@ -69,11 +69,11 @@ namespace VALMEBEX.IceLink.Diagnostics
                         _cum += duration;
                         // Running mean of this batch: durations 10 and 20 give 10, then 15.
                         instantAvg += (duration - instantAvg) / (i + 1);
-                        // _avg is the mean of batch means, not of all samples: batches of means 10
-                        // and 30 give 20, whatever their sizes.
-                        _avg += ((instantAvg - _avg) / (++_averageCount));
                     }
                 }
+                // _avg is the mean of batch means, not of all samples: batches of means 10
+                // and 30 give 20, whatever their sizes.
+                _avg += ((instantAvg - _avg) / (++_averageCount));
             }
 
             String instantAvgString = (samplesCount == 0) ? "No Samples" : instantAvg.ToString();
