@@ -3,7 +3,7 @@ namespace VALMEBEX.IceLink
     /// <summary>
     /// Represents a STUN connection attempt indication message.
     /// </summary>
-    public class STUNConnectionAttemptIndication : STUNDataMessage
+    public class STUNConnectionAttemptIndication : STUNConnectionAttemptMessage
     {
         /// <summary>
         /// Creates a new instance of the class.

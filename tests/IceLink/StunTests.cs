@@ -67,6 +67,15 @@ namespace VALMEBEX.Tests.IceLink
         }
 
         [Fact]
+        public void ConnectionAttemptIndicationRoundTripsWithItsOwnMethod()
+        {
+            byte[] bytes = new STUNConnectionAttemptIndication().GetBytes();
+
+            Assert.Equal(0x001C, BitAssistant.ToIntegerFromShortNetwork(bytes, 0));
+            Assert.IsType<STUNConnectionAttemptIndication>(STUNMessage.ParseBytes(bytes));
+        }
+
+        [Fact]
         public void ErrorResponseCodeSelectsTheRegisteredException()
         {
             var response = new STUNAllocateResponse(new STUNAllocateRequest().TransactionId, false);
