@@ -130,5 +130,14 @@ namespace VALMEBEX.Tests.OtherVersion
 
             Assert.ThrowsAny<Exception>(() => VALMEBEX.IceLink.Stun.Message.ReadFrom(buffer));
         }
+
+        [Fact]
+        public void StunError440IsAddressFamilyNotSupported()
+        {
+            var error = (VALMEBEX.IceLink.Stun.Error)VALMEBEX.IceLink.Stun.Error.CreateStunError(440, null);
+
+            Assert.Equal(ErrorCode.StunAddressFamilyNotSupported, error.Code);
+            Assert.Equal(440, error.StunCode);
+        }
     }
 }

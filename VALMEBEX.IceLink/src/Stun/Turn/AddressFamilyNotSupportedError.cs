@@ -40,7 +40,7 @@ namespace VALMEBEX.IceLink.Stun.Turn
         /// </summary>
         /// <param name="message"></param>
         public AddressFamilyNotSupportedError(string message)
-            : base(ErrorCode.StunUnauthorized, message ?? "Server responded with 440 Address Family Not Supported.")
+            : base(ErrorCode.StunAddressFamilyNotSupported, message ?? "Server responded with 440 Address Family Not Supported.")
         {
         }
     }
