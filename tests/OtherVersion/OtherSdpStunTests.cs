@@ -132,6 +132,17 @@ namespace VALMEBEX.Tests.OtherVersion
         }
 
         [Fact]
+        public void StunConnectionAttemptIndicationRoundTripsWithItsOwnMethod()
+        {
+            var indication = new VALMEBEX.IceLink.Stun.Turn.ConnectionAttemptIndication();
+            var buffer = DataBuffer.Allocate(indication.GetLength());
+            indication.WriteTo(buffer);
+
+            Assert.Equal(0x001C, buffer.Read16(0));
+            Assert.IsType<VALMEBEX.IceLink.Stun.Turn.ConnectionAttemptIndication>(VALMEBEX.IceLink.Stun.Message.ReadFrom(buffer));
+        }
+
+        [Fact]
         public void StunError440IsAddressFamilyNotSupported()
         {
             var error = (VALMEBEX.IceLink.Stun.Error)VALMEBEX.IceLink.Stun.Error.CreateStunError(440, null);

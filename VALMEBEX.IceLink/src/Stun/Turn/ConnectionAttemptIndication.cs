@@ -3,7 +3,7 @@ namespace VALMEBEX.IceLink.Stun.Turn
     /// <summary>
     /// The STUN Connection Attempt indication for TURN.
     /// </summary>
-	public class ConnectionAttemptIndication : DataMessage
+	public class ConnectionAttemptIndication : ConnectionAttemptMessage
     {
         /// <summary>
         /// Constructor.
