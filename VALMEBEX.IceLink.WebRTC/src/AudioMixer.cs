@@ -151,6 +151,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		private int _Channels;
 		private int _PacketTime;
 		private bool ThreadActive;
+		private VALMEBEX.ManagedThread LoopThread;
 		private object ThreadActiveLock = new object();
 
 		private Dictionary<string, AudioMixerSource> _Sources = new Dictionary<string, AudioMixerSource>();
@@ -224,6 +225,7 @@ namespace VALMEBEX.IceLink.WebRTC
 		/// <returns>True when the mixer is started.</returns>
 		public bool Start()
 		{
+			VALMEBEX.ManagedThread thread;
 			lock (ThreadActiveLock)
 			{
 				if (ThreadActive)
@@ -231,9 +233,9 @@ namespace VALMEBEX.IceLink.WebRTC
 					return false;
 				}
 				ThreadActive = true;
+				thread = LoopThread = new VALMEBEX.ManagedThread(Loop);
 			}
 
-			VALMEBEX.ManagedThread thread = new VALMEBEX.ManagedThread(Loop);
 			thread.IsBackground = true;
 			thread.Start();
 
@@ -253,7 +255,8 @@ namespace VALMEBEX.IceLink.WebRTC
 				{
 					return false;
 				}
-				// Only the flag is cleared; the loop notices it and exits after its current sleep.
+				// Only the flag is cleared; the loop notices it and exits after its current sleep,
+				// and a Start before then does not revive it, as a new loop thread takes its place.
 				ThreadActive = false;
 			}
 
@@ -272,7 +275,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			double tickInMs = 1000.0d / VALMEBEX.ManagedStopwatch.Frequency;
 
 			// start thread
-			while (ThreadActive)
+			while (ThreadActive && LoopThread == thread)
 			{
 				// figure out current time
 				double currentMs = stopwatch.ElapsedTicks * tickInMs;

@@ -53,6 +53,30 @@ namespace VALMEBEX.Tests.WebRTC
 		}
 
 		[Fact]
+		public void AudioMixerRestartedWithinAPacketTimeRunsOneLoop()
+		{
+			AudioMixer mixer = new AudioMixer(8000, 1, 20);
+			System.Collections.Generic.HashSet<int> threads = new System.Collections.Generic.HashSet<int>();
+			bool counting = false;
+			mixer.OnFrame += (frame) =>
+			{
+				lock (threads)
+				{
+					if (counting) threads.Add(Thread.CurrentThread.ManagedThreadId);
+				}
+			};
+			Assert.True(mixer.Start());
+			Assert.True(mixer.Stop());
+			Assert.True(mixer.Start());
+			// The first loop wakes within a packet time; from then on only one thread raises frames.
+			Thread.Sleep(200);
+			lock (threads) counting = true;
+			Thread.Sleep(200);
+			Assert.True(mixer.Stop());
+			lock (threads) Assert.Single(threads);
+		}
+
+		[Fact]
 		public void MixedAudioCaptureProviderAddsItsSources()
 		{
 			MixedAudioCaptureProvider mixed = new MixedAudioCaptureProvider();
