@@ -33,11 +33,11 @@ namespace VALMEBEX.IceLink.WebRTC
 				// continues.
 				if (Compare(id, SamplingFrequencyId))
 				{
-					SamplingFrequency = ReadUnsignedInteger(value);
+					SamplingFrequency = (long)ReadFloat(value);
 				}
 				else if (Compare(id, OutputSamplingFrequencyId))
 				{
-					OutputSamplingFrequency = ReadUnsignedInteger(value);
+					OutputSamplingFrequency = (long)ReadFloat(value);
 				}
 				else if (Compare(id, ChannelsId))
 				{
@@ -159,7 +159,7 @@ namespace VALMEBEX.IceLink.WebRTC
 			// because readers assume 8000 Hz and one channel when they are absent.
 			if (WriteDefaultValues || SamplingFrequency != DefaultSamplingFrequency)
 			{
-				WriteUnsignedInteger(SamplingFrequency, SamplingFrequencyId, stream);
+				WriteFloat(SamplingFrequency, SamplingFrequencyId, stream);
 			}
 			if (WriteDefaultValues || OutputSamplingFrequency != null)
 			{
@@ -169,7 +169,7 @@ namespace VALMEBEX.IceLink.WebRTC
 				{
 					OutputSamplingFrequency = SamplingFrequency;
 				}
-				WriteUnsignedInteger((long)OutputSamplingFrequency, OutputSamplingFrequencyId, stream);
+				WriteFloat((long)OutputSamplingFrequency, OutputSamplingFrequencyId, stream);
 			}
 			if (WriteDefaultValues || Channels != DefaultChannels)
 			{
