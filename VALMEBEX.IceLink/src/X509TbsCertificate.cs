@@ -130,33 +130,17 @@ namespace VALMEBEX.IceLink
             tbsCert.Validity = X509Validity.FromAsn1(asn1.Values[i++]);
             tbsCert.Subject = X501Name.FromAsn1(asn1.Values[i++]);
             tbsCert.SubjectPublicKeyInfo = X509SubjectPublicKeyInfo.FromAsn1(asn1.Values[i++]);
-            if (asn1.Values.Length > i)
+            // The optional trailing fields come in the order issuer id ([1]), subject id ([2]),
+            // extensions ([3]); each id is taken only when it carries its own tag.
+            if (asn1.Values.Length > i && UnwrapImplicitBitString(asn1.Values[i], 1) != null)
             {
-                // A bare bit string is read as the issuer id; any other element is unwrapped and
-                // read as extensions.
-                if (asn1.Values[i] is ASN1BitString)
-                {
-                    tbsCert.IssuerUniqueId = ((ASN1BitString)Unwrap(asn1.Values[i])).ValueBytes;
-                }
-                else
-                {
-                    tbsCert.Extensions = X509Extensions.FromAsn1(Unwrap(asn1.Values[i]));
-                }
-                i++;
+                tbsCert.IssuerUniqueId = UnwrapImplicitBitString(asn1.Values[i++], 1).ValueBytes;
             }
-            if (asn1.Values.Length > i)
+            if (asn1.Values.Length > i && UnwrapImplicitBitString(asn1.Values[i], 2) != null)
             {
-                if (asn1.Values[i] is ASN1BitString)
-                {
-                    tbsCert.SubjectUniqueId = ((ASN1BitString)Unwrap(asn1.Values[i])).ValueBytes;
-                }
-                else
-                {
-                    tbsCert.Extensions = X509Extensions.FromAsn1(Unwrap(asn1.Values[i]));
-                }
-                i++;
+                tbsCert.SubjectUniqueId = UnwrapImplicitBitString(asn1.Values[i++], 2).ValueBytes;
             }
-            // A third trailing element can only be the extensions.
+            // An element after the unique ids can only be the extensions.
             if (asn1.Values.Length > i)
             {
                 tbsCert.Extensions = X509Extensions.FromAsn1(Unwrap(asn1.Values[i]));
@@ -221,6 +205,20 @@ namespace VALMEBEX.IceLink
                 return null;
             }
             return ASN1Any.ParseBytes(u.Value);
+        }
+
+        /// <summary>
+        /// Reads an implicitly tagged bit string, whose contents are those of the bit string
+        /// itself; an element without the given tag yields null.
+        /// </summary>
+        static ASN1BitString UnwrapImplicitBitString(ASN1Any any, int tag)
+        {
+            var u = (any as ASN1Unknown);
+            if (u == null || u.Tag != tag)
+            {
+                return null;
+            }
+            return ASN1BitString.ParseContents(u.Value);
         }
     }
 }

@@ -121,6 +121,18 @@ namespace VALMEBEX.Tests.IceLink
 		}
 
 		[Fact]
+		public void X509TbsCertificateReadsBackItsUniqueIdsAndTheExtensions()
+		{
+			var tbs = X509Certificate.FromAsn1(ASN1Any.ParseBytes(CertificateWithACriticalExtension("ids"))).Certificate;
+			tbs.IssuerUniqueId = new byte[] { 0x01, 0x02 };
+			tbs.SubjectUniqueId = new byte[] { 0x03 };
+			var read = X509TbsCertificate.FromAsn1(ASN1Any.ParseBytes(tbs.ToAsn1().GetBytes()));
+			Assert.Equal(tbs.IssuerUniqueId, read.IssuerUniqueId);
+			Assert.Equal(tbs.SubjectUniqueId, read.SubjectUniqueId);
+			Assert.Equal(tbs.Extensions.ToAsn1().GetBytes(), read.Extensions.ToAsn1().GetBytes());
+		}
+
+		[Fact]
 		public void ObjectIdentifierWithAZeroArcEncodes()
 		{
 			// 2.5.29.32.0 is anyPolicy: the last arc is 0, which encodes as one 0x00 byte.

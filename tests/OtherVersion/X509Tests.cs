@@ -50,5 +50,17 @@ namespace VALMEBEX.Tests.OtherVersion
             Assert.Equal(count + 1, values.Length);
             Assert.Equal(0xA3, values[values.Length - 1].GetBytes()[0]);
         }
+
+        [Fact]
+        public void TbsCertificateReadsBackItsUniqueIdsAndTheExtensions()
+        {
+            var tbs = VALMEBEX.IceLink.X509.Certificate.FromAsn1(ASN1Any.ParseBytes(VALMEBEX.Tests.IceLink.IceLinkOfferTests.CertificateWithACriticalExtension("ids"))).TbsCertificate;
+            tbs.IssuerUniqueId = new byte[] { 0x01, 0x02 };
+            tbs.SubjectUniqueId = new byte[] { 0x03 };
+            var read = VALMEBEX.IceLink.X509.TbsCertificate.FromAsn1(ASN1Any.ParseBytes(tbs.ToAsn1().GetBytes()));
+            Assert.Equal(tbs.IssuerUniqueId, read.IssuerUniqueId);
+            Assert.Equal(tbs.SubjectUniqueId, read.SubjectUniqueId);
+            Assert.Equal(tbs.Extensions.ToAsn1().GetBytes(), read.Extensions.ToAsn1().GetBytes());
+        }
     }
 }

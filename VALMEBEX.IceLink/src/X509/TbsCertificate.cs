@@ -188,15 +188,16 @@ namespace VALMEBEX.IceLink.X509 {
 
             // Additional fields
             while (a.Values.Length > pos) {
-                int parsedTag = -1;
-                ASN1Any unwrapped = ASN1Unknown.Unwrap(a.Values[pos++], out parsedTag);
+                // The unique ids are implicitly tagged, so the element's contents are the bit
+                // string's own; only the explicitly tagged extensions hold a nested element.
+                ASN1Unknown tagged = (ASN1Unknown)a.Values[pos++];
 
-                if (parsedTag == 1) {
-                    output.IssuerUniqueId = ((ASN1BitString)unwrapped).ValueBytes;
-                } else if (parsedTag == 2) {
-                    output.SubjectUniqueId = ((ASN1BitString)unwrapped).ValueBytes;
-                } else if (parsedTag == 3) {
-                    output.Extensions = Extensions.FromAsn1(unwrapped);
+                if (tagged.Tag == 1) {
+                    output.IssuerUniqueId = ASN1BitString.ParseContents(tagged.Value).ValueBytes;
+                } else if (tagged.Tag == 2) {
+                    output.SubjectUniqueId = ASN1BitString.ParseContents(tagged.Value).ValueBytes;
+                } else if (tagged.Tag == 3) {
+                    output.Extensions = Extensions.FromAsn1(ASN1Any.ParseBytes(tagged.Value));
                 }
             }
 
