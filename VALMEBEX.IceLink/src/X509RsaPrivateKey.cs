@@ -39,7 +39,7 @@ namespace VALMEBEX.IceLink
         public int Version { get; set; }
 
         /// <summary>
-        /// Stored with a leading zero when the length is even and returned without it, so callers
+        /// Stored with a leading zero when the top bit is set and returned without it, so callers
         /// see unpadded bytes.
         /// </summary>
         public byte[] Modulus
@@ -93,13 +93,13 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Drops one leading zero byte only when the length is odd. For example 129 bytes starting
-        /// with zero become 128.
+        /// Drops a leading zero byte only when the next byte has its top bit set. For example 129
+        /// bytes starting with 00 80 become 128.
         /// </summary>
         static byte[] Trim(byte[] block)
         {
             // Throws on a null block, and on an empty one via the index.
-            if ((block.Length % 2) == 1 && block[0] == 0x00)
+            if (block[0] == 0x00 && block.Length > 1 && (block[1] & 0x80) == 0x80)
             {
                 block = BitAssistant.SubArray(block, 1);
             }
@@ -107,12 +107,13 @@ namespace VALMEBEX.IceLink
         }
 
         /// <summary>
-        /// Prepends a zero byte when the length is even, so 128 bytes become 129 with a zero first.
-        /// Odd lengths are returned unchanged.
+        /// Prepends a zero byte when the top bit is set, so the value encodes as a positive integer:
+        /// 128 bytes starting with 80 become 129 with a zero first. Other values are returned
+        /// unchanged.
         /// </summary>
         static byte[] Lengthen(byte[] block)
         {
-            if ((block.Length % 2) == 0)
+            if (block.Length == 0 || (block[0] & 0x80) == 0x80)
             {
                 var blockLonger = new byte[block.Length + 1];
                 blockLonger[0] = 0x00;
@@ -124,8 +125,8 @@ namespace VALMEBEX.IceLink
 
         public ASN1Sequence ToAsn1()
         {
-            // The padded backing fields are written directly, so each integer carries the leading
-            // zero added on set.
+            // The padded backing fields are written directly, so each integer with its top bit set
+            // carries the leading zero added on set.
             return new ASN1Sequence(new ASN1Any[] { ASN1Integer.FromLongValue(Version), new ASN1Integer(_Modulus),
                 new ASN1Integer(_PublicExponent), new ASN1Integer(_PrivateExponent), new ASN1Integer(_Prime1), new ASN1Integer(_Prime2), new ASN1Integer(_Exponent1),
                 new ASN1Integer(_Exponent2), new ASN1Integer(_Coefficient) });

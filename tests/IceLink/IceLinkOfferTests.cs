@@ -133,6 +133,17 @@ namespace VALMEBEX.Tests.IceLink
 		}
 
 		[Fact]
+		public void X509RsaPrivateKeyWritesEachIntegerAsAMinimalPositiveOne()
+		{
+			// A CRT value of odd length with the top bit set needs a leading zero; one of even
+			// length with the top bit clear takes none.
+			byte[] odd = { 0x80, 0x01, 0x02 }, even = { 0x7F, 0x01 };
+			var values = new X509RsaPrivateKey(even, new byte[] { 0x03 }, even, odd, even, odd, even, odd).ToAsn1().Values;
+			Assert.Equal(new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, odd)).GetEncoded(), values[6].GetBytes());
+			Assert.Equal(new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, even)).GetEncoded(), values[7].GetBytes());
+		}
+
+		[Fact]
 		public void ObjectIdentifierWithAZeroArcEncodes()
 		{
 			// 2.5.29.32.0 is anyPolicy: the last arc is 0, which encodes as one 0x00 byte.

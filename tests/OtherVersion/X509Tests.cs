@@ -62,5 +62,14 @@ namespace VALMEBEX.Tests.OtherVersion
             Assert.Equal(tbs.SubjectUniqueId, read.SubjectUniqueId);
             Assert.Equal(tbs.Extensions.ToAsn1().GetBytes(), read.Extensions.ToAsn1().GetBytes());
         }
+
+        [Fact]
+        public void RsaPrivateKeyWritesEachIntegerAsAMinimalPositiveOne()
+        {
+            byte[] odd = { 0x80, 0x01, 0x02 }, even = { 0x7F, 0x01 };
+            var values = new VALMEBEX.IceLink.X509.RsaPrivateKey(even, new byte[] { 0x03 }, even, odd, even, odd, even, odd).ToAsn1().Values;
+            Assert.Equal(new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, odd)).GetEncoded(), values[6].GetBytes());
+            Assert.Equal(new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, even)).GetEncoded(), values[7].GetBytes());
+        }
     }
 }

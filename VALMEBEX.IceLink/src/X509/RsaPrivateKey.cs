@@ -6,8 +6,8 @@ using Sequence = VALMEBEX.IceLink.ASN1Sequence;
 namespace VALMEBEX.IceLink.X509
 {
     /// <summary>
-    /// An RSA private key; most fields are kept with a leading zero byte so that they encode as
-    /// positive integers.
+    /// An RSA private key; most fields are kept with a leading zero byte where their top bit is set
+    /// so that they encode as positive integers.
     /// </summary>
     internal class RsaPrivateKey
     {
@@ -92,13 +92,13 @@ namespace VALMEBEX.IceLink.X509
         }
 
         /// <summary>
-        /// Drops a leading zero only from odd-length values, so a 257-byte modulus with a zero
-        /// first returns 256 bytes.
+        /// Drops a leading zero only when the next byte has its top bit set, so a 257-byte modulus
+        /// starting with 00 80 returns 256 bytes.
         /// </summary>
         private static byte[] Trim(byte[] block)
         {
             if (block == null) return null;
-            if (block.Length % 2 == 1 && block[0] == 0)
+            if (block.Length > 1 && block[0] == 0 && (block[1] & 0x80) == 0x80)
             {
                 block = BitAssistant.SubArray(block, 1);
             }
@@ -106,13 +106,13 @@ namespace VALMEBEX.IceLink.X509
         }
 
         /// <summary>
-        /// Prepends a zero to even-length values, so 256 bytes become 257; odd-length input is
-        /// stored unchanged.
+        /// Prepends a zero to values whose top bit is set, so 256 bytes starting with 80 become 257;
+        /// other input is stored unchanged.
         /// </summary>
         private static byte[] Lengthen(byte[] block)
         {
             if (block == null) return null;
-            if (block.Length % 2 == 0)
+            if (block.Length == 0 || (block[0] & 0x80) == 0x80)
             {
                 var paddedBlock = new byte[block.Length + 1];
                 paddedBlock[0] = 0;
