@@ -132,13 +132,17 @@ namespace VALMEBEX.IceLink
             tbsCert.SubjectPublicKeyInfo = X509SubjectPublicKeyInfo.FromAsn1(asn1.Values[i++]);
             // The optional trailing fields come in the order issuer id ([1]), subject id ([2]),
             // extensions ([3]); each id is taken only when it carries its own tag.
-            if (asn1.Values.Length > i && UnwrapImplicitBitString(asn1.Values[i], 1) != null)
+            var issuerUniqueId = (asn1.Values.Length > i) ? UnwrapImplicitBitString(asn1.Values[i], 1) : null;
+            if (issuerUniqueId != null)
             {
-                tbsCert.IssuerUniqueId = UnwrapImplicitBitString(asn1.Values[i++], 1).ValueBytes;
+                tbsCert.IssuerUniqueId = issuerUniqueId.ValueBytes;
+                i++;
             }
-            if (asn1.Values.Length > i && UnwrapImplicitBitString(asn1.Values[i], 2) != null)
+            var subjectUniqueId = (asn1.Values.Length > i) ? UnwrapImplicitBitString(asn1.Values[i], 2) : null;
+            if (subjectUniqueId != null)
             {
-                tbsCert.SubjectUniqueId = UnwrapImplicitBitString(asn1.Values[i++], 2).ValueBytes;
+                tbsCert.SubjectUniqueId = subjectUniqueId.ValueBytes;
+                i++;
             }
             // An element after the unique ids can only be the extensions.
             if (asn1.Values.Length > i)
