@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using VALMEBEX.IceLink.WebRTC;
 using Xunit;
@@ -56,7 +57,7 @@ namespace VALMEBEX.Tests.WebRTC
 		public void AudioMixerRestartedWithinAPacketTimeRunsOneLoop()
 		{
 			AudioMixer mixer = new AudioMixer(8000, 1, 20);
-			System.Collections.Generic.HashSet<int> threads = new System.Collections.Generic.HashSet<int>();
+			HashSet<int> threads = new HashSet<int>();
 			bool counting = false;
 			mixer.OnFrame += (frame) =>
 			{

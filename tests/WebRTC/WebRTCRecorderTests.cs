@@ -232,7 +232,7 @@ namespace VALMEBEX.Tests.WebRTC
 			byte[] bytes = new MatroskaAudio() { SamplingFrequency = 48000, OutputSamplingFrequency = 44100 }.GetBytes();
 			// Both rates are 4-byte EBML floats: 48000 is 0x473B8000 and 44100 is 0x472C4400.
 			Assert.Equal(new byte[] { 0xE1, 0x8D, 0xB5, 0x84, 0x47, 0x3B, 0x80, 0x00, 0x78, 0xB5, 0x84, 0x47, 0x2C, 0x44, 0x00 }, bytes);
-			MatroskaAudio parsed = new MatroskaAudio(new ArraySegment<byte>(bytes, 2, bytes.Length - 2).ToArray());
+			MatroskaAudio parsed = new MatroskaAudio(BitAssistant.SubArray(bytes, 2));
 			Assert.Equal(48000L, parsed.SamplingFrequency);
 			Assert.Equal(44100L, parsed.OutputSamplingFrequency);
 		}
